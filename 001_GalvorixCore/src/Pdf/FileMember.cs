@@ -1,0 +1,47 @@
+using Galvorix.Core.Geometry;
+using PdfSharp.Pdf;
+
+namespace Galvorix.Core.Pdf;
+
+/// <summary>One annotation-backed member of a placed text group as read from a file,
+/// with the stamped keys it carries.
+/// </summary>
+internal sealed class FileMember
+{
+    /// <summary>
+    /// Dict, AnnotsItem and AnnotIndex locate the annotation inside the page's annotation array.
+    /// </summary>
+    public required PdfDictionary Dict { get; init; }
+    public required PdfItem AnnotsItem { get; init; }
+    public required int AnnotIndex { get; init; }
+
+    /// <summary>
+    /// The stamped keys are kept as raw strings; a key missing from the annotation is null.
+    /// </summary>
+    public string? GroupKey { get; init; }
+    public int Line { get; init; }
+    public RectD Rect { get; init; }
+    public string? FullText { get; init; }
+    public string? LanesJson { get; init; }
+    public string? FontKey { get; init; }
+    public DefaultAppearance Da { get; init; }
+    public string? BorderKey { get; init; }
+    public string? AlignKey { get; init; }
+    public string? WidthSetKey { get; init; }
+    /// <summary>
+    /// Contents defaults to the empty string, so it is never null.
+    /// </summary>
+    public string Contents { get; init; } = "";
+}
+
+/// <summary>The file members that form one placed text group.
+/// </summary>
+internal sealed class FileGroup
+{
+    public required string Id { get; init; }
+    /// <summary>
+    /// Legacy marks a group whose members carry no stamped identity.
+    /// </summary>
+    public bool Legacy { get; init; }
+    public required List<FileMember> Members { get; init; }
+}

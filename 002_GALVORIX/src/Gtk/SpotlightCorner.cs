@@ -1,0 +1,12 @@
+namespace GALVORIX.Gtk;
+
+/// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
+/// </summary>
+internal enum SpotlightCorner
+{
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight,
+}

@@ -1,0 +1,10 @@
+namespace GALVORIX.Gtk;
+
+/// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
+/// </summary>
+internal enum TextBoxKind
+{
+    Note,
+    Text,
+}

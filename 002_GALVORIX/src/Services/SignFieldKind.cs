@@ -1,0 +1,13 @@
+namespace GALVORIX.Services;
+
+/// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
+/// </summary>
+public enum SignFieldKind
+{
+    Signature,
+    Initials,
+    Date,
+    Text,
+    Checkbox,
+}

@@ -1,0 +1,11 @@
+namespace GALVORIX.Teams;
+
+/// <summary>
+/// Private is the default value.
+/// </summary>
+public enum TeamPermission
+{
+    Private,
+    TeamView,
+    TeamFull,
+}

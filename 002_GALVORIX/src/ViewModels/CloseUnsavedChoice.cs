@@ -1,0 +1,11 @@
+namespace GALVORIX.ViewModels;
+
+/// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
+/// </summary>
+public enum CloseUnsavedChoice
+{
+    Save,
+    DontSave,
+    Cancel,
+}

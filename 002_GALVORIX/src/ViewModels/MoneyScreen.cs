@@ -1,0 +1,13 @@
+namespace GALVORIX.ViewModels;
+
+/// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
+/// </summary>
+public enum MoneyScreen
+{
+    Chooser,
+    Offers,
+    Expiry,
+    FinalWall,
+    Nudge,
+}

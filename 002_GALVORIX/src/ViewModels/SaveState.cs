@@ -1,0 +1,11 @@
+namespace GALVORIX.ViewModels;
+
+/// <summary>
+/// Saved is the default value.
+/// </summary>
+public enum SaveState
+{
+    Saved,
+    Saving,
+    Unsaved,
+}
