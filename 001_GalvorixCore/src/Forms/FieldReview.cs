@@ -136,8 +136,8 @@ public static class FieldReview
         FieldHit.Start => FieldPress.StretchStart,
         FieldHit.End => FieldPress.StretchEnd,
         FieldHit.Delete => FieldPress.Delete,
-        FieldHit.Body => clickCount >= 2 ? FieldPress.Edit : FieldPress.Select,
-        _ => !onAField ? null : clickCount >= 2 ? FieldPress.Edit : FieldPress.Move,
+        FieldHit.Body => clickCount >= 2 ? FieldPress.Type : FieldPress.Select,
+        _ => !onAField ? null : clickCount >= 2 ? FieldPress.Type : FieldPress.Move,
     };
 
     public static bool StartsTyping(FieldKeyPress key)

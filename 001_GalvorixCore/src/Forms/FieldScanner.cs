@@ -1,5 +1,5 @@
 using Galvorix.Core.Geometry;
-using Galvorix.Core.PdfOps;
+using Galvorix.Core.Text;
 
 namespace Galvorix.Core.Forms;
 

@@ -105,8 +105,8 @@ public static class FieldTextLayout
 
     /// <summary>The writing lane — 3 pt of padding to either side of the box.</summary>
     public static TextLane Lane(RectD box) => new(
-        left: box.MinX + TextInset,
-        right: Math.Max(box.MinX + TextInset + 24, box.MaxX - TextInset));
+        StartX: box.MinX + TextInset,
+        EndX: Math.Max(box.MinX + TextInset + 24, box.MaxX - TextInset));
 
     /// <summary>The line grid for a field: one lane at the font's pitch. A multi-line field's first line starts under the
     /// top padding; a single-line field's one line is centred vertically in the box.</summary>
@@ -199,7 +199,7 @@ public static class FieldTextLayout
         // Wrapping is always done left-aligned; the field's alignment is reapplied per line from
         // each line's own width below.
         var laid = LaneTextLayout.Layout(
-            display, font, spec, Floor(box, spec, font, multiline), TextBoxAlignment.Left, widowControl: false);
+            display, font, spec, Floor(box, spec, font, multiline), TextBoxAlignment.Left, widthSet: false);
         return new(font, laid.Select(l => new FieldLine(
                 l.Text, StartX(box, l.Width, format.Alignment), l.BottomY + font.BaselineInset, l.Band, l.Width))
             .ToList(), box);

@@ -1,7 +1,6 @@
-namespace Galvorix.Core.Forms;
+using Galvorix.Core.Pictures;
 
-/// A rectangle of whole pixels: X and Y from the top left, Width and Height how far.
-public readonly record struct PixelRect(int X, int Y, int Width, int Height);
+namespace Galvorix.Core.Forms;
 
 /// Where the ink in a pixel buffer is.
 public static class SignatureInk
@@ -15,7 +14,7 @@ public static class SignatureInk
 
     /// Top-down, 4 bytes a pixel with alpha last, rows stride bytes apart. Null when the buffer
     /// does not fit the sizes or holds no ink.
-    public static PixelRect? CropToInk(ReadOnlySpan<byte> pixels, int width, int height, int stride)
+    public static PixelBox? CropToInk(ReadOnlySpan<byte> pixels, int width, int height, int stride)
     {
         // The long math keeps stride × rows from overflowing. The last row needs only width × 4
         // bytes, not a full stride.
@@ -38,11 +37,11 @@ public static class SignatureInk
         }
         // No pixel reached the threshold, so the bounds were never set.
         if (maxX < minX || maxY < minY) return null;
-        return Expand(new PixelRect(minX, minY,
+        return Expand(new PixelBox(minX, minY,
             maxX - minX + 1, maxY - minY + 1), width, height);
     }
 
-    public static PixelRect? Expand(PixelRect ink, int width, int height)
+    public static PixelBox? Expand(PixelBox ink, int width, int height)
     {
         // The margin is rounded per axis. A 100 by 30 ink box gets 4 and 1 pixels, then clipped to
         // the buffer.
@@ -54,6 +53,6 @@ public static class SignatureInk
         var bottom = Math.Min(height, ink.Y + ink.Height + my);
         // Null only when clipping leaves nothing, for example with an ink rect lying outside the
         // buffer.
-        return right <= left || bottom <= top ? null : new PixelRect(left, top, right - left, bottom - top);
+        return right <= left || bottom <= top ? null : new PixelBox(left, top, right - left, bottom - top);
     }
 }

@@ -12,6 +12,3 @@ public enum GuideKind { PageCentre, Margin, Element, Baseline, Level }
 /// <summary>The modifier keys a pointer event carried, each flag set where its key was down.</summary>
 [Flags]
 public enum GuideModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Super = 8 }
-
-/// <summary>The pointer event of a gesture, a drag in progress or a release.</summary>
-public enum GuidePointerEvent { Drag, Release }

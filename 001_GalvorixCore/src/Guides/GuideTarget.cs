@@ -24,7 +24,7 @@ namespace Galvorix.Core.Guides
             // Elements later drops as unusable.
             GuideElement? element = AlignmentTextShape.FromGroup(group, catalog).Element;
             return new GuideTarget(
-                GuideTargetKind.Text,
+                GuideTargetKind.PlacedText,
                 element?.Rect ?? RectD.Null,
                 element?.Baseline,
                 group.Id);
@@ -79,7 +79,7 @@ namespace Galvorix.Core.Guides
                 var box = GuideGeometry.Standardized(target.Box);
                 // Text bypasses the hidden, kind and extent checks: a usable text box always takes
                 // part, even when hidden.
-                if (target.Kind == GuideTargetKind.Text)
+                if (target.Kind == GuideTargetKind.PlacedText)
                 {
                     if (GuideGeometry.IsUsable(box))
                         elements.Add(new GuideElement(box, target.Baseline));
@@ -98,11 +98,11 @@ namespace Galvorix.Core.Guides
         /// <summary>Whether a target kind aligns at all.</summary>
         public static bool Counts(GuideTargetKind kind) => kind switch
         {
-            GuideTargetKind.Text or
+            GuideTargetKind.PlacedText or
             GuideTargetKind.Line or
-            GuideTargetKind.Glyph or
+            GuideTargetKind.FreeText or
             GuideTargetKind.Shape or
-            GuideTargetKind.Anchor => true,
+            GuideTargetKind.Stamp => true,
             _ => false,
         };
 

@@ -140,7 +140,7 @@ public static class SmartGuides
     {
         // Standardized before the usability test, so every later min, mid and max reading sees
         // non-negative dimensions.
-        moving.Rect = GuideGeometry.Standardized(moving.Rect);
+        moving = moving with { Rect = GuideGeometry.Standardized(moving.Rect) };
         page = GuideGeometry.Standardized(page);
         // A bad threshold, a non-finite moving rectangle, or an unusable or zero-area page gives
         // no snap at all; a zero-size moving rectangle still snaps.

@@ -20,18 +20,18 @@ internal sealed class FileMember
     /// </summary>
     public string? GroupKey { get; init; }
     public int Line { get; init; }
-    public RectD Rect { get; init; }
-    public string? FullText { get; init; }
-    public string? LanesJson { get; init; }
-    public string? FontKey { get; init; }
-    public DefaultAppearance Da { get; init; }
-    public string? BorderKey { get; init; }
-    public string? AlignKey { get; init; }
-    public string? WidthSetKey { get; init; }
+    public RectD Rect { get; set; }
+    public string? FullText { get; set; }
+    public string? LanesJson { get; set; }
+    public string? FontKey { get; set; }
+    public DefaultAppearance Da { get; set; }
+    public string? BorderKey { get; set; }
+    public string? AlignKey { get; set; }
+    public string? WidthSetKey { get; set; }
     /// <summary>
     /// Contents defaults to the empty string, so it is never null.
     /// </summary>
-    public string Contents { get; init; } = "";
+    public string Contents { get; set; } = "";
 }
 
 /// <summary>The file members that form one placed text group.

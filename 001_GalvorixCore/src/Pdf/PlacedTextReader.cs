@@ -255,7 +255,7 @@ public static class PlacedTextReader
 
         // Typed font wins; otherwise the first member's /DA, with 12pt when it has no usable size.
         (string face, double size) font = PlacedTextStyle.ParseFontKey(first.FontKey)
-            ?? (first.Da?.FontName ?? "", first.Da?.FontSize is > 0 ? first.Da.FontSize : 12.0);
+            ?? (first.Da?.FontName ?? "", first.Da?.FontSize is > 0 ? first.Da.FontSize.Value : 12.0);
         // Black when the /DA carries no color.
         Rgb24 color = first.Da?.Color ?? Rgb24.Black;
         // A face of "" results when neither the typed font nor the /DA names one; only the size

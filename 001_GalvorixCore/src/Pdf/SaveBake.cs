@@ -103,7 +103,7 @@ public static class SaveBake
                     // style. The with-expression leaves the caller's model unchanged.
                     var model = shape.Model.Source is not null
                         ? shape.Model
-                        : shape.Model with { Source = ShapeSource.Of(shape.Model.Restyled(shape.Model.Style)) };
+                        : shape.Model with { Source = ShapeSource.Of(shape.Model.Restyled(shape.Model.Style), 0, 0) };
                     steps.Add(new BakeStep.Shape(model));
                     break;
             }
@@ -267,7 +267,7 @@ public static class SaveBake
                                 ? baked.Model
                                 : baked.Model with
                                 {
-                                    Source = ShapeSource.Of(baked.Model.Restyled(baked.Model.Style)),
+                                    Source = ShapeSource.Of(baked.Model.Restyled(baked.Model.Style), 0, 0),
                                 };
                             var member = ShapeWriter.Find(pageShapes, used, model.Source!);
                             if (member is not null)
@@ -415,7 +415,7 @@ public static class SaveBake
                 case SaveBakeMark.Shape shape:
                     var model = shape.Model.Source is not null
                         ? shape.Model
-                        : shape.Model with { Source = ShapeSource.Of(shape.Model.Restyled(shape.Model.Style)) };
+                        : shape.Model with { Source = ShapeSource.Of(shape.Model.Restyled(shape.Model.Style), 0, 0) };
                     steps.Add(new BakeStep.Shape(model));
                     break;
             }

@@ -1,7 +1,6 @@
 using System;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Pictures;
-using Galvorix.Core.Serialization;
 using Galvorix.Core.Shapes;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

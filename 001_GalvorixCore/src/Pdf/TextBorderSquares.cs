@@ -71,10 +71,10 @@ public static class TextBorderSquares
             // or appends entries.
             squares.Add(new TextBorderSquare(
                 PageIndex: pageIndex,
-                AnnotationSlot: slot,
-                Id: GroupIdOf(annot)!,
+                AnnotIndex: slot,
+                GroupId: GroupIdOf(annot)!,
                 Rect: PlacedTextReader.ReadRect(annot) ?? new RectD(0, 0, 0, 0),
-                Border: PdfTextString.Read(annot.Elements["/BravelyTextBorder"])));
+                Key: PdfTextString.Read(annot.Elements["/BravelyTextBorder"])));
         }
         return squares;
     }
@@ -103,7 +103,7 @@ public static class TextBorderSquares
             // wanted.
             RectD frame = lanes != null
                 ? TextBorderGeometry.Frame(file.Members.Select(m => (m.Line, m.Rect)), lanes,
-                    clockwise: true, border.Weight)
+                    widthSet: true, border.Weight)
                 : TextBorderGeometry.Frame(file.Members.Select(m => m.Rect), border.Weight);
             if (frame.IsNull)
                 continue;
@@ -338,7 +338,7 @@ public static class TextBorderSquares
         double w = border.Weight;
         Rgb24 rgb = border.Rgb;
 
-        return FormattableString.Invariant(
+        return string.Concat(
             $"q {AppearanceWriter.N(w)} w 0 J 0 j {C(rgb.R)} {C(rgb.G)} {C(rgb.B)} RG "
             + $"{AppearanceWriter.N(w / 2)} {AppearanceWriter.N(w / 2)} "
             + $"{AppearanceWriter.N(width - w)} {AppearanceWriter.N(height - w)} re S Q");

@@ -2,6 +2,3 @@ namespace Galvorix.Core.Pictures;
 
 /// <summary>What a paste holds: nothing, a copy, files, or image data.</summary>
 public enum PicturePasteKind { None, Copy, Files, Data }
-
-/// <summary>Whether a stamp is an image or a signature.</summary>
-public enum StampKind { Image, Signature }

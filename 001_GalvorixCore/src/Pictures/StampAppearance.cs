@@ -168,7 +168,7 @@ public static class StampAppearance
     {
         ArgumentNullException.ThrowIfNull(stamp);
         StampJpegSource? jpeg = stamp.Jpeg;
-        if (jpeg is null || stamp.Kind != StampKind.Image) return null;
+        if (jpeg is null || stamp.Kind != StampKind.Picture) return null;
         // A JPEG with four components (CMYK) is never kept, because its decode would not match RGB
         // pixels.
         if (StampPixels.JpegInfo(jpeg.Bytes) is not (int w, int h, int ncomp)

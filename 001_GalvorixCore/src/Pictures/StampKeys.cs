@@ -30,7 +30,7 @@ public static class StampKeys
     /// </summary>
     public static StampKind? KindOf(string raw) => raw switch
     {
-        KindImage => StampKind.Image,
+        KindImage => StampKind.Picture,
         KindSignature => StampKind.Signature,
         _ => null
     };

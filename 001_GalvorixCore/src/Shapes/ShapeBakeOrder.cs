@@ -33,7 +33,7 @@ public static class ShapeBakeOrder
             var isPicture = mark.Kind == BakeMarkKind.Picture;
             // A shape bakes only when something already baked overlaps it; a shape with no baked
             // mark above it keeps its own appearance.
-            var withFill = mark.Kind is BakeMarkKind.Stroked or BakeMarkKind.Filled
+            var withFill = mark.Kind is BakeMarkKind.Shape
                 && occluders.Any(r => r.Intersects(mark.Bounds));
             if (isPicture || withFill)
             {

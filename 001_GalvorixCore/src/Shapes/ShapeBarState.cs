@@ -59,8 +59,8 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
     public string SelectedWeightTitle =>
         WeightMenu.First(i => Math.Abs(i.Weight - Style.Weight) < 0.01).Title;
 
-    public bool CanThinner => ShapeStyleCatalog.StepWeight(Style.Weight, thicker: false) != null;
-    public bool CanThicker => ShapeStyleCatalog.StepWeight(Style.Weight, thicker: true) != null;
+    public bool CanThinner => ShapeStyleCatalog.StepWeight(Style.Weight, up: false) != null;
+    public bool CanThicker => ShapeStyleCatalog.StepWeight(Style.Weight, up: true) != null;
     public string OpacityTitle => ShapeStyleCatalog.OpacityTitle(Style.Opacity);
 
     /// <summary>The control's choice for the fill row's segment.</summary>
@@ -69,20 +69,20 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
 
     /// <summary>The control's choice for a swatch.</summary>
     public static ShapeStyleChange SwatchPicked(Swatch swatch) =>
-        new ShapeStyleChange.Ink(swatch.Hex, UserChose: false);
+        new ShapeStyleChange.Ink(swatch.Hex, Live: false);
 
     /// <summary>The control's choice for the palette's custom colour (FEAT-0040).</summary>
     public static ShapeStyleChange CustomColor(Rgb24 colour) =>
-        new ShapeStyleChange.Ink(colour.Hex, UserChose: true);
+        new ShapeStyleChange.Ink(colour.Hex, Live: false);
 
     /// <summary>A step down; none past the ladder's end.</summary>
     public ShapeStyleChange? Thinner() =>
-        ShapeStyleCatalog.StepWeight(Style.Weight, thicker: false) is { } w
+        ShapeStyleCatalog.StepWeight(Style.Weight, up: false) is { } w
             ? new ShapeStyleChange.Weight(w) : null;
 
     /// <summary>A step up; none past the ladder's end.</summary>
     public ShapeStyleChange? Thicker() =>
-        ShapeStyleCatalog.StepWeight(Style.Weight, thicker: true) is { } w
+        ShapeStyleCatalog.StepWeight(Style.Weight, up: true) is { } w
             ? new ShapeStyleChange.Weight(w) : null;
 
     /// <summary>The control's choice for a menu row.</summary>

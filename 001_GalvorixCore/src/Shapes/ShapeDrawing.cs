@@ -94,7 +94,7 @@ public static class ShapeDrawing
         double inset = weight / 2;
         return kind switch
         {
-            ShapeKind.Ellipse or ShapeKind.Circle => Ellipse(Inset(rect, inset)),
+            ShapeKind.Oval or ShapeKind.Circle => Ellipse(Inset(rect, inset)),
             ShapeKind.Star => Polygon(ShapeGeometry.StarPoints(rect, inset)),
             _ => Polygon(new[]
             {
@@ -118,7 +118,7 @@ public static class ShapeDrawing
         double outset = Math.Max(0, weight / 2);
         return kind switch
         {
-            ShapeKind.Ellipse or ShapeKind.Circle => OffsetEllipse(rect, outset),
+            ShapeKind.Oval or ShapeKind.Circle => OffsetEllipse(rect, outset),
             ShapeKind.Star => OffsetStar(rect, outset),
             _ => Polygon(new[]
             {

@@ -680,7 +680,7 @@ public static class ShapeGeometry
         switch (kind)
         {
             case ShapeKind.Circle:
-            case ShapeKind.Ellipse:
+            case ShapeKind.Oval:
             {
                 var semiX = rect.Width / 2;
                 var semiY = rect.Height / 2;

@@ -2,7 +2,7 @@ using Galvorix.Core.Geometry;
 
 namespace Galvorix.Core.Shapes;
 
-public readonly record struct ShapePathOp(
+public record struct ShapePathOp(
     ShapePathVerb Verb, PointD P1, PointD P2, PointD P3)
 {
     /// <summary>

@@ -3,22 +3,6 @@ using Galvorix.Core.Color;
 namespace Galvorix.Core.Shapes;
 
 /// <summary>
-/// How a shape is stroked and/or filled. <see cref="Outline"/> paints the stroke alone,
-/// <see cref="Fill"/> the fill alone, <see cref="Both"/> both.
-/// </summary>
-public enum ShapePaintMode
-{
-    /// <summary>Stroke only.</summary>
-    Outline,
-
-    /// <summary>Fill only.</summary>
-    Fill,
-
-    /// <summary>Stroke and fill together.</summary>
-    Both,
-}
-
-/// <summary>
 /// The stroke's corner treatment. <b>Miter</b> keeps the pen's point, clipped at
 /// <see cref="ShapePaint.MiterLimit"/>; <b>round</b> rounds the corner off; <b>bevel</b> cuts it flat.
 /// </summary>

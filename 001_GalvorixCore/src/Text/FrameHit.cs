@@ -1,4 +1,3 @@
-using Galvorix.Core.Rendering;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Graphics;
 

@@ -1,4 +1,4 @@
-namespace Galvorix.Core.Text;
+namespace Galvorix.Core.Forms;
 
 using Galvorix.Core.Geometry;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BravelyAccountGtk;
-using GALVORIX.Gtk.Theme;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using Gtk;

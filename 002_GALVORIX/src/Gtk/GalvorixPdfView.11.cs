@@ -510,7 +510,7 @@ internal sealed partial class GalvorixPdfView : Box
         if (pop.GetChild() is Box rows0) rows0.Append(BuildOpenRecentRow());
         add("Scan from Phone", () => _vm.ScanFromPhoneCommand.Execute(null),
             "Scan paper with your phone's camera and bring it here");
-        add("Import Images…", () => _vm.ImportImagesCommand.Execute(null),
+        add("Import Images…", () => _vm.ImportPhotosCommand.Execute(null),
             "Make a PDF from photos or pictures");
         // The placement choices depend on the current page, so they are
         // resynced on every show rather than fixed at build.
@@ -551,7 +551,7 @@ internal sealed partial class GalvorixPdfView : Box
                 // Only a real difference reaches the view model. That keeps the resync on show
                 // from echoing a change back as a new setting.
                 if (guides.Active != _vm.AlignmentGuidesEnabled)
-                    _vm.SetAlignmentGuides(guides.Active);
+                    _vm.AlignmentGuidesEnabled = guides.Active;
             };
             // The popover's children outlive a close and a reopen, so
             // checking it on every show leaves the switch telling the truth
@@ -561,9 +561,9 @@ internal sealed partial class GalvorixPdfView : Box
             _guidesToggle = guides;
             rows.Append(Separator.New(Orientation.Horizontal));
         }
-        add("GALVORIX Help", () => _vm.OpenHelpCommand.Execute(null),
+        add("GALVORIX Help", () => RunAppCommand(AppCommand.Help),
             "Open the GALVORIX help page (F1)");
-        add("Keyboard Shortcuts", () => _vm.ShowKeyboardShortcutsCommand.Execute(null),
+        add("Keyboard Shortcuts", () => RunAppCommand(AppCommand.ShortcutList),
             "Every key GALVORIX answers (Ctrl+?)");
         AddRecentPage(pop);
         return IconMenuButton(ToolbarGlyph.More, "More document actions", "More", pop);

@@ -309,7 +309,7 @@ internal sealed partial class GalvorixPdfView : Gtk.Box
         _replaceSignatureButton = ToolbarButton("Replace", InsertSignature);
         _replaceSignatureButton.TooltipText = "Draw a new signature to put in place of this one";
         _selectionActions.Append(_replaceSignatureButton);
-        var removeButton = ToolbarButton("Remove", () => _vm.DeleteSelectedCommand.Execute(null));
+        var removeButton = ToolbarButton("Remove", () => _vm.RemoveSelectedOverlay());
         removeButton.TooltipText = "Take this off the page (Delete)";
         _selectionActions.Append(removeButton);
         left.Append(_selectionActions);

@@ -519,11 +519,11 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
         entry.Visibility = !spot.IsPassword;
         entry.WidthChars = 24;
         // Return and Done both commit the text. Closing the popover any other way drops the edit.
-        entry.OnActivate += (_, _) => { _vm.SetFieldText(spot.FieldName, entry.GetText()); pop.Popdown(); };
+        entry.OnActivate += (_, _) => { _vm.SetTextValue(spot, entry.GetText()); pop.Popdown(); };
         row.Append(entry);
         var done = Button.NewWithLabel("Done");
         done.AddCssClass("cta-loud");
-        done.OnClicked += (_, _) => { _vm.SetFieldText(spot.FieldName, entry.GetText()); pop.Popdown(); };
+        done.OnClicked += (_, _) => { _vm.SetTextValue(spot, entry.GetText()); pop.Popdown(); };
         row.Append(done);
         pop.SetChild(row);
         // Focus once the popover is on screen.

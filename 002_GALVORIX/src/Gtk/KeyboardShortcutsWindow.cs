@@ -1,6 +1,5 @@
 using System.Linq;
 using BravelyAccountGtk;
-using GALVORIX.Gtk.Theme;
 using Gtk;
 
 namespace GALVORIX.Gtk;

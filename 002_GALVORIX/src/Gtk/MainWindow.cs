@@ -1,4 +1,3 @@
-using GALVORIX.Destinations;
 using GALVORIX.Tabs;
 using GALVORIX.ViewModels;
 using Bravely.RevenueCat;

@@ -174,13 +174,13 @@ public sealed class BravelyAccountService : IAsyncDisposable
         catch (OperationCanceledException ex)
         {
             DiagnosticFailureLog.LogAuthFailure("cancelled", exceptionType: ex.GetType().FullName,
-                flow: "sign_in", provider: providerHint, elapsedMs: Elapsed(startedAt));
+                source: "sign_in", providerHint: providerHint, durationMs: Elapsed(startedAt));
             return AuthResult.Cancelled();
         }
         catch (Exception ex)
         {
-            DiagnosticFailureLog.LogAuthFailure("exception", exceptionType: ex.GetType().FullName, message: ex.Message,
-                flow: "sign_in", provider: providerHint, elapsedMs: Elapsed(startedAt));
+            DiagnosticFailureLog.LogAuthFailure("exception", exceptionType: ex.GetType().FullName, errorDescription: ex.Message,
+                source: "sign_in", providerHint: providerHint, durationMs: Elapsed(startedAt));
             return AuthResult.Fail("Sign-in didn't complete. Please try again.");
         }
     }
@@ -303,10 +303,10 @@ public sealed class BravelyAccountService : IAsyncDisposable
                 // The pending flag is set only when the browser actually opened. A returned URL
                 // that cannot be launched leaves it false.
                 if (PlatformLauncher.OpenUrl(url!)) { CheckoutPending = true; return CheckoutResult.Opened(); }
-                DiagnosticFailureLog.LogCheckoutFailure("open_url", url: "https://identity.vendor.example/api/checkout/sessions");
+                DiagnosticFailureLog.LogCheckoutFailure("open_url", endpoint: "https://identity.vendor.example/api/checkout/sessions");
                 return CheckoutResult.Fail("Couldn't open your browser. Please try again.");
             }
-            DiagnosticFailureLog.LogCheckoutFailure("session_create", url: "https://identity.vendor.example/api/checkout/sessions");
+            DiagnosticFailureLog.LogCheckoutFailure("session_create", endpoint: "https://identity.vendor.example/api/checkout/sessions");
             return CheckoutResult.Fail("Checkout is unavailable right now. Please try again.");
         }
         catch (OperationCanceledException)
@@ -322,7 +322,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         catch (Exception ex)
         {
             DiagnosticFailureLog.LogCheckoutFailure("session_create", exceptionType: ex.GetType().FullName,
-                url: "https://identity.vendor.example/api/checkout/sessions");
+                endpoint: "https://identity.vendor.example/api/checkout/sessions");
             return CheckoutResult.Fail("Checkout is unavailable right now. Please try again.");
         }
     }
@@ -382,8 +382,8 @@ public sealed class BravelyAccountService : IAsyncDisposable
                     // access state. The decision never rests on one more read.
                     var hit = HasPurchasedAccess;
                     DiagnosticFailureLog.LogActivation(hit ? "activated" : "timeout",
-                        reason: hit ? null : "not_yet_entitled",
-                        key: $"{expected}={(hit ? "active" : "inactive")}");
+                        serverError: hit ? null : "not_yet_entitled",
+                        entitlementState: $"{expected}={(hit ? "active" : "inactive")}");
                     return hit;
                 }
 
@@ -396,7 +396,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
                 catch (Exception ex)
                 {
                     DiagnosticFailureLog.LogActivation("poll_error",
-                        reason: ex.GetType().Name, key: $"{expected}=unknown");
+                        serverError: ex.GetType().Name, entitlementState: $"{expected}=unknown");
                     read = ActivationPollRead.Unavailable();
                 }
 
@@ -433,7 +433,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
                 // access right then. A fresh read without access falls through to the backoff.
                 if (read.Outcome is ActivationPollOutcome.Fresh && HasPurchasedAccess)
                 {
-                    DiagnosticFailureLog.LogActivation("activated", key: $"{expected}=active");
+                    DiagnosticFailureLog.LogActivation("activated", entitlementState: $"{expected}=active");
                     return true;
                 }
                 // Stale/degraded/error is not activation evidence — keep polling

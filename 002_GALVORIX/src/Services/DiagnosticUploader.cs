@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Galvorix.Core.Services;
 
 namespace GALVORIX.Services;
 

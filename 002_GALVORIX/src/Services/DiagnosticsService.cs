@@ -63,7 +63,7 @@ public sealed class DiagnosticsService
             var uploader = new DiagnosticUploader(
                 basAccessor,
                 diagnosticsEnabled,
-                extraSnapshotProvider: () => instance?._extraSnapshotProvider?.Invoke(),
+                extraProvider: () => instance?._extraSnapshotProvider?.Invoke(),
                 analyticsTrack: analyticsTrack);
             instance = new DiagnosticsService(uploader);
             _shared = instance;

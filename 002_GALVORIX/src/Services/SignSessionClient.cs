@@ -287,10 +287,10 @@ public sealed class SignSessionClient
         {
             // The real wrapper object, or a bare array from anything that drops it.
             if (body.TrimStart().StartsWith('['))
-                return JsonSerializer.Deserialize<List<SessionEvent>>(body, JsonOptions) ?? Array.Empty<SessionEvent>();
+                return JsonSerializer.Deserialize<List<SessionEvent>>(body, JsonOptions) ?? (IReadOnlyList<SessionEvent>)Array.Empty<SessionEvent>();
 
             return JsonSerializer.Deserialize<SessionEventsResponse>(body, JsonOptions)?.Events
-                ?? Array.Empty<SessionEvent>();
+                ?? (IReadOnlyList<SessionEvent>)Array.Empty<SessionEvent>();
         }
         catch (JsonException)
         {

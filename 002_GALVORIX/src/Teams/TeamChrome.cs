@@ -26,9 +26,10 @@ internal static class TeamChrome
         return l;
     }
 
-    public static Label Lead(string text, bool expand = true)
+    public static Label Lead(string text, bool expand = true, bool bold = false)
     {
         var l = new Label { Halign = Align.Start, Wrap = true, Xalign = 0f, Hexpand = expand };
+        if (bold) l.AddCssClass("heading");
         l.SetText(text);
         return l;
     }
@@ -67,10 +68,10 @@ internal static class TeamChrome
     }
 
     // A status line under a list: shown only when it has something to say.
-    public static Label Notice(string? text, bool isWarning = false)
+    public static Label Notice(string? text, bool error = false)
     {
         var l = new Label { Halign = Align.Start, Wrap = true, Xalign = 0f };
-        l.AddCssClass(isWarning ? "error-text" : "muted");
+        l.AddCssClass(error ? "error-text" : "muted");
         l.SetText(text ?? string.Empty);
         // A null or empty text hides the label entirely rather than leaving an empty line that
         // still takes up space.

@@ -129,7 +129,7 @@ internal static class TeamLibraryWindow
         listScroll.SetChild(list);
         root.Append(listScroll);
 
-        var notice = TeamChrome.Notice();
+        var notice = TeamChrome.Notice(null);
         root.Append(notice);
 
         // Footer: how much of the team's storage this uses.

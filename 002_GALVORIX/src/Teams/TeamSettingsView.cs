@@ -555,7 +555,7 @@ internal sealed class TeamSettingsView : Box
         var chooser = DropDown.NewFromStrings(names);
         chooser.SetSelected(selected);
         chooser.Sensitive = !model.IsBusy("prefs");
-        chooser.OnNotify += (_, args) =>
+        chooser.OnNotify += (sender, args) =>
         {
             if (_suppressWrites || args.Pspec.GetName() != "selected") return;
             var index = (int)chooser.GetSelected();

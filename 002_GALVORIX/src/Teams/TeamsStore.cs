@@ -115,7 +115,7 @@ public sealed class TeamsStore
     /// never provide the seat.
     /// </summary>
     public Team? SeatProvidedByTeam =>
-        Teams.FirstOrDefault(t => !t.IsReadOnly && t.JoinedVia != Galvorix.Core.Teams.JoinedVia.Unknown)
+        Teams.FirstOrDefault(t => !t.IsReadOnly && t.JoinedVia != TeamJoinPath.Unknown)
         ?? Teams.FirstOrDefault(t => !t.IsReadOnly);
 
     /// Refreshes the team list.
@@ -236,13 +236,13 @@ public sealed class TeamsStore
 
             // The response may omit a library this team already had.
             await RefreshAsync(ct).ConfigureAwait(false);
-            return Galvorix.Core.Teams.JoinOutcome.Success(team);
+            return JoinOutcome.Success(team);
         }
         catch (Exception ex)
         {
             // Failures, including cancellation, come back as a Failed outcome rather than an
             // exception.
-            return Galvorix.Core.Teams.JoinOutcome.Failed(TeamsApiClient.MessageFor(ex));
+            return JoinOutcome.Failed(TeamsApiClient.MessageFor(ex));
         }
     }
 

@@ -186,7 +186,7 @@ public sealed partial class PdfViewerViewModel
         // A strict majority of styled letters decides: with 10 styled letters, 6 mono gives
         // Monospace, 5 does not. With no styled letters the default class is kept.
         PdfWordService.PdfFontClass fontClass = styleLetters <= 0 ? default :
-            monoLetters * 2 > styleLetters ? PdfWordService.PdfFontClass.Monospace :
+            monoLetters * 2 > styleLetters ? PdfWordService.PdfFontClass.Mono :
             serifLetters * 2 > styleLetters ? PdfWordService.PdfFontClass.Serif : default;
         _editSelection = new TextEditSelection(covered, box, segment.Text, false, blockSize,
             styleLetters > 0 && boldLetters * 2 > styleLetters,

@@ -64,8 +64,9 @@ public sealed partial class PdfViewerViewModel
             // This is the glyph box height in points. A box 0.02 of a 792pt page tall is 15.84pt,
             // and the 0.92 factor below turns that into about 14.6pt.
             double glyphPt = held.Bbox.Height * size.HeightPoints;
-            // An explicit size wins, then the run's own size, then one taken from the glyph box.
-            double fontPts = fontPtsOverride ?? (held.FontPts > 0 ? held.FontPts : Math.Max(4, glyphPt * 0.92));
+            // An explicit size wins, then the size the editor chose, then the run's own size, then one
+            // taken from the glyph box.
+            double fontPts = fontPtsOverride ?? TextEditFontSizePts ?? (held.FontPts > 0 ? held.FontPts : Math.Max(4, glyphPt * 0.92));
             // Whichever source wins, the size ends up between 4 and 400 points.
             fontPts = Math.Clamp(fontPts, 4, 400);
             string fontName = held.FontName ?? "Helvetica";
@@ -166,7 +167,7 @@ public sealed partial class PdfViewerViewModel
         if (frame.IsTurned)
         {
             working = words.Words
-                .Select(w => w with { Box = frame.ToDisplay(w.Box) })
+                .Select(w => w with { Rect = frame.ToDisplay(w.Rect) })
                 .ToList();
         }
         // The ratio is width over height: 612/792 ≈ 0.773 for a portrait letter page. A turned

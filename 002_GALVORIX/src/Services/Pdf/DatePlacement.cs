@@ -126,7 +126,7 @@ public static class DatePlacement
         // widening.
         while (leftEdge > page.MinX
                && LaneTextLayout.Layout(text, font, lanes, page,
-                   TextBoxAlignment.Left, trimFinalTrailingBlank: false)
+                   TextBoxAlignment.Left, widthSet: false)
                    .Count > 1)
         {
             // The clamp keeps the last step from going past page.MinX. For example, with the left
@@ -155,6 +155,6 @@ public static class DatePlacement
         var font = new TextFont(catalog.ResolveOrSystem(style.Face), style.Size);
         TextLaneSpec lanes = Lanes(clickX, clickY, text, font, page);
         return PlacedTextBuilder.Build(pageIndex, PlacedTextGroup.NewId(), text, style,
-            lanes, page, catalog, TextBoxAlignment.Left, trimFinalTrailingBlank: false);
+            lanes, page, catalog, TextBoxAlignment.Left, widthSet: false);
     }
 }

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Galvorix.Core.Forms;
 using Galvorix.Core.Geometry;
-using Galvorix.Core.HistoryV2;
 using Galvorix.Core.Pdf;
 using Galvorix.Core.Shapes;
 using PdfSharp.Pdf;

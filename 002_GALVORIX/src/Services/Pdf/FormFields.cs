@@ -1,4 +1,3 @@
-using GALVORIX.Models.Pdf;
 
 namespace GALVORIX.Services.Pdf;
 

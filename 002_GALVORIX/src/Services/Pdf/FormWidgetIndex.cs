@@ -102,10 +102,10 @@ public static class PdfFormWidgets
                 if ((flags & FfPushButton) != 0)
                     return null;
                 return new FormWidgetSpot(pageIndex, rect, fieldName,
-                    (flags & FfRadio) != 0 ? FormFieldKind.Radio : FormFieldKind.Boolean, OnState(widget), readOnly);
+                    (flags & FfRadio) != 0 ? FormFieldKind.Radio : FormFieldKind.CheckBox, OnState(widget), readOnly);
             case "/Ch":
                 if ((flags & FfCombo) != 0)
-                    return new FormWidgetSpot(pageIndex, rect, fieldName, FormFieldKind.Choice, null, readOnly);
+                    return new FormWidgetSpot(pageIndex, rect, fieldName, FormFieldKind.Combo, null, readOnly);
                 return new FormWidgetSpot(pageIndex, rect, fieldName, FormFieldKind.List, null, readOnly);
             case "/Tx":
                 return new FormWidgetSpot(pageIndex, rect, fieldName, FormFieldKind.Text, null, readOnly,

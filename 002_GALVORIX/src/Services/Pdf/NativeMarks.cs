@@ -1,10 +1,8 @@
-using GALVORIX.Models;
 using Galvorix.Core.Color;
 using Galvorix.Core.Fonts;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Marks;
 using Galvorix.Core.Text;
-using Galvorix.Document.Mapping;
 
 namespace GALVORIX.Services.Pdf;
 
@@ -226,9 +224,9 @@ public static class NativeMarks
     /// Overlay kind → mark kind.
     private static MarkKind KindOf(OverlayKind kind) => kind switch
     {
-        OverlayKind.TextNote => MarkKind.TextNote,
-        OverlayKind.Whiteout => MarkKind.TextCover,
-        OverlayKind.TextEdit => MarkKind.TextReplacement,
+        OverlayKind.TextNote => MarkKind.Note,
+        OverlayKind.Whiteout => MarkKind.Cover,
+        OverlayKind.TextEdit => MarkKind.Replacement,
         OverlayKind.Highlight => MarkKind.Highlight,
         _ => MarkKind.Ink
     };

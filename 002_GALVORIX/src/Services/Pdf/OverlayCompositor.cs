@@ -280,7 +280,7 @@ internal static class OverlayCompositor
 
         double insetPx = pageHeightPt > 1
             ? NoteGeometry.NoteInsetPt * (pageHeightPx / pageHeightPt)
-            : Math.Max(0, (oh - lines.Length * NotoSkia.LineMetrics(fontSizePx).pitch) / 2);
+            : Math.Max(0, (oh - lines.Length * NotoSkia.LineMetrics(fontSizePx).LineHeight) / 2);
 
         int state = canvas.Save();
         try

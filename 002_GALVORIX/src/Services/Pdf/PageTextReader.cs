@@ -94,7 +94,7 @@ public sealed class PageTextReader
         {
             // Every page is set to 0, including pages with no /Rotate entry, so each page of the
             // copy reads upright.
-            page.Elements.SetInteger(PdfPage.Keys.Rotate, 0);
+            page.Elements.SetInteger("/Rotate", 0);
         }
         using var rewritten = new MemoryStream();
         // closeStream: false keeps the MemoryStream open after Save so ToArray can still read it.

@@ -97,7 +97,7 @@ public sealed class PdfOverlay
     /// Freehand counts as a native mark only once it has ink paths, and TextEdit only with
     /// non-empty text and a pair id. The other listed kinds always count.
     /// </summary>
-    public bool IsNativeMark => (Kind is OverlayKind.MarkNote or OverlayKind.Rectangle or OverlayKind.Ellipse or OverlayKind.Freehand or OverlayKind.TextEdit)
+    public bool IsNativeMark => (Kind is OverlayKind.TextNote or OverlayKind.Whiteout or OverlayKind.Highlight or OverlayKind.Freehand or OverlayKind.TextEdit)
         && (Kind != OverlayKind.Freehand || InkPaths is not null)
         && (Kind != OverlayKind.TextEdit || (!string.IsNullOrEmpty(NoteText) && PairId is not null));
     /// <summary>

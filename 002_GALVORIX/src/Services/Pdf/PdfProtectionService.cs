@@ -128,7 +128,7 @@ public static class PdfProtectionService
         if (PdfDecryptor.OpenBytes(encrypted).Kind != PdfOpenKind.PasswordRequired)
             return false;
         var unlocked = PdfDecryptor.Unlock(encrypted, password);
-        if (unlocked.Kind != PdfOpenKind.Ok)
+        if (unlocked.Kind != PdfOpenKind.Unencrypted)
             return false;
         byte[]? opened = unlocked.DecryptedBytes;
         if (opened is not { Length: > 0 })

@@ -194,7 +194,7 @@ public sealed class PdfSigningService
             var stampsBaked = false;
             var file = flattenedCopy
                 ? DocumentFlattener.FlattenedCopy(live, dragged, PlacedTextFonts.Catalog, true)
-                : SaveBake.SavedCopy(live, dragged, ref stampsBaked);
+                : SaveBake.SavedCopy(live, dragged, out stampsBaked);
             // When stamps are baked, the save still succeeds and only logs a warning, so the
             // caller is not told through an exception.
             if (stampsBaked)
@@ -450,7 +450,7 @@ public sealed class PdfSigningService
         // Geometry is reread from the page being drawn, not from the boxes captured at open.
         var gBox = PageGeometry.Read(page);
         var destination = PageGeometry.ToDrawRect(gBox,
-            overlay.X, overlay.Y, overlay.Width, overlay.Height);
+            overlay.X, 1 - overlay.Y - overlay.Height, overlay.Width, overlay.Height);
         using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
         using var ms = new MemoryStream(pngBytes, writable: false);
         using var image = XImage.FromStream(ms);

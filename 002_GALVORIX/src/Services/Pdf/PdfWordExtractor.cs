@@ -1,5 +1,6 @@
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
 using PdfPigPage = UglyToad.PdfPig.Content.Page;
+using NormRect = GALVORIX.Services.Pdf.SearchNormRect;
 
 namespace GALVORIX.Services.Pdf;
 

@@ -74,7 +74,7 @@ public static class PictureImport
             // The row stride is width * 4 because RGBA8888 rows carry no padding.
             using var pixmap = new SKPixmap(info, pin.AddrOfPinnedObject(), width * 4);
             using SKData? data = pixmap.Encode(
-                new SKPngEncoderOptions(SKPngEncoderFilterFlags.All, 3));
+                new SKPngEncoderOptions(SKPngEncoderFilterFlags.AllFilters, 3));
             return data?.ToArray();
         }
         finally

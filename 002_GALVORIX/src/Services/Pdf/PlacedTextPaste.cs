@@ -6,7 +6,7 @@ using Galvorix.Core.Forms;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Pdf;
 using Galvorix.Core.Text;
-using Galvorix.Core.Text.TextEditing;
+using static Galvorix.Core.Text.TextEditing;
 
 namespace GALVORIX.Services.Pdf;
 
@@ -80,7 +80,7 @@ public static class PlacedTextPaste
         // taken from a ruled row.
         bool keepWidth = (payload?.WidthSet is true) && rebased;
         var group = PlacedTextBuilder.Build(pageIndex, PlacedTextGroup.NewId(), text,
-            style, lanes, page, catalog, payload?.Alignment ?? TextBoxAlignment.WrapAndFlow,
+            style, lanes, page, catalog, payload?.Alignment ?? TextBoxAlignment.Left,
             keepWidth, null,
             border: payload?.Border);
         // Returns null, not an empty group, so the caller adds nothing.

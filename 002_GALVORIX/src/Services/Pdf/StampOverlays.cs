@@ -165,7 +165,7 @@ public static class StampOverlays
         // Pixels are turned to match the displayed page, so pw and ph may be swapped relative to
         // the stored picture.
         var (rgba, pw, ph) = StampPixels.ToShown(img.Rgba, img.Width, img.Height, box.Rotation);
-        if (s.Kind == StampKind.Image)
+        if (s.Kind == StampKind.Picture)
         {
             // A saved JPEG kept its bytes, and an unrotated one is the cheap win:
             // no decode, no re-encode. A rotated one is re-encoded from its shown pixels.
@@ -265,7 +265,7 @@ public static class StampOverlays
     /// </summary>
     public static StampImage? DecodeJpeg(byte[] jpeg)
     {
-        var p = PictureImport.DecodeRgba(jpeg, keepAlpha: true);
+        var p = PictureImport.DecodeRgba(jpeg);
         return p is { } v ? new StampImage(v.Rgba, v.Width, v.Height) : null;
     }
 

@@ -338,7 +338,7 @@ namespace GALVORIX.Services.Updates
             {
                 if (_updateManager.IsInstalled)
                 {
-                    NuGet.Versioning.SemanticVersion installed = _updateManager.CurrentVersion;
+                    Velopack.SemanticVersion installed = _updateManager.CurrentVersion;
                     if (installed != null)
                         return installed.ToFullString();
                 }

@@ -88,7 +88,7 @@ namespace GALVORIX.Services.Pdf.Fonts
             return runs;
         }
 
-        public static NotoFace FaceForScript(NotoScriptClass script, bool bold) => script switch
+        public static NotoFace FaceForScript(NotoScriptClass script, bool bold = false) => script switch
         {
             NotoScriptClass.Latin => bold ? NotoFace.SansBold : NotoFace.SansRegular,
             NotoScriptClass.Han => NotoFace.Cjk,

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using GALVORIX.UI.Services;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;

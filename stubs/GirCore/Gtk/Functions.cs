@@ -1,0 +1,15 @@
+// Stands in for the GirCore GTK 4 binding: Gtk.Functions (version queries).
+using System.Runtime.InteropServices;
+using GirCore;
+
+namespace Gtk;
+
+public static class Functions
+{
+    public static uint GetMajorVersion() => gtk_get_major_version();
+
+    public static uint GetMinorVersion() => gtk_get_minor_version();
+
+    [DllImport(Lib.Gtk)] private static extern uint gtk_get_major_version();
+    [DllImport(Lib.Gtk)] private static extern uint gtk_get_minor_version();
+}
