@@ -155,7 +155,7 @@ namespace GALVORIX
                     continue;
                 try
                 {
-                    if (!File.Exists(arg))
+                    if (!System.IO.File.Exists(arg))
                     {
                         if (suffixFallback == null && arg.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                             suffixFallback = arg;
@@ -229,7 +229,7 @@ namespace GALVORIX
         {
             try
             {
-                using var fs = File.OpenRead(path);
+                using var fs = System.IO.File.OpenRead(path);
                 Span<byte> sniff = stackalloc byte[5];
                 // A file shorter than 5 bytes fails the check, because Read returns fewer bytes
                 // than asked.

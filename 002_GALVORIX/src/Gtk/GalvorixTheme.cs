@@ -669,7 +669,7 @@ button.money-footer-link label {{ color: inherit; }}";
             Accent: "#FFD60A",
             AccentInk: "#FFD60A",
             OnAccent: "#0B0716",
-            CardBackground: "#0A0A0A",
+            Canvas: "#0A0A0A",
             PageEdge: null,
             SwatchRing: "rgba(255,255,255,0.22)");
 
@@ -686,7 +686,7 @@ button.money-footer-link label {{ color: inherit; }}";
             Accent: "#FFD60A",
             AccentInk: "#6F5A00",
             OnAccent: "#0B0716",
-            CardBackground: "#F8F8F8",
+            Canvas: "#F8F8F8",
             PageEdge: "#767676",
             SwatchRing: "rgba(0,0,0,0.45)");
     }

@@ -215,12 +215,12 @@ internal sealed partial class PlacedTextView
             // Selecting the box first lets Copy and Delete, which act on the selection, target the
             // box that was clicked.
             _vm.SelectPlacedText(group);
-            AddItem("Edit", () => _vm.EditPlacedText(group), true);
+            AddItem("Edit", () => _vm.BeginEditingPlacedText(group), true);
             AddItem("Copy", CopySelectedPlacedText, true);
             AddItem("Paste", () => PastePlacedTextAt(pageIndex, x, y), canPaste);
             AddSeparator();
             var isFavorite = _vm.Favorites.IsFavorite(group.Text);
-            AddItem(isFavorite ? "Remove from Favorites" : "Add to Favorites", () => _vm.ToggleFavorite(group), true);
+            AddItem(isFavorite ? "Remove from Favorites" : "Add to Favorites", () => _vm.ToggleFavorite(group.Text), true);
             // Left-aligning lines is offered only when the box's lines do not already share one
             // alignment.
             if (!group.Lanes.IsUniform)
@@ -230,7 +230,7 @@ internal sealed partial class PlacedTextView
         }
         else
         {
-            AddItem("Add Text Here", () => _vm.AddPlacedTextAt(pageIndex, x, y), true);
+            AddItem("Add Text Here", () => _vm.BeginNewPlacedText(pageIndex, x, y), true);
             AddItem("Paste", () => PastePlacedTextAt(pageIndex, x, y), canPaste);
         }
 

@@ -48,6 +48,7 @@ internal sealed class SignaturePad : Box
 
     public bool HasInk => _imported != null || _strokes.Count > 0;
     public bool HasSource => _source != null;
+    public bool HasImport => _imported != null;
     public bool IsCropping => _cropping && _source != null;
 
     /// <summary>True when the drawn crop selects a usable region of the picture.</summary>

@@ -39,8 +39,8 @@ internal static class TextNoteWindow
         page.Append(scroller);
 
         var buttons = GalvorixDialogs.ButtonRow();
-        buttons.Append(GalvorixDialogs.ModalButton("Cancel", suggested: false, () => Finish(null)));
-        buttons.Append(GalvorixDialogs.ModalButton(confirm, suggested: true, () =>
+        buttons.Append(GalvorixDialogs.ModalButton("Cancel", primary: false, () => Finish(null)));
+        buttons.Append(GalvorixDialogs.ModalButton(confirm, primary: true, () =>
         {
             var buffer = textView.GetBuffer();
             var text = buffer.Text;

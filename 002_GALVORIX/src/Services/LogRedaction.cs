@@ -28,7 +28,7 @@ public static class LogRedaction
         @"(?<![\w:/])(?:~|/)(?:[^\s/""'<>:]+/)*[^\s/""'<>:]+", RegexOptions.CultureInvariant);
 
     private static readonly Regex FileName = new(
-        @"\b[\w-](?:[\w -]*[\w-])?\.[A-Za-z][A-Za-z0-9]{1,4}\b", RegexOptions.CultureInvariant);
+        @"\b[\w-]+\.[A-Za-z][A-Za-z0-9]{1,4}\b", RegexOptions.CultureInvariant);
 
     public static string Redact(string? text)
     {

@@ -1,5 +1,4 @@
 using GALVORIX.Services;
-using Galvorix.Core.Teams;
 
 namespace GALVORIX.Teams;
 

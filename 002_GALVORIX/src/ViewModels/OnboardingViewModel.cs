@@ -127,7 +127,7 @@ public sealed class OnboardingViewModel : ViewModelBase
             await entitlements.LogInAsync(result.BravelyAccountId!);
             // Durable read, then the entitlement refresh, so the subscription status shown
             // afterwards reflects the sign-in just completed.
-            await account.RefreshIsProAsync(readKind: BravelyEntitlementReadKind.Durable);
+            await account.RefreshIsProAsync(reason: BravelyEntitlementReadKind.Durable);
             await entitlements.RefreshAsync();
 
             // Listeners of SignedIn touch widgets, so the success notifications are raised on the

@@ -73,9 +73,9 @@ public sealed class OrganizePagesViewModel : ViewModelBase
         SplitHereCommand = new RelayCommand<PageSlot>(
             slot => SplitHereAsync(slot), slot => CanSplit(slot));
         RotateLeftCommand = new RelayCommand<PageSlot>(
-            slot => RotatePage(slot, RotateDirection.CounterClockwise), slot => CanRotate(slot));
+            slot => RotatePage(slot, RotateDirection.Left), slot => CanRotate(slot));
         RotateRightCommand = new RelayCommand<PageSlot>(
-            slot => RotatePage(slot, RotateDirection.Clockwise), slot => CanRotate(slot));
+            slot => RotatePage(slot, RotateDirection.Right), slot => CanRotate(slot));
 
         // Slots are built from the caller's pageCount, not from the bytes, so a count that
         // disagrees with the document leaves tiles pointing at missing pages.

@@ -522,7 +522,7 @@ public sealed class PaywallViewModel : ViewModelBase
             // A pending pay-first checkout is consumed before the refreshes, so the access read
             // below can reflect it.
             await PayFirstCheckoutService.TryConsumeAsync(account, analytics);
-            await account.RefreshIsProAsync(kind: BravelyEntitlementReadKind.PurchaseReturn);
+            await account.RefreshIsProAsync(reason: BravelyEntitlementReadKind.PurchaseReturn);
             await entitlements.RefreshAsync();
             var access = await account.Manager
                 .GetAccessStateAsync(BravelyEntitlementReadKind.PurchaseReturn).ConfigureAwait(false);

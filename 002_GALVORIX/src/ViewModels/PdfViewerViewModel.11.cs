@@ -691,9 +691,9 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             case Galvorix.Core.Pages.PageAction.Merge:
                 await MergePdfsAsync();
                 break;
-            case Galvorix.Core.Pages.PageAction.MoveEarlier:
-            case Galvorix.Core.Pages.PageAction.MoveLater:
-                await MoveCurrentPageAsync(action == Galvorix.Core.Pages.PageAction.MoveEarlier);
+            case Galvorix.Core.Pages.PageAction.MoveUp:
+            case Galvorix.Core.Pages.PageAction.MoveDown:
+                await MoveCurrentPageAsync(action == Galvorix.Core.Pages.PageAction.MoveUp);
                 break;
             case Galvorix.Core.Pages.PageAction.Delete:
                 await DeleteCurrentPageAsync();

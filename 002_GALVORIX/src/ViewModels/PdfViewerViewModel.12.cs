@@ -234,8 +234,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
 
     public IReadOnlyList<PageImportItem> PageImportItems(int index)
     {
-        var context = PageActionContext;
-        context.CurrentIndex = index;
+        var context = PageActionContext with { CurrentIndex = index };
         // When there is no target index, zero is used for the help text only.
         var page = context.TargetIndex.GetValueOrDefault();
         var enabled = PageImport.UnavailableReason(context) == null;
@@ -246,8 +245,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
 
     public IReadOnlyList<PageMenuItem> PageMenuItems(int index)
     {
-        var context = PageActionContext;
-        context.CurrentIndex = index;
+        var context = PageActionContext with { CurrentIndex = index };
         var items = new List<PageMenuItem>
         {
             new PageMenuItem(PageMenuCommand.InsertBlank,

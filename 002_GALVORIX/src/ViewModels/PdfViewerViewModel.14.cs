@@ -362,7 +362,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
 
     internal string? DraftId => _docId;
 
-    private void BeginOpening(string? path)
+    private void BeginOpening(string? path = null)
     {
         // A counter, not a flag, because opens can overlap. The path is cleared only when the last
         // open ends.

@@ -11,15 +11,14 @@ public sealed partial class PdfViewerViewModel
     /// <summary>Moves the page at <paramref name="from"/> to <paramref name="to"/>
     /// after a drag in the page grid, when moving pages is available and both
     /// indices are valid and different.</summary>
-    private async Task MovePageByDragAsync(int from, int to)
+    public async Task MovePageToAsync(int from, int to)
     {
-        var context = PageActionContext;
         // The move check is evaluated as if the first page were current, so availability does not
         // depend on where the user is viewing.
-        context.CurrentIndex = 0;
+        var context = PageActionContext with { CurrentIndex = 0 };
         // Out-of-range or identical indices from the grid are ignored silently instead of
         // throwing.
-        if (!PageActions.IsAvailable(PageAction.Move, context) ||
+        if (!PageActions.IsAvailable(PageAction.MoveDown, context) ||
             from < 0 || from >= PageCount ||
             to < 0 || to >= PageCount ||
             from == to)

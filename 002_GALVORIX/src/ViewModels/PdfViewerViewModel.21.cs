@@ -275,7 +275,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         }
     }
 
-    private async Task ShareViaEmailAsync()
+    public async Task ShareByEmailAsync()
     {
         var path = await PrepareShareFileAsync().ConfigureAwait(true);
         if (path == null)

@@ -778,7 +778,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
         _autosaveCts?.Cancel();
 
         // Everything before the document swap runs off the UI thread.
-        var prepared = await PrepareDocumentAsync(bytes, sourcePath, source).ConfigureAwait(true);
+        var prepared = await PrepareFileAsync(bytes, sourcePath, source).ConfigureAwait(true);
         // The preparation awaited above, so a newer load may have started meanwhile; when the
         // caller says this load is stale, nothing has been swapped yet and the current document
         // stays as it was.

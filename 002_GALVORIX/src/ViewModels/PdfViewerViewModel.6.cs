@@ -198,7 +198,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         {
             // The writes are applied once here; the undo entry keeps the same list, so redo writes
             // the same After values and undo restores the Before values.
-            ApplyInPlace(writes, true);
+            ApplyInPlace(writes, false);
             _overlays.PushCustom(() => ApplyInPlace(writes, true), () => ApplyInPlace(writes, false), "form-fill");
         }
 

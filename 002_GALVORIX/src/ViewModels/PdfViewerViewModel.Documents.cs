@@ -13,7 +13,7 @@ public sealed partial class PdfViewerViewModel
     /// Builds one document from photos/scans (in the order given) and opens it.
     /// Must be called on the UI thread.
     /// </summary>
-    public async Task ImportImagesAsync(System.Collections.Generic.IReadOnlyList<ImagesToPdfService.ImageInput> images)
+    public async Task ImportPickedImagesHereAsync(System.Collections.Generic.IReadOnlyList<ImagesToPdfService.ImageInput> images)
     {
         IsBusy = true;
         StatusText = "Building your document…";

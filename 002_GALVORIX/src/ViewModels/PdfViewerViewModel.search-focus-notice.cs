@@ -126,7 +126,7 @@ public sealed partial class PdfViewerViewModel
 
 	// Submit = Enter or the Go button: step to the next (or previous) match, or, when there is none,
 	// present the notice - deferred while the background search is still running.
-	public void SubmitFind(bool previous)
+	public void SubmitFind(bool reverse = false)
 	{
 		if (!_isFindOpen || string.IsNullOrEmpty(_findText))
 		{
@@ -134,7 +134,7 @@ public sealed partial class PdfViewerViewModel
 		}
 		if (_matches.Count > 0)
 		{
-			if (previous)
+			if (reverse)
 			{
 				FindPrev();
 			}

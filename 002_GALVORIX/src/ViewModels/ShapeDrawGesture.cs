@@ -48,7 +48,7 @@ public sealed class ShapeDrawGesture
                 ShapeGuides.ToGuide(press),
                 ShapeGuides.DrawnEnd(Pressed, Style.Weight, page),
                 lineGuides,
-                preferStraight: false);
+                replaysAtPress: false);
         }
     }
 

@@ -72,7 +72,7 @@ public sealed class ShapeEditGesture
             ShapeGuides.ToGuide(press),
             ShapeGuides.DraggedEnd(line, movingStart, page),
             guides,
-            preferStraight: true);
+            replaysAtPress: true);
     }
 
     public static ShapeEditGesture Move(ShapeModel shape, RectD page, PointD press,

@@ -46,6 +46,17 @@ namespace GALVORIX.ViewModels
             _track = track;
         }
 
+        /// <summary>The desktop wiring: the xdg-mime probe and registration, the dismissal kept in the
+        /// settings store, and <paramref name="analytics"/> (null disables telemetry).</summary>
+        public DefaultPdfAppViewModel(AnalyticsService? analytics)
+            : this(LinuxDesktopIntegration.QueryDefaultPdfAppAsync,
+                LinuxDesktopIntegration.MakeDefaultPdfAppAsync,
+                SettingsStore.GetBool(SettingsStore.DefaultPdfAppPromptDismissedKey, false),
+                () => SettingsStore.SetBool(SettingsStore.DefaultPdfAppPromptDismissedKey, true),
+                analytics is null ? null! : (name, props) => analytics.Track(name, props!))
+        {
+        }
+
         /// <summary>Current status: <c>null</c> until the first query settles.</summary>
         public DefaultPdfAppStatus? Status
         {
@@ -310,7 +321,7 @@ namespace GALVORIX.ViewModels
             var nn = Space.ToNormalized(value);
             // Only X and Y come from the moved box. W and H stay at the start values, so a clamp
             // or snap can never resize the mark.
-            return (nn.X, nn.Y, StartNorm.W, StartNorm.H);
+            return (nn.NX, nn.NY, StartNorm.W, StartNorm.H);
         }
     }
 

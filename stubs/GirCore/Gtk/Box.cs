@@ -28,29 +28,22 @@ public class Box : Widget
         set => gtk_orientable_set_orientation(Ptr, value);
     }
 
-    public int Spacing { get => gtk_box_get_spacing(Ptr); set => gtk_box_set_spacing(Ptr, value); }
     public bool Homogeneous { get => gtk_box_get_homogeneous(Ptr); set => gtk_box_set_homogeneous(Ptr, value); }
 
     public void SetOrientation(Orientation orientation) => gtk_orientable_set_orientation(Ptr, orientation);
-    public Orientation GetOrientation() => gtk_orientable_get_orientation(Ptr);
     public void SetSpacing(int spacing) => gtk_box_set_spacing(Ptr, spacing);
-    public int GetSpacing() => gtk_box_get_spacing(Ptr);
-    public void SetHomogeneous(bool homogeneous) => gtk_box_set_homogeneous(Ptr, homogeneous);
     public void Append(Widget child) => gtk_box_append(Ptr, PtrOf(child));
     public void Prepend(Widget child) => gtk_box_prepend(Ptr, PtrOf(child));
     public void Remove(Widget child) => gtk_box_remove(Ptr, PtrOf(child));
-    public void InsertChildAfter(Widget child, Widget? sibling) => gtk_box_insert_child_after(Ptr, PtrOf(child), PtrOf(sibling));
 
     [DllImport(Lib.Gtk)] private static extern nuint gtk_box_get_type();
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_box_new(Orientation orientation, int spacing);
     [DllImport(Lib.Gtk)] private static extern Orientation gtk_orientable_get_orientation(IntPtr o);
     [DllImport(Lib.Gtk)] private static extern void gtk_orientable_set_orientation(IntPtr o, Orientation orientation);
-    [DllImport(Lib.Gtk)] private static extern int gtk_box_get_spacing(IntPtr b);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_set_spacing(IntPtr b, int spacing);
     [DllImport(Lib.Gtk)] private static extern bool gtk_box_get_homogeneous(IntPtr b);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_set_homogeneous(IntPtr b, bool homogeneous);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_append(IntPtr b, IntPtr child);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_prepend(IntPtr b, IntPtr child);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_remove(IntPtr b, IntPtr child);
-    [DllImport(Lib.Gtk)] private static extern void gtk_box_insert_child_after(IntPtr b, IntPtr child, IntPtr sibling);
 }

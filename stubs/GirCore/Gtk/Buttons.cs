@@ -19,7 +19,7 @@ public class Button : Widget
     public void SetChild(Widget? child) => gtk_button_set_child(Ptr, PtrOf(child));
     public Widget? GetChild() => Wrap<Widget>(gtk_button_get_child(Ptr));
     public void SetLabel(string label) => gtk_button_set_label(Ptr, label);
-    public string? Label { get => GtkStr.Str(gtk_button_get_label(Ptr)); set => gtk_button_set_label(Ptr, value ?? string.Empty); }
+    public string? Label { get => GObjectNative.Utf8(gtk_button_get_label(Ptr)); set => gtk_button_set_label(Ptr, value ?? string.Empty); }
 
     public event GObject.SignalHandler<Button>? OnClicked
     {
@@ -38,8 +38,6 @@ public class Button : Widget
 [GType("gtk_toggle_button_get_type")]
 public class ToggleButton : Button
 {
-    public ToggleButton() : this(gtk_toggle_button_new(), false) { }
-
     protected internal ToggleButton(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
     public static new ToggleButton New() => new(gtk_toggle_button_new(), false);
@@ -66,11 +64,8 @@ public class ToggleButton : Button
 [GType("gtk_check_button_get_type")]
 public class CheckButton : Widget
 {
-    public CheckButton() : this(gtk_check_button_new(), false) { }
-
     protected internal CheckButton(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
-    public static CheckButton New() => new(gtk_check_button_new(), false);
     public static CheckButton NewWithLabel(string? label) => new(gtk_check_button_new_with_label(label), false);
 
     private IntPtr Ptr => Handle.DangerousGetHandle();
@@ -83,7 +78,6 @@ public class CheckButton : Widget
         remove => RemoveSignal("toggled", value);
     }
 
-    [DllImport(Lib.Gtk)] private static extern IntPtr gtk_check_button_new();
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_check_button_new_with_label(string? label);
     [DllImport(Lib.Gtk)] private static extern bool gtk_check_button_get_active(IntPtr b);
     [DllImport(Lib.Gtk)] private static extern void gtk_check_button_set_active(IntPtr b, bool active);
@@ -103,7 +97,7 @@ public class MenuButton : Widget
     public void SetPopover(Widget? popover) => gtk_menu_button_set_popover(Ptr, PtrOf(popover));
     public void SetChild(Widget? child) => gtk_menu_button_set_child(Ptr, PtrOf(child));
     public void Popup() => gtk_menu_button_popup(Ptr);
-    public string? Label { get => GtkStr.Str(gtk_menu_button_get_label(Ptr)); set => gtk_menu_button_set_label(Ptr, value ?? string.Empty); }
+    public string? Label { get => GObjectNative.Utf8(gtk_menu_button_get_label(Ptr)); set => gtk_menu_button_set_label(Ptr, value ?? string.Empty); }
     public bool HasFrame { get => gtk_menu_button_get_has_frame(Ptr); set => gtk_menu_button_set_has_frame(Ptr, value); }
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_menu_button_new();

@@ -32,7 +32,6 @@ public class ColorButton : Widget
             gtk_color_chooser_get_rgba(Ptr, out var raw);
             return Gdk.RGBA.FromNative(raw);
         }
-        set => SetRgba(value);
     }
 
     public event GObject.SignalHandler<ColorButton>? OnColorSet

@@ -83,7 +83,6 @@ public class ScrolledWindow : Widget
     public int MaxContentHeight { get => gtk_scrolled_window_get_max_content_height(Ptr); set => gtk_scrolled_window_set_max_content_height(Ptr, value); }
     public bool PropagateNaturalHeight { get => gtk_scrolled_window_get_propagate_natural_height(Ptr); set => gtk_scrolled_window_set_propagate_natural_height(Ptr, value); }
     public PolicyType HscrollbarPolicy { get => GetProperty<PolicyType>("hscrollbar-policy"); set => SetProperty("hscrollbar-policy", value); }
-    public PolicyType VscrollbarPolicy { get => GetProperty<PolicyType>("vscrollbar-policy"); set => SetProperty("vscrollbar-policy", value); }
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_scrolled_window_new();
     [DllImport(Lib.Gtk)] private static extern void gtk_scrolled_window_set_child(IntPtr s, IntPtr child);
@@ -130,8 +129,6 @@ public class Frame : Widget
 [GType("gtk_fixed_get_type")]
 public class Fixed : Widget
 {
-    public Fixed() : this(gtk_fixed_new(), false) { }
-
     protected internal Fixed(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
     public static Fixed New() => new(gtk_fixed_new(), false);
@@ -195,8 +192,6 @@ public class Notebook : Widget
     public Notebook() : this(gtk_notebook_new(), false) { }
 
     protected internal Notebook(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
-
-    public static Notebook New() => new(gtk_notebook_new(), false);
 
     public int AppendPage(Widget child, Widget? tabLabel)
         => gtk_notebook_append_page(Handle.DangerousGetHandle(), PtrOf(child), PtrOf(tabLabel));

@@ -42,14 +42,12 @@ public class EventControllerKey : EventController
     public class KeyPressedSignalArgs : GObject.SignalArgs
     {
         public uint Keyval => Get<uint>(0);
-        public uint Keycode => Get<uint>(1);
         public Gdk.ModifierType State => Get<Gdk.ModifierType>(2);
     }
 
     public class KeyReleasedSignalArgs : GObject.SignalArgs
     {
         public uint Keyval => Get<uint>(0);
-        public uint Keycode => Get<uint>(1);
         public Gdk.ModifierType State => Get<Gdk.ModifierType>(2);
     }
 
@@ -170,20 +168,16 @@ public class Gesture : EventController
         remove => RemoveSignal("cancel", value);
     }
 
-    /// <summary>The GdkEventSequence* the signal is about (NULL for pointer events).</summary>
     public class BeginSignalArgs : GObject.SignalArgs
     {
-        public IntPtr Sequence => Get<IntPtr>(0);
     }
 
     public class EndSignalArgs : GObject.SignalArgs
     {
-        public IntPtr Sequence => Get<IntPtr>(0);
     }
 
     public class CancelSignalArgs : GObject.SignalArgs
     {
-        public IntPtr Sequence => Get<IntPtr>(0);
     }
 
     [DllImport(Lib.Gtk)] private static extern bool gtk_gesture_get_bounding_box_center(IntPtr g, out double x, out double y);
@@ -228,7 +222,6 @@ public class GestureClick : GestureSingle
 
     public class ReleasedSignalArgs : GObject.SignalArgs
     {
-        public int NPress => Get<int>(0);
         public double X => Get<double>(1);
         public double Y => Get<double>(2);
     }

@@ -48,8 +48,6 @@ public class ProgressBar : Widget
 
     protected internal ProgressBar(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
-    public static ProgressBar New() => new(gtk_progress_bar_new(), false);
-
     public void SetFraction(double fraction) => gtk_progress_bar_set_fraction(Handle.DangerousGetHandle(), fraction);
     public double Fraction { get => gtk_progress_bar_get_fraction(Handle.DangerousGetHandle()); set => SetFraction(value); }
 
@@ -65,14 +63,10 @@ public class Spinner : Widget
 
     protected internal Spinner(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
-    public static Spinner New() => new(gtk_spinner_new(), false);
-
     public void Start() => gtk_spinner_start(Handle.DangerousGetHandle());
-    public void Stop() => gtk_spinner_stop(Handle.DangerousGetHandle());
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_spinner_new();
     [DllImport(Lib.Gtk)] private static extern void gtk_spinner_start(IntPtr s);
-    [DllImport(Lib.Gtk)] private static extern void gtk_spinner_stop(IntPtr s);
 }
 
 [GType("gtk_drop_down_get_type")]

@@ -16,7 +16,7 @@ public interface Editable
 /// <summary>The GtkEditable functions, shared by the classes that implement it.</summary>
 internal static class EditableNative
 {
-    public static string Get(GObject.Object o) => GtkStr.Str(gtk_editable_get_text(o.Handle.DangerousGetHandle())) ?? string.Empty;
+    public static string Get(GObject.Object o) => GObjectNative.Utf8(gtk_editable_get_text(o.Handle.DangerousGetHandle())) ?? string.Empty;
     public static void Set(GObject.Object o, string? text) => gtk_editable_set_text(o.Handle.DangerousGetHandle(), text ?? string.Empty);
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_editable_get_text(IntPtr e);
@@ -50,7 +50,7 @@ public class Entry : Widget, Editable
     public bool Editable { get => EditableNative.gtk_editable_get_editable(Ptr); set => EditableNative.gtk_editable_set_editable(Ptr, value); }
     public int WidthChars { get => EditableNative.gtk_editable_get_width_chars(Ptr); set => EditableNative.gtk_editable_set_width_chars(Ptr, value); }
     public int MaxWidthChars { get => EditableNative.gtk_editable_get_max_width_chars(Ptr); set => EditableNative.gtk_editable_set_max_width_chars(Ptr, value); }
-    public string? PlaceholderText { get => GtkStr.Str(gtk_entry_get_placeholder_text(Ptr)); set => gtk_entry_set_placeholder_text(Ptr, value); }
+    public string? PlaceholderText { get => GObjectNative.Utf8(gtk_entry_get_placeholder_text(Ptr)); set => gtk_entry_set_placeholder_text(Ptr, value); }
     public bool Visibility { get => gtk_entry_get_visibility(Ptr); set => gtk_entry_set_visibility(Ptr, value); }
 
     public event GObject.SignalHandler<Entry>? OnActivate
@@ -74,8 +74,6 @@ public class PasswordEntry : Widget, Editable
 
     protected internal PasswordEntry(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
 
-    public static PasswordEntry New() => new(gtk_password_entry_new(), false);
-
     private IntPtr Ptr => Handle.DangerousGetHandle();
 
     public string GetText() => EditableNative.Get(this);
@@ -98,32 +96,20 @@ public class PasswordEntry : Widget, Editable
 [GType("gtk_search_entry_get_type")]
 public class SearchEntry : Widget, Editable
 {
-    public SearchEntry() : this(gtk_search_entry_new(), false) { }
-
     protected internal SearchEntry(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
-
-    public static SearchEntry New() => new(gtk_search_entry_new(), false);
 
     public string GetText() => EditableNative.Get(this);
     public void SetText(string text) => EditableNative.Set(this, text);
-
-    [DllImport(Lib.Gtk)] private static extern IntPtr gtk_search_entry_new();
 }
 
 /// <summary>GtkText, the editing widget inside entries.</summary>
 [GType("gtk_text_get_type")]
 public class Text : Widget, Editable
 {
-    public Text() : this(gtk_text_new(), false) { }
-
     protected internal Text(IntPtr handle, bool ownedRef) : base(handle, ownedRef) { }
-
-    public static Text New() => new(gtk_text_new(), false);
 
     public string GetText() => EditableNative.Get(this);
     public void SetText(string text) => EditableNative.Set(this, text);
-
-    [DllImport(Lib.Gtk)] private static extern IntPtr gtk_text_new();
 }
 
 [GType("gtk_spin_button_get_type")]

@@ -6,10 +6,8 @@ namespace Gtk;
 
 public static class Functions
 {
-    public static uint GetMajorVersion() => gtk_get_major_version();
 
     public static uint GetMinorVersion() => gtk_get_minor_version();
 
-    [DllImport(Lib.Gtk)] private static extern uint gtk_get_major_version();
     [DllImport(Lib.Gtk)] private static extern uint gtk_get_minor_version();
 }

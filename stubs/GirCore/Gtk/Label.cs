@@ -16,7 +16,7 @@ public class Label : Widget
     private IntPtr Ptr => Handle.DangerousGetHandle();
 
     public void SetText(string? str) => gtk_label_set_text(Ptr, str ?? string.Empty);
-    public string GetText() => GtkStr.Str(gtk_label_get_text(Ptr)) ?? string.Empty;
+    public string GetText() => GObjectNative.Utf8(gtk_label_get_text(Ptr)) ?? string.Empty;
     public void SetMarkup(string? str) => gtk_label_set_markup(Ptr, str ?? string.Empty);
     public void SetLines(int lines) => gtk_label_set_lines(Ptr, lines);
 

@@ -31,8 +31,7 @@ public class PrintOperation : GObject.Object
     public PrintOperationResult Run(PrintOperationAction action, Window? parent)
     {
         var result = gtk_print_operation_run(Ptr, (int)action, PtrOf(parent), out var error);
-        if (error != IntPtr.Zero)
-            throw new GLib.GException(error);
+        GObjectNative.ThrowOnError(error);
         return (PrintOperationResult)result;
     }
 
@@ -40,8 +39,7 @@ public class PrintOperation : GObject.Object
     public void GetError()
     {
         gtk_print_operation_get_error(Ptr, out var error);
-        if (error != IntPtr.Zero)
-            throw new GLib.GException(error);
+        GObjectNative.ThrowOnError(error);
     }
 
     public event GObject.SignalHandler<PrintOperation, RequestPageSetupSignalArgs>? OnRequestPageSetup

@@ -53,7 +53,7 @@ public class Settings : GObject.Object
 
     public static Settings? GetDefault() => Wrap<Settings>(gtk_settings_get_default());
 
-    public int GtkDndDragThreshold { get => GetProperty<int>("gtk-dnd-drag-threshold"); set => SetProperty("gtk-dnd-drag-threshold", value); }
+    public int GtkDndDragThreshold => GetProperty<int>("gtk-dnd-drag-threshold");
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_settings_get_default();
 }

@@ -17,9 +17,6 @@ public partial class Widget
     public void AddController(EventController controller) =>
         gtk_widget_add_controller(Handle.DangerousGetHandle(), GObjectNative.g_object_ref(PtrOf(controller)));
 
-    public void RemoveController(EventController controller) =>
-        gtk_widget_remove_controller(Handle.DangerousGetHandle(), PtrOf(controller));
-
     public StyleContext GetStyleContext() => Wrap<StyleContext>(gtk_widget_get_style_context(Handle.DangerousGetHandle()))!;
 
     /// <summary>"query-tooltip": return true to show the tooltip.</summary>
@@ -34,11 +31,9 @@ public partial class Widget
     {
         public int X => Get<int>(0);
         public int Y => Get<int>(1);
-        public bool KeyboardMode => Get<bool>(2);
         public Tooltip Tooltip => Get<Tooltip>(3);
     }
 
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_add_controller(IntPtr w, IntPtr controller);
-    [DllImport(Lib.Gtk)] private static extern void gtk_widget_remove_controller(IntPtr w, IntPtr controller);
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_widget_get_style_context(IntPtr w);
 }

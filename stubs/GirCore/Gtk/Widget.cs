@@ -49,14 +49,10 @@ public unsafe partial class Widget : GObject.InitiallyUnowned
     public bool HasCssClass(string cssClass) => gtk_widget_has_css_class(Ptr, cssClass);
     public void SetName(string name) => gtk_widget_set_name(Ptr, name);
     public void SetHalign(Align align) => gtk_widget_set_halign(Ptr, align);
-    public void SetValign(Align align) => gtk_widget_set_valign(Ptr, align);
-    public void SetHexpand(bool expand) => gtk_widget_set_hexpand(Ptr, expand);
-    public void SetVexpand(bool expand) => gtk_widget_set_vexpand(Ptr, expand);
     public void SetVisible(bool visible) => gtk_widget_set_visible(Ptr, visible);
     public bool GetVisible() => gtk_widget_get_visible(Ptr);
     public void SetSensitive(bool sensitive) => gtk_widget_set_sensitive(Ptr, sensitive);
     public void SetSizeRequest(int width, int height) => gtk_widget_set_size_request(Ptr, width, height);
-    public void SetTooltipText(string? text) => gtk_widget_set_tooltip_text(Ptr, text);
     public int GetWidth() => gtk_widget_get_width(Ptr);
     public int GetHeight() => gtk_widget_get_height(Ptr);
     public int GetAllocatedWidth() => gtk_widget_get_allocated_width(Ptr);
@@ -66,7 +62,6 @@ public unsafe partial class Widget : GObject.InitiallyUnowned
     public bool GrabFocus() => gtk_widget_grab_focus(Ptr);
     public void ErrorBell() => gtk_widget_error_bell(Ptr);
     public void QueueDraw() => gtk_widget_queue_draw(Ptr);
-    public void QueueResize() => gtk_widget_queue_resize(Ptr);
     public void SetCursorFromName(string? name) => gtk_widget_set_cursor_from_name(Ptr, name);
     public void SetParent(Widget parent) => gtk_widget_set_parent(Ptr, PtrOf(parent));
     public void Unparent() => gtk_widget_unparent(Ptr);
@@ -171,7 +166,6 @@ public unsafe partial class Widget : GObject.InitiallyUnowned
     [DllImport(Lib.Gtk)] private static extern bool gtk_widget_grab_focus(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_error_bell(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_queue_draw(IntPtr w);
-    [DllImport(Lib.Gtk)] private static extern void gtk_widget_queue_resize(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_set_cursor_from_name(IntPtr w, string? name);
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_set_parent(IntPtr w, IntPtr parent);
     [DllImport(Lib.Gtk)] private static extern void gtk_widget_unparent(IntPtr w);

@@ -40,7 +40,6 @@ public class Window : Widget, Root
     public void SetTransientFor(Window? parent) => gtk_window_set_transient_for(Ptr, PtrOf(parent));
     public void Present() => gtk_window_present(Ptr);
     public void Close() => gtk_window_close(Ptr);
-    public void Destroy() => gtk_window_destroy(Ptr);
     public Widget? GetFocus() => Wrap<Widget>(gtk_window_get_focus(Ptr));
     public Gdk.Surface? GetSurface() => Wrap<Gdk.Surface>(gtk_native_get_surface(Ptr));
 
@@ -65,7 +64,6 @@ public class Window : Widget, Root
     [DllImport(Lib.Gtk)] private static extern void gtk_window_set_transient_for(IntPtr w, IntPtr parent);
     [DllImport(Lib.Gtk)] private static extern void gtk_window_present(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern void gtk_window_close(IntPtr w);
-    [DllImport(Lib.Gtk)] private static extern void gtk_window_destroy(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_window_get_focus(IntPtr w);
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_native_get_surface(IntPtr native);
 }
