@@ -21,7 +21,7 @@ public static class PlacedTextWriter
         ArgumentNullException.ThrowIfNull(page);
         var box = page.EffectiveCropBoxReadOnly;
         // Neither box set: the page's own size, from the origin.
-        return box.IsEmpty
+        return box.IsZero
             ? new RectD(0, 0, page.Width.Point, page.Height.Point)
             : RectD.FromEdges(box.X1, box.Y1, box.X2, box.Y2);
     }

@@ -38,9 +38,9 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         string? cloudId = _cloudDocumentId;
         bool fromDesktop = OpenedFromDesktop;
         var openSource = _openSource;
-        // Starts as Fresh and is only changed inside onAcquired, so rollback can tell whether
-        // Commit ran and returned ObsoleteEdit.
-        var outcome = DocumentHistory.StepOutcome.Fresh;
+        // What the load hands back at this state: the saved file, a state of its own, or one
+        // with newer work kept ahead of it.
+        var outcome = history.OutcomeOf(index);
         bool landed;
         try
         {
@@ -49,41 +49,24 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
                 path,
                 opened ?? DocumentName ?? "Untitled.pdf",
                 HistorySource,
-                preserveOpenContext: false,
-                restoreViewport: false,
-                createNewDocId: docId,
+                wasEncrypted: false,
+                isDirty: outcome != DocumentHistory.StepOutcome.SavedFile,
+                docIdOverride: docId,
                 // A step through history restores a state of a document that already
                 // exists, so an open that comes in while it is rendering must not
-                // supersede it.
-                acquireEligible: () => _documentHistory == history,
-                onAcquired: () =>
-                {
-                    // Commit runs only once the load has acquired the document, so a step that
-                    // never lands leaves the history index untouched.
-                    outcome = history.Commit(index, generation, DocumentHistory.RevisionOf(bytes));
-                    if (outcome == DocumentHistory.StepOutcome.ObsoleteEdit)
-                        history.RestoreNewest(index);
-                },
-                rollback: () =>
-                {
-                    // Undoes the RestoreNewest step only when Commit had reported ObsoleteEdit; a
-                    // Fresh or other outcome has nothing to roll back here.
-                    if (outcome == DocumentHistory.StepOutcome.ObsoleteEdit)
-                        history.RestoreNewest(index);
-                });
+                // supersede it, and a history that moved on while reading lands nothing.
+                stillCurrent: () => _documentHistory == history && history.Generation == generation,
+                // The history moves only once the load has swapped the document in, so a step
+                // that never lands leaves the history index untouched.
+                landed: () => history.DidStep(index));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             // Only when this history is still the current one and the renderer already shows
-            // different bytes: the earlier bytes go back into the tab, marked dirty because what
-            // is shown no longer matches the file.
+            // different bytes: what is shown is marked dirty, because it no longer matches the
+            // file.
             if (_documentHistory == history && _renderer.CurrentBytes != shownBefore)
-            {
-                _tabs.Replace(
-                    docId, shownBefore, opened, path, renamed, cloudId, fromDesktop, openSource,
-                    dirty: true, history);
                 MarkStepDirty(true);
-            }
             Beep();
             DiagnosticLogBuffer.Shared.Warn(HistorySource, "Opening a state of the document's history failed; the history stays where it was.", ex);
             return;
@@ -95,6 +78,8 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
             DiagnosticLogBuffer.Shared.Info(HistorySource, "A step through the document's history did not land: the document changed while it was read.");
             return;
         }
+        // Only the saved file itself counts as saved.
+        MarkStepDirty(outcome != DocumentHistory.StepOutcome.SavedFile);
 
         // The draft write after a step is guarded for as long as it runs, not only
         // until it starts.
@@ -127,7 +112,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         // While a save is running its own state wins; otherwise the state follows whether anything
         // is unsaved in an open document.
         if (_saveState != SaveState.Saving)
-            SaveState = HasUnsavedChanges && HasDocument ? SaveState.Unsaved : SaveState.Idle;
+            SaveState = HasUnsavedChanges && HasDocument ? SaveState.Unsaved : SaveState.Saved;
     }
 
     /// <summary>
@@ -141,18 +126,18 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         // The viewer with no document has no id to key a draft by.
         if (docId is null)
             return; // Nothing to write into (the empty viewer).
-        if (outcome == DocumentHistory.StepOutcome.NoChange)
+        if (outcome == DocumentHistory.StepOutcome.SavedFile)
         {
-            // A step that changed nothing leaves the document as saved, so a draft would only
+            // A step back to the saved file leaves the document as saved, so a draft would only
             // duplicate the file.
             _drafts.DeleteDraft(docId);
             return;
         }
         if (BeforeStepDraftWriteForTests is { } beforeWrite)
             await beforeWrite().ConfigureAwait(true);
-        // Only ExistingEquivalentState reads back the newest index; any other outcome writes the
-        // bytes that were shown.
-        Func<byte[]>? newest = outcome == DocumentHistory.StepOutcome.ExistingEquivalentState && history.NewestIndex is { } k
+        // Only a state with newer work ahead reads back the newest index, so the draft keeps that
+        // work; any other outcome writes the bytes that were shown.
+        Func<byte[]>? newest = outcome == DocumentHistory.StepOutcome.NewerWorkAhead && history.NewestIndex is { } k
             ? history.StateReader(k)
             : null;
         // Name, path and page count are taken on the UI thread before Task.Run, since they are
@@ -409,7 +394,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     private async Task<byte[]> PageOperationBytesAsync(byte[] sourceBytes, bool modelOnlyMarksFollow)
     {
         var written = await _signer.WriteAsync(
-            sourceBytes, [.. _overlays.All], _formEdits, PlacedTextsForWriter, modelOnly: false);
+            sourceBytes, [.. _overlays.All], _formEdits, PlacedTextsForWriter, flattenedCopy: false);
         // Live carries the model-only marks burned in; File leaves them out so they can follow the
         // pages as overlays instead.
         return modelOnlyMarksFollow ? written.Live : written.File;

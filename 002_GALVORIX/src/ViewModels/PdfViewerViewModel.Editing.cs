@@ -67,7 +67,7 @@ public sealed partial class PdfViewerViewModel
         return extended;
     }
 
-    public async Task InsertBlankPageAsync(string source = FileSource.Keyboard)
+    public async Task InsertBlankPageAsync(string source = "keyboard")
     {
         if (!CanInsertPages) { Beep(); return; }
         CommitLiveEdit();
@@ -102,35 +102,18 @@ public sealed partial class PdfViewerViewModel
                 return;
             }
 
-            // Each undo and redo step checks this token against _docToken. A step pushed for one
-            // document then does nothing once another document is open.
+            // The token is the new page's identity: undo finds the page by it wherever pages have
+            // moved since, and a document opened meanwhile does not hold it.
             object token = new();
             int where = anchor + 1;
             await ApplyPageInsertAsync(made.Bytes, where, token, made.Spec);
             var keep = made.Spec;
-            // Undo walks the places from last to first, so removing one index never shifts one not
-            // yet removed.
+            // Undo records where it took the page from, and redo puts it back there.
             int[] places = { where };
-            _overlays.PushCustom(() =>
-            {
-                if (token is not null && !ReferenceEquals(_docToken, token)) return;
-                for (int i = places.Length - 1; i >= 0; i--) _pages.RemovePage(_pageIds, places[i]);
-                _renderer.SetBytes(PdfService.RemovePage(_renderer.CurrentBytes!, places[0]));
-                ProcessDocument();
-                RebuildMarks();
-            }, () =>
-            {
-                if (token is not null && !ReferenceEquals(_docToken, token)) return;
-                for (int i = 0; i < places.Length; i++)
-                    _pages.AddBlankPage(_pageIds, places[i]);
-                // Redo rebuilds the page from the saved spec rather than the bytes of the moment
-                // the page was inserted.
-                _renderer.SetBytes(ReapplyPageChange(_renderer.CurrentBytes!, keep));
-                ProcessDocument();
-                RebuildMarks();
-                // Only redo calls RecordChange; undo doesn't.
-                RecordChange();
-            }, BlankPageStepKind);
+            // Undo and redo are queued as page steps, because both are async and must not overlap
+            // another page step.
+            _overlays.PushCustom(() => QueuePageStep(() => UndoBlankPageAsync(token, places)),
+                                 () => QueuePageStep(() => RedoBlankPageAsync(token, places, keep)), BlankPageStepKind);
             RaiseCommandStates();
             StatusText = $"Blank page inserted as page {where + 1}.";
             _analytics?.Track("blank_page_inserted", Props(("source", source)));
