@@ -78,7 +78,7 @@ namespace GALVORIX
             var forwardedFiles = new ForwardedFiles();
 
             // Primary-side receiver for the handed-off path.
-            openFileAction.OnActivate += (_, a) => forwardedFiles.Arrived(a.Parameter?.GetString(out _));
+            openFileAction.OnActivate += (sender, a) => forwardedFiles.Arrived(a.Parameter?.GetString(out _));
 
             // Activate can fire more than once in the primary, for example when a forwarded file
             // arrives. The ForwardedFiles check keeps a second window and a second session from

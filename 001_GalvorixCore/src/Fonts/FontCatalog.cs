@@ -180,11 +180,11 @@ public sealed class FontCatalog
         return fallbacks;
     }
 
-    /// <summary>The catalog backed by the app's bundled fonts only — renders without the host's font store.</summary>
-    public static FontCatalog BundledOnly { get; } = new(BundledOnlyFontSource.Instance);
-
     /// <summary>Bundled faces by name, parsed once.</summary>
     private static readonly ConcurrentDictionary<string, OpenTypeFont> BundledCache = new(StringComparer.Ordinal);
+
+    /// <summary>The catalog backed by the app's bundled fonts only — renders without the host's font store.</summary>
+    public static FontCatalog BundledOnly { get; } = new(BundledOnlyFontSource.Instance);
 
     /// <summary>Loads a bundled face by name.</summary>
     public static OpenTypeFont Bundled(string name) => BundledCache.GetOrAdd(name, static n =>

@@ -1,4 +1,3 @@
-using GALVORIX.Gtk.Documents;
 using GALVORIX.Teams;
 using Gtk;
 

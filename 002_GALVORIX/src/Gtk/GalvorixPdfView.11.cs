@@ -13,7 +13,6 @@ using Galvorix.Core.Forms;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Marks;
 using Galvorix.Core.Pages;
-using Galvorix.Core.Save;
 using BravelyAccountGtk;
 using Gdk;
 using GObject;
@@ -30,7 +29,7 @@ internal sealed partial class GalvorixPdfView : Box
     private string? BrowseCursor(int pageIndex, double px, double py)
     {
         // Edit modes own the cursor: it says nothing about the form fields.
-        if (_vm.Tool != ViewerTool.Browse || !_vm.HasDocument) return null;
+        if (_vm.Tool != ViewerTool.None || !_vm.HasDocument) return null;
         // A zero or negative page size would make the normalized point below divide by zero, so
         // such a page never gets a cursor.
         var (pw, ph) = PageSizeFor(pageIndex);
@@ -47,7 +46,7 @@ internal sealed partial class GalvorixPdfView : Box
         // text decides the cursor itself.
         var widget = _vm.PageWidgetAt(pageIndex, nx, ny);
         if (widget != null)
-            return widget.Kind == PdfFormFieldKind.Text ? "text" : "pointer";
+            return widget.Kind == FormFieldKind.Text ? "text" : "pointer";
         if (_vm.LinkAt(pageIndex, nx, ny) != null) return "pointer";
 
         var text = _vm.CachedTextLayer(pageIndex);
@@ -432,8 +431,8 @@ internal sealed partial class GalvorixPdfView : Box
 
             // Rotation is the one job with a direction to pick, so its two
             // ways sit directly under it.
-            if (item != PageAction.Rotate) continue;
-            foreach (var direction in new[] { RotateDirection.Clockwise, RotateDirection.Counterclockwise })
+            if (item != PageAction.InsertBlank) continue;
+            foreach (var direction in new[] { RotateDirection.Right, RotateDirection.Left })
                 box.Append(RotateMenuRow(pop, direction));
 
             // The rows for inserting pages scanned on a phone follow.

@@ -519,7 +519,7 @@ internal sealed partial class GalvorixPdfView : Gtk.Box
         ((Gtk.Widget)_closeButton).Visible = hasDoc;
         foreach (var w in _documentOnly) w.Sensitive = hasDoc;
         _signMenuButton.Sensitive = hasDoc;
-        _searchableIcon.Set(_vm.IsOcrRunning ? ToolbarGlyph.Ocr : ToolbarGlyph.Searchable);
+        _searchableIcon.Set(_vm.IsOcrRunning ? ToolbarGlyph.Stop : ToolbarGlyph.MakeSearchable);
         _searchableButton.TooltipText = SearchableTooltip;
         _sendButton.TooltipText = _vm.HasPendingSignatureField
             ? "Continue with the boxes you placed"

@@ -112,7 +112,7 @@ sealed partial class GalvorixPdfView : Box
                 catch { /* returns whatever was read */ }
                 tcs.TrySetResult(paths);
             }
-            var callback = Callback;
+            AsyncReadyCallback callback = Callback;
             // Registered before the native call starts so the delegate is rooted for the whole
             // time GTK holds the function pointer.
             lock (Pending) Pending.Add(callback);
@@ -154,7 +154,7 @@ sealed partial class GalvorixPdfView : Box
                 catch { bytes = null; }
                 tcs.TrySetResult(bytes);
             }
-            var callback = Callback;
+            AsyncReadyCallback callback = Callback;
             lock (Pending) Pending.Add(callback);
             gdk_clipboard_read_texture_async(clipboardHandle, IntPtr.Zero, callback, IntPtr.Zero);
             return tcs.Task;

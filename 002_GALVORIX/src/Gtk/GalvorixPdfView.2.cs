@@ -391,7 +391,7 @@ internal sealed partial class GalvorixPdfView : Box
             list.Append(b);
         }
 
-        Item("Show in folder", () => _vm.Recents?.RevealFolder(doc.Path));
+        Item("Show in folder", () => PlatformLauncher.OpenFolder(System.IO.Path.GetDirectoryName(doc.Path)));
         Item("Remove from Recent", () => _vm.Recents?.Remove(doc.Path));
         pop.SetChild(list);
         menu.SetPopover(pop);

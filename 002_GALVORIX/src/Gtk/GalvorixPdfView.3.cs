@@ -537,7 +537,7 @@ internal sealed partial class GalvorixPdfView : Box
             // A compositor yanking control mid-move (Wayland/GNOME) won't deliver OnDragEnd —
             // settle with the last offset so the move still completes.
             if (_browseDrag is BrowseDrag.MoveOverlay or BrowseDrag.MovePending) SettleGesture(_lastDragOffsetX, _lastDragOffsetY);
-            else if (_browseDrag is BrowseDrag.MoveField or BrowseDrag.PlaceField) SettleGesture(_lastDragOffsetX, _lastDragOffsetY);
+            else if (_browseDrag is BrowseDrag.ResizePending) SettleGesture(_lastDragOffsetX, _lastDragOffsetY);
             else if (_browseDrag == BrowseDrag.EditTextBlock) SettleGesture(_lastDragOffsetX, _lastDragOffsetY);
         };
 

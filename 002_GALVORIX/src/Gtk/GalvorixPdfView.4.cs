@@ -564,7 +564,7 @@ internal sealed partial class GalvorixPdfView : Box
     // GestureDrag update: offsets are relative to the press point.
     private void OnDragUpdate(double offsetX, double offsetY)
     {
-        if (_browseDrag is BrowseDrag.EditTextMove or BrowseDrag.EditTextResize)
+        if (_browseDrag is BrowseDrag.EditTextPress or BrowseDrag.EditTextBlock)
         {
             EditTextDragUpdate(offsetX, offsetY);
             return;
@@ -576,7 +576,7 @@ internal sealed partial class GalvorixPdfView : Box
         {
             return;
         }
-        if (_browseDrag is BrowseDrag.ShapeMove or BrowseDrag.ShapeResize)
+        if (_browseDrag is BrowseDrag.ShapeDraw or BrowseDrag.ShapeEdit)
         {
             ShapeDragUpdate(offsetX, offsetY);
             return;

@@ -416,7 +416,7 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
         // Pressing a form widget is handled only in the hand tool with the find bar closed, and
         // only with a positive page size, since x and y are divided by w and h to get fractions of
         // the page. Returning false lets the press fall through to the normal page handling.
-        if (_vm.Tool != ToolMode.Hand || _vm.IsFindOpen || w <= 0 || h <= 0) return false;
+        if (_vm.Tool != ViewerTool.None || _vm.IsFindOpen || w <= 0 || h <= 0) return false;
         var spot = _vm.PageWidgetAt(pageIndex, x / w, y / h);
         if (spot is null) return false;
         // Any selected overlay and any page text selection are cleared before the widget acts, so
@@ -527,7 +527,7 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
         row.Append(done);
         pop.SetChild(row);
         // Focus once the popover is on screen.
-        pop.OnMap += (_, _) => { if (!spot.IsSignature) _ = entry.GrabFocus(); };
+        pop.OnMap += (_, _) => { if (spot.Kind == FormFieldKind.Text) _ = entry.GrabFocus(); };
         pop.Popup();
     }
 
@@ -536,11 +536,9 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
     {
         var m = GuideModifiers.None;
         if ((state & Gdk.ModifierType.ShiftMask) != 0) m |= GuideModifiers.Shift;
-        // The names are swapped on purpose to match the Core enum's naming. Control maps to
-        // Command, Alt to Option, and Super to Control.
-        if ((state & Gdk.ModifierType.ControlMask) != 0) m |= GuideModifiers.Command;
-        if ((state & Gdk.ModifierType.AltMask) != 0) m |= GuideModifiers.Option;
-        if ((state & Gdk.ModifierType.SuperMask) != 0) m |= GuideModifiers.Control;
+        if ((state & Gdk.ModifierType.ControlMask) != 0) m |= GuideModifiers.Control;
+        if ((state & Gdk.ModifierType.AltMask) != 0) m |= GuideModifiers.Alt;
+        if ((state & Gdk.ModifierType.SuperMask) != 0) m |= GuideModifiers.Super;
         return m;
     }
 }

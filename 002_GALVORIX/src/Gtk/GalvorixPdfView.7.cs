@@ -99,12 +99,12 @@ internal sealed partial class GalvorixPdfView : Box
     {
         // Only shift and ctrl take part in a chord; any other key falls through unhandled.
         GuideModifiers key = keyval == (uint)Gdk.Key.Shift_L || keyval == (uint)Gdk.Key.Shift_R
-            ? GuideModifiers.MoreGuides
+            ? GuideModifiers.Shift
             : keyval == (uint)Gdk.Key.Control_L || keyval == (uint)Gdk.Key.Control_R
-                ? GuideModifiers.FewerSnap
+                ? GuideModifiers.Control
                 : GuideModifiers.None;
         if (key == GuideModifiers.None || !this.IsGuidedMoveActive) return false;
-        GuideModifiers mods = this.GuideMods(state);
+        GuideModifiers mods = GuideMods(state);
         // The event's state may not yet include this key's own change, so the key's bit is set on
         // press and cleared on release explicitly.
         mods = pressed ? mods | key : mods & ~key;
@@ -551,7 +551,7 @@ internal sealed partial class GalvorixPdfView : Box
             this._browseDrag = BrowseDrag.Consumed;
             return true;
         }
-        if (this._vm.Tool != ToolKind.Picture || this._vm.IsBusy || this._vm.SelectedPicture is not { } p || p.PageIndex != page)
+        if (this._vm.Tool != ViewerTool.None || this._vm.IsBusy || this._vm.SelectedPicture is not { } p || p.PageIndex != page)
         {
             return false;
         }
@@ -631,7 +631,7 @@ internal sealed partial class GalvorixPdfView : Box
             this._vm.CommitCrop();
             return true;
         }
-        if (nPress != 2 || this._vm.Tool != ToolKind.Picture || this._vm.SelectedPicture is not { } p || p.PageIndex != page)
+        if (nPress != 2 || this._vm.Tool != ViewerTool.None || this._vm.SelectedPicture is not { } p || p.PageIndex != page)
         {
             return false;
         }

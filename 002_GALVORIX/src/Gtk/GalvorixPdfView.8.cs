@@ -66,7 +66,7 @@ internal sealed partial class GalvorixPdfView : Box
             return true;
         }
         // Ctrl+V pastes while browsing or adding text.
-        if (k == 'v' && !shift && _vm.HasDocument && _vm.Tool is ViewerTool.Browse or ViewerTool.AddText)
+        if (k == 'v' && !shift && _vm.HasDocument && _vm.Tool is ViewerTool.None or ViewerTool.AddText)
         {
             // Not awaited: the key handler must return at once, and the paste finishes on its own.
             PasteAsync();
@@ -162,17 +162,17 @@ internal sealed partial class GalvorixPdfView : Box
         var entries = new System.Collections.Generic.List<Galvorix.Core.Pictures.ClipboardEntry>();
         bool hasPlacedText = mimes.Contains("application/x-dev.bravely.galvorix.placed-text+json");
         if (hasPlacedText)
-            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.PlacedTextJson);
+            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.OwnPlacedText);
         IReadOnlyList<string> files = [];
         // Placed-text JSON wins over file lists, so files are not read when it is present.
         if (!hasPlacedText && (mimes.Contains("text/uri-list") || mimes.Contains("x-special/gnome-copied-files")))
         {
-            files = await NativeClipboardRead.FilesAsync(clip);
+            files = await NativeClipboardRead.ReadFilesAsync(clip.Handle.DangerousGetHandle());
             // Only the supported picture files count; a list without any is recorded as such.
             var pictures = files.Where(ImageFiles.IsSupported).ToList();
             entries.Add(pictures.Count > 0
-                ? Galvorix.Core.Pictures.ClipboardEntry.FileUris
-                : Galvorix.Core.Pictures.ClipboardEntry.MetadataWithoutLocalImagePath);
+                ? Galvorix.Core.Pictures.ClipboardEntry.ImageFiles
+                : Galvorix.Core.Pictures.ClipboardEntry.OtherFiles);
             // From here on only the supported picture files are kept for the FileUris paste.
             files = pictures;
         }
@@ -188,23 +188,23 @@ internal sealed partial class GalvorixPdfView : Box
         // when no image competes.
         if (textRanksFirst && imageAt >= 0
             && !string.IsNullOrWhiteSpace(await ReadClipboardTextAsync(clip)))
-            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.HasText);
+            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.Text);
         if (imageAt >= 0)
-            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.Texture);
+            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.ImageData);
         // Text after the image, or text with no image at all, is recorded without reading it.
         if (textAt >= 0 && !textRanksFirst)
-            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.HasText);
+            entries.Add(Galvorix.Core.Pictures.ClipboardEntry.Text);
         var choice = Galvorix.Core.Pictures.ImagePasteRule.Decide(entries);
         switch (choice)
         {
-            case Galvorix.Core.Pictures.PicturePasteKind.FileUris:
+            case Galvorix.Core.Pictures.PicturePasteKind.Files:
                 await _vm.InsertPictureFilesAsync(files, null, "paste");
                 return;
-            case Galvorix.Core.Pictures.PicturePasteKind.ImageFile:
+            case Galvorix.Core.Pictures.PicturePasteKind.Data:
             {
                 // Image bytes straight off the display; when none can be read it falls through to the
                 // text paste below.
-                var png = await NativeClipboardRead.TexturePngAsync(clip);
+                var png = await NativeClipboardRead.ReadTexturePngAsync(clip.Handle.DangerousGetHandle());
                 if (png is { Length: > 0 })
                 {
                     await _vm.InsertPictureBytesAsync(png, null, "paste");

@@ -345,7 +345,7 @@ internal sealed partial class GalvorixPdfView : Box
         }
         // Grips and badge respond only in the select tool and only on the selected shape's own
         // page.
-        if (_vm.Tool != ViewerTool.SelectText || _vm.SelectedShape is not { } selected
+        if (_vm.Tool != ViewerTool.None || _vm.SelectedShape is not { } selected
             || selected.PageIndex != page)
             return false;
         if (ShapeMap(page) is not { } map)

@@ -109,10 +109,10 @@ internal sealed partial class GalvorixPdfView
 
     _vm.DragTextBlock(
       start, startUser, targetPage, endUser,
-      childBox: (page, box) => BoxInPage(page, box, start),
-      screenStart: new PointD(_dragStartX, _dragStartY),
-      screenPointer: new PointD(dragX, dragY),
-      screenSlop: 2
+      toDragSpace: (page, box) => BoxInPage(page, box, start),
+      pressInDragSpace: new PointD(_dragStartX, _dragStartY),
+      pointerInDragSpace: new PointD(dragX, dragY),
+      slack: 2
     );
   }
 
@@ -202,7 +202,7 @@ internal sealed partial class GalvorixPdfView
           out _,
           out var viewY))
         {
-          var viewportH = _continuousView.ViewportSize.Height;
+          var viewportH = _continuousView.ViewportSize.Item2;
           if (viewY < 0)
           {
             // Above the top edge the speed is negative and grows by half the distance plus 4,
@@ -620,7 +620,7 @@ internal sealed partial class GalvorixPdfView
   // Browse-mode click on a link: follow it, scrolling to the page it names.
   private void FollowLinkAt(int pageIndex, double x, double y)
   {
-    if (_vm.Tool != ViewerTool.Browse)
+    if (_vm.Tool != ViewerTool.None)
     {
       return;
     }
@@ -641,7 +641,7 @@ internal sealed partial class GalvorixPdfView
   // pointer. False only when another tool is active.
   private bool BrowseTextDragUpdate(double offsetX, double offsetY)
   {
-    if (_vm.Tool != ViewerTool.Browse)
+    if (_vm.Tool != ViewerTool.None)
     {
       return false;
     }

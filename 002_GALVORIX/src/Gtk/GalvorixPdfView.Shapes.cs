@@ -61,8 +61,8 @@ internal sealed partial class GalvorixPdfView
                     : edit.Kind == ShapeEditGesture.Mode.Resize
                         ? ShapeKinds.Name(updated.Kind) + " resized."
                         : ShapeKinds.Name(updated.Kind) + " reshaped.";
-                // Only resize and reshape become undo steps; a move is applied without one.
-                _vm.ApplyShapeEdit(updated, undoable: edit.Kind != ShapeEditGesture.Mode.Move, label);
+                // Every adjust is one undo step, and the shape stays selected.
+                _vm.ApplyShapeEdit(updated, keepSelected: true, label);
             }
         }
         // Cleared on every path, even when neither gesture matched, so a stale drag state can't
@@ -185,7 +185,7 @@ internal sealed partial class GalvorixPdfView
         if (_browseDrag == BrowseDrag.ShapeEdit)
             return _shapeEdit?.Kind == ShapeEditGesture.Mode.Move
                 ? "grabbing" : "crosshair";
-        if (_vm.Tool != ViewerTool.Pointer || _vm.SelectedShape is not { } selected
+        if (_vm.Tool != ViewerTool.None || _vm.SelectedShape is not { } selected
             || selected.PageIndex != page || ShapeMap(page) is not { } map) return null;
         var pointer = new PointD(x, y);
         if (selected.IsLine)

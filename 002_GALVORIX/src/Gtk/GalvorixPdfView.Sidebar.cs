@@ -1,4 +1,3 @@
-using GALVORIX.Gtk.Documents;
 using GALVORIX.Services;
 using GALVORIX.ViewModels;
 using Galvorix.Core.Geometry;
@@ -52,7 +51,7 @@ internal sealed partial class GalvorixPdfView
   {
     _sidebarToggle = IconButton(
       ToolbarGlyph.Sidebar,
-      PagesSidebarLayout.ToggleHelp(showing: true, SidebarKey),
+      PagesSidebarLayout.ToggleHelp(shown: true, SidebarKey),
       ToggleSidebar,
       18 // matches the other top-row icon buttons
     );

@@ -186,8 +186,8 @@ internal sealed class MainWindow : ApplicationWindow
         _closer = new FirstWindowCloser(this,
             documents: () => _vm.Documents,
             presenter: () => _presenter,
-            onFirstWindowClosed: () => _vm.Screen == ShellScreen.Main,
-            teardown: () =>
+            showsProductSurface: () => _vm.Screen == ShellScreen.Main,
+            closing: () =>
             {
                 // Teardown closes the checkout window and drops the teams subscription so neither
                 // outlives the main window.

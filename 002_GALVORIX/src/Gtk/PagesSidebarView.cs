@@ -582,7 +582,7 @@ internal sealed class PagesSidebarView
     private static ToolbarGlyph GlyphFor(PageAction action) => action switch
     {
         PageAction.Organize => ToolbarGlyph.PageOrganize,
-        PageAction.Insert => ToolbarGlyph.PageInsert,
+        PageAction.InsertBlank => ToolbarGlyph.PageInsert,
         PageAction.Merge => ToolbarGlyph.PageMerge,
         PageAction.Split => ToolbarGlyph.PageSplit,
         PageAction.Delete => ToolbarGlyph.PageDelete,
@@ -812,8 +812,8 @@ internal sealed class PagesSidebarView
     /// <summary>
     /// Single-page documents and read-only ones have nothing to reorder.
     /// </summary>
-    private bool CanReorder => _vm.HasDocument && !_vm.IsBusy && _vm.PageCount > 1 && _vm.PageActionContext is var context
-                               && (context.CurrentIndex = 0) == 0 && PageActions.IsAvailable(PageAction.Move, context);
+    private bool CanReorder => _vm.HasDocument && !_vm.IsBusy && _vm.PageCount > 1 && (_vm.PageActionContext with { CurrentIndex = 0 }) is var context
+                               && PageActions.IsAvailable(PageAction.MoveDown, context);
 
     /// <summary>
     /// Gtk's drag threshold - the distance a press may move before it is a

@@ -141,7 +141,7 @@ internal sealed partial class PlacedTextView
     public bool ContextMenu(int pageIndex, double px, double py, Widget canvas)
     {
         var pageTextTool = _vm.HasDocument
-            && (_vm.Tool == ViewerTool.Select || _vm.Tool == ViewerTool.EditText);
+            && (_vm.Tool == ViewerTool.None || _vm.Tool == ViewerTool.EditText);
         // The page-text menu gets first claim in Select and EditText; only when it declines does
         // the placed-text menu below run.
         if (pageTextTool && (PageTextMenuProvider?.Invoke(pageIndex, px, py, canvas) ?? false))
@@ -151,7 +151,7 @@ internal sealed partial class PlacedTextView
             return false;
         if (_vm.IsReviewingFields)
             return !_vm.IsFindOpen && DetectedFieldContextMenu(pageIndex, px, py, canvas);
-        if (_vm.Tool != ViewerTool.Select && _vm.Tool != ViewerTool.AddText)
+        if (_vm.Tool != ViewerTool.None && _vm.Tool != ViewerTool.AddText)
             return false;
         if (!_vm.CanEditPlacedTextOn(pageIndex) || MapFor(pageIndex) is not { } map)
             return false;

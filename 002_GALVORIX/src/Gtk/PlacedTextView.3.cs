@@ -174,7 +174,7 @@ internal sealed partial class PlacedTextView
     private PlacedTextPainter.PageMap? MapFor(int pageIndex)
     {
         var (w, h) = _column.PagePixelSize(pageIndex);
-        var box = _vm.PlacedTextPageBox(pageIndex).crop;
+        var box = _vm.PlacedTextPageBox(pageIndex).Box;
         // A /Rotate 90/270 sheet shows on its side, so its frame width
         // is the displayed height.
         double shown = RotationOf(pageIndex) is 90 or 270 ? h : w;
@@ -187,7 +187,7 @@ internal sealed partial class PlacedTextView
     /// <summary>
     /// The page's own quarter-turn count from /Rotate, normalised.
     /// </summary>
-    private int RotationOf(int pageIndex) => PageGeometry.NormalizeRotation(_vm.PlacedTextPageBox(pageIndex).rotation);
+    private int RotationOf(int pageIndex) => PageGeometry.NormalizeRotation(_vm.PlacedTextPageBox(pageIndex).Rotate);
 
     /// <summary>
     /// The document-frame → canvas transform for a page's own rotation:
@@ -475,7 +475,7 @@ internal sealed partial class PlacedTextView
         // The epoch is captured now so a render that finishes after ClearSprites has bumped it is
         // thrown away instead of storing a bitmap for the old document.
         int epoch = _spriteEpoch;
-        var crop = _vm.PlacedTextPageBox(group.PageIndex).crop;
+        var crop = _vm.PlacedTextPageBox(group.PageIndex).Box;
         RenderSpriteAsync(sprite, map.Scale, crop, key, epoch, group.PageIndex);
     }
 

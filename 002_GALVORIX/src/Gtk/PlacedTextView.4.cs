@@ -439,7 +439,7 @@ internal sealed partial class PlacedTextView
             canvas.ClipRect(clip);
             // Fill and look sit one unit inside the field so they do not cover the border drawn at
             // its edge.
-            SKRect box = map.ToPx(rect.Inset(1));
+            SKRect box = map.ToPx(rect.Inset(1, 1));
             if (f.Background is { } bg)
             {
                 using SKPaint paint = new() { Color = PlacedTextPainter.ToSk(bg), Style = SKPaintStyle.Fill, IsAntialias = true };
@@ -448,13 +448,13 @@ internal sealed partial class PlacedTextView
 
             switch (f.Look)
             {
-                case FieldLookKind.Native:
+                case FieldLookKind.Tinted:
                     using (SKPaint paint = new() { Color = FieldTint, Style = SKPaintStyle.Fill, IsAntialias = true })
                     {
                         canvas.DrawRect(box, paint);
                     }
                     break;
-                case FieldLookKind.Virtual:
+                case FieldLookKind.Outlined:
                     // A soft fill and a one-pixel keyline on whole pixels,
                     // flush to the field's own rectangle.
                     SKRect soft = SKRect.Create(

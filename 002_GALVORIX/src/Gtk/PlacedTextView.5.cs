@@ -172,7 +172,7 @@ internal sealed partial class PlacedTextView
         // The y coordinate is negated to match the orientation that FieldReview.Hit expects;
         // ReviewPress and FieldCursor pass it the same way.
         FieldHit? hit = FieldReview.Hit(px, -py, chrome, clip);
-        if (FieldReview.Press(nPress, hit, secondary: false) is not { } press)
+        if (FieldReview.Press(nPress, hit, onAField: false) is not { } press)
             return false;
         return PerformFieldPress(press, field, pageIndex, map, px, py);
     }
@@ -185,7 +185,7 @@ internal sealed partial class PlacedTextView
         FieldStack stack = _vm.FieldStackFor(pageIndex);
         if (stack.DetectedFieldAt(x, y) is not { } field)
             return false;
-        if (FieldReview.Press(nPress, hit: null, secondary: true) is not { } press)
+        if (FieldReview.Press(nPress, hit: null, onAField: true) is not { } press)
             return false;
         return PerformFieldPress(press, field, pageIndex, map, px, py);
     }
@@ -208,17 +208,17 @@ internal sealed partial class PlacedTextView
     {
         switch (press)
         {
-            case FieldPress.DragSelected:
+            case FieldPress.Select:
                 _vm.SelectDetectedField(field);
                 BeginFieldDrag(FieldDragKind.Move, field, pageIndex, px, py);
                 return true;
-            case FieldPress.Drag:
+            case FieldPress.Move:
                 BeginFieldDrag(FieldDragKind.Move, field, pageIndex, px, py);
                 return true;
-            case FieldPress.ResizeStart:
+            case FieldPress.StretchStart:
                 BeginFieldDrag(FieldDragKind.StretchStart, field, pageIndex, px, py);
                 return true;
-            case FieldPress.ResizeEnd:
+            case FieldPress.StretchEnd:
                 BeginFieldDrag(FieldDragKind.StretchEnd, field, pageIndex, px, py);
                 return true;
             case FieldPress.Delete:
@@ -227,7 +227,7 @@ internal sealed partial class PlacedTextView
                 return true;
             // Edit looks up the widget that was built from this detected field by id. If none
             // exists, the press is still consumed.
-            case FieldPress.Edit:
+            case FieldPress.Type:
                 (double x, double y) = map.ToPage(px, py);
                 StackedWidget? widget = _vm.FieldStackFor(pageIndex).Widgets
                     .FirstOrDefault(w => w.DetectedField?.Id == field.Id);
@@ -251,13 +251,13 @@ internal sealed partial class PlacedTextView
         }
         if (FieldChromeFor(pageIndex) is (var chrome, _) && _vm.SelectedDetectedField is { } selected)
         {
-            FieldHit? hit = FieldReview.Hit(px, -py, chrome, clip: null);
+            FieldHit? hit = FieldReview.Hit(px, -py, chrome, deleteBadge: null);
             switch (hit)
             {
-                case FieldHit.StartHandle:
+                case FieldHit.Start:
                     BeginFieldDrag(FieldDragKind.StretchStart, selected, pageIndex, px, py);
                     return true;
-                case FieldHit.EndHandle:
+                case FieldHit.End:
                     BeginFieldDrag(FieldDragKind.StretchEnd, selected, pageIndex, px, py);
                     return true;
                 case FieldHit.Body:
@@ -354,17 +354,17 @@ internal sealed partial class PlacedTextView
             DetectedField? selected = _vm.SelectedDetectedField;
             switch (FieldReview.ReviewKeyAction(key, selected is not null))
             {
-                case FieldKeyAction.Remove:
+                case FieldKeyAction.RemoveSelected:
                     if (!_vm.RemoveDetectedField(selected!.Id))
                         Bell();
                     return true;
-                case FieldKeyAction.OutsideCommand:
+                case FieldKeyAction.Beep:
                     Bell();
                     return true;
-                case FieldKeyAction.Exit:
+                case FieldKeyAction.EndReview:
                     _vm.EndFieldReview();
                     return true;
-                case FieldKeyAction.ConsumeEarly:
+                case FieldKeyAction.Swallow:
                     return true;
                 default:
                     return false;
@@ -377,18 +377,18 @@ internal sealed partial class PlacedTextView
         if (command is { } pressed)
         {
             // Cancel deselects before the mapping below is consulted.
-            if (pressed == FieldCommandKey.Cancel)
+            if (pressed == FieldCommandKey.Escape)
             {
                 _vm.SelectDetectedField(null);
                 return true;
             }
             switch (FieldReview.SelectedFieldKeyAction(pressed))
             {
-                case FieldKeyAction.Remove:
+                case FieldKeyAction.RemoveSelected:
                     if (!_vm.RemoveDetectedField(field.Id))
                         Bell();
                     return true;
-                case FieldKeyAction.ConsumeEarly:
+                case FieldKeyAction.Swallow:
                     return true;
                 default:
                     return false;
@@ -411,11 +411,11 @@ internal sealed partial class PlacedTextView
     private static FieldCommandKey? CommandKey(uint keyval, bool ctrl)
         => keyval switch
         {
-            0xffff or 0xff9f => FieldCommandKey.Remove, // Delete, KP_Delete
+            0xffff or 0xff9f => FieldCommandKey.Delete, // Delete, KP_Delete
             0xff08 => FieldCommandKey.Backspace,
-            0xff1b => FieldCommandKey.Cancel, // Escape
-            0xff09 or 0xff89 => FieldCommandKey.NextField, // Tab, KP_Tab
-            0xfe20 => FieldCommandKey.PreviousField, // ISO_Left_Tab
+            0xff1b => FieldCommandKey.Escape, // Escape
+            0xff09 or 0xff89 => FieldCommandKey.Tab, // Tab, KP_Tab
+            0xfe20 => FieldCommandKey.BackTab, // ISO_Left_Tab
             _ when ctrl && keyval is 0x76 or 0x56 => FieldCommandKey.Paste,
             _ => null,
         };
@@ -472,9 +472,9 @@ internal sealed partial class PlacedTextView
         {
             switch (FieldReview.Hit(px, -py, chrome, clip))
             {
-                case FieldHit.StartHandle or FieldHit.EndHandle:
+                case FieldHit.Start or FieldHit.End:
                     return "ew-resize";
-                case FieldHit.Label:
+                case FieldHit.Delete:
                     return "pointer";
                 case FieldHit.Body:
                     return "grab";

@@ -77,7 +77,7 @@ internal sealed partial class PlacedTextView
         foreach (var item in SignHereMenu.Items(library.Length))
             switch (item.Kind)
             {
-                case SignHereItemKind.Capture:
+                case SignHereItemKind.DrawSignature:
                     var capture = NoFocus(Button.NewWithLabel(item.Title));
                     capture.AddCssClass("flat");
                     capture.SetHalign(Align.Fill);
@@ -102,7 +102,7 @@ internal sealed partial class PlacedTextView
                 case SignHereItemKind.Separator:
                     list.Append(Separator.New(Orientation.Horizontal));
                     break;
-                case SignHereItemKind.SectionHeader:
+                case SignHereItemKind.Header:
                     var header = new Label { Halign = Align.Start, Sensitive = false };
                     header.SetText(item.Title);
                     header.AddCssClass("muted");
@@ -111,7 +111,7 @@ internal sealed partial class PlacedTextView
                     break;
                 // A saved index at or beyond the library length is skipped, which keeps the menu
                 // from indexing past the signatures read at the top.
-                case SignHereItemKind.Library when item.SavedIndex is { } saved
+                case SignHereItemKind.SavedSignature when item.SavedIndex is { } saved
                     && saved < library.Length:
                     var sig = library[saved];
                     var thumb = new Image { Halign = Align.Center, Hexpand = true };

@@ -148,7 +148,7 @@ internal sealed partial class PlacedTextView
         // this snapshot and not from the live, already-changed editor.
         PtDrag Box(DragKind kind, int line = 0, FrameCorner which = FrameCorner.BottomRight) => new()
         { Kind = kind, Page = page, StartX = px, StartY = py, Line = line, Corner = which,
-          FrameStartView = geometry.FrameRect, EditorStart = ed.Start() };
+          FrameStartView = geometry.FrameRect, EditorStart = ed.BeginGesture() };
     }
 
     /// <summary>A press on the selected item's own controls: the delete ✕, the favourite star, and
@@ -293,20 +293,20 @@ internal sealed partial class PlacedTextView
                 case DragKind.WidthEnd:                        // the box's end edge, from where the
                 {                                              // first line's box is shown
                     var layoutW = new TextEditorLayout(es.Text, font, es.Lanes, crop,
-                                                       es.Alignment, widthIsSet: es.WidthIsSet);
+                                                       es.Alignment, widthSet: es.WidthIsSet);
                     var boxes = layoutW.LineBoxes(es.Caret, GapPage(ed));
                     // With no line boxes, the first lane's end is used as the shown edge.
                     var shown = boxes.Count > 0 ? boxes[0].BoxEndX : es.Lanes.Lane(0).EndX;
                     ed.SetLanesLive(es.Lanes.MoveEdge(LaneEdge.End, 0, delta.W, shown, crop),
-                                    growsWidth: true);
+                                    widthIsSet: true);
                     break;
                 }
                 case DragKind.LaneStart:                       // a LINE's start edge
-                    ed.SetLanesLive(es.Lanes.MoveEdge(LaneEdge.Start, d.Line, delta.W, crop: crop));
+                    ed.SetLanesLive(es.Lanes.MoveEdge(LaneEdge.Start, d.Line, delta.W, null, crop));
                     break;
                 case DragKind.LaneEnd:                         // a LINE's end edge
-                    ed.SetLanesLive(es.Lanes.MoveEdge(LaneEdge.End, d.Line, delta.W, crop: crop),
-                                    growsWidth: true);
+                    ed.SetLanesLive(es.Lanes.MoveEdge(LaneEdge.End, d.Line, delta.W, null, crop),
+                                    widthIsSet: true);
                     break;
                 case DragKind.Grip:
                     // A grip drag changes the line pitch, measured from the pitch resolved for the
@@ -344,7 +344,7 @@ internal sealed partial class PlacedTextView
                 break;
             }
             case DragKind.WidthStart:
-                d.Preview = _vm.Relayout(g, lanes.MoveEdge(LaneEdge.Start, 0, delta.W, crop: crop), g.Style);
+                d.Preview = _vm.Relayout(g, lanes.MoveEdge(LaneEdge.Start, 0, delta.W, null, crop), g.Style);
                 break;
             case DragKind.WidthEnd:                              // the end edge, from the widest
             {                                                    // shown line box when the drag started
@@ -354,7 +354,7 @@ internal sealed partial class PlacedTextView
                 var shown = d.ShownEnd ?? SelectionLineBoxes(m.Scale, g).Max(b => b.MaxX);
                 d.ShownEnd = shown;
                 d.Preview = _vm.Relayout(g, lanes.MoveEdge(LaneEdge.End, 0, delta.W, shown, crop),
-                                         g.Style, growsWidth: true);
+                                         g.Style, widthSet: true);
                 break;
             }
             case DragKind.Grip:

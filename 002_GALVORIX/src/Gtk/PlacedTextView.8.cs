@@ -4,7 +4,6 @@ using Galvorix.Core.Geometry;
 using Galvorix.Core.Guides;
 using Galvorix.Core.Pdf;
 using Galvorix.Core.Text;
-using Galvorix.Core.Rendering;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
@@ -360,7 +359,7 @@ internal sealed partial class PlacedTextView
                 // height. This field path skips FrameRectToCanvas and uses page-map pixels as they
                 // are.
                 var (FieldLeft, FieldTop) = m.ToPx(FieldX, FieldBase + TextFont.Ceil(FieldLayout.Font.Ascender));
-                double FieldBottom = m.ToPx(FieldX, FieldBase - TextFont.Ceil(-FieldLayout.Font.Descender)).y;
+                double FieldBottom = m.ToPx(FieldX, FieldBase - TextFont.Ceil(-FieldLayout.Font.Descender)).Y;
                 _im.SetCursorLocation(new Rectangle
                 {
                     X = (int)FieldLeft,
@@ -375,7 +374,7 @@ internal sealed partial class PlacedTextView
             var (line, x) = tl.Caret(ed.DisplayCaret);
             double baseline = tl.Baseline(line);
             var (left, top) = m.ToPx(x, baseline + TextFont.Ceil(tl.Font.Ascender));
-            double bottom = m.ToPx(x, baseline - TextFont.Ceil(-tl.Font.Descender)).y;
+            double bottom = m.ToPx(x, baseline - TextFont.Ceil(-tl.Font.Descender)).Y;
             // Placed text goes through FrameRectToCanvas, unlike the field path, so the box lands
             // in the canvas's own coordinates.
             var caretRect = FrameRectToCanvas(ed.PageIndex, SKRect.Create(
@@ -412,7 +411,7 @@ internal sealed partial class PlacedTextView
         // Escape case below that commits.
         if (_drag is not null && keyval == 0xff1b)
         {
-            EndDrag(restorePreview: true);
+            EndDrag(cancel: true);
             return true;
         }
         switch (keyval)
@@ -425,7 +424,7 @@ internal sealed partial class PlacedTextView
                     // so a composed candidate past it is handled and this
                     // fires on the committing press.
                     if (TextFrameGeometry.ReturnActionFor(
-                        shift, control || alt, !edField.Format.IsMultiline) == ReturnAction.CommitEdit)
+                        shift, control || alt, !edField.Format.IsMultiline, true) == ReturnAction.Finish)
                     {
                         _vm.CommitLiveEdit();
                         return true;
@@ -436,9 +435,9 @@ internal sealed partial class PlacedTextView
                     ed.InsertLineBreak();
                     return true;
                 }
-                switch (TextFrameGeometry.ReturnActionFor(shift, control || alt, false, acceptCompletions: true))
+                switch (TextFrameGeometry.ReturnActionFor(shift, control || alt, false, finishesOnReturn: true))
                 {
-                    case ReturnAction.CommitEdit:
+                    case ReturnAction.Finish:
                         _vm.CommitLiveEdit();
                         return true;
                     case ReturnAction.LineBreak:
@@ -502,11 +501,11 @@ internal sealed partial class PlacedTextView
             // GDK_KEY_Home, KP_Home. GDK_KEY_End, KP_End.
             case 0xff50 or 0xff95:
                 if (control) ed.SetCaret(0, extend: shift);
-                else ed.MoveToLineEdge(toEnd: false, extend: shift);
+                else ed.MoveToLineEdge(end: false, extend: shift);
                 return true;
             case 0xff57 or 0xff9c:
                 if (control) ed.SetCaret(ed.Text.Length, extend: shift);
-                else ed.MoveToLineEdge(toEnd: true, extend: shift);
+                else ed.MoveToLineEdge(end: true, extend: shift);
                 return true;
         }
 
@@ -587,7 +586,7 @@ internal sealed partial class PlacedTextView
         {
             if (keyval == 0xff1b)
             {
-                EndDrag(restorePreview: true);
+                EndDrag(cancel: true);
                 return true;
             }
         }
@@ -639,7 +638,7 @@ internal sealed partial class PlacedTextView
         // Ctrl-V pastes placed text at the pointer.
         if (control
             && Gdk.Functions.KeyvalToLower(keyval) == 0x76 && _vm.HasDocument
-            && _vm.Tool is ViewerTool.Browse or ViewerTool.AddText)
+            && _vm.Tool is ViewerTool.None or ViewerTool.AddText)
         {
             PastePlacedTextAtPointer();
             return true;

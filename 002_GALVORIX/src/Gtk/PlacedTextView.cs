@@ -490,7 +490,7 @@ internal sealed partial class PlacedTextView
     internal static ToolbarGlyph AlignGlyph(TextBoxAlignment alignment) => alignment switch
     {
         TextBoxAlignment.Center => ToolbarGlyph.AlignCenter,
-        TextBoxAlignment.Trailing => ToolbarGlyph.AlignRight,
+        TextBoxAlignment.Right => ToolbarGlyph.AlignRight,
         _ => ToolbarGlyph.AlignLeft,
     };
 
@@ -544,7 +544,7 @@ internal sealed partial class PlacedTextView
                 // The cache is keyed per alignment by colour and pixel size, so a theme or scale
                 // change redraws only the glyphs affected.
                 if (_alignGlyphDrawn.TryGetValue(segment.Alignment, out var drawn)
-                    && drawn.Hex == hex && drawn.Pixels == size) continue;
+                    && drawn.assetName == hex && drawn.drawnPx == size) continue;
                 var png = ToolbarGlyphs.RenderPng(AlignGlyph(segment.Alignment), hex, size);
                 // When the renderer returns nothing, the old image and cache entry are kept, so
                 // the next sync tries again.

@@ -197,16 +197,16 @@ internal static class SendForSignatureWindow
         // If the download failed, "Try again" and "View in History" take the
         // place of the save button.
         var saveButton = GalvorixDialogs.ModalButton(
-            "Save signed PDF", suggested: true, click: () => vm.SaveSignedCommand.Execute(null));
+            "Save signed PDF", primary: true, onClick: () => vm.SaveSignedCommand.Execute(null));
         saveButton.Halign = Align.Center;
         signedBox.Append(saveButton);
         var retryButton = GalvorixDialogs.ModalButton(
-            "Try again", suggested: true, click: () => vm.RetryDownloadCommand.Execute(null));
+            "Try again", primary: true, onClick: () => vm.RetryDownloadCommand.Execute(null));
         retryButton.Halign = Align.Center;
         retryButton.Visible = false;
         signedBox.Append(retryButton);
         var historyButton = GalvorixDialogs.ModalButton(
-            "View in History", suggested: false, click: vm.RequestViewHistory);
+            "View in History", primary: false, onClick: vm.RequestViewHistory);
         historyButton.Halign = Align.Center;
         historyButton.Visible = false;
         signedBox.Append(historyButton);

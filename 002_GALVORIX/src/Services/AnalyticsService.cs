@@ -89,6 +89,9 @@ public sealed class AnalyticsService
         "entitlement_active", "entitlement_failed"
     };
 
+    // GALVORIX_APP_EVENTS_URL (an absolute http or https URL) points the mirror at another server.
+    private static readonly string AppEventsUrl = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_APP_EVENTS_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString() : "https://identity.vendor.example/api/app-events";
+
     internal static bool IsMirrored(string logicalEvent) => MirroredEvents.Contains(logicalEvent);
 
     public AnalyticsService(string apiKey, string host)
@@ -96,6 +99,8 @@ public sealed class AnalyticsService
         // A null key becomes empty. Empty counts as a placeholder, so nothing is then posted to
         // PostHog.
         this.apiKey = apiKey ?? string.Empty;
+        // GALVORIX_ANALYTICS_HOST (an absolute http or https URL) takes the place of the host passed in.
+        if (Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_ANALYTICS_HOST")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps)) host = local.ToString();
         // A trailing slash is trimmed so that appending "/capture/" never gives a double slash.
         this.host = string.IsNullOrWhiteSpace(host) ? "https://us.i.posthog.com" : host.TrimEnd('/');
         deviceId = ResolveDeviceId();
@@ -256,7 +261,7 @@ public sealed class AnalyticsService
         {
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Post, "https://identity.vendor.example/api/app-events")
+                using var request = new HttpRequestMessage(HttpMethod.Post, AppEventsUrl)
                 {
                     Content = new StringContent(payload, Encoding.UTF8, "application/json")
                 };

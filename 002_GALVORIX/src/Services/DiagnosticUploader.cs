@@ -18,8 +18,8 @@ namespace GALVORIX.Services;
 /// </summary>
 public sealed class DiagnosticUploader
 {
-    /// <summary>Diagnostics endpoint.</summary>
-    public const string DiagnosticsUrl = "https://reports.example/diagnostics";
+    /// <summary>Diagnostics endpoint; GALVORIX_DIAGNOSTICS_URL (an absolute http or https URL) points it at another server.</summary>
+    public static readonly string DiagnosticsUrl = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_DIAGNOSTICS_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://reports.example/diagnostics";
 
     /// <summary>Health probe URL derived from the diagnostics endpoint.</summary>
     public static readonly string HealthUrl = DeriveHealthUrl(DiagnosticsUrl);

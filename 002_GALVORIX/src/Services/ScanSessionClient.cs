@@ -20,7 +20,8 @@ namespace GALVORIX.Services;
 /// </summary>
 public sealed class ScanSessionClient
 {
-    private const string Origin = "https://scan.example";
+    // GALVORIX_SCAN_URL (an absolute http or https URL) points it at another server.
+    private static readonly string Origin = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_SCAN_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://scan.example";
     private const string SessionsPath = "/api/galvorix/scan-sessions";
     private const string DocumentsPath = "/api/galvorix/documents";
 

@@ -1,7 +1,4 @@
-using GALVORIX.Models;
-using GALVORIX.Services.Editing;
 using GALVORIX.Services.Pdf;
-using GALVORIX.Route;
 using GALVORIX.Services;
 using System;
 using System.Collections.Generic;
@@ -10,27 +7,18 @@ using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using SkiaSharp;
-using GALVORIX.Parity;
-using Galvorix.Core.Accounts;
 using Galvorix.Core.Documents;
-using Galvorix.Core.Files;
 using Galvorix.Core.Forms;
 using Galvorix.Core.Geometry;
-using Galvorix.Core.Location;
 using Galvorix.Core.Marks;
 using Galvorix.Core.Pages;
 using Galvorix.Core.Pdf;
-using Galvorix.Core.Preferences;
-using Galvorix.Core.Safety;
 using Galvorix.Core.Shapes;
-using Galvorix.Core.Signatures;
 using Galvorix.Core.Text;
-using Galvorix.Core.Wire;
 using NuGet.Versioning;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using ShapeStroke = GALVORIX.Services.Pdf.PdfShapeService.Stroke;
 
 namespace GALVORIX.ViewModels;
 
@@ -561,7 +549,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
         // A group held by both the live list and the baseline list maps to one translated copy, so
         // reference comparisons between the two lists still hold after the shift.
         PlacedTextGroup Map(PlacedTextGroup g)
-            => g.PageIndex >= firstPage ? moved.GetOrAdd(g, x => x.Translated(0, 0, pageIndex: x.PageIndex + delta)) : g;
+            => g.PageIndex >= firstPage ? (moved.TryGetValue(g, out var m) ? m : moved[g] = g.Translated(0, 0) with { PageIndex = g.PageIndex + delta }) : g;
         var previous = _selectedPlacedText;
         var texts = _placedTexts.Select(Map).ToList();
         var baselines = _placedTextBaseline.Select(Map).ToList();

@@ -399,7 +399,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
         get
         {
             var picture = SelectedPicture;
-            return picture == null || _tool != ViewerTool.Select || _isFindOpen || !HasDocument
+            return picture == null || _tool != ViewerTool.None || _isFindOpen || !HasDocument
                 ? null
                 : new PictureBarState(!ImageCrop.IsUnit(picture.PictureCrop), _crop?.Picture == picture, picture.PictureBorder);
         }

@@ -143,7 +143,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     public bool BeginCrop()
     {
         // Only one crop session may run at a time, and only under the Select tool.
-        if (_crop is not null || !CanEditPictures || _tool != ViewerTool.Select
+        if (_crop is not null || !CanEditPictures || _tool != ViewerTool.None
             || SelectedPicture is not { } selected) return false;
         var sourceRect = PictureDisplayRect(selected);
         // The starting state is captured now so cancel can restore it and commit can journal it as

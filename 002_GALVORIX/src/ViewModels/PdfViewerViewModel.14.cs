@@ -1,15 +1,11 @@
-using GALVORIX.Editing;
-using GALVORIX.Printing;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
-using GALVORIX.Services.Pdf.Marks;
 using GALVORIX.Teams;
 using Galvorix.Core;
 using Galvorix.Core.Documents;
 using Galvorix.Core.Forms;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Guides;
-using Galvorix.Core.Hints;
 using Galvorix.Core.Marks;
 using Galvorix.Core.Pdf;
 using Galvorix.Core.Pictures;

@@ -7,10 +7,7 @@ namespace GALVORIX.ViewModels;
 
 public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSource
 {
-    public sealed partial record FieldPaint(Galvorix.Core.Forms.StackedWidget Widget,
-        Galvorix.Core.Geometry.RectD Rect, Galvorix.Core.Forms.FieldLookKind Look,
-        Galvorix.Core.Color.Rgb24? Background, FieldBorder? Border, Galvorix.Core.Forms.TextFieldFormat Format,
-        string Value, bool IsBeingTyped, bool IsSelected);
+    public sealed partial record FieldPaint;
 
     /// <summary>The ingested signature mark, with the ink's right/bottom margins.</summary>
     internal sealed record SignatureImage(byte[] Png, int Width, int Height, double Margin);
@@ -45,10 +42,10 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     public readonly record struct PageMenuItem(PageMenuCommand Command, string Title, string Tooltip, bool Enabled)
     {
         /// <summary>
-        /// Replace and InsertBefore are the two commands that bring pages in, so only they are
+        /// Replacing and inserting from the phone are the two commands that bring pages in, so only they are
         /// treated as adding pages.
         /// </summary>
-        public bool AddsPages => Command is PageMenuCommand.Replace or PageMenuCommand.InsertBefore;
+        public bool AddsPages => Command is PageMenuCommand.ReplaceFromPhone or PageMenuCommand.InsertFromPhone;
 
         /// <summary>
         /// Delete is the only command drawn with a separator above it, setting it apart from the
@@ -62,5 +59,5 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     /// </summary>
     private sealed record CropSession(PdfOverlay Picture, OverlayDocument.OverlayState Start, Galvorix.Core.Geometry.RectD Full);
 
-    public readonly partial record struct PictureBarState(bool IsCropped, bool IsCropping, Galvorix.Core.Pictures.PictureBorder Border);
+    public readonly partial record struct PictureBarState;
 }

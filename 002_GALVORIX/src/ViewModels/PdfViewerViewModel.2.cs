@@ -8,22 +8,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
-using GALVORIX.Views;
 using Galvorix.Core;
 using Galvorix.Core.Geometry;
-using Galvorix.Core.History;
 using Galvorix.Core.Pdf;
 using CoreMarks = Galvorix.Core.Marks;
-using Galvorix.Core.Formatting;
 using Galvorix.Core.Forms;
 using Galvorix.Core.Marks;
-using Galvorix.Core.Security;
-using Galvorix.Core.Services;
 using Galvorix.Core.Shapes;
 using Galvorix.Core.Text;
 using BravelyAccount.Onboarding;
 using Gdk;
-using Point = GALVORIX.Services.Pdf.OverlayDocument.Point;
 using SkiaSharp;
 
 namespace GALVORIX.ViewModels;
@@ -112,8 +106,8 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, Teams.ITeamDocum
     private Task _historyStep = Task.CompletedTask;
     private readonly Queue<bool> _historyPressesWaiting = new Queue<bool>();
     private Task _historyStepDraftWrite = Task.CompletedTask;
-    private readonly Dictionary<Guid, (int, OverlayDocument.OverlayState)> _savedMarks =
-        new Dictionary<Guid, (int, OverlayDocument.OverlayState)>();
+    private readonly Dictionary<Guid, (int Page, OverlayDocument.OverlayState State)> _savedMarks =
+        new Dictionary<Guid, (int Page, OverlayDocument.OverlayState State)>();
     private Dictionary<int, PdfOverlay> _nativeByOrdinal = new Dictionary<int, PdfOverlay>();
     /// <summary>
     /// Keyed by the identity of the byte array, not its contents. An entry lives only as long as

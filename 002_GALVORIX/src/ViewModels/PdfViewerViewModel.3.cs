@@ -804,7 +804,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             // The old bytes are released before the new model is applied, so the two never coexist
             // as the working copy.
             ClearWorkingBytesModel();                 // releases the previous document's bytes
-            ApplyWorkingBytesModel(prepared.Model, rebaseline: false);
+            ApplyWorkingBytesModel(prepared.Model, keepShapeIdentities: false);
 
             _currentPath = sourcePath;
             _openedDisplayName = displayName;

@@ -26,7 +26,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
             // the new one.
             Permissions = PdfPermissions.All;
             await LoadDocumentAsync(bytes, sourcePath, displayName, source,
-                showErrors: false, interactive: true, docIdOverride: docIdOverride).ConfigureAwait(true);
+                wasEncrypted: false, isDirty: source == DraftRecoverySource, docIdOverride: docIdOverride).ConfigureAwait(true);
             // Returning here skips the catch; the finally still clears the opening state and the
             // busy flag.
             return;
@@ -272,7 +272,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         }
 
         var scanVm = new ScanSessionViewModel(client, _analytics, targetLine);
-        scanVm.DocumentReady += (bytes, _) =>
+        scanVm.DocumentReady += (bytes, name) =>
         {
             // The window may have closed while the phone scanned; then there is
             // no open viewer left to insert the pages into.
@@ -659,8 +659,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         // and nothing is pushed.
         if (after.NoteUserSized != _mutationBefore.NoteUserSized)
         {
-            var withFlag = after;
-            withFlag.NoteUserSized = _mutationBefore.NoteUserSized;
+            var withFlag = after with { NoteUserSized = _mutationBefore.NoteUserSized };
             // Restores the flag on the overlay too, so a gesture that only flipped it leaves no
             // trace.
             if (withFlag == _mutationBefore) { o.NoteUserSized = _mutationBefore.NoteUserSized; return; }
@@ -732,7 +731,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         if (cover is not null)
         {
             // When the removal is refused, selection, dirty state and status stay unchanged.
-            if (!_overlays.RemoveGroupWithUndo(cover.Id, o.Id)) return;
+            if (!_overlays.RemoveGroupWithUndo([cover.Id, o.Id])) return;
         }
         else
         {

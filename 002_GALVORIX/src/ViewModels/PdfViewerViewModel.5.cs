@@ -547,7 +547,7 @@ public sealed partial class PdfViewerViewModel
         {
             // Bytes pass forward only: flatten what is on screen and send it; nothing is written back to disk.
             byte[] flattened = await _signer.FlattenAsync(
-                sourceBytes, _overlays, _formEdits, PlacedTextsForWriter);
+                sourceBytes, _overlays, _formEdits, PlacedTextsForWriter, false);
             string filename = _currentPath is null ? "document.pdf" : Path.GetFileName(_currentPath);
             // Make sure the sender may send before the client is built.
             bool senderAccessGranted = EnsureSendAccessAsync is not null

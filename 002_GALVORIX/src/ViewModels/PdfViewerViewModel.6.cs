@@ -352,7 +352,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         {
             return;
         }
-        if (reopen && outcome is MakeSearchableOutcome.Finished or MakeSearchableOutcome.FinishedPartially)
+        if (reopen && outcome is MakeSearchableOutcome.NowSearchable)
             OpenFind();
     }
 

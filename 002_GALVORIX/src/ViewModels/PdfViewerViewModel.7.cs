@@ -98,16 +98,16 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             // marks for rebinding.
             if (PlacedTextDirty || ShapesDirty || DetectedFieldsDirty || _overlays.All.Any(o => o.IsNativeMark))
             {
-                beforeOcr = await _signer.WriteAsync(sourceBytes, _overlays.All.ToList(), null, PlacedTextsForWriter).ConfigureAwait(true);
+                beforeOcr = await _signer.WriteAsync(sourceBytes, _overlays.All.ToList(), null, PlacedTextsForWriter, false).ConfigureAwait(true);
                 sourceBytes = beforeOcr.Live;
             }
 
             // Copies of the placed texts and shapes the recognition saw; any difference
             // afterwards, or an open Details editor, sets the result aside.
             var marksRecognized = (PlacedTexts: _placedTexts.ToArray(), Shapes: _shapes.ToArray());
-            // Progress comes as deltas marshalled to the UI and clamped to 0..1, so overshooting
-            // reports can't push the bar past full.
-            var result = await _ocr.MakeSearchableAsync(sourceBytes, new OcrProgress(delta => QueueUiAction(() => OcrProgress = Math.Clamp(OcrProgress + delta, 0, 1))), cts.Token).ConfigureAwait(true);
+            // Progress comes as pages done of the total, marshalled to the UI and clamped to 0..1,
+            // so overshooting reports can't push the bar past full.
+            var result = await _ocr.MakeSearchableAsync(sourceBytes, new OcrProgress((done, total) => QueueUiAction(() => OcrProgress = total > 0 ? Math.Clamp((double)done / total, 0, 1) : 0)), cts.Token).ConfigureAwait(true);
             // True when _ocrCts no longer points at this run's source, meaning the run was
             // replaced or let go while recognition was awaited.
             var letGo = !ReferenceEquals(_ocrCts, cts);
@@ -206,7 +206,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
                         : "This document is now searchable. Exported and shared copies are selectable too. Save to keep it."
                     : "No image-only pages needed text recognition.";
                 recognizedPages = result.OcrPageCount;
-                made = result.OcrPageCount > 0 ? MakeSearchableOutcome.Recognized : MakeSearchableOutcome.AlreadySearchable;
+                made = result.OcrPageCount > 0 ? MakeSearchableOutcome.NowSearchable : MakeSearchableOutcome.AlreadySearchable;
             }
         }
         catch (OperationCanceledException)
@@ -262,7 +262,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
 
         // After a run started from Find succeeds, the query and its options are put back and
         // searched again.
-        if (findQuery is { } again && made is MakeSearchableOutcome.Recognized or MakeSearchableOutcome.AlreadySearchable)
+        if (findQuery is { } again && made is MakeSearchableOutcome.NowSearchable or MakeSearchableOutcome.AlreadySearchable)
         {
             _noResultsPolicy.Reset();
             if (!_isFindOpen)
@@ -278,7 +278,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             // FindText.
             if (string.Equals(_findText, again.Query))
             {
-                ScheduleSearch(userInitiated: true, findAll: false);
+                ScheduleSearch(immediate: true);
             }
             else
             {
@@ -293,7 +293,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             // A set-aside run keeps its "document changed" message instead of clearing it.
             if (!setAside)
             {
-                StatusText = made == MakeSearchableOutcome.Recognized ? "The scan is searchable." : string.Empty;
+                StatusText = made == MakeSearchableOutcome.NowSearchable ? "The scan is searchable." : string.Empty;
             }
 
             return;
@@ -456,7 +456,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
             // unchanged.
             if (HasPendingMarks)
             {
-                bytes = await _signer.FlattenAsync(source, _overlays, _formEdits, PlacedTextsForWriter).ConfigureAwait(true);
+                bytes = await _signer.FlattenAsync(source, _overlays, _formEdits, PlacedTextsForWriter, false).ConfigureAwait(true);
             }
             else
             {

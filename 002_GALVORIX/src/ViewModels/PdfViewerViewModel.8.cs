@@ -59,9 +59,9 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     {
         get
         {
-            var field = SelectedDetectedField;
-            return field is not null && IsFieldEditablePage(field.PageIndex) && CanDetectFields
-                ? field : null;
+            var @field = SelectedDetectedField;
+            return @field is not null && IsFieldEditablePage(@field.PageIndex) && CanDetectFields
+                ? @field : null;
         }
     }
 
@@ -141,7 +141,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     }
 
     /// <summary>The page box that field rectangles on this page are measured against.</summary>
-    public RectD FieldPageBox(int pageIndex) => PlacedTextPageBox(pageIndex).box;
+    public RectD FieldPageBox(int pageIndex) => PlacedTextPageBox(pageIndex).Box;
 
     /// <summary>Removes a detected field as one undoable step.</summary>
     public bool RemoveDetectedField(string fieldId)
@@ -262,7 +262,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     bool IsInPlaceFieldName(string name) =>
         _fieldModelValid && (_detectedFields.Any(f => f.Name == name)
             || _fileWidgets.Any(w => w.FullName == name && w.TakesInPlaceEditor
-                && PlacedTextPageBox(w.PageIndex).rotation == 0));
+                && PlacedTextPageBox(w.PageIndex).Rotate == 0));
 
     /// <summary>Commits the field being typed into and opens the next (or previous) field on the
     /// same page in tab order, scrolling it into view.</summary>

@@ -343,12 +343,12 @@ public sealed partial class PdfViewerViewModel
             if (w.IsDetected) continue;
             try
             {
-                var annots = doc.Pages[w.PageIndex].Elements["/Annots"].Resolve() as PdfArray;
+                var annots = doc.Pages[w.PageIndex].Elements.GetArray("/Annots");
                 if (annots is null || w.AnnotIndex >= annots.Elements.Count) continue;
-                if (annots.Elements[w.AnnotIndex].Resolve() is not PdfDictionary annot) continue;
+                if (annots.Elements.GetDictionary(w.AnnotIndex) is not PdfDictionary annot) continue;
 
                 var width = 0d;
-                if (annot.Elements["/BS"].Resolve() is PdfDictionary border)
+                if (annot.Elements.GetDictionary("/BS") is PdfDictionary border)
                     width = PlacedTextReader.TryNumber(border.Elements["/W"], out var v) ? v : 1;
                 else if (annot.Elements["/Border"] is PdfArray legacy && legacy.Elements.Count >= 3
                          && PlacedTextReader.TryNumber(legacy.Elements[2], out var w3))
@@ -414,7 +414,7 @@ public sealed partial class PdfViewerViewModel
             && DetectedFieldEdits.Find(_detectedFields, _selectedFieldId) is null)
             _selectedFieldId = null;
         OnPropertyChanged(nameof(SelectedDetectedField));
-        AfterFieldChange(raise: true);
+        AfterFieldChange(checkReview: true);
     }
 
     /// <summary>
@@ -445,7 +445,7 @@ public sealed partial class PdfViewerViewModel
             _fileWidgets = read.Widgets;
             _fieldBorders = read.Borders;
             _fieldStacks.Clear();
-            NotAnEdit(() => AfterFieldChange(raise: false));
+            NotAnEdit(() => AfterFieldChange(checkReview: false));
         }
         catch (Exception ex)
         {
@@ -501,7 +501,7 @@ public sealed partial class PdfViewerViewModel
     public string AuthorValue(string fullName)
     {
         for (var i = _formEdits.Count - 1; i >= 0; i--)
-            if (_formEdits[i].Kind == FormEditKind.SetValue && _formEdits[i].Name == fullName)
+            if (_formEdits[i].Kind != FormFieldKind.CheckBox && _formEdits[i].Name == fullName)
                 return _formEdits[i].StringValue;
         return FileAuthorValue(fullName);
     }
@@ -533,9 +533,9 @@ public sealed partial class PdfViewerViewModel
             if (w.DetectedField is { } field)
             {
                 var looksLikeFile = editing?.DetectedFieldId == field.Id;
-                paints.Add(new FieldPaint(w, field.Rect, FieldLookKind.Detected, null, null,
+                paints.Add(new FieldPaint(w, field.Rect, FieldLookKind.Outlined, null, null,
                     field.Format, field.Value,
-                    Displayed: looksLikeFile, Selected: _selectedFieldId == field.Id));
+                    IsBeingTyped: looksLikeFile, IsSelected: _selectedFieldId == field.Id));
             }
             else if (w.Author is { } author)
             {
@@ -543,7 +543,7 @@ public sealed partial class PdfViewerViewModel
                 _fieldBorders.TryGetValue((author.PageIndex, author.AnnotIndex), out var border);
                 paints.Add(new FieldPaint(w, author.Rect, FieldLook.For(author, reviewing), author.Background,
                     border.Width > 0 ? border : null, author.Format, AuthorValue(author.FullName),
-                    Displayed: looksLikeFile, Selected: false));
+                    IsBeingTyped: looksLikeFile, IsSelected: false));
             }
         }
         return paints;

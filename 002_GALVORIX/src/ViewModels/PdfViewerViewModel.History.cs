@@ -220,7 +220,7 @@ public sealed partial class PdfViewerViewModel
         foreach (var (index, field) in PlacedFieldsForPage(pageIndex))
         {
             targets.Add(new GuideTarget(
-                GuideTargetKind.Box,
+                GuideTargetKind.Stamp,
                 space.FromNormalized(field.X, field.Y, field.W, field.H),
                 null, GuideFieldIdentity(index), false));
         }
@@ -238,13 +238,13 @@ public sealed partial class PdfViewerViewModel
 
     public static GuideTargetKind GuideKindOf(PdfOverlay overlay) => overlay.Kind switch
     {
-        OverlayKind.Signature => GuideTargetKind.Box,
-        OverlayKind.Image => GuideTargetKind.Box,
-        OverlayKind.TextNote => GuideTargetKind.Text,
-        OverlayKind.TextEdit => GuideTargetKind.Text,
-        OverlayKind.Whiteout => GuideTargetKind.Whiteout,
-        OverlayKind.Highlight => GuideTargetKind.Highlight,
-        OverlayKind.Freehand => GuideTargetKind.Freehand,
+        OverlayKind.Signature => GuideTargetKind.Stamp,
+        OverlayKind.Image => GuideTargetKind.Stamp,
+        OverlayKind.TextNote => GuideTargetKind.PlacedText,
+        OverlayKind.TextEdit => GuideTargetKind.PlacedText,
+        OverlayKind.Whiteout => GuideTargetKind.Cover,
+        OverlayKind.Highlight => GuideTargetKind.Markup,
+        OverlayKind.Freehand => GuideTargetKind.Ink,
         _ => GuideTargetKind.Other,
     };
 
@@ -252,7 +252,7 @@ public sealed partial class PdfViewerViewModel
     /// Only box and text kinds snap when moved.
     /// </summary>
     public static bool OverlaySnapsWhenMoved(PdfOverlay overlay) =>
-        GuideKindOf(overlay) is GuideTargetKind.Box or GuideTargetKind.Text;
+        GuideKindOf(overlay) is GuideTargetKind.Stamp or GuideTargetKind.PlacedText;
 
     public DocumentHistoryStore? HistoryStore
     {
@@ -398,7 +398,7 @@ public sealed partial class PdfViewerViewModel
             PdfOpenOutcome outcome = PdfDecryptor.OpenBytes(fileBytes);
             // Anything that does not open cleanly, unencrypted and with all permissions, is
             // treated as protected, and its hash is withheld.
-            bool isProtected = outcome.Kind != PdfOpenKind.Opened || outcome.WasEncrypted ||
+            bool isProtected = outcome.Kind != PdfOpenKind.Unencrypted || outcome.WasEncrypted ||
                 outcome.Permissions != PdfPermissions.All;
             return new HistoryFacts(null, isProtected, isProtected ? null : DocumentHistoryStore.Sha256Hex(fileBytes), stamp);
         }

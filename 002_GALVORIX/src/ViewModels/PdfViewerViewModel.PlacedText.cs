@@ -63,7 +63,7 @@ public sealed partial class PdfViewerViewModel
         var (id, sourceId) = IdsForRewrite(original);
         var built = Galvorix.Core.Pdf.PlacedTextBuilder.Build(
             editor.PageIndex, id, text, editor.Style, editor.Lanes,
-            PlacedTextPageBox(editor.PageIndex).box, PlacedTextCatalog,
+            PlacedTextPageBox(editor.PageIndex).Box, PlacedTextCatalog,
             editor.Alignment, editor.WidthIsSet, sourceId, editor.Border);
         // When the builder lays out no lines, the commit is dropped rather than storing an empty
         // group; the original, if any, stays as it was.
@@ -175,8 +175,8 @@ public sealed partial class PdfViewerViewModel
         foreach (var member in group.Members)
         {
             var o = Galvorix.Core.Pdf.PlacedTextBuilder.GlyphOrigin(member.Rect, font);
-            var x = o.x;
-            var y = o.y;
+            var x = o.X;
+            var y = o.Y;
             // Ascender and descender are rounded up, so the band covers the whole glyph height
             // rather than a fractional em.
             var top = y + Galvorix.Core.Text.TextFont.Ceil(font.Ascender);
@@ -225,7 +225,7 @@ public sealed partial class PdfViewerViewModel
         SelectedPlacedText = null;
         var style = StyleDefaults.Style;
         var font = new Galvorix.Core.Text.TextFont(PlacedTextCatalog.ResolveOrSystem(style.Face), style.Size);
-        var box = PlacedTextPageBox(pageIndex).box;
+        var box = PlacedTextPageBox(pageIndex).Box;
         // Click coordinates are rounded to two decimals before lanes are resolved, so tiny pointer
         // jitter does not change the stored position.
         var (lanes, snapped) = ResolveNewTextLanes(pageIndex, Math.Round(x, 2), Math.Round(y, 2), font, box);
@@ -251,7 +251,7 @@ public sealed partial class PdfViewerViewModel
         // The group's ink is hidden while its field is open; a selection box painted outside that
         // field would read as a stray highlight until the field commits, so the editor opens bare.
         SelectedPlacedText = null;
-        var box = PlacedTextPageBox(group.PageIndex).box;
+        var box = PlacedTextPageBox(group.PageIndex).Box;
         var editor = new PlacedTextEditor(group.PageIndex, group, group.Style, group.Lanes, box,
                                           PlacedTextCatalog, Favorites, group.Text, border: group.Border,
                                           alignment: group.Alignment);
@@ -328,7 +328,7 @@ public sealed partial class PdfViewerViewModel
     {
         var (id, sourceId) = IdsForRewrite(group);
         var built = Galvorix.Core.Pdf.PlacedTextBuilder.Build(group.PageIndex, id, group.Text, style, lanes,
-                                          PlacedTextPageBox(group.PageIndex).box, PlacedTextCatalog,
+                                          PlacedTextPageBox(group.PageIndex).Box, PlacedTextCatalog,
                                           group.Alignment, widthSet ?? group.WidthSet, sourceId, group.Border);
         // A build with no lines falls back to the unchanged group, so a relayout never blanks a
         // box.
@@ -360,7 +360,7 @@ public sealed partial class PdfViewerViewModel
         // Uniform lanes already share one edge and pitch, so there is nothing to align.
         if (_selectedPlacedText is not { } group || group.Lanes.IsUniform
             || !_placedTexts.Contains(group)) return;
-        var aligned = Galvorix.Core.Pdf.PlacedTextBuilder.AlignedLinesLeft(group, PlacedTextPageBox(group.PageIndex).box, PlacedTextCatalog);
+        var aligned = Galvorix.Core.Pdf.PlacedTextBuilder.AlignedLinesLeft(group, PlacedTextPageBox(group.PageIndex).Box, PlacedTextCatalog);
         var next = aligned.Members.Count > 0 ? aligned : group;
         ReplacePlacedText(group, next, record: true, keepSelected: true);
         _analytics?.Track("text_lines_aligned_left", Props(("lines", next.Members.Count)));
@@ -468,7 +468,7 @@ public sealed partial class PdfViewerViewModel
         var text = payload?.Text ?? plain ?? "";
         var wording = Galvorix.Core.Pdf.PlacedTextBuilder.CommitTrim(GALVORIX.Services.Pdf.PlacedTextPaste.Normalize(text));
         if (wording.Length == 0) return false;
-        var box = PlacedTextPageBox(pageIndex).box;
+        var box = PlacedTextPageBox(pageIndex).Box;
         var group = GALVORIX.Services.Pdf.PlacedTextPaste.Build(
             pageIndex, wording, x, y, box, payload, StyleDefaults.Style, PlacedTextCatalog,
             RulesForPaste(pageIndex));

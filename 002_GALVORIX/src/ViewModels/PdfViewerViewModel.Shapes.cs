@@ -441,9 +441,9 @@ public sealed partial class PdfViewerViewModel
         ShapeDefaults.Remember(change, edit.Applied);
         switch (edit.Kind)
         {
-            case ShapeStyleEditKind.RememberOnly:
+            case ShapeStyleEditKind.None:
                 return;
-            case ShapeStyleEditKind.Revised:
+            case ShapeStyleEditKind.Amended:
                 if (_openShapeStyleStep is { } open)
                 {
                     var revisedList = ReplacedById(_shapes, edit.Shape);

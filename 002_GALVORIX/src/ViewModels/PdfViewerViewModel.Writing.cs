@@ -21,7 +21,8 @@ public sealed partial class PdfViewerViewModel
 {
     /// <summary>
     /// Writes what is on screen to <paramref name="path"/>: the marks, form values, placed text,
-    /// shapes and detected fields baked by the signing service, the bytes published atomically.
+    /// shapes and detected fields baked by the signing service, the bytes published atomically
+    /// (temp file, fsync, rename).
     /// With <paramref name="rebind"/> the open document becomes the written file and everything
     /// counts as saved; a copy leaves the open document as it is. A copy is flattened, and with
     /// <paramref name="protectPassword"/> it is also locked with that password.
@@ -69,7 +70,7 @@ public sealed partial class PdfViewerViewModel
             }
             if (recording is not null)
                 await Task.Run(() => recording.Stage(bytes)).ConfigureAwait(true);
-            await Task.Run(() => AtomicPdfWriter.Write(bytes, path)).ConfigureAwait(true);
+            await PdfSigningService.WriteAtomicAsync(path, bytes).ConfigureAwait(true);
             published = true;
 
             if (!rebind)
@@ -110,7 +111,7 @@ public sealed partial class PdfViewerViewModel
         {
             DiagnosticLogBuffer.Shared.Warn("document",
                 $"save_failed exception={ex.GetType().FullName} message={LogRedaction.Redact(ex.Message)}", ex);
-            StatusText = ex is PdfSaveException ? ex.Message : "Couldn't save. Please try again.";
+            StatusText = "Couldn't save. Please try again.";
         }
         finally
         {
