@@ -151,6 +151,7 @@ public class FlowBox : Widget
     private IntPtr Ptr => Handle.DangerousGetHandle();
 
     public void Append(Widget child) => gtk_flow_box_append(Ptr, PtrOf(child));
+    public void Remove(Widget child) => gtk_flow_box_remove(Ptr, PtrOf(child));
     public void SetColumnSpacing(uint spacing) => gtk_flow_box_set_column_spacing(Ptr, spacing);
     public void SetRowSpacing(uint spacing) => gtk_flow_box_set_row_spacing(Ptr, spacing);
     public void SetHomogeneous(bool homogeneous) => gtk_flow_box_set_homogeneous(Ptr, homogeneous);
@@ -158,6 +159,7 @@ public class FlowBox : Widget
 
     [DllImport(Lib.Gtk)] private static extern IntPtr gtk_flow_box_new();
     [DllImport(Lib.Gtk)] private static extern void gtk_flow_box_append(IntPtr b, IntPtr child);
+    [DllImport(Lib.Gtk)] private static extern void gtk_flow_box_remove(IntPtr b, IntPtr child);
     [DllImport(Lib.Gtk)] private static extern void gtk_flow_box_set_column_spacing(IntPtr b, uint s);
     [DllImport(Lib.Gtk)] private static extern void gtk_flow_box_set_row_spacing(IntPtr b, uint s);
     [DllImport(Lib.Gtk)] private static extern void gtk_flow_box_set_homogeneous(IntPtr b, bool h);

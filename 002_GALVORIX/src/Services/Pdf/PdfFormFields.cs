@@ -235,8 +235,8 @@ public static class PdfFormFields
 					}
 
 					// Detected widgets are suggestion slots the user never drew, so no per-name value is written
-					// onto them; backfill widgets still take text.
-					if (DetectedFieldReader.IsDetectedWidget(widget) && !DetectedFieldReader.IsReplayBackfillWidget(widget))
+					// onto them.
+					if (DetectedFieldReader.IsDetectedWidget(widget))
 					{
 						continue;
 					}
@@ -247,9 +247,8 @@ public static class PdfFormFields
 						continue;
 					}
 
-					// Never write through a geometry-detected read-only guard. A known read-only form stays untouched.
-					if (DetectedFieldReader.IsDetectedReadOnly(widget)
-						|| PdfFormFieldGeometry.ReadReadOnlyHint(widget.Owner, widget) is PdfFormFieldReadOnlySource.KnownReadOnly)
+					// A known read-only form stays untouched.
+					if (PdfFormFieldGeometry.ReadReadOnlyHint(widget.Owner, widget) is PdfFormFieldReadOnlySource.KnownReadOnly)
 					{
 						continue;
 					}
