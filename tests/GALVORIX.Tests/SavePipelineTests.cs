@@ -42,7 +42,7 @@ public class SavePipelineTests
     public void PlacedTextReadsBackAsWritten()
     {
         var group = PlacedTextBuilder.Build(0, PlacedTextGroup.NewId(), "Hello\nworld",
-            new PlacedTextStyle("", 14, "#336699"), new TextLaneSpec(72, 300, null, 700),
+            new PlacedTextStyle("Helvetica", 14, "#336699"), new TextLaneSpec(72, 300, null, 700),
             new RectD(0, 0, 595, 842), Catalog, TextBoxAlignment.Center, widthSet: true, border: new TextBorder("#ED4545", 2));
         var saved = Write(BlankPdf(), doc => Assert.Equal(1, PlacedTextWriter.Apply(doc, [group], Catalog).Created));
 
