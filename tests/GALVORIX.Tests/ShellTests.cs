@@ -6,6 +6,7 @@ using Xunit;
 namespace GALVORIX.Tests;
 
 /// <summary>The shell's routing behind the licence gate, and opening a file once past it.</summary>
+[Collection(nameof(ShellTests))]
 public class ShellTests
 {
     public ShellTests()
@@ -68,3 +69,7 @@ public class ShellTests
         Assert.Equal(path, shell.Documents!.Active.FilePath);
     }
 }
+
+/// <summary>The shell tests point the XDG folders elsewhere, so they run alone.</summary>
+[CollectionDefinition(nameof(ShellTests), DisableParallelization = true)]
+public class ShellTestsCollection;
