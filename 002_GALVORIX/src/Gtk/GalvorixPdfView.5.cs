@@ -494,6 +494,8 @@ internal sealed partial class GalvorixPdfView : Gtk.Box
             {
                 return;
             }
+            // Set before Popdown, so closing the editor does not clear the selection the commit needs.
+            _editTextCommitted = true;
             pop.Popdown();
             // The size is set before the commit, so the commit uses the spun size.
             _vm.TextEditFontSizePts = sizeSpin.GetValue();
@@ -513,6 +515,7 @@ internal sealed partial class GalvorixPdfView : Gtk.Box
             {
                 return;
             }
+            _editTextCommitted = true;
             pop.Popdown();
             _vm.TextEditFontSizePts = sizeSpin.GetValue();
             _vm.CommitTextEdit(entry.GetText());

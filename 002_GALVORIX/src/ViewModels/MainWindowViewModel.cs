@@ -271,9 +271,12 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     private void EnterMain()
     {
+        var starting = Documents is null;
         if (Documents is null)
         {
             var documents = new AppDocuments(MakeViewer);
+            // Settings › "Open new documents in" decides whether a further document takes a tab or a window.
+            documents.Windows.Placement = () => NewDocumentPlacements.Stored(key => SettingsStore.GetString(key, null));
             documents.ActiveChanged += () =>
             {
                 OnPropertyChanged(nameof(Viewer));
@@ -288,6 +291,9 @@ public sealed class MainWindowViewModel : ViewModelBase
             _pendingFiles.Remove(path);
             _ = Documents!.OpenExternalFileAsync(path);
         }
+        // A draft left by an earlier run is offered once, when the documents first come up (posted,
+        // so the window has mounted the viewer's view and its dialogs first).
+        if (starting) UiDispatcher.Post(() => _ = Viewer?.OfferDraftRecoveryAsync());
         if (!SettingsStore.GetBool(ExperienceDoneKey, false) && OnboardingHost is not null)
             _ = RunExperienceAsync();
     }

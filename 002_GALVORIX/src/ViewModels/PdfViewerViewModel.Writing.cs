@@ -82,9 +82,9 @@ public sealed partial class PdfViewerViewModel
             }
 
             // The written file is the working copy now: its stamps leave the working bytes as the
-            // overlays that are already showing them, and the native marks bind to its annotations.
-            var adopted = await LoadWorkingBytesAsync(bytes, marks.Select(o => o.StampId)).ConfigureAwait(true);
-            JoinAdoptedStamps(adopted);
+            // overlays that are already showing them (same stamp ids, so none is joined twice), and
+            // the native marks bind to its annotations.
+            await LoadWorkingBytesAsync(bytes, []).ConfigureAwait(true);
             RebindNativeMarks(output.Marks, _renderer.CurrentBytes ?? bytes, states);
             MarkMarksSaved(marks, states);
             MarkPlacedTextSaved();

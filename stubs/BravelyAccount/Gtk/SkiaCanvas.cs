@@ -16,6 +16,10 @@ public sealed unsafe class SkiaCanvas : Gtk.Widget
     {
         var weak = GCHandle.Alloc(this, GCHandleType.Weak);
         gtk_drawing_area_set_draw_func(Handle.DangerousGetHandle(), &Draw, GCHandle.ToIntPtr(weak), &FreeHandle);
+        // Fills the space it is given unless the caller says otherwise (callers that want a fixed
+        // size set Hexpand/Vexpand to false).
+        Hexpand = true;
+        Vexpand = true;
         OnUnrealize += (_, _) => ReleaseSurface();
     }
 

@@ -52,9 +52,10 @@ public sealed class ImagesToPdfService
             gfx.DrawImage(image, 0, 0, width * scale, height * scale);
         }
         if (document.PageCount == 0) return new BuildResult(null, 0, outcomes);
+        int pageCount = document.PageCount;
         using var output = new MemoryStream();
         document.Save(output, closeStream: false);
-        return new BuildResult(output.ToArray(), document.PageCount, outcomes);
+        return new BuildResult(output.ToArray(), pageCount, outcomes);
     }
 
     /// <summary>Decodes any format Skia reads, applies the EXIF orientation and re-encodes as JPEG;

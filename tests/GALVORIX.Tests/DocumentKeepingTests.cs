@@ -1,0 +1,201 @@
+using System.Text;
+using GALVORIX.Services;
+using GALVORIX.Services.Pdf;
+using GALVORIX.ViewModels;
+using SkiaSharp;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace GALVORIX.Tests;
+
+/// <summary>Keeping and handing on a document: drafts, undo, save as, flattened and protected
+/// copies, print, share and make searchable, through the view model as the shell builds it.</summary>
+public sealed class DocumentKeepingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("keeping-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task AnUnsavedHighlightComesBackFromItsDraftAfterARestart()
+    {
+        var vm = await OpenWithHighlightAsync();
+        vm.CancelPendingAutosaveForTests();
+        await vm.FlushDraftAsync();
+
+        // The next start: a fresh viewer over the same drafts folder, no document open.
+        var next = NewViewer();
+        next.RecoverDraftProvider = _ => Task.FromResult(PdfViewerViewModel.DraftRecoveryChoice.Recover);
+        await next.OfferDraftRecoveryAsync();
+
+        Assert.True(next.HasDocument);
+        Assert.True(next.HasUnsavedChanges);
+        Assert.Contains(Annotations(next.WorkingBytesForTests), a => a == "Highlight");
+    }
+
+    [Fact]
+    public async Task UndoTakesAHighlightAwayAndRedoPutsItBack()
+    {
+        var vm = await OpenWithHighlightAsync();
+        Assert.Single(vm.OverlaysForTests);
+
+        await vm.UndoForTestsAsync();
+        Assert.Empty(vm.OverlaysForTests);
+        Assert.True(vm.CanRedoDocumentForTests);
+
+        await vm.RedoForTestsAsync();
+        Assert.Single(vm.OverlaysForTests);
+    }
+
+    [Fact]
+    public async Task SaveAsRebindsButAFlattenedCopyDoesNot()
+    {
+        var vm = await OpenWithHighlightAsync();
+        string copy = Path.Combine(_dir, "flat.pdf"), moved = Path.Combine(_dir, "moved.pdf");
+
+        vm.SaveFileProvider = _ => Task.FromResult<string?>(copy);
+        await vm.SaveFlattenedCopyForTestsAsync();
+        Assert.Empty(Annotations(await File.ReadAllBytesAsync(copy)));
+        Assert.True(vm.HasUnsavedChanges);
+
+        vm.SaveFileProvider = _ => Task.FromResult<string?>(moved);
+        await vm.SaveAsForTestsAsync();
+        Assert.False(vm.HasUnsavedChanges);
+        Assert.Contains(Annotations(await File.ReadAllBytesAsync(moved)), a => a == "Highlight");
+        Assert.Equal("moved.pdf", vm.DocumentName);
+    }
+
+    [Fact]
+    public async Task AProtectedCopyOpensOnlyWithItsPassword()
+    {
+        var vm = await OpenWithHighlightAsync();
+        string locked = Path.Combine(_dir, "locked.pdf");
+        vm.ProtectPasswordProvider = () => Task.FromResult<string?>("s3cret");
+        vm.SaveFileProvider = _ => Task.FromResult<string?>(locked);
+        vm.ProtectWithPasswordCommand.Execute(null);
+        await WaitAsync(() => File.Exists(locked) && !vm.IsBusy);
+
+        Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File.ReadAllBytes(locked)));
+        var reopened = NewViewer();
+        var asked = 0;
+        reopened.PasswordProvider = _ => { asked++; return Task.FromResult<string?>("s3cret"); };
+        await reopened.OpenPathAsync(locked, "menu");
+        Assert.True(reopened.HasDocument);
+        Assert.Equal(1, asked);
+    }
+
+    [Fact]
+    public async Task PrintHandsTheMarkedPagesToTheDialogAndTheyDraw()
+    {
+        var vm = await OpenWithHighlightAsync();
+        PdfViewerViewModel.PrintRequest? request = null;
+        vm.PrintProvider = r => { request = r; return Task.FromResult(PdfViewerViewModel.PrintOutcome.Printed); };
+        await vm.PrintBytesForTestsAsync();
+
+        Assert.NotNull(request);
+        Assert.Equal(1, request.PageCount);
+        var (w, h) = PrintPages.PageSizes(request.Pdf)[0];
+        using var page = PrintPages.Render(request.Pdf, 0, w, h);
+        // The highlight is drawn in: some pixel on its line is neither white nor black.
+        int y = (int)(page.Height * 180 / 792.0);
+        Assert.Contains(Enumerable.Range(0, page.Width).Select(x => page.GetPixel(x, y)),
+            c => c.Blue < 200 && c.Red > 200);
+    }
+
+    [Fact]
+    public async Task AnUnsavedDocumentIsSharedAsACopyWithItsMarksAndASavedOneInPlace()
+    {
+        var vm = await OpenWithHighlightAsync();
+        var shared = await vm.PrepareShareFileAsync();
+        Assert.NotNull(shared);
+        Assert.NotEqual(Path.Combine(_dir, "doc.pdf"), shared);
+        Assert.Contains(Annotations(await File.ReadAllBytesAsync(shared)), a => a == "Highlight");
+
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+        Assert.Equal(Path.Combine(_dir, "doc.pdf"), await vm.PrepareShareFileAsync());
+    }
+
+    [Fact]
+    public async Task AScannedPageMadeSearchableIsFound()
+    {
+        // A page that is only a picture of text, as a scanner gives it.
+        using var bitmap = new SKBitmap(1700, 2200);
+        using (var canvas = new SKCanvas(bitmap))
+        using (var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 90))
+        using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
+        {
+            canvas.Clear(SKColors.White);
+            canvas.DrawText("Quarterly invoice", 150, 400, font, paint);
+        }
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        var built = await new ImagesToPdfService().BuildAsync([new ImagesToPdfService.ImageInput(png.ToArray(), "scan.png")]);
+        string path = Path.Combine(_dir, "scan.pdf");
+        await File.WriteAllBytesAsync(path, built.Pdf!);
+
+        var vm = NewViewer();
+        await vm.OpenPathAsync(path, "menu");
+        await vm.MakeSearchableForTestsAsync();
+        Assert.True(vm.HasUnsavedChanges, vm.StatusText);
+
+        vm.OpenFindCommand.Execute(null);
+        vm.FindText = "invoice";
+        await WaitAsync(() => vm.FindSearchSettledForTests && vm.FindNextCommand.CanExecute(null));
+    }
+
+    private PdfViewerViewModel NewViewer() =>
+        new(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
+            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
+
+    /// <summary>The one-line test PDF opened from disk, its line highlighted.</summary>
+    private async Task<PdfViewerViewModel> OpenWithHighlightAsync()
+    {
+        string path = Path.Combine(_dir, "doc.pdf");
+        await File.WriteAllBytesAsync(path, OneLinePdf());
+        var vm = NewViewer();
+        await vm.OpenPathAsync(path, "menu");
+        Assert.True(vm.HasDocument);
+        vm.Tool = ViewerTool.Highlight;
+        await vm.PrepareHighlightSnapAsync(0);
+        vm.PlaceHighlightRuns(vm.HighlightRunsFor(0, 80 / 612.0, 180 / 792.0, 540 / 612.0, 180 / 792.0));
+        Assert.True(vm.HasUnsavedChanges);
+        return vm;
+    }
+
+    private static string[] Annotations(byte[] pdf)
+    {
+        using var doc = PdfDocument.Open(pdf);
+        return doc.GetPage(1).GetAnnotations().Select(a => a.Type.ToString()).ToArray();
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    /// <summary>A one-page PDF whose only line is "Hello brave new world" in 48 pt Helvetica.</summary>
+    private static byte[] OneLinePdf()
+    {
+        const string content = "BT /F1 48 Tf 72 600 Td (Hello brave new world) Tj ET";
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        int xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+}
