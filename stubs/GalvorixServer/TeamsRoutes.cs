@@ -22,11 +22,8 @@ public static partial class LocalServer
             var name = Str(body.RootElement, "name")?.Trim();
             if (string.IsNullOrEmpty(name)) return Error(400, "name_required");
             var email = Str(body.RootElement, "email")?.Trim();
-            var team = new TeamRecord
-            {
-                Id = State.NewId("team"), Name = name,
-                Seats = body.RootElement.TryGetProperty("seats", out var seats) && seats.TryGetInt32(out var n) && n > 0 ? n : 5,
-            };
+            // Seats are sales: a new team has the fixed default, whatever the caller asks for.
+            var team = new TeamRecord { Id = State.NewId("team"), Name = name, Seats = 5 };
             var owner = new TeamMemberRecord { Account = Account(ctx), Email = email, Role = "owner", JoinedVia = "created", JoinedAt = State.Now() };
             team.Members.Add(owner);
             lock (state.Gate)

@@ -136,6 +136,13 @@ public sealed class DocumentKeepingTests : IDisposable
         await vm.OpenPathAsync(path, "menu");
         await vm.MakeSearchableForTestsAsync();
         Assert.True(vm.HasUnsavedChanges, vm.StatusText);
+        // The recognized word lies over its picture: baseline 400 px of 2200 down the page, about
+        // 144 pt from the top of 792, so about 648 pt up in PDF space.
+        using (var ocrd = PdfDocument.Open(vm.WorkingBytesForTests))
+        {
+            var word = ocrd.GetPage(1).GetWords().First(w => w.Text.Contains("invoice"));
+            Assert.InRange(word.BoundingBox.Bottom, 620, 680);
+        }
 
         vm.OpenFindCommand.Execute(null);
         vm.FindText = "invoice";

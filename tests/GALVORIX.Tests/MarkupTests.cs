@@ -1,4 +1,9 @@
 using System.Text;
+using Galvorix.Core.Geometry;
+using Galvorix.Core.Guides;
+using Galvorix.Core.Marks;
+using Galvorix.Core.Shapes;
+using Galvorix.Core.Text;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
@@ -13,6 +18,8 @@ namespace GALVORIX.Tests;
 public sealed class MarkupTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("markup-tests-").FullName;
+
+    private readonly MemoryPreferences _preferences = new();
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -54,6 +61,126 @@ public sealed class MarkupTests : IDisposable
         Assert.Equal(OverlayKind.Signature, Assert.Single(reopened.OverlaysForPage(0)).Kind);
     }
 
+    [Fact]
+    public async Task AMovedMarkSnapsToItsNeighbourIsNudgedAndTheOtherDeleted()
+    {
+        var vm = await OpenAsync();
+        await vm.InsertPictureBytesAsync(Png(200, 120), (0, 0.3, 0.4), "test");
+        await vm.InsertPictureBytesAsync(Png(200, 120), (0, 0.62, 0.7), "test");
+        var (first, second) = (vm.OverlaysForPage(0).First(), vm.OverlaysForPage(0).Last());
+        Assert.True(vm.AlignmentGuidesEnabled);
+
+        // Dragged left, to 2 pt right of the first picture's left edge: the guide pulls it in line.
+        vm.SelectOverlay(second);
+        vm.BeginSelectedOverlayMutation();
+        double pressX = (second.X + second.Width / 2) * 612, pressY = (second.Y + second.Height / 2) * 792;
+        var move = vm.StartGuidedMarkMove(0, (second.X, second.Y, second.Width, second.Height), pressX, pressY,
+            612, 792, second.Id, snaps: PdfViewerViewModel.OverlaySnapsWhenMoved(second), GuideModifiers.None);
+        double dx = (first.X - second.X) * 612 + 2;
+        move.Sample(pressX + dx, pressY, GuideModifiers.None);
+        Assert.NotEmpty(move.Guides);
+        var r = move.Release(pressX + dx, pressY, GuideModifiers.None);
+        vm.UpdateSelectedOverlayRect(r.X, r.Y, r.W, r.H);
+        vm.EndSelectedOverlayMutation();
+        Assert.Equal(first.X, second.X, 4);
+
+        Assert.True(vm.NudgeSelection(NudgeArrow.Down, coarse: true));
+        double y = second.Y;
+        vm.SelectOverlay(first);
+        vm.RemoveSelectedOverlay();
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var back = Assert.Single((await OpenAsync(keep: true)).OverlaysForPage(0));
+        Assert.Equal(first.X, back.X, 3);
+        Assert.Equal(y, back.Y, 3);
+    }
+
+    [Fact]
+    public async Task AnInkStrokeIsSavedAndReopened()
+    {
+        var vm = await OpenAsync();
+        vm.Tool = ViewerTool.Freehand;
+        vm.PlaceInkStroke([(0.2, 0.6), (0.3, 0.65), (0.4, 0.6), (0.5, 0.7)]);
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var ink = Assert.Single((await OpenAsync(keep: true)).OverlaysForPage(0));
+        Assert.Equal(OverlayKind.Freehand, ink.Kind);
+        Assert.Equal(4, Assert.Single(ink.InkPaths!).Count);
+        Assert.Equal(0.2, ink.InkPaths![0][0].X * ink.Width + ink.X, 2);
+    }
+
+    [Fact]
+    public async Task AFilledRectangleIsSavedAndReopened()
+    {
+        var vm = await OpenAsync();
+        vm.ArmShape(ShapeKind.Rectangle);
+        Assert.True(vm.BeginShapeDraw(0));
+        vm.PlaceShape(new ShapeModel
+        {
+            Id = Guid.NewGuid(), PageIndex = 0, Kind = ShapeKind.Rectangle,
+            Rect = new RectD(100, 200, 150, 80), Style = vm.NewShapeStyle(ShapeKind.Rectangle),
+        }, dragged: true);
+        vm.ApplyShapeStyleChange(new ShapeStyleChange.Filled(true));
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var shape = Assert.Single((await OpenAsync(keep: true)).Shapes);
+        Assert.Equal(ShapeKind.Rectangle, shape.Kind);
+        Assert.True(shape.Style.Filled);
+        Assert.Equal(150, shape.Rect.Width, 1);
+    }
+
+    [Fact]
+    public async Task AnEditedNoteIsSavedAndReopened()
+    {
+        var vm = await OpenAsync();
+        vm.TextNoteProvider = _ => Task.FromResult("Call me");
+        vm.Tool = ViewerTool.TextNote;
+        await vm.AddTextNoteAtAsync(0, 0.5, 0.5);
+        var note = Assert.Single(vm.OverlaysForPage(0));
+        vm.TextNoteProvider = old => Task.FromResult(old + " back");
+        await vm.EditTextNoteAsync(note);
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var back = Assert.Single((await OpenAsync(keep: true)).OverlaysForPage(0));
+        Assert.Equal((OverlayKind.TextNote, "Call me back"), (back.Kind, back.NoteText));
+    }
+
+    [Fact]
+    public async Task PlacedTextIsSavedAndAFavouriteCompletesTheNextBox()
+    {
+        var vm = await OpenAsync();
+        vm.Tool = ViewerTool.AddText;
+        Assert.True(vm.BeginNewPlacedText(0, 100, 300));
+        vm.Editor!.InsertText("Placed words");
+        Assert.True(vm.ToggleFavorite(vm.Editor.Text));
+        vm.CommitLiveEdit();
+        Assert.True(vm.BeginNewPlacedText(0, 100, 500));
+        vm.Editor!.InsertText("Pla");
+        Assert.Equal("ced words", vm.Editor.GhostSuffix());
+        Assert.True(vm.Editor.AcceptCompletion());
+        vm.CommitLiveEdit();
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var back = (await OpenAsync(keep: true)).PlacedTexts;
+        Assert.Equal(["Placed words", "Placed words"], back.Select(g => g.Text));
+    }
+
+    [Fact]
+    public async Task EditedAndDeletedPageTextIsSavedAndReopened()
+    {
+        var vm = await OpenAsync();
+        vm.Tool = ViewerTool.EditText;
+        Assert.NotNull(await vm.SelectWordAtAsync(0, 250 / 612.0, 180 / 792.0));
+        vm.CommitTextEdit("bold");
+        Assert.NotNull(await vm.SelectWordAtAsync(0, 100 / 612.0, 180 / 792.0));
+        vm.CommitTextEdit(null!);
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+
+        var back = (await OpenAsync(keep: true)).OverlaysForPage(0).ToList();
+        Assert.Equal(2, back.Count(o => o.Kind == OverlayKind.Whiteout));
+        Assert.Equal("bold", Assert.Single(back, o => o.Kind == OverlayKind.TextEdit).NoteText);
+    }
+
     /// <summary>The viewer as the shell builds it (no account signed in), with the test PDF (or,
     /// with <paramref name="keep"/>, the file a test saved) opened from disk.</summary>
     private async Task<PdfViewerViewModel> OpenAsync(bool keep = false)
@@ -62,6 +189,7 @@ public sealed class MarkupTests : IDisposable
         if (!keep) await File.WriteAllBytesAsync(path, OneLinePdf());
         var vm = new PdfViewerViewModel(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
             null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
+        vm.PlacedTextPreferences = _preferences;
         await vm.OpenPathAsync(path, "menu");
         Assert.True(vm.HasDocument);
         return vm;
@@ -106,5 +234,13 @@ public sealed class MarkupTests : IDisposable
         foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>Preferences kept in memory, so favourites and guide settings stay in the test.</summary>
+    private sealed class MemoryPreferences : IPreferenceStore
+    {
+        private readonly Dictionary<string, string> _values = new();
+        public string GetString(string key) => _values.GetValueOrDefault(key)!;
+        public void SetString(string key, string value) => _values[key] = value;
     }
 }

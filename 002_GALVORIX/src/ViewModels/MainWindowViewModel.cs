@@ -191,6 +191,8 @@ public sealed class MainWindowViewModel : ViewModelBase
             Show(ShellScreen.Welcome, _welcome);
             return;
         }
+        // The account's teams load alongside; the team surfaces follow the store's Changed.
+        _ = TeamsStore.Shared?.RefreshAsync();
         await ReadAccessAsync(BravelyEntitlementReadKind.StartupCheck).ConfigureAwait(true);
         RouteByAccess();
     }

@@ -28,7 +28,7 @@ internal static class Chrome
 
     /// <summary>A link-styled button that opens <paramref name="uri"/> (read when clicked).</summary>
     public static Button Link(string label, Func<string?> uri)
-        => Button(label, "bravely-link", () => Open(uri()));
+        => Button(label, "account-link", () => Open(uri()));
 
     public static void SetText(Label label, string? text)
     {

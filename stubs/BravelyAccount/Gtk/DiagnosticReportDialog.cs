@@ -37,28 +37,28 @@ public static class BravelyDiagnosticReportDialog
         var body = GtkUi.Box(Orientation.Vertical, 12);
         body.MarginTop = body.MarginBottom = body.MarginStart = body.MarginEnd = 20;
         body.Append(Chrome.Text(outcome.Succeeded ? "Thanks — your diagnostic report was sent." : "The diagnostic report couldn't be sent.",
-            "bravely-subtitle", halign: Align.Start));
+            "account-subtitle", halign: Align.Start));
 
         if (outcome.Succeeded && !string.IsNullOrEmpty(outcome.ShortCode))
         {
-            body.Append(Chrome.Text($"Reference code: {outcome.ShortCode}", "bravely-muted", halign: Align.Start));
+            body.Append(Chrome.Text($"Reference code: {outcome.ShortCode}", "account-muted", halign: Align.Start));
         }
         else if (!outcome.Succeeded && !string.IsNullOrEmpty(outcome.ServerError))
         {
-            body.Append(Chrome.Text(outcome.ServerError, "bravely-muted", halign: Align.Start));
+            body.Append(Chrome.Text(outcome.ServerError, "account-muted", halign: Align.Start));
         }
 
         var buttons = GtkUi.Box(Orientation.Horizontal, 8);
         buttons.Halign = Align.End;
         if (!outcome.Succeeded)
         {
-            buttons.Append(Chrome.Button("Try Again", "bravely-secondary", () =>
+            buttons.Append(Chrome.Button("Try Again", "account-secondary", () =>
             {
                 dialog.Close();
                 retry?.Invoke();
             }));
         }
-        buttons.Append(Chrome.Button("Close", "bravely-cta", dialog.Close));
+        buttons.Append(Chrome.Button("Close", "account-cta", dialog.Close));
         body.Append(buttons);
 
         dialog.SetChild(body);

@@ -134,22 +134,22 @@ public static class GtkUi
         string stroke = theme.Stroke(OfferInkRole.Secondary, isLight);
         string ink = theme.Stroke(OfferInkRole.Primary, isLight);
         return FormattableString.Invariant($$"""
-.bravely-surface { background-color: {{page}}; color: {{text}}; padding: 24px; }
-.bravely-title { font-size: 26px; font-weight: 800; color: {{text}}; }
-.bravely-subtitle { font-size: 15px; color: {{muted}}; }
-.bravely-muted { color: {{muted}}; }
-.bravely-error { color: #E5484D; }
-.bravely-card { background-color: {{card}}; border: 1px solid {{stroke}}; border-radius: 14px; padding: 18px; }
-.bravely-card.bravely-card-featured { border: 2px solid {{ink}}; }
-.bravely-badge { background-color: {{theme.Accent}}; color: #0B0716; border-radius: 8px; padding: 2px 8px; font-size: 11px; font-weight: 700; }
-.bravely-price { font-size: 15px; font-weight: 600; }
-button.bravely-cta { background-image: linear-gradient(to right, {{theme.Accent}}, {{theme.AccentStrong}}); color: #0B0716; font-weight: 700; border-radius: 10px; padding: 8px 18px; }
-button.bravely-cta label { color: #0B0716; }
-button.bravely-secondary { border: 1px solid {{stroke}}; border-radius: 10px; padding: 6px 14px; }
-button.bravely-link { background: none; border: none; box-shadow: none; color: {{ink}}; padding: 2px 6px; }
-.bravely-chip { background-color: {{card}}; border: 1px solid {{ink}}; border-radius: 999px; padding: 2px 4px 2px 12px; }
-.bravely-coach-card { background-color: {{card}}; color: {{text}}; border-radius: 14px; padding: 16px; border: 1px solid {{stroke}}; }
-.bravely-scrim { background-color: rgba(0, 0, 0, 0.55); }
+.account-surface { background-color: {{page}}; color: {{text}}; padding: 24px; }
+.account-title { font-size: 26px; font-weight: 800; color: {{text}}; }
+.account-subtitle { font-size: 15px; color: {{muted}}; }
+.account-muted { color: {{muted}}; }
+.account-error { color: #E5484D; }
+.account-card { background-color: {{card}}; border: 1px solid {{stroke}}; border-radius: 14px; padding: 18px; }
+.account-card.account-card-featured { border: 2px solid {{ink}}; }
+.account-badge { background-color: {{theme.Accent}}; color: #0B0716; border-radius: 8px; padding: 2px 8px; font-size: 11px; font-weight: 700; }
+.account-price { font-size: 15px; font-weight: 600; }
+button.account-cta { background-image: linear-gradient(to right, {{theme.Accent}}, {{theme.AccentStrong}}); color: #0B0716; font-weight: 700; border-radius: 10px; padding: 8px 18px; }
+button.account-cta label { color: #0B0716; }
+button.account-secondary { border: 1px solid {{stroke}}; border-radius: 10px; padding: 6px 14px; }
+button.account-link { background: none; border: none; box-shadow: none; color: {{ink}}; padding: 2px 6px; }
+.account-chip { background-color: {{card}}; border: 1px solid {{ink}}; border-radius: 999px; padding: 2px 4px 2px 12px; }
+.account-coach-card { background-color: {{card}}; color: {{text}}; border-radius: 14px; padding: 16px; border: 1px solid {{stroke}}; }
+.account-scrim { background-color: rgba(0, 0, 0, 0.55); }
 """);
     }
 

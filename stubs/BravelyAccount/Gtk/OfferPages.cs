@@ -28,9 +28,9 @@ public abstract class OfferCardsSurface : Box
     {
         Theme = theme;
         GtkUi.ConfigureBox(this, Orientation.Vertical, 14);
-        AddCssClass("bravely-surface");
-        Headline = Chrome.Text(string.Empty, "bravely-title");
-        Subhead = Chrome.Text(string.Empty, "bravely-subtitle");
+        AddCssClass("account-surface");
+        Headline = Chrome.Text(string.Empty, "account-title");
+        Subhead = Chrome.Text(string.Empty, "account-subtitle");
         _cards = GtkUi.Box(Orientation.Horizontal, 14);
         _cards.Halign = Align.Center;
         _cards.Homogeneous = true;
@@ -88,19 +88,19 @@ public abstract class OfferCardsSurface : Box
     private Widget BuildCard(OfferSlotCopy copy)
     {
         var card = GtkUi.Box(Orientation.Vertical, 8);
-        card.AddCssClass("bravely-card");
+        card.AddCssClass("account-card");
         if (copy.Badge is { Length: > 0 } badge)
         {
-            card.AddCssClass("bravely-card-featured");
-            var label = Chrome.Text(badge, "bravely-badge", wrap: false, halign: Align.Start);
+            card.AddCssClass("account-card-featured");
+            var label = Chrome.Text(badge, "account-badge", wrap: false, halign: Align.Start);
             card.Append(label);
         }
-        card.Append(Chrome.Text(copy.Title, "bravely-subtitle", halign: Align.Start));
-        card.Append(Chrome.Text(copy.PriceLine, "bravely-price", halign: Align.Start));
+        card.Append(Chrome.Text(copy.Title, "account-subtitle", halign: Align.Start));
+        card.Append(Chrome.Text(copy.PriceLine, "account-price", halign: Align.Start));
         foreach (var bullet in copy.Bullets)
-            card.Append(Chrome.Text("✓ " + bullet, "bravely-muted", halign: Align.Start));
+            card.Append(Chrome.Text("✓ " + bullet, "account-muted", halign: Align.Start));
 
-        var cta = Chrome.Button(copy.CtaLabel, "bravely-cta", () =>
+        var cta = Chrome.Button(copy.CtaLabel, "account-cta", () =>
         {
             if (!_isBusy) SlotPurchaseRequested?.Invoke(this, new OfferSlotRequestedEventArgs(copy));
         });
@@ -122,20 +122,20 @@ public abstract class OfferDoorsSurface : OfferCardsSurface
 
     protected OfferDoorsSurface(OfferTheme theme, bool withBack) : base(theme)
     {
-        _appName = Chrome.Text(string.Empty, "bravely-muted");
+        _appName = Chrome.Text(string.Empty, "account-muted");
         Append(_appName);
         Append(Headline);
         Append(Subhead);
         Append(Cards);
 
-        _status = Chrome.Text(string.Empty, "bravely-muted");
+        _status = Chrome.Text(string.Empty, "account-muted");
         _status.Visible = false;
         Append(_status);
 
         _activation = GtkUi.Box(Orientation.Horizontal, 10);
         _activation.Halign = Align.Center;
-        _activation.Append(Chrome.Text("Waiting for your purchase to confirm…", "bravely-muted", wrap: false));
-        _activation.Append(Chrome.Button("Continue in background", "bravely-secondary", () => ContinueInBackgroundRequested?.Invoke()));
+        _activation.Append(Chrome.Text("Waiting for your purchase to confirm…", "account-muted", wrap: false));
+        _activation.Append(Chrome.Button("Continue in background", "account-secondary", () => ContinueInBackgroundRequested?.Invoke()));
         _activation.Visible = false;
         Append(_activation);
 
@@ -143,12 +143,12 @@ public abstract class OfferDoorsSurface : OfferCardsSurface
         doors.Halign = Align.Center;
         if (withBack)
         {
-            BackButton = Chrome.Button("Back", "bravely-link", () => BackRequested?.Invoke(this, EventArgs.Empty));
+            BackButton = Chrome.Button("Back", "account-link", () => BackRequested?.Invoke(this, EventArgs.Empty));
             doors.Append(BackButton);
         }
-        doors.Append(Chrome.Button("Sync purchases", "bravely-link", () => SyncPurchasesRequested?.Invoke(this, EventArgs.Empty)));
-        doors.Append(Chrome.Button("Sign out", "bravely-link", () => SignOutRequested?.Invoke(this, EventArgs.Empty)));
-        QuitButton = Chrome.Button("Quit", "bravely-link", () => QuitRequested?.Invoke(this, EventArgs.Empty));
+        doors.Append(Chrome.Button("Sync purchases", "account-link", () => SyncPurchasesRequested?.Invoke(this, EventArgs.Empty)));
+        doors.Append(Chrome.Button("Sign out", "account-link", () => SignOutRequested?.Invoke(this, EventArgs.Empty)));
+        QuitButton = Chrome.Button("Quit", "account-link", () => QuitRequested?.Invoke(this, EventArgs.Empty));
         doors.Append(QuitButton);
         Append(doors);
     }
@@ -227,13 +227,13 @@ public sealed class BravelyTrialNudge : OfferCardsSurface
 
     public BravelyTrialNudge(OfferTheme theme) : base(theme)
     {
-        _appName = Chrome.Text(string.Empty, "bravely-muted");
-        _timeline = Chrome.Text(string.Empty, "bravely-subtitle");
+        _appName = Chrome.Text(string.Empty, "account-muted");
+        _timeline = Chrome.Text(string.Empty, "account-subtitle");
         Append(_appName);
         Append(Headline);
         Append(_timeline);
         Append(Cards);
-        var keepTrying = Chrome.Button("Keep trying for free", "bravely-link", () => KeepTryingRequested?.Invoke(this, EventArgs.Empty));
+        var keepTrying = Chrome.Button("Keep trying for free", "account-link", () => KeepTryingRequested?.Invoke(this, EventArgs.Empty));
         keepTrying.Halign = Align.Center;
         Append(keepTrying);
     }
@@ -272,11 +272,11 @@ public sealed class BravelyTrialChip : Box
     public BravelyTrialChip(OfferTheme theme) : base(GtkUi.NoArgs)
     {
         GtkUi.ConfigureBox(this, Orientation.Horizontal, 8);
-        AddCssClass("bravely-chip");
-        _remaining = Chrome.Text("Trial", "bravely-muted", wrap: false);
+        AddCssClass("account-chip");
+        _remaining = Chrome.Text("Trial", "account-muted", wrap: false);
         _remaining.Valign = Align.Center;
         Append(_remaining);
-        Append(Chrome.Button("See offers", "bravely-link", () => SeeOffersRequested?.Invoke(this, EventArgs.Empty)));
+        Append(Chrome.Button("See offers", "account-link", () => SeeOffersRequested?.Invoke(this, EventArgs.Empty)));
     }
 
     public event EventHandler? SeeOffersRequested;

@@ -37,7 +37,7 @@ public sealed class BravelyGuidedStepOverlay : Box
         for (int i = 0; i < 4; i++)
         {
             var pane = GtkUi.Box(Orientation.Vertical, 0);
-            pane.AddCssClass("bravely-scrim");
+            pane.AddCssClass("account-scrim");
             GtkUi.AddInlineCss(pane, "* { background-color: rgba(0, 0, 0, 0.55); }", 700);
             _panes[i] = pane;
             _scrim.Put(pane, 0, 0);
@@ -192,12 +192,12 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         await UiDispatcher.InvokeAsync(() =>
         {
             var card = GtkUi.Box(Orientation.Vertical, 4);
-            card.AddCssClass("bravely-coach-card");
+            card.AddCssClass("account-coach-card");
             card.Halign = Align.Center;
             card.Valign = Align.Center;
             card.CanTarget = false;
-            card.Append(Chrome.Text("✓ Done", "bravely-title"));
-            card.Append(Chrome.Text(context.Step.Title, "bravely-muted"));
+            card.Append(Chrome.Text("✓ Done", "account-title"));
+            card.Append(Chrome.Text(context.Step.Title, "account-muted"));
             _container.AddOverlay(card);
             beat = card;
         }).ConfigureAwait(false);
@@ -225,15 +225,15 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         _step = done;
 
         var card = GtkUi.Box(Orientation.Vertical, 8);
-        card.AddCssClass("bravely-coach-card");
+        card.AddCssClass("account-coach-card");
         card.Halign = Align.Start;
         card.Valign = Align.Start;
         card.SetSizeRequest(320, -1);
         if (context.Count > 1)
-            card.Append(Chrome.Text($"Step {context.Index + 1} of {context.Count}", "bravely-muted", halign: Align.Start));
-        card.Append(Chrome.Text(context.Step.Title, "bravely-subtitle", halign: Align.Start));
-        card.Append(Chrome.Text(context.Step.Detail, "bravely-muted", halign: Align.Start));
-        var skip = Chrome.Button("Skip", "bravely-link", () => done.TrySetResult(ExperienceStepOutcome.Skipped));
+            card.Append(Chrome.Text($"Step {context.Index + 1} of {context.Count}", "account-muted", halign: Align.Start));
+        card.Append(Chrome.Text(context.Step.Title, "account-subtitle", halign: Align.Start));
+        card.Append(Chrome.Text(context.Step.Detail, "account-muted", halign: Align.Start));
+        var skip = Chrome.Button("Skip", "account-link", () => done.TrySetResult(ExperienceStepOutcome.Skipped));
         skip.Halign = Align.End;
         card.Append(skip);
 

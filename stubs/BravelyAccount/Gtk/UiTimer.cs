@@ -8,8 +8,6 @@ public sealed class UiTimer
 
     public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
 
-    public bool IsRunning => _source != 0;
-
     /// <summary>Raised on the main loop every <see cref="Interval"/> while running.</summary>
     public event Action? Tick;
 

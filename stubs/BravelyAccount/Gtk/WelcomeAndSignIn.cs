@@ -18,18 +18,18 @@ public sealed class BravelyWelcomeScreen : Box
     public BravelyWelcomeScreen(OfferTheme theme) : base(GtkUi.NoArgs)
     {
         GtkUi.ConfigureBox(this, Orientation.Vertical, 16);
-        AddCssClass("bravely-surface");
+        AddCssClass("account-surface");
         Valign = Align.Center;
 
         _icon = Image.New();
         _icon.Visible = false;
         Append(_icon);
-        _appName = Chrome.Text(string.Empty, "bravely-title");
+        _appName = Chrome.Text(string.Empty, "account-title");
         Append(_appName);
-        _promise = Chrome.Text(string.Empty, "bravely-subtitle");
+        _promise = Chrome.Text(string.Empty, "account-subtitle");
         Append(_promise);
 
-        var start = Chrome.Button("Get Started", "bravely-cta", () => GetStartedRequested?.Invoke(this, EventArgs.Empty));
+        var start = Chrome.Button("Get Started", "account-cta", () => GetStartedRequested?.Invoke(this, EventArgs.Empty));
         start.Halign = Align.Center;
         start.MarginTop = 12;
         Append(start);
@@ -86,15 +86,15 @@ public sealed class BravelySignInScreen : Box
     {
         Style = style;
         GtkUi.ConfigureBox(this, Orientation.Vertical, 14);
-        AddCssClass("bravely-surface");
+        AddCssClass("account-surface");
         Valign = Align.Center;
 
         _icon = Image.New();
         _icon.Visible = false;
         Append(_icon);
-        _appName = Chrome.Text(string.Empty, "bravely-title");
+        _appName = Chrome.Text(string.Empty, "account-title");
         Append(_appName);
-        _valueLine = Chrome.Text(string.Empty, "bravely-subtitle");
+        _valueLine = Chrome.Text(string.Empty, "account-subtitle");
         Append(_valueLine);
 
         _providers = GtkUi.Box(Orientation.Vertical, 8);
@@ -107,30 +107,30 @@ public sealed class BravelySignInScreen : Box
                  })
         {
             var chosen = hint;
-            _providers.Append(Chrome.Button(label, hint == OAuthClient.ProviderHint.Email ? "bravely-secondary" : "bravely-cta",
+            _providers.Append(Chrome.Button(label, hint == OAuthClient.ProviderHint.Email ? "account-secondary" : "account-cta",
                 () => { if (!_isBusy) ProviderTapped?.Invoke(this, chosen); }));
         }
         Append(_providers);
 
         _busy = GtkUi.Box(Orientation.Vertical, 8);
         _busy.Halign = Align.Center;
-        _busy.Append(Chrome.Text("Signing in…", "bravely-muted"));
-        _busy.Append(Chrome.Button("Cancel", "bravely-link", () => CancelRequested?.Invoke(this, EventArgs.Empty)));
+        _busy.Append(Chrome.Text("Signing in…", "account-muted"));
+        _busy.Append(Chrome.Button("Cancel", "account-link", () => CancelRequested?.Invoke(this, EventArgs.Empty)));
         Append(_busy);
 
         _error = GtkUi.Box(Orientation.Vertical, 8);
         _error.Halign = Align.Center;
-        _errorText = Chrome.Text(string.Empty, "bravely-error");
+        _errorText = Chrome.Text(string.Empty, "account-error");
         _error.Append(_errorText);
-        _error.Append(Chrome.Button("Retry", "bravely-secondary", () => RetryRequested?.Invoke(this, EventArgs.Empty)));
+        _error.Append(Chrome.Button("Retry", "account-secondary", () => RetryRequested?.Invoke(this, EventArgs.Empty)));
         Append(_error);
 
         _signedIn = GtkUi.Box(Orientation.Vertical, 8);
         _signedIn.Halign = Align.Center;
-        _signedInText = Chrome.Text(string.Empty, "bravely-muted");
+        _signedInText = Chrome.Text(string.Empty, "account-muted");
         _signedIn.Append(_signedInText);
-        _signedIn.Append(Chrome.Button("Continue to plans", "bravely-cta", () => ContinueToPlansRequested?.Invoke(this, EventArgs.Empty)));
-        _signedIn.Append(Chrome.Button("Use a different account", "bravely-link", () => UseDifferentAccountRequested?.Invoke(this, EventArgs.Empty)));
+        _signedIn.Append(Chrome.Button("Continue to plans", "account-cta", () => ContinueToPlansRequested?.Invoke(this, EventArgs.Empty)));
+        _signedIn.Append(Chrome.Button("Use a different account", "account-link", () => UseDifferentAccountRequested?.Invoke(this, EventArgs.Empty)));
         Append(_signedIn);
 
         Append(BravelyWelcomeScreen.LegalRow(() => PrivacyUri, () => TermsUri));

@@ -107,10 +107,10 @@ public sealed class OfferScreensBuiltin
         }
         cards.Add(new OfferCardSpec("desktop_best_value", OfferSlot.BestValue, "bravely_premium_yearly",
             "Premium Yearly", Price(OfferSlot.BestValue, "Yearly · price shown at checkout"), "Best value",
-            Bullets($"Everything in {appName}", "Every Bravely app included", guarantee)));
+            Bullets($"Everything in {appName}", "Every app included", guarantee)));
         cards.Add(new OfferCardSpec("desktop_premium", OfferSlot.Premium, "bravely_premium_monthly",
             "Premium Monthly", Price(OfferSlot.Premium, "Monthly · price shown at checkout"), null,
-            Bullets($"Everything in {appName}", "Every Bravely app included", guarantee)));
+            Bullets($"Everything in {appName}", "Every app included", guarantee)));
 
         return new OfferScreensBuiltin(appName, appSlug, valueType, showStarterAnchor, showGuaranteeOnPlan, cards, intro);
     }

@@ -33,7 +33,6 @@ public class Box : Widget
     public void SetOrientation(Orientation orientation) => gtk_orientable_set_orientation(Ptr, orientation);
     public void SetSpacing(int spacing) => gtk_box_set_spacing(Ptr, spacing);
     public void Append(Widget child) => gtk_box_append(Ptr, PtrOf(child));
-    public void Prepend(Widget child) => gtk_box_prepend(Ptr, PtrOf(child));
     public void Remove(Widget child) => gtk_box_remove(Ptr, PtrOf(child));
 
     [DllImport(Lib.Gtk)] private static extern nuint gtk_box_get_type();
@@ -44,6 +43,5 @@ public class Box : Widget
     [DllImport(Lib.Gtk)] private static extern bool gtk_box_get_homogeneous(IntPtr b);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_set_homogeneous(IntPtr b, bool homogeneous);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_append(IntPtr b, IntPtr child);
-    [DllImport(Lib.Gtk)] private static extern void gtk_box_prepend(IntPtr b, IntPtr child);
     [DllImport(Lib.Gtk)] private static extern void gtk_box_remove(IntPtr b, IntPtr child);
 }

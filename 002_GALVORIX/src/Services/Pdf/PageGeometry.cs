@@ -53,7 +53,7 @@ public static class PageGeometry
         // The displayed rect's corners, as display y-up from the bottom, go through the box's
         // rotation into user space; the draw frame is then the user rect flipped at the box top.
         var user = PictureGeometry.ToUserFrame(
-            new Galvorix.Core.Geometry.RectD(nx * dw, ny * dh, nw * dw, nh * dh), in b);
+            new Galvorix.Core.Geometry.RectD(nx * dw, (1 - ny - nh) * dh, nw * dw, nh * dh), in b);
         return new XRect(user.X, b.Uh - (user.Y + user.Height), user.Width, user.Height);
     }
 

@@ -450,7 +450,7 @@ public sealed class PdfSigningService
         // Geometry is reread from the page being drawn, not from the boxes captured at open.
         var gBox = PageGeometry.Read(page);
         var destination = PageGeometry.ToDrawRect(gBox,
-            overlay.X, 1 - overlay.Y - overlay.Height, overlay.Width, overlay.Height);
+            overlay.X, overlay.Y, overlay.Width, overlay.Height);
         using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
         using var ms = new MemoryStream(pngBytes, writable: false);
         using var image = XImage.FromStream(ms);

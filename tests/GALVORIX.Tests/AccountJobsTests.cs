@@ -1,0 +1,262 @@
+using System.Net;
+using System.Net.Sockets;
+using BravelyAccount.Onboarding;
+using GALVORIX.Gtk;
+using GALVORIX.Services;
+using GALVORIX.Services.Updates;
+using GALVORIX.Tabs;
+using GALVORIX.ViewModels;
+using Xunit;
+
+namespace GALVORIX.Tests;
+
+/// <summary>
+/// The account and app jobs: the money screens an unpaid user reaches (nothing there opens the
+/// documents), and behind the gate (the billing stand-in's test-only call) settings, tabs and the
+/// app's services.
+/// </summary>
+[Collection(nameof(ShellTests))]
+public class AccountJobsTests
+{
+    public AccountJobsTests()
+    {
+        var home = Directory.CreateTempSubdirectory("galvorix-account-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        BravelyAccountGtk.UiDispatcher.Initialize(action => action());
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    // Welcome → sign in → the money screen, as a new unpaid user.
+    private static async Task<(MainWindowViewModel Shell, PaywallViewModel Money)> SignedInUnpaidAsync()
+    {
+        var shell = new MainWindowViewModel();
+        await shell.InitializeAsync();
+        Assert.IsType<WelcomeViewModel>(shell.CurrentViewModel).GetStarted!();
+        await Assert.IsType<OnboardingViewModel>(shell.CurrentViewModel).SignInAsync(AuthProvider.Email);
+        await Until(() => shell.Screen == ShellScreen.Money);
+        return (shell, Assert.IsType<PaywallViewModel>(shell.CurrentViewModel));
+    }
+
+    private static async Task<MainWindowViewModel> GrantedAsync()
+    {
+        var shell = new MainWindowViewModel();
+        await shell.InitializeAsync();
+        await shell.Account!.Manager.SignInAsync();
+        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
+        await shell.InitializeAsync();
+        Assert.Equal(ShellScreen.Main, shell.Screen);
+        return shell;
+    }
+
+    [Fact]
+    public async Task NoCardTrialIsNotOfferedAndGrantsNothing()
+    {
+        var (shell, money) = await SignedInUnpaidAsync();
+        Assert.False(money.TryNowAvailable);
+
+        money.StartNoCardTrial();
+        await Task.Delay(200);
+        Assert.Equal(ShellScreen.Money, shell.Screen);
+        Assert.Null(shell.Documents);
+    }
+
+    [Fact]
+    public async Task BuyingAPlanNeverActivates()
+    {
+        var (shell, money) = await SignedInUnpaidAsync();
+        money.ChooseSeeOffers();
+
+        await money.BuySlotAsync(money.Slots[0]);
+
+        Assert.Equal("Checkout is unavailable right now. Please try again.", money.StatusMessage);
+        Assert.False(money.IsBusy);
+        Assert.Equal(ShellScreen.Money, shell.Screen);
+    }
+
+    [Fact]
+    public async Task SyncPurchasesFindsNoPurchase()
+    {
+        var (shell, money) = await SignedInUnpaidAsync();
+
+        money.SyncPurchasesCommand.Execute(null);
+
+        await Until(() => money.StatusMessage == "No active purchase found on this account.");
+        Assert.Equal(ShellScreen.Money, shell.Screen);
+    }
+
+    [Fact]
+    public async Task SignOutReturnsToWelcomeAndQuitAsksTheWindowToClose()
+    {
+        var (shell, money) = await SignedInUnpaidAsync();
+        var quit = false;
+        shell.QuitRequested += () => quit = true;
+
+        money.Quit();
+        money.SignOut();
+
+        Assert.True(quit);
+        await Until(() => shell.Screen == ShellScreen.Welcome);
+        Assert.False(shell.Account!.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task SettingsChoiceOfWindowsOpensTheNextDocumentInANewWindow()
+    {
+        var shell = await GrantedAsync();
+        SettingsViewModel? settings = null;
+        shell.SettingsWindowRequested += vm => settings = vm;
+        shell.OpenSettingsCommand.Execute(null);
+        await Until(() => settings is not null);
+        settings!.NewDocumentPlacement = NewDocumentPlacement.Windows;
+
+        shell.OpenExternalFile(OnePagePdf());
+        await Until(() => shell.Viewer!.HasDocument);
+        shell.OpenExternalFile(OnePagePdf());
+        await Until(() => shell.Documents!.Windows.Workspaces.Count == 2 && shell.Viewer!.HasDocument);
+    }
+
+    [Fact]
+    public async Task NewTabOpensAndAnEmptyTabCloses()
+    {
+        var shell = await GrantedAsync();
+        var windows = shell.Documents!.Windows;
+
+        var tab = windows.NewTab();
+        Assert.Same(tab, windows.Active);
+        Assert.Equal(2, windows.AllTabs.Count);
+
+        Assert.True(windows.CloseEmptyTabInFront());
+        Assert.Single(windows.AllTabs);
+    }
+
+    [Fact]
+    public async Task MakeDefaultSetsTheUsersPdfDefaultThroughXdgMime()
+    {
+        var defaultApp = new DefaultPdfAppViewModel(null);
+
+        await defaultApp.MakeDefaultAsync(false);
+
+        Assert.Equal(DefaultPdfAppStatus.IsDefault, defaultApp.Status);
+        Assert.Contains("application/pdf=dev.bravely.galvorix.desktop",
+            File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "mimeapps.list")));
+    }
+
+    [Fact]
+    public void LightDarkToggleFlipsTheAppearanceAndKeepsIt()
+    {
+        var wasLight = GalvorixTheme.IsLight;
+        var changed = 0;
+        GalvorixTheme.Changed += () => changed++;
+
+        GalvorixTheme.Toggle();
+
+        Assert.NotEqual(wasLight, GalvorixTheme.IsLight);
+        Assert.Equal(1, changed);
+        Assert.Equal(wasLight ? "dark" : "light", SettingsStore.GetString("themeMode", null));
+    }
+
+    [Fact]
+    public async Task AnalyticsOptOutStopsCapture()
+    {
+        var port = FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var analytics = new AnalyticsService("phc_test", $"http://127.0.0.1:{port}");
+
+        analytics.Track("document_opened");
+        var first = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("/capture/", first.Request.Url!.AbsolutePath);
+        first.Response.Close();
+
+        analytics.TelemetryEnabled = false;
+        analytics.Track("document_opened");
+        var next = listener.GetContextAsync();
+        Assert.NotSame(next, await Task.WhenAny(next, Task.Delay(1000)));
+        Assert.False(new AnalyticsService("phc_test", $"http://127.0.0.1:{port}").TelemetryEnabled);
+    }
+
+    [Fact]
+    public async Task DiagnosticReportUploadsAndGetsAShortCode()
+    {
+        var origin = $"http://localhost:{FreePort()}";
+        await using var server = GalvorixServer.LocalServer.Build(["--urls", origin, "--Logging:LogLevel:Default=Warning"]);
+        await server.StartAsync();
+        using var http = new HttpClient(new ToOrigin(origin));
+        var uploader = new DiagnosticUploader(_ => Task.FromResult<string?>("account-a"), () => true, httpClient: http);
+
+        Assert.Matches("^[A-Z2-9]{8}$", await uploader.UploadManualAsync());
+    }
+
+    [Fact]
+    public async Task CrashIsWrittenToCrashLogAndOfferedAtTheNextStart()
+    {
+        var logs = Directory.CreateTempSubdirectory("galvorix-crash-").FullName;
+        CrashCapture.LogsDirectoryForTests = logs;
+        CrashCapture.ExitProcess = _ => { };
+        try
+        {
+            Assert.Null(SessionTrail.BeginSession(logs, "1.0.0", 1, _ => false));
+            CrashCapture.OnGLibUnhandled(new InvalidOperationException("boom"));
+            Assert.Contains("type=System.InvalidOperationException", await File.ReadAllTextAsync(Path.Combine(logs, "crash.log")));
+
+            var report = SessionTrail.BeginSession(logs, "1.0.0", 2, _ => false);
+            Assert.Contains("InvalidOperationException", report);
+        }
+        finally
+        {
+            SessionTrail.EndSession();
+            CrashCapture.LogsDirectoryForTests = null;
+            CrashCapture.ExitProcess = Environment.Exit;
+        }
+    }
+
+    [Fact]
+    public async Task UpdateCheckOnABuildVelopackDidNotInstallSaysSo()
+    {
+        UpdateProviderRegistry.HandleStartup([]);
+        var result = await UpdateProviderRegistry.Create().CheckInteractiveAsync();
+
+        Assert.Equal(UpdateCheckStatus.NotInstalled, result.Status);
+    }
+
+    [Fact]
+    public void HelpAndShortcutListKeys()
+    {
+        Assert.Equal(AppCommand.Help, AppShortcuts.For((uint)Gdk.Key.F1, false, false, false));
+        Assert.Equal(AppCommand.ShortcutList, AppShortcuts.For((uint)Gdk.Key.question, true, true, false));
+    }
+
+    private sealed class ToOrigin(string origin) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static string OnePagePdf()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"account-{Guid.NewGuid():N}.pdf");
+        using var document = new PdfSharp.Pdf.PdfDocument();
+        document.AddPage();
+        document.Save(path);
+        return path;
+    }
+}

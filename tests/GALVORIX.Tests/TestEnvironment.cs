@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+
+namespace GALVORIX.Tests;
+
+/// <summary>
+/// Before any test runs, the program's outgoing addresses (the settings each client reads once)
+/// point at a closed loopback port, so no test reaches past this machine. A test that needs a
+/// server gives its client one of its own.
+/// </summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void KeepTrafficOnThisMachine()
+    {
+        foreach (var (name, value) in new[]
+        {
+            ("GALVORIX_APP_EVENTS_URL", "http://127.0.0.1:9/api/app-events"),
+            ("GALVORIX_DIAGNOSTICS_URL", "http://127.0.0.1:9/diagnostics"),
+            ("GALVORIX_SIGNING_URL", "http://127.0.0.1:9"),
+            ("GALVORIX_SCAN_URL", "http://127.0.0.1:9"),
+            ("GALVORIX_SIGNATURES_URL", "http://127.0.0.1:9"),
+            ("GALVORIX_PAYFIRST_CLAIMS_URL", "http://127.0.0.1:9/api/payfirst/claims/consume"),
+            ("GALVORIX_UPDATE_FEED_URL", "http://127.0.0.1:9/updates"),
+        })
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name)))
+                Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+}
