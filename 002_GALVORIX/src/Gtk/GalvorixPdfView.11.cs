@@ -429,8 +429,8 @@ internal sealed partial class GalvorixPdfView : Box
             };
             box.Append(row);
 
-            // Rotation is the one job with a direction to pick, so its two
-            // ways sit directly under it.
+            // Rotation is the one job with a direction to pick and has no PageAction
+            // of its own, so its two ways follow the blank-page row.
             if (item != PageAction.InsertBlank) continue;
             foreach (var direction in new[] { RotateDirection.Right, RotateDirection.Left })
                 box.Append(RotateMenuRow(pop, direction));
