@@ -264,6 +264,13 @@ public static partial class LocalServer
                 s.SignedPdf = signed;
                 s.FinalSha256 = State.Sha256(signed);
                 s.Record("signed", "signer", name, Ip(ctx));
+                // A Team Library document comes back signed into the library when the team keeps signed copies.
+                foreach (var team in state.Teams.Values.Where(t => t.SaveSignedToTeamLibrary))
+                    if (team.Documents.FirstOrDefault(d => d.Id == s.DocumentId) is { } teamDoc)
+                    {
+                        teamDoc.Bytes = signed;
+                        teamDoc.UpdatedAt = State.Now();
+                    }
             }
             if (joined) await s.Channel.BroadcastAsync("""{"type":"opened"}""");
             await s.Channel.BroadcastAsync("""{"type":"signed"}""");

@@ -358,6 +358,13 @@ public static partial class LocalServer
             WithTeamDocument(state, ctx, teamId, documentId, edit: false, (_, _, doc) => Results.File(doc.Bytes, "application/pdf", doc.Filename)));
     }
 
+    /// <summary>The team document with this id that the caller may edit, in any of its teams.</summary>
+    private static TeamDocumentRecord? TeamDocumentFor(State state, HttpContext ctx, string documentId) =>
+        state.Teams.Values.Select(t => (Team: t, Me: t.Members.FirstOrDefault(m => m.Account == Account(ctx) && m.Status == "active"),
+                Doc: t.Documents.FirstOrDefault(d => d.Id == documentId)))
+            .Where(x => x.Me is not null && x.Doc is not null && CanEdit(x.Team, x.Me!, x.Doc!.Permission, x.Doc.UploadedBy))
+            .Select(x => x.Doc).FirstOrDefault();
+
     private static string? Str(JsonElement root, string name) =>
         root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 

@@ -1,0 +1,195 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using BravelyAccount.Onboarding;
+using GALVORIX.Services;
+using GALVORIX.Teams;
+using GALVORIX.ViewModels;
+using GalvorixServer;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace GALVORIX.Tests;
+
+/// <summary>
+/// The cloud jobs through their own view models and the shell, against the local server
+/// (stubs/GalvorixServer) on a free loopback port. The teams client follows GALVORIX_TEAMS_URL, so
+/// these run alone (the shell tests' collection).
+/// </summary>
+[Collection(nameof(ShellTests))]
+public sealed class CloudJobsTests : IAsyncLifetime
+{
+    private WebApplication _server = null!;
+    private string _origin = "";
+    private readonly HttpClient _web = new();
+
+    public async Task InitializeAsync()
+    {
+        var home = Directory.CreateTempSubdirectory("galvorix-cloud-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        BravelyAccountGtk.UiDispatcher.Initialize(action => action());
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _origin = $"http://localhost:{port}";
+        _server = LocalServer.Build(["--urls", _origin, "--Logging:LogLevel:Default=Warning"]);
+        await _server.StartAsync();
+        Environment.SetEnvironmentVariable("GALVORIX_TEAMS_URL", _origin);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _web.Dispose();
+        await _server.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task SendForSignature_TeamDocument_SignerSignsAndTheSignedCopyReturnsToTheLibrary()
+    {
+        var teamId = await CreateTeamAsync("account-a", "a@example.com");
+        var upload = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(OnePagePdf()), "file", "contract.pdf" },
+            { new StringContent("contract.pdf"), "filename" },
+            { new StringContent("1"), "page_count" },
+        };
+        var documentId = (await ReadAsync(await SendAsync(HttpMethod.Post, $"/api/teams/{teamId}/documents", "account-a", upload)))
+            .GetProperty("document").GetProperty("id").GetString()!;
+
+        var client = new SignSessionClient(_ => Task.FromResult<string?>("account-a"), new HttpClient(new ToLocalServer(_origin)));
+        await using var send = new SendForSignatureViewModel(client, OnePagePdf(), "contract.pdf", 1,
+            [new SignField { Page = 1, X = 0.1, Y = 0.8, W = 0.5, H = 0.06, Type = "signature" }], null, null, documentId);
+        await send.StartAsync();
+        Assert.True(send.IsLive);
+
+        (await _web.PostAsJsonAsync(send.SignUrl, new { name = "Ada Lovelace" })).EnsureSuccessStatusCode();
+        await Until(() => send.IsVerified);
+
+        var signed = await (await SendAsync(HttpMethod.Get, $"/api/teams/{teamId}/documents/{documentId}/download", "account-a"))
+            .Content.ReadAsByteArrayAsync();
+        using var read = UglyToad.PdfPig.PdfDocument.Open(signed);
+        Assert.Contains("Ada Lovelace", read.GetPage(1).Text);
+    }
+
+    [Fact]
+    public async Task SigningHistory_ListsEachRequest_CancellingASignedOneReportsAlreadySigned()
+    {
+        var client = new SignSessionClient(_ => Task.FromResult<string?>("account-h"), new HttpClient(new ToLocalServer(_origin)));
+        var documentId = await client.UploadDocumentAsync(OnePagePdf(), "lease.pdf", 1);
+        SignField[] fields = [new SignField { Page = 1, X = 0.1, Y = 0.8, W = 0.5, H = 0.06, Type = "signature" }];
+        var signed = await client.CreateSessionAsync(documentId, fields);
+        var waiting = await client.CreateSessionAsync(documentId, fields);
+        (await _web.PostAsJsonAsync(signed.SignUrl, new { name = "Ada Lovelace" })).EnsureSuccessStatusCode();
+
+        Assert.Equal(CancelOutcome.AlreadySigned, await client.CancelWithOutcomeAsync(signed.SessionId));
+        Assert.Equal(CancelOutcome.Cancelled, await client.CancelWithOutcomeAsync(waiting.SessionId));
+
+        var page = await client.ListSessionsAsync();
+        Assert.Equal("signed", page.Sessions!.Single(s => s.SessionId == signed.SessionId).Status);
+        Assert.Equal("cancelled", page.Sessions!.Single(s => s.SessionId == waiting.SessionId).Status);
+        Assert.All(page.Sessions!, s => Assert.Equal("lease.pdf", s.Filename));
+    }
+
+    [Fact]
+    public async Task TeamAdministration_TeamsLoadWhenTheShellStarts_InviteThenMakeAdmin()
+    {
+        var (_, store, teamId) = await StartShellWithTeamAsync();
+
+        var admin = new TeamAdminModel(store, teamId);
+        await admin.LoadAsync();
+        admin.InviteEmail = "bob@example.com";
+        await admin.InviteAsync();
+        Assert.Equal("Invitation sent to bob@example.com. It holds a seat for 14 days.", admin.Notice);
+
+        var invited = admin.Members.Single(m => m.Email == "bob@example.com");
+        (await SendAsync(HttpMethod.Post, $"/api/teams/{teamId}/members/{invited.Id}/accept", "bob")).EnsureSuccessStatusCode();
+        await admin.LoadAsync();
+        await admin.SetRoleAsync(admin.Members.Single(m => m.Email == "bob@example.com"), TeamRole.Admin);
+
+        await admin.LoadAsync();
+        Assert.Equal(TeamRole.Admin, admin.Members.Single(m => m.Email == "bob@example.com").Role);
+    }
+
+    [Fact]
+    public async Task AddToTeam_OpenDocumentIsUploadedAndLinked()
+    {
+        var (shell, store, teamId) = await StartShellWithTeamAsync();
+        var path = Path.Combine(Path.GetTempPath(), $"team-{Guid.NewGuid():N}.pdf");
+        await File.WriteAllBytesAsync(path, OnePagePdf());
+        shell.OpenExternalFile(path);
+        await Until(() => shell.Viewer!.HasDocument);
+        var viewer = shell.Viewer!;
+
+        await TeamDocumentActions.AddAsync(viewer, store, store.Team(teamId)!);
+
+        var link = store.Link(((ITeamDocumentSource)viewer).DocId);
+        Assert.NotNull(link);
+        var library = await ReadAsync(await SendAsync(HttpMethod.Get, $"/api/teams/{teamId}/library", await TokenAsync(shell)));
+        var listed = Assert.Single(library.GetProperty("documents").EnumerateArray());
+        Assert.Equal(link!.DocumentId, listed.GetProperty("id").GetString());
+        Assert.Equal(Path.GetFileName(path), listed.GetProperty("filename").GetString());
+    }
+
+    /// <summary>Signs in behind the gate, makes a team on the website, and lets the shell load it.</summary>
+    private async Task<(MainWindowViewModel Shell, TeamsStore Store, string TeamId)> StartShellWithTeamAsync()
+    {
+        var shell = new MainWindowViewModel();
+        await shell.InitializeAsync();
+        await shell.Account!.Manager.SignInAsync();
+        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
+        var teamId = await CreateTeamAsync(await TokenAsync(shell), "owner@example.com");
+
+        await shell.InitializeAsync();
+        var store = TeamsStore.Shared!;
+        await Until(() => store.HasTeams);
+        return (shell, store, teamId);
+    }
+
+    private static async Task<string> TokenAsync(MainWindowViewModel shell) => (await shell.Account!.GetSessionTokenAsync())!;
+
+    private async Task<string> CreateTeamAsync(string bearer, string email) =>
+        (await ReadAsync(await SendAsync(HttpMethod.Post, "/api/teams", bearer, JsonContent.Create(new { name = "Acme", email }))))
+            .GetProperty("team").GetProperty("id").GetString()!;
+
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string bearer, HttpContent? body = null)
+    {
+        using var request = new HttpRequestMessage(method, _origin + path) { Content = body };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        return await _web.SendAsync(request);
+    }
+
+    private static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
+    {
+        response.EnsureSuccessStatusCode();
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    private static byte[] OnePagePdf()
+    {
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        doc.AddPage();
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>Sends the signing client's requests, addressed to its own origin, to the local server.</summary>
+    private sealed class ToLocalServer(string origin) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
+    }
+}
