@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using BravelyAccount.Onboarding;
 using GALVORIX.Gtk;
 using GALVORIX.Services;
@@ -7,6 +6,7 @@ using GALVORIX.Services.Updates;
 using GALVORIX.Tabs;
 using GALVORIX.ViewModels;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
@@ -20,16 +20,7 @@ public class AccountJobsTests
 {
     public AccountJobsTests()
     {
-        var home = Directory.CreateTempSubdirectory("galvorix-account-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        BravelyAccountGtk.UiDispatcher.Initialize(action => action());
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
+        NewUserHome("galvorix-account-");
     }
 
     // Welcome → sign in → the money screen, as a new unpaid user.
@@ -186,9 +177,8 @@ public class AccountJobsTests
     public async Task DiagnosticReportUploadsAndGetsAShortCode()
     {
         var origin = $"http://localhost:{FreePort()}";
-        await using var server = GalvorixServer.LocalServer.Build(["--urls", origin, "--Logging:LogLevel:Default=Warning"]);
-        await server.StartAsync();
-        using var http = new HttpClient(new ToOrigin(origin));
+        await using var server = await StartLocalServerAsync(origin);
+        using var http = new HttpClient(new ToLocalServer(origin));
         var uploader = new DiagnosticUploader(_ => Task.FromResult<string?>("account-a"), () => true, httpClient: http);
 
         Assert.Matches("^[A-Z2-9]{8}$", await uploader.UploadManualAsync());
@@ -231,24 +221,6 @@ public class AccountJobsTests
     {
         Assert.Equal(AppCommand.Help, AppShortcuts.For((uint)Gdk.Key.F1, false, false, false));
         Assert.Equal(AppCommand.ShortcutList, AppShortcuts.For((uint)Gdk.Key.question, true, true, false));
-    }
-
-    private sealed class ToOrigin(string origin) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
-            return base.SendAsync(request, ct);
-        }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static string OnePagePdf()

@@ -1,15 +1,13 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using BravelyAccount.Onboarding;
 using GALVORIX.Services;
 using GALVORIX.Teams;
 using GALVORIX.ViewModels;
-using GalvorixServer;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
@@ -27,17 +25,9 @@ public sealed class CloudJobsTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var home = Directory.CreateTempSubdirectory("galvorix-cloud-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        BravelyAccountGtk.UiDispatcher.Initialize(action => action());
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _origin = $"http://localhost:{port}";
-        _server = LocalServer.Build(["--urls", _origin, "--Logging:LogLevel:Default=Warning"]);
-        await _server.StartAsync();
+        NewUserHome("galvorix-cloud-");
+        _origin = $"http://localhost:{FreePort()}";
+        _server = await StartLocalServerAsync(_origin);
         Environment.SetEnvironmentVariable("GALVORIX_TEAMS_URL", _origin);
     }
 
@@ -67,7 +57,7 @@ public sealed class CloudJobsTests : IAsyncLifetime
         Assert.True(send.IsLive);
 
         (await _web.PostAsJsonAsync(send.SignUrl, new { name = "Ada Lovelace" })).EnsureSuccessStatusCode();
-        await Until(() => send.IsVerified);
+        await Until(() => send.IsVerified, tries: 300);
 
         var signed = await (await SendAsync(HttpMethod.Get, $"/api/teams/{teamId}/documents/{documentId}/download", "account-a"))
             .Content.ReadAsByteArrayAsync();
@@ -121,7 +111,7 @@ public sealed class CloudJobsTests : IAsyncLifetime
         var path = Path.Combine(Path.GetTempPath(), $"team-{Guid.NewGuid():N}.pdf");
         await File.WriteAllBytesAsync(path, OnePagePdf());
         shell.OpenExternalFile(path);
-        await Until(() => shell.Viewer!.HasDocument);
+        await Until(() => shell.Viewer!.HasDocument, tries: 300);
         var viewer = shell.Viewer!;
 
         await TeamDocumentActions.AddAsync(viewer, store, store.Team(teamId)!);
@@ -145,7 +135,7 @@ public sealed class CloudJobsTests : IAsyncLifetime
 
         await shell.InitializeAsync();
         var store = TeamsStore.Shared!;
-        await Until(() => store.HasTeams);
+        await Until(() => store.HasTeams, tries: 300);
         return (shell, store, teamId);
     }
 
@@ -166,30 +156,5 @@ public sealed class CloudJobsTests : IAsyncLifetime
     {
         response.EnsureSuccessStatusCode();
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
-    private static byte[] OnePagePdf()
-    {
-        using var doc = new PdfSharp.Pdf.PdfDocument();
-        doc.AddPage();
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
-    /// <summary>Sends the signing client's requests, addressed to its own origin, to the local server.</summary>
-    private sealed class ToLocalServer(string origin) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
-            return base.SendAsync(request, ct);
-        }
     }
 }

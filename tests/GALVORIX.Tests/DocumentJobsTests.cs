@@ -1,15 +1,15 @@
-using System.Text;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
 using SkiaSharp;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
 /// <summary>Opening and reading a document: recent files, a dropped file, a new blank document,
 /// pictures made into a PDF, paging, zoom, thumbnails, find, copied text, links, rename and
-/// closing with unsaved changes, through the view model as the shell builds it. The test PDF has
+/// closing with unsaved changes, through the view model built with the shell's arguments less the account. The test PDF has
 /// three 612 x 792 pages of 24 pt Helvetica; page 1 reads "Page one hello world findme" at
 /// baseline 700 and "Go to page three" at 600 under a link to page 3; page 2 also holds "findme".</summary>
 public sealed class DocumentJobsTests : IDisposable
@@ -23,7 +23,7 @@ public sealed class DocumentJobsTests : IDisposable
     {
         string path = await WritePdfAsync("doc.pdf");
         string gone = Path.Combine(_dir, "gone.pdf");
-        var vm = NewViewer();
+        var vm = NewViewer(_dir);
         vm.Recents!.Record(gone);
 
         await vm.OpenRecentAsync(path);
@@ -38,7 +38,7 @@ public sealed class DocumentJobsTests : IDisposable
     public async Task ADroppedFileUriOpensThePdf()
     {
         string path = await WritePdfAsync("a b.pdf");
-        var vm = NewViewer();
+        var vm = NewViewer(_dir);
 
         var dropped = PictureImport.LocalPaths(new Uri(path).AbsoluteUri + "\r\n");
         await vm.OpenDroppedPdfAsync(Assert.Single(dropped));
@@ -51,7 +51,7 @@ public sealed class DocumentJobsTests : IDisposable
     [Fact]
     public async Task ANewDocumentIsOneBlankPageNotYetSaved()
     {
-        var vm = NewViewer();
+        var vm = NewViewer(_dir);
         await vm.NewDocumentForTestsAsync();
 
         Assert.True(vm.HasDocument);
@@ -62,7 +62,7 @@ public sealed class DocumentJobsTests : IDisposable
     [Fact]
     public async Task EachPictureBecomesAPage()
     {
-        var vm = NewViewer();
+        var vm = NewViewer(_dir);
         await vm.ImportPickedImagesHereAsync([new(Png(400, 300), "a.png"), new(Png(300, 400), "b.png")]);
 
         Assert.True(vm.HasDocument, vm.StatusText);
@@ -168,17 +168,7 @@ public sealed class DocumentJobsTests : IDisposable
         Assert.Equal(2, asked);
     }
 
-    private PdfViewerViewModel NewViewer() =>
-        new(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
-            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
-
-    private async Task<PdfViewerViewModel> OpenAsync()
-    {
-        var vm = NewViewer();
-        await vm.OpenPathAsync(await WritePdfAsync("doc.pdf"), "menu");
-        Assert.True(vm.HasDocument);
-        return vm;
-    }
+    private async Task<PdfViewerViewModel> OpenAsync() => await TestFiles.OpenAsync(_dir, await WritePdfAsync("doc.pdf"));
 
     private static async Task WaitAsync(Func<bool> done)
     {
@@ -213,19 +203,8 @@ public sealed class DocumentJobsTests : IDisposable
         objects.AddRange(contents.Select(c => $"<< /Length {c.Length} >>\nstream\n{c}\nendstream"));
         objects.Add("<< /Type /Annot /Subtype /Link /Rect [70 590 300 620] /Border [0 0 0] /Dest [5 0 R /XYZ null null null] >>");
 
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         string path = Path.Combine(_dir, name);
-        await File.WriteAllBytesAsync(path, Encoding.ASCII.GetBytes(pdf.ToString()));
+        await File.WriteAllBytesAsync(path, Pdf(objects));
         return path;
     }
 }

@@ -1,15 +1,15 @@
-using System.Text;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
 using SkiaSharp;
 using UglyToad.PdfPig;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
 /// <summary>Keeping and handing on a document: drafts, undo, save as, flattened and protected
-/// copies, print, share and make searchable, through the view model as the shell builds it.</summary>
+/// copies, print, share and make searchable, through the view model built with the shell's arguments less the account.</summary>
 public sealed class DocumentKeepingTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("keeping-tests-").FullName;
@@ -24,7 +24,7 @@ public sealed class DocumentKeepingTests : IDisposable
         await vm.FlushDraftAsync();
 
         // The next start: a fresh viewer over the same drafts folder, no document open.
-        var next = NewViewer();
+        var next = NewViewer(_dir);
         next.RecoverDraftProvider = _ => Task.FromResult(PdfViewerViewModel.DraftRecoveryChoice.Recover);
         await next.OfferDraftRecoveryAsync();
 
@@ -76,7 +76,7 @@ public sealed class DocumentKeepingTests : IDisposable
         await WaitAsync(() => File.Exists(locked) && !vm.IsBusy);
 
         Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File.ReadAllBytes(locked)));
-        var reopened = NewViewer();
+        var reopened = NewViewer(_dir);
         var asked = 0;
         reopened.PasswordProvider = _ => { asked++; return Task.FromResult<string?>("s3cret"); };
         await reopened.OpenPathAsync(locked, "menu");
@@ -132,7 +132,7 @@ public sealed class DocumentKeepingTests : IDisposable
         string path = Path.Combine(_dir, "scan.pdf");
         await File.WriteAllBytesAsync(path, built.Pdf!);
 
-        var vm = NewViewer();
+        var vm = NewViewer(_dir);
         await vm.OpenPathAsync(path, "menu");
         await vm.MakeSearchableForTestsAsync();
         Assert.True(vm.HasUnsavedChanges, vm.StatusText);
@@ -149,18 +149,12 @@ public sealed class DocumentKeepingTests : IDisposable
         await WaitAsync(() => vm.FindSearchSettledForTests && vm.FindNextCommand.CanExecute(null));
     }
 
-    private PdfViewerViewModel NewViewer() =>
-        new(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
-            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
-
     /// <summary>The one-line test PDF opened from disk, its line highlighted.</summary>
     private async Task<PdfViewerViewModel> OpenWithHighlightAsync()
     {
         string path = Path.Combine(_dir, "doc.pdf");
         await File.WriteAllBytesAsync(path, OneLinePdf());
-        var vm = NewViewer();
-        await vm.OpenPathAsync(path, "menu");
-        Assert.True(vm.HasDocument);
+        var vm = await TestFiles.OpenAsync(_dir, path);
         vm.Tool = ViewerTool.Highlight;
         await vm.PrepareHighlightSnapAsync(0);
         vm.PlaceHighlightRuns(vm.HighlightRunsFor(0, 80 / 612.0, 180 / 792.0, 540 / 612.0, 180 / 792.0));
@@ -178,31 +172,5 @@ public sealed class DocumentKeepingTests : IDisposable
     {
         for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done());
-    }
-
-    /// <summary>A one-page PDF whose only line is "Hello brave new world" in 48 pt Helvetica.</summary>
-    private static byte[] OneLinePdf()
-    {
-        const string content = "BT /F1 48 Tf 72 600 Td (Hello brave new world) Tj ET";
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }

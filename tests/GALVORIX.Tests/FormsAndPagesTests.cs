@@ -1,19 +1,16 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Galvorix.Core.Pages;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.Services.Pdf.Fonts;
 using GALVORIX.ViewModels;
-using GalvorixServer;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.AcroForms.Fields;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
-/// <summary>The form and page jobs, through the view model as the shell builds it, each ending in
+/// <summary>The form and page jobs, through the view model built with the shell's arguments less the account, each ending in
 /// a save read back from disk. "pages.pdf" has four 612 x 792 pages reading P1..P4; "form.pdf" has
 /// the text fields Name and City and the check box Agree; "flat.pdf" has "Name:" and "Address:" over
 /// ruled lines and "Phone: ____".</summary>
@@ -131,12 +128,8 @@ public sealed class FormsAndPagesTests : IDisposable
     [Fact]
     public async Task PagesFromThePhoneReplaceTheCurrentPage()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        string origin = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        await using var server = LocalServer.Build(["--urls", origin, "--Logging:LogLevel:Default=Warning"]);
-        await server.StartAsync();
+        string origin = $"http://localhost:{FreePort()}";
+        await using var server = await StartLocalServerAsync(origin);
         using var http = new HttpClient(new ToLocalServer(origin));
         using var phone = new HttpClient();
 
@@ -155,11 +148,7 @@ public sealed class FormsAndPagesTests : IDisposable
     {
         string path = Path.Combine(_dir, name);
         await File.WriteAllBytesAsync(path, pdf);
-        var vm = new PdfViewerViewModel(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
-            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
-        await vm.OpenPathAsync(path, "menu");
-        Assert.True(vm.HasDocument);
-        return vm;
+        return await TestFiles.OpenAsync(_dir, path);
     }
 
     private async Task<PdfDocument> SaveAndReadAsync(PdfViewerViewModel vm, string name)
@@ -178,15 +167,6 @@ public sealed class FormsAndPagesTests : IDisposable
     {
         for (int i = 0; i < 300 && !done(); i++) await Task.Delay(50);
         Assert.True(done());
-    }
-
-    private sealed class ToLocalServer(string origin) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
-            return base.SendAsync(request, ct);
-        }
     }
 
     private static byte[] PagesPdf(string label, int count) =>
@@ -228,17 +208,6 @@ public sealed class FormsAndPagesTests : IDisposable
         }
         if (extra is not null) objects.AddRange(extra(4));
         objects[0] = "<< /Type /Catalog /Pages 2 0 R" + string.Format(catalogExtra, 6, 7, 8) + " >>";
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
+        return TestFiles.Pdf(objects);
     }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using Galvorix.Core.Geometry;
 using Galvorix.Core.Guides;
 using Galvorix.Core.Marks;
@@ -10,10 +9,11 @@ using GALVORIX.ViewModels;
 using SkiaSharp;
 using UglyToad.PdfPig;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
-/// <summary>The markup jobs, through the view model as the shell builds it: each places, edits or
+/// <summary>The markup jobs, through the view model built with the shell's arguments less the account: each places, edits or
 /// removes marks the way the view does, saves, and reopens the saved file in a fresh viewer.</summary>
 public sealed class MarkupTests : IDisposable
 {
@@ -181,18 +181,13 @@ public sealed class MarkupTests : IDisposable
         Assert.Equal("bold", Assert.Single(back, o => o.Kind == OverlayKind.TextEdit).NoteText);
     }
 
-    /// <summary>The viewer as the shell builds it (no account signed in), with the test PDF (or,
+    /// <summary>The viewer built with the shell's arguments less the account, with the test PDF (or,
     /// with <paramref name="keep"/>, the file a test saved) opened from disk.</summary>
     private async Task<PdfViewerViewModel> OpenAsync(bool keep = false)
     {
         string path = Path.Combine(_dir, "doc.pdf");
         if (!keep) await File.WriteAllBytesAsync(path, OneLinePdf());
-        var vm = new PdfViewerViewModel(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
-            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
-        vm.PlacedTextPreferences = _preferences;
-        await vm.OpenPathAsync(path, "menu");
-        Assert.True(vm.HasDocument);
-        return vm;
+        return await TestFiles.OpenAsync(_dir, path, vm => vm.PlacedTextPreferences = _preferences);
     }
 
     /// <summary>A dark stroke on white, as a PNG.</summary>
@@ -207,33 +202,6 @@ public sealed class MarkupTests : IDisposable
         }
         using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         return data.ToArray();
-    }
-
-    /// <summary>A one-page PDF whose only line is "Hello brave new world" in 48 pt Helvetica at
-    /// 72, 600 (points, from the bottom left of a 612 x 792 page).</summary>
-    private static byte[] OneLinePdf()
-    {
-        const string content = "BT /F1 48 Tf 72 600 Td (Hello brave new world) Tj ET";
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
     /// <summary>Preferences kept in memory, so favourites and guide settings stay in the test.</summary>

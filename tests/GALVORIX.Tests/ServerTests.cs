@@ -1,10 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using GALVORIX.Services;
-using GalvorixServer;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
@@ -23,13 +22,8 @@ public sealed class ServerTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _origin = $"http://localhost:{port}";
-        _server = LocalServer.Build(["--urls", _origin, "--Logging:LogLevel:Default=Warning"]);
-        await _server.StartAsync();
+        _origin = $"http://localhost:{FreePort()}";
+        _server = await StartLocalServerAsync(_origin);
         _http = new HttpClient(new ToLocalServer(_origin));
     }
 
@@ -104,24 +98,5 @@ public sealed class ServerTests : IAsyncLifetime
     {
         using var response = await _outside.GetAsync(_origin + "/api/galvorix/signatures?limit=200");
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-    }
-
-    private static byte[] OnePagePdf()
-    {
-        using var doc = new PdfSharp.Pdf.PdfDocument();
-        doc.AddPage();
-        using var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
-    /// <summary>Sends the clients' requests, addressed to their own origins, to the local server.</summary>
-    private sealed class ToLocalServer(string origin) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
-            return base.SendAsync(request, ct);
-        }
     }
 }

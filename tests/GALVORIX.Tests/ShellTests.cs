@@ -2,6 +2,7 @@ using BravelyAccount.Onboarding;
 using GALVORIX.Services;
 using GALVORIX.ViewModels;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
@@ -11,18 +12,7 @@ public class ShellTests
 {
     public ShellTests()
     {
-        // Each test starts as a new user: its own settings and account storage.
-        var home = Directory.CreateTempSubdirectory("galvorix-shell-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        // No main loop here: UI work runs inline.
-        BravelyAccountGtk.UiDispatcher.Initialize(action => action());
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
+        NewUserHome("galvorix-shell-");
     }
 
     [Fact]

@@ -1,13 +1,13 @@
-using System.Text;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
 using UglyToad.PdfPig;
 using Xunit;
+using static GALVORIX.Tests.TestFiles;
 
 namespace GALVORIX.Tests;
 
-/// <summary>The viewer's jobs, through the view model as the shell builds it, on a one-page PDF
+/// <summary>The viewer's jobs, through the view model built with the shell's arguments less the account, on a one-page PDF
 /// whose only line is "Hello brave new world" in 48 pt Helvetica at 72, 600 (points, from the
 /// bottom left of a 612 x 792 page).</summary>
 public sealed class ViewerTests : IDisposable
@@ -77,42 +77,12 @@ public sealed class ViewerTests : IDisposable
         Assert.Contains("Hello brave new world", page.Text.Replace("  ", " "));
     }
 
-    /// <summary>The viewer as the shell builds it (no account signed in), with the test PDF opened
+    /// <summary>The viewer built with the shell's arguments less the account, with the test PDF opened
     /// from disk.</summary>
     private async Task<PdfViewerViewModel> OpenAsync()
     {
         string path = Path.Combine(_dir, "doc.pdf");
         await File.WriteAllBytesAsync(path, OneLinePdf());
-        var vm = new PdfViewerViewModel(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com"),
-            null!, new DraftService(Path.Combine(_dir, "drafts")), new RecentDocuments(Path.Combine(_dir, "recent.json")));
-        await vm.OpenPathAsync(path, "menu");
-        Assert.True(vm.HasDocument);
-        return vm;
-    }
-
-    /// <summary>A one-page PDF in Helvetica, one of the fonts every reader carries.</summary>
-    private static byte[] OneLinePdf()
-    {
-        const string content = "BT /F1 48 Tf 72 600 Td (Hello brave new world) Tj ET";
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
+        return await TestFiles.OpenAsync(_dir, path);
     }
 }
