@@ -11,20 +11,21 @@ namespace GALVORIX.Services.Pdf;
 /// <para>The displayed frame is the page as a viewer shows it, after /Rotate: fractions 0…1,
 /// top-left origin, y down. USER space is the file's Y-up space, offset by the box's corner.
 /// The draw frame is what <see cref="XGraphics.FromPdfPage(PdfPage)"/> draws in: the unrotated
-/// page, y down from the box's top, with PDFsharp's untranslated x.</para>
+/// page, y down from the media box's height, with PDFsharp's untranslated x.</para>
 /// </summary>
 public static class PageGeometry
 {
     /// <summary>The page box: unrotated width and height (<see cref="Uw"/>, <see cref="Uh"/>), its
     /// lower-left corner in user space (<see cref="OffX"/>, <see cref="OffY"/>) and the clockwise
-    /// rotation (0, 90, 180 or 270).</summary>
-    public readonly record struct Box(double Uw, double Uh, double OffX, double OffY, int Rotation);
+    /// rotation (0, 90, 180 or 270). <see cref="DrawH"/> is the height PDFsharp's draw frame flips
+    /// at (the media box's, which a smaller crop box does not share); the box's own when 0.</summary>
+    public readonly record struct Box(double Uw, double Uh, double OffX, double OffY, int Rotation, double DrawH = 0);
 
     /// <summary>The page's visible box and rotation.</summary>
     public static Box Read(PdfPage page)
     {
         var visible = PageThumbnail.VisibleBox(page);
-        return new Box(visible.Width, visible.Height, visible.X, visible.Y, PageThumbnail.Rotation(page));
+        return new Box(visible.Width, visible.Height, visible.X, visible.Y, PageThumbnail.Rotation(page), page.Height.Point);
     }
 
     /// <summary>Any /Rotate value to 0, 90, 180 or 270.</summary>
@@ -51,10 +52,10 @@ public static class PageGeometry
     {
         double dw = DisplayedW(in b), dh = DisplayedH(in b);
         // The displayed rect's corners, as display y-up from the bottom, go through the box's
-        // rotation into user space; the draw frame is then the user rect flipped at the box top.
+        // rotation into user space; the draw frame is then the user rect flipped at the draw height.
         var user = PictureGeometry.ToUserFrame(
             new Galvorix.Core.Geometry.RectD(nx * dw, (1 - ny - nh) * dh, nw * dw, nh * dh), in b);
-        return new XRect(user.X, b.Uh - (user.Y + user.Height), user.Width, user.Height);
+        return new XRect(user.X, (b.DrawH > 0 ? b.DrawH : b.Uh) - (user.Y + user.Height), user.Width, user.Height);
     }
 
     /// <summary>Displayed fraction point (top-left origin, y down) → draw-frame point.</summary>
