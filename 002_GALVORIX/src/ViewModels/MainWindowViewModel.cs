@@ -309,6 +309,9 @@ public sealed class MainWindowViewModel : ViewModelBase
             EnsureSendAccessAsync = EnsureSendAccessAsync,
             OnboardingSignals = _signals,
         };
+        // Every tab keeps its documents' histories (undo past a reopen) in the one store the first tab opened.
+        if (_firstViewer?.HistoryStore is { } histories) viewer.ShareHistoryStore(histories);
+        else viewer.HistoryStore = PdfViewerViewModel.CreateHistoryStore();
         _firstViewer ??= viewer;
         return viewer;
     }
@@ -335,9 +338,9 @@ public sealed class MainWindowViewModel : ViewModelBase
         if (Account is null || Screen is not (ShellScreen.Money or ShellScreen.Main)) return;
         await ReadAccessAsync(BravelyEntitlementReadKind.Refresh).ConfigureAwait(true);
         _money?.ApplyAccess(_access);
-        // Usable access leaves the money screens; lost access leaves the documents.
+        // Usable access leaves the money screens; lost access leaves the documents and the trial's nudge.
         if (Screen == ShellScreen.Money && IsUsable(_access.Kind)) EnterMain();
-        else if (Screen == ShellScreen.Main && !IsUsable(_access.Kind)) RouteByAccess();
+        else if ((Screen == ShellScreen.Main || _money?.Screen == MoneyScreen.Nudge) && !IsUsable(_access.Kind)) RouteByAccess();
         else RefreshTrialChip();
     }
 

@@ -1,0 +1,42 @@
+using BravelyAccount.Onboarding;
+using GALVORIX.ViewModels;
+using Xunit;
+using static GALVORIX.Tests.TestFiles;
+
+namespace GALVORIX.Tests;
+
+/// <summary>Jobs chained the way a user runs them, from the shell behind the licence gate.</summary>
+[Collection(nameof(ShellTests))]
+public class FlowTests
+{
+    public FlowTests()
+    {
+        NewUserHome("galvorix-flows-");
+    }
+
+    [Fact]
+    public async Task AnEditSavedClosedAndReopenedCanStillBeUndone()
+    {
+        var shell = new MainWindowViewModel();
+        await shell.InitializeAsync();
+        await shell.Account!.Manager.SignInAsync();
+        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
+        await shell.InitializeAsync();
+
+        var path = Path.Combine(Directory.CreateTempSubdirectory("flows-").FullName, "doc.pdf");
+        await File.WriteAllBytesAsync(path, OnePagePdf());
+        shell.OpenExternalFile(path);
+        var vm = shell.Viewer!;
+        await Until(() => vm.HasDocument && !vm.IsBusy);
+        await vm.InsertBlankPageForTestsAsync();
+        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
+        await vm.HistorySettledForTestsAsync();
+
+        await vm.CloseDocumentForTestsAsync();
+        await vm.OpenPathAsync(path, "menu");
+        Assert.Equal(2, vm.PageCount);
+        await vm.UndoForTestsAsync();
+        await vm.HistorySettledForTestsAsync();
+        Assert.Equal(1, vm.PageCount);
+    }
+}
