@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using GALVORIX.Onboarding;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
+using GALVORIX.Services.Updates;
 using GALVORIX.Tabs;
 using GALVORIX.Teams;
 using BravelyAccount;
@@ -37,6 +38,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     private readonly WelcomeViewModel _welcome;
     private readonly DraftService _drafts = new();
     private readonly RecentDocuments _recents = RecentDocuments.CreateDefault();
+    private VelopackUpdateProvider? _updates;
     private readonly List<string> _pendingFiles = [];
     private EntitlementService? _entitlements;
     private PaywallViewModel? _money;
@@ -63,6 +65,9 @@ public sealed class MainWindowViewModel : ViewModelBase
         _flow = new OnboardingFlow(sink);
         _welcome = new WelcomeViewModel(_journey) { GetStarted = ShowSignIn };
         OpenSettingsCommand = new RelayCommand(OpenSettingsAsync);
+        // Verbose logging switched on in Settings (auto-off after 24 h) holds from the launch, not
+        // only once Settings is opened again.
+        DiagnosticLogBuffer.Shared.MinLevel = SettingsViewModel.IsVerboseActive() ? BravelyLogLevel.Debug : BravelyLogLevel.Info;
     }
 
     /// <summary>The account service; null until <see cref="InitializeAsync"/> built it.</summary>
@@ -180,6 +185,12 @@ public sealed class MainWindowViewModel : ViewModelBase
         // A purchase or a lapse seen by the library re-reads the access.
         account.Manager.EntitlementsChanged += (_, _) => UiDispatcher.Post(() => _ = RefreshAccessAsync());
         account.SignedOutAccount += _ => TeamsStore.Reset();
+        // The launch's own bookkeeping: the install's first open, an update that landed since the
+        // last run, and the background update checks (every 12 h) for the rest of the run.
+        _ = _analytics.TrackAppFirstOpenedIfNeededAsync(account.SecretStore);
+        UpdateProviderRegistry.TrackInstalledUpdateIfNeeded(_analytics);
+        try { (_updates = UpdateProviderRegistry.Create()).StartPeriodicChecks(); }
+        catch (Exception ex) { DiagnosticLogBuffer.Shared.Warn("updates", "Starting the background update checks failed", ex); }
     }
 
     /// <summary>Signed out: welcome. Signed in: the money surface the access routes to, or the documents.</summary>

@@ -698,6 +698,8 @@ public sealed partial class PdfViewerViewModel
                 }
                 return;
             }
+            // The view marks the spot being left before the step's document replaces it.
+            KeepViewForHistoryStep?.Invoke();
             await ShowHistoryStateAsync(history, index, bytes, back, generation).ConfigureAwait(true);
         }
         finally

@@ -668,7 +668,7 @@ namespace GALVORIX.ViewModels
         /// without a settings-UI revisit.
         /// </para>
         /// </summary>
-        private static bool IsVerboseActive()
+        internal static bool IsVerboseActive()
         {
             if (!Services.SettingsStore.GetBool(VerboseDiagnosticsKey, false))
                 return false;
