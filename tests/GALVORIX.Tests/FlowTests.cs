@@ -35,8 +35,12 @@ public class FlowTests
         await vm.CloseDocumentForTestsAsync();
         await vm.OpenPathAsync(path, "menu");
         Assert.Equal(2, vm.PageCount);
+        // The step through the saved history keeps the view it leaves (the continuous view listens).
+        var kept = 0;
+        vm.KeepViewForHistoryStep += () => kept++;
         await vm.UndoForTestsAsync();
         await vm.HistorySettledForTestsAsync();
         Assert.Equal(1, vm.PageCount);
+        Assert.Equal(1, kept);
     }
 }

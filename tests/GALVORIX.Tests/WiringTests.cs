@@ -42,32 +42,4 @@ public class WiringTests
         }
         finally { DiagnosticLogBuffer.Shared.MinLevel = BravelyLogLevel.Info; }
     }
-
-    [Fact]
-    public async Task AStepThroughTheDocumentsHistoryKeepsTheViewItLeaves()
-    {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
-        await shell.InitializeAsync();
-        var path = Path.Combine(Directory.CreateTempSubdirectory("wiring-").FullName, "doc.pdf");
-        await File.WriteAllBytesAsync(path, OnePagePdf());
-        shell.OpenExternalFile(path);
-        var vm = shell.Viewer!;
-        await Until(() => vm.HasDocument && !vm.IsBusy);
-        await vm.InsertBlankPageForTestsAsync();
-        Assert.True(await vm.SaveForExitAsync(), vm.StatusText);
-        await vm.HistorySettledForTestsAsync();
-        await vm.CloseDocumentForTestsAsync();
-        await vm.OpenPathAsync(path, "menu");
-        var kept = 0;
-        vm.KeepViewForHistoryStep += () => kept++;
-
-        await vm.UndoForTestsAsync();
-        await vm.HistorySettledForTestsAsync();
-
-        Assert.Equal(1, vm.PageCount);
-        Assert.Equal(1, kept);
-    }
 }
