@@ -34,13 +34,9 @@ public class AccountJobsTests
         return (shell, Assert.IsType<PaywallViewModel>(shell.CurrentViewModel));
     }
 
-    private static async Task<MainWindowViewModel> GrantedAsync()
+    private static async Task<MainWindowViewModel> GrantedMainAsync()
     {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
-        await shell.InitializeAsync();
+        var shell = await GrantedAsync();
         Assert.Equal(ShellScreen.Main, shell.Screen);
         return shell;
     }
@@ -99,7 +95,7 @@ public class AccountJobsTests
     [Fact]
     public async Task SettingsChoiceOfWindowsOpensTheNextDocumentInANewWindow()
     {
-        var shell = await GrantedAsync();
+        var shell = await GrantedMainAsync();
         SettingsViewModel? settings = null;
         shell.SettingsWindowRequested += vm => settings = vm;
         shell.OpenSettingsCommand.Execute(null);
@@ -115,7 +111,7 @@ public class AccountJobsTests
     [Fact]
     public async Task NewTabOpensAndAnEmptyTabCloses()
     {
-        var shell = await GrantedAsync();
+        var shell = await GrantedMainAsync();
         var windows = shell.Documents!.Windows;
 
         var tab = windows.NewTab();

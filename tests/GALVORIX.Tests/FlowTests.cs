@@ -17,11 +17,7 @@ public class FlowTests
     [Fact]
     public async Task AnEditSavedClosedAndReopenedCanStillBeUndone()
     {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
-        await shell.InitializeAsync();
+        var shell = await GrantedAsync();
 
         var path = Path.Combine(Directory.CreateTempSubdirectory("flows-").FullName, "doc.pdf");
         await File.WriteAllBytesAsync(path, OnePagePdf());

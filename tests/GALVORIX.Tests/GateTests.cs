@@ -17,12 +17,7 @@ public class GateTests
     [Fact]
     public async Task TrialLapsingOnTheNudgeTakesAwayItsKeepTryingDoorToTheDocuments()
     {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(
-            new AccessState(AccessStateKind.Trial, DateTimeOffset.UtcNow.AddHours(1)));
-        await shell.InitializeAsync();
+        var shell = await GrantedAsync(new AccessState(AccessStateKind.Trial, DateTimeOffset.UtcNow.AddHours(1)));
         var money = Assert.IsType<PaywallViewModel>(shell.CurrentViewModel);
         Assert.Equal(MoneyScreen.Nudge, money.Screen);
 

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using BravelyAccount.Onboarding;
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
 using GALVORIX.ViewModels;
@@ -14,6 +15,18 @@ namespace GALVORIX.Tests;
 /// and the viewer built with the shell's arguments less the account.</summary>
 internal static class TestFiles
 {
+    /// <summary>The shell started, signed in, and past the licence gate through the billing
+    /// stand-in's test-only call with the given access (Pro when none is given).</summary>
+    public static async Task<MainWindowViewModel> GrantedAsync(AccessState? access = null)
+    {
+        var shell = new MainWindowViewModel();
+        await shell.InitializeAsync();
+        await shell.Account!.Manager.SignInAsync();
+        shell.Account.Manager.SetAccessStateForTesting(access ?? new AccessState(AccessStateKind.Pro));
+        await shell.InitializeAsync();
+        return shell;
+    }
+
     /// <summary>Each test starts as a new user: its own settings and account storage, and (no main
     /// loop here) UI work run inline.</summary>
     internal static void NewUserHome(string prefix)
