@@ -62,6 +62,26 @@ public sealed class MarkupTests : IDisposable
     }
 
     [Fact]
+    public async Task APlacedSignatureIsRecolouredAndUndoBringsBackTheBlack()
+    {
+        var vm = await OpenAsync();
+        vm.CaptureSignatureProvider = () => Task.FromResult<(byte[], double, bool)?>((Png(300, 100), 3.0, false));
+        vm.CaptureSignatureCommand.Execute(null);
+        vm.PlaceSignatureAt(0.5, 0.7);
+        var signature = Assert.Single(vm.OverlaysForPage(0));
+        vm.SelectOverlay(signature);
+        var black = signature.ImagePng;
+
+        Assert.True(vm.RecolorSelectedSignature(SignatureColors.Blue));
+        Assert.NotEqual(black, signature.ImagePng);
+        Assert.Equal(SignatureColors.Blue, vm.SelectedSignatureColor);
+
+        await vm.UndoForTestsAsync();
+        Assert.Same(black, signature.ImagePng);
+        Assert.Equal(SignatureColors.Black, vm.SelectedSignatureColor);
+    }
+
+    [Fact]
     public async Task AMovedMarkSnapsToItsNeighbourIsNudgedAndTheOtherDeleted()
     {
         var vm = await OpenAsync();

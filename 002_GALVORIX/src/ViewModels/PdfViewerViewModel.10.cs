@@ -537,7 +537,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         get
         {
             var o = _selectedOverlay;
-            if (o?.Kind != OverlayKind.Image)
+            if (o?.Kind != OverlayKind.Signature)
                 return null;
             var bytes = o.ImagePng;
             return bytes is not null && _signatureTints.TryGetValue(bytes, out var tint)
@@ -553,9 +553,9 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
     public bool RecolorSelectedSignature(string color)
     {
         var sig = _selectedOverlay;
-        // Only an image overlay that is still live, not busy, and given a known colour id can be
+        // Only a signature overlay that is still live, not busy, and given a known colour id can be
         // recoloured.
-        if (sig is not { Kind: OverlayKind.Image } || sig.ImagePng is not { } shown
+        if (sig is not { Kind: OverlayKind.Signature } || sig.ImagePng is not { } shown
             || !_overlays.All.Contains(sig) || _isBusy || !SignatureColors.All.Contains(color))
             return false;
 
