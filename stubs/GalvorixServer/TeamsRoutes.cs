@@ -308,12 +308,12 @@ public static partial class LocalServer
         teams.MapPut("/{teamId}/documents/{documentId}", async (string teamId, string documentId, HttpContext ctx, State state) =>
         {
             if (!ctx.Request.HasFormContentType) return Error(400, "multipart_required");
-            var (pdf, filename, pages, _) = await ReadPdfFormAsync(ctx.Request);
+            // A replace changes the content only; the name changes through PATCH.
+            var (pdf, _, pages, _) = await ReadPdfFormAsync(ctx.Request);
             if (!IsPdf(pdf)) return Error(415, "not_a_pdf");
             return WithTeamDocument(state, ctx, teamId, documentId, edit: true, (t, me, doc) =>
             {
                 doc.Bytes = pdf!;
-                doc.Filename = filename;
                 doc.PageCount = pages;
                 doc.UpdatedAt = State.Now();
                 return Results.Json(new { document = TeamDocJson(t, me, doc) });

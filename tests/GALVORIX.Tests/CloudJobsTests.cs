@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using BravelyAccount.Onboarding;
 using GALVORIX.Services;
 using GALVORIX.Teams;
 using GALVORIX.ViewModels;
@@ -124,13 +123,50 @@ public sealed class CloudJobsTests : IAsyncLifetime
         Assert.Equal(Path.GetFileName(path), listed.GetProperty("filename").GetString());
     }
 
-    /// <summary>Signs in behind the gate, makes a team on the website, and lets the shell load it.</summary>
+    [Fact]
+    public async Task TeamLibrary_CreatesAFolderInTheOpenFolder()
+    {
+        var (_, store, teamId) = await StartShellWithTeamAsync();
+        var model = new TeamLibraryModel(store, teamId);
+        await model.LoadAsync();
+        await model.CreateFolderAsync("Contracts");
+        await model.OpenFolderAsync(Assert.Single(model.Folders));
+        Assert.True(model.IsEmpty);
+
+        await model.CreateFolderAsync("  Invoices ");
+
+        Assert.Equal("Created Invoices.", model.Notice);
+        Assert.Equal(["Contracts"], model.Breadcrumb.Select(f => f.Name));
+        Assert.Equal(["Invoices"], model.Folders.Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task TeamLibrary_UploadsRenamesKeepingTheExtension_UpdateNowKeepsTheName()
+    {
+        var (shell, store, teamId) = await StartShellWithTeamAsync();
+        var model = new TeamLibraryModel(store, teamId);
+        await model.LoadAsync();
+        await model.UploadAsync(OnePagePdf(), "Scan.pdf", 1);
+        await model.RenameAsync(Assert.Single(model.Documents), "Scan 2026");
+        var listed = Assert.Single(model.Documents);
+        Assert.Equal("Scan 2026.pdf", listed.Filename);
+
+        // Opened from the library the way its window does, then written back with Update Now.
+        var viewer = shell.Viewer!;
+        await viewer.OpenTeamDocumentAsync((await model.BytesAsync(listed))!, listed.DisplayName, model.LinkFor(listed));
+        await TeamDocumentActions.UpdateAsync(viewer, store);
+        Assert.Equal("Updated the copy in Acme.", viewer.StatusText);
+
+        await model.ReloadAsync();
+        Assert.Equal("Scan 2026.pdf", Assert.Single(model.Documents).Filename);
+    }
+
+    /// <summary>Signs in behind the gate, makes a team on the website, and lets the shell load it
+    /// when it routes again.</summary>
     private async Task<(MainWindowViewModel Shell, TeamsStore Store, string TeamId)> StartShellWithTeamAsync()
     {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
+        var shell = await GrantedAsync();
+        await TeamsStore.Shared!.RefreshAsync(); // the first route's load, from before the team
         var teamId = await CreateTeamAsync(await TokenAsync(shell), "owner@example.com");
 
         await shell.InitializeAsync();

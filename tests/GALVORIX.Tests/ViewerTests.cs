@@ -26,7 +26,13 @@ public sealed class ViewerTests : IDisposable
         Assert.Equal(2, vm.PlacedFieldsForPage(0).Count());
 
         vm.SelectPlacedField(0);
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        // Typed a letter at a time: the name entry must not be rewritten under the typing.
+        vm.SetActiveFieldLabel("Buye");
         vm.SetActiveFieldLabel("Buyer");
+        Assert.Equal("Buyer", vm.ActiveField!.Label);
+        Assert.DoesNotContain(nameof(vm.ActiveField), raised);
         vm.SelectPlacedField(1);
         vm.RemoveActiveField();
 

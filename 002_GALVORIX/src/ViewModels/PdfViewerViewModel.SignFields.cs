@@ -109,12 +109,13 @@ public sealed partial class PdfViewerViewModel
         UpdatePendingSignatureField(field.X + dx, field.Y + dy, field.W, field.H);
     }
 
-    /// <summary>Names the active box; a blank name falls back to the type's label on the wire.</summary>
+    /// <summary>Names the active box; a blank name falls back to the type's label on the wire.
+    /// Only the box is repainted: the name entry being typed in is not rewritten.</summary>
     public void SetActiveFieldLabel(string label)
     {
         if (ActiveField is not { } field || field.Label == (label ?? "")) return;
         _placedFields[_activeFieldIndex] = field with { Label = label ?? "" };
-        FieldsChanged();
+        RaiseRepaint();
     }
 
     /// <summary>Whether the signer must fill the active box.</summary>
