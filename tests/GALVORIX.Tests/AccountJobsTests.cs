@@ -1,10 +1,10 @@
-using System.Net;
 using BravelyAccount.Onboarding;
 using GALVORIX.Gtk;
 using GALVORIX.Services;
 using GALVORIX.Services.Updates;
 using GALVORIX.Tabs;
 using GALVORIX.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static GALVORIX.Tests.TestFiles;
 
@@ -102,9 +102,9 @@ public class AccountJobsTests
         await Until(() => settings is not null);
         settings!.NewDocumentPlacement = NewDocumentPlacement.Windows;
 
-        shell.OpenExternalFile(OnePagePdf());
+        shell.OpenExternalFile(OnePagePdfFile());
         await Until(() => shell.Viewer!.HasDocument);
-        shell.OpenExternalFile(OnePagePdf());
+        shell.OpenExternalFile(OnePagePdfFile());
         await Until(() => shell.Documents!.Windows.Workspaces.Count == 2 && shell.Viewer!.HasDocument);
     }
 
@@ -151,22 +151,23 @@ public class AccountJobsTests
     [Fact]
     public async Task AnalyticsOptOutStopsCapture()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var analytics = new AnalyticsService("phc_test", $"http://127.0.0.1:{port}");
+        // The app-events mirror (the program ships no analytics key) at the loopback address the
+        // tests give it, served by the local server.
+        var mirror = new Uri(Environment.GetEnvironmentVariable("GALVORIX_APP_EVENTS_URL")!);
+        await using var server = await StartLocalServerAsync($"http://127.0.0.1:{mirror.Port}");
+        var state = server.Services.GetRequiredService<GalvorixServer.State>();
+        bool Captured() { lock (state.Gate) return state.CapturedEvents.Contains("text_lines_aligned_left"); }
+        var analytics = new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com");
 
-        analytics.Track("document_opened");
-        var first = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("/capture/", first.Request.Url!.AbsolutePath);
-        first.Response.Close();
+        analytics.Track("text_lines_aligned_left");
+        await Until(Captured);
 
         analytics.TelemetryEnabled = false;
-        analytics.Track("document_opened");
-        var next = listener.GetContextAsync();
-        Assert.NotSame(next, await Task.WhenAny(next, Task.Delay(1000)));
-        Assert.False(new AnalyticsService("phc_test", $"http://127.0.0.1:{port}").TelemetryEnabled);
+        lock (state.Gate) state.CapturedEvents.Clear();
+        analytics.Track("text_lines_aligned_left");
+        await Task.Delay(1000);
+        Assert.False(Captured());
+        Assert.False(new AnalyticsService("REPLACE_WITH_POSTHOG_PROJECT_KEY", "https://us.i.posthog.com").TelemetryEnabled);
     }
 
     [Fact]
@@ -217,14 +218,5 @@ public class AccountJobsTests
     {
         Assert.Equal(AppCommand.Help, AppShortcuts.For((uint)Gdk.Key.F1, false, false, false));
         Assert.Equal(AppCommand.ShortcutList, AppShortcuts.For((uint)Gdk.Key.question, true, true, false));
-    }
-
-    private static string OnePagePdf()
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"account-{Guid.NewGuid():N}.pdf");
-        using var document = new PdfSharp.Pdf.PdfDocument();
-        document.AddPage();
-        document.Save(path);
-        return path;
     }
 }

@@ -107,8 +107,7 @@ public sealed class CloudJobsTests : IAsyncLifetime
     public async Task AddToTeam_OpenDocumentIsUploadedAndLinked()
     {
         var (shell, store, teamId) = await StartShellWithTeamAsync();
-        var path = Path.Combine(Path.GetTempPath(), $"team-{Guid.NewGuid():N}.pdf");
-        await File.WriteAllBytesAsync(path, OnePagePdf());
+        var path = OnePagePdfFile();
         shell.OpenExternalFile(path);
         await Until(() => shell.Viewer!.HasDocument, tries: 300);
         var viewer = shell.Viewer!;

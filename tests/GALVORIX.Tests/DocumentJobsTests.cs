@@ -87,7 +87,7 @@ public sealed class DocumentJobsTests : IDisposable
     {
         var vm = await OpenAsync();
         vm.ZoomInCommand.Execute(null);
-        await WaitAsync(() => vm.ZoomLabel == "125%");
+        await Until(() => vm.ZoomLabel == "125%");
 
         await vm.SetZoomAsync(PdfViewerViewModel.FitMode.FitWidth, 1000, 600);
         Assert.Equal(vm.ZoomFor(PdfViewerViewModel.FitMode.FitWidth, 1000, 600), vm.Zoom);
@@ -100,7 +100,7 @@ public sealed class DocumentJobsTests : IDisposable
         var vm = await OpenAsync();
         vm.OpenFindCommand.Execute(null);
         vm.FindText = "findme";
-        await WaitAsync(() => vm.FindSearchSettledForTests && vm.SearchTotalCount == 2);
+        await Until(() => vm.FindSearchSettledForTests && vm.SearchTotalCount == 2);
 
         Assert.Equal("1 of 2", vm.SearchCountLabel);
         vm.SubmitFind();
@@ -169,12 +169,6 @@ public sealed class DocumentJobsTests : IDisposable
     }
 
     private async Task<PdfViewerViewModel> OpenAsync() => await TestFiles.OpenAsync(_dir, await WritePdfAsync("doc.pdf"));
-
-    private static async Task WaitAsync(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
-    }
 
     private static byte[] Png(int width, int height)
     {

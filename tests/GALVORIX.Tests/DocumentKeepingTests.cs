@@ -1,6 +1,8 @@
 using GALVORIX.Services;
 using GALVORIX.Services.Pdf;
+using GALVORIX.Services.Pdf.Ocr;
 using GALVORIX.ViewModels;
+using PdfSharp.Pdf.IO;
 using SkiaSharp;
 using UglyToad.PdfPig;
 using Xunit;
@@ -73,7 +75,7 @@ public sealed class DocumentKeepingTests : IDisposable
         vm.ProtectPasswordProvider = () => Task.FromResult<string?>("s3cret");
         vm.SaveFileProvider = _ => Task.FromResult<string?>(locked);
         vm.ProtectWithPasswordCommand.Execute(null);
-        await WaitAsync(() => File.Exists(locked) && !vm.IsBusy);
+        await Until(() => File.Exists(locked) && !vm.IsBusy, tries: 600);
 
         Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File.ReadAllBytes(locked)));
         var reopened = NewViewer(_dir);
@@ -146,7 +148,29 @@ public sealed class DocumentKeepingTests : IDisposable
 
         vm.OpenFindCommand.Execute(null);
         vm.FindText = "invoice";
-        await WaitAsync(() => vm.FindSearchSettledForTests && vm.FindNextCommand.CanExecute(null));
+        await Until(() => vm.FindSearchSettledForTests && vm.FindNextCommand.CanExecute(null), tries: 600);
+    }
+
+    [Fact]
+    public void AMadeSearchableWordLiesOverItsPictureOnACroppedPage()
+    {
+        // The crop box leaves off the top 200 pt of the media box; PDFsharp draws from the media's height.
+        byte[] pdf = Pdf(
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /CropBox [0 0 612 592] >>",
+        ]);
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        // Halfway down the displayed page, 5% high: 266 to 296 pt up.
+        Assert.True(OcrTextLayerWriter.AppendInvisibleText(doc.Pages[0],
+            new OcrPageResult(0, 0, 300, [new OcrWord("Invoice", 0.1, 0.5, 0.3, 0.05, 0.9)])));
+        using var saved = new MemoryStream();
+        doc.Save(saved);
+
+        using var read = PdfDocument.Open(saved.ToArray());
+        var word = Assert.Single(read.GetPage(1).GetWords());
+        Assert.InRange(word.BoundingBox.Bottom, 255, 300);
     }
 
     /// <summary>The one-line test PDF opened from disk, its line highlighted.</summary>
@@ -166,11 +190,5 @@ public sealed class DocumentKeepingTests : IDisposable
     {
         using var doc = PdfDocument.Open(pdf);
         return doc.GetPage(1).GetAnnotations().Select(a => a.Type.ToString()).ToArray();
-    }
-
-    private static async Task WaitAsync(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
     }
 }

@@ -97,7 +97,7 @@ public sealed class FormsAndPagesTests : IDisposable
         var vm = await OpenAsync("pages.pdf", PagesPdf("P", 4));
         vm.PickNamedPdfsProvider = () => Task.FromResult<IReadOnlyList<(string, byte[])>>([("m.pdf", PagesPdf("M", 2))]);
         vm.MergePdfsCommand.Execute(null);
-        await WaitAsync(() => vm.PageCount == 6 && !vm.IsBusy);
+        await Until(() => vm.PageCount == 6 && !vm.IsBusy, tries: 300);
         Assert.Equal("P1 P2 P3 P4 M1 M2", await SavedTextsAsync(vm));
     }
 
@@ -121,7 +121,7 @@ public sealed class FormsAndPagesTests : IDisposable
         var vm = await OpenAsync("pages.pdf", PagesPdf("P", 4));
         vm.OrganizePagesProvider = panel => panel.MovePageToAsync(panel.Pages[3], 0);
         vm.OrganizePagesCommand.Execute(null);
-        await WaitAsync(() => vm.StatusText.StartsWith("Pages updated"));
+        await Until(() => vm.StatusText.StartsWith("Pages updated"), tries: 300);
         Assert.Equal("P4 P1 P2 P3", await SavedTextsAsync(vm));
     }
 
@@ -140,7 +140,7 @@ public sealed class FormsAndPagesTests : IDisposable
         var scan = await session.Task.WaitAsync(TimeSpan.FromSeconds(15));
         (await phone.PostAsync(scan.ScanUrl, new ByteArrayContent(PagesPdf("M", 2)))).EnsureSuccessStatusCode();
 
-        await WaitAsync(() => vm.PageCount == 5 && !vm.IsBusy);
+        await Until(() => vm.PageCount == 5 && !vm.IsBusy, tries: 300);
         Assert.Equal("P1 M1 M2 P3 P4", await SavedTextsAsync(vm));
     }
 
@@ -161,12 +161,6 @@ public sealed class FormsAndPagesTests : IDisposable
     {
         using var saved = await SaveAndReadAsync(vm, "pages.pdf");
         return string.Join(" ", saved.GetPages().Select(p => p.Text));
-    }
-
-    private static async Task WaitAsync(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 
     private static byte[] PagesPdf(string label, int count) =>

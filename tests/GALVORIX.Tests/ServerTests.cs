@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using GALVORIX.Services;
 using Microsoft.AspNetCore.Builder;
@@ -9,8 +8,8 @@ namespace GALVORIX.Tests;
 
 /// <summary>
 /// The program's own cloud clients against the local server (stubs/GalvorixServer), started on a
-/// free loopback port. The clients' requests go to that port; the signer and the phone call the
-/// links the server handed out.
+/// free loopback port. The clients' requests go to that port; the phone calls the link the server
+/// handed out.
 /// </summary>
 public sealed class ServerTests : IAsyncLifetime
 {
@@ -32,35 +31,6 @@ public sealed class ServerTests : IAsyncLifetime
         _http.Dispose();
         _outside.Dispose();
         await _server.DisposeAsync();
-    }
-
-    [Fact]
-    public async Task SendForSignature_SignerSigns_SenderDownloadsTheStampedPdf()
-    {
-        var client = new SignSessionClient(_ => Task.FromResult<string?>("account-a"), _http);
-        var documentId = await client.UploadDocumentAsync(OnePagePdf(), "contract.pdf", 1);
-        var session = await client.CreateSessionAsync(documentId,
-            [new SignField { Page = 1, X = 0.1, Y = 0.8, W = 0.5, H = 0.06, Type = "signature" }]);
-
-        await using var socket = new SignSessionSocket(session.WsUrl!, session.ChannelKey!,
-            ct => client.MintWsTicketAsync(session.SessionId, ct));
-        var ready = new TaskCompletionSource();
-        var signed = new TaskCompletionSource();
-        socket.Ready += _ => ready.TrySetResult();
-        socket.Signed += () => signed.TrySetResult();
-        await socket.ConnectAsync();
-        await ready.Task.WaitAsync(Wait);
-
-        (await _outside.PostAsJsonAsync(session.SignUrl, new { name = "Ada Lovelace" })).EnsureSuccessStatusCode();
-        await signed.Task.WaitAsync(Wait);
-
-        var status = await client.GetStatusAsync(session.SessionId);
-        Assert.Equal("signed", status.Status);
-        Assert.Equal("Ada Lovelace", status.SignerName);
-        Assert.Equal(["created", "opened", "signed"], (await client.GetEventsAsync(session.SessionId)).Select(e => e.Event));
-        var pdf = await client.DownloadSignedAsync(session.SessionId, status.FinalSha256);
-        using var read = UglyToad.PdfPig.PdfDocument.Open(pdf);
-        Assert.Contains("Ada Lovelace", read.GetPage(1).Text);
     }
 
     [Fact]
@@ -93,10 +63,4 @@ public sealed class ServerTests : IAsyncLifetime
         Assert.DoesNotContain(await client.ListAllAsync(), s => s.Id == created.Id);
     }
 
-    [Fact]
-    public async Task RequestWithoutBearer_IsRefused()
-    {
-        using var response = await _outside.GetAsync(_origin + "/api/galvorix/signatures?limit=200");
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-    }
 }

@@ -39,21 +39,11 @@ public class ShellTests
     [Fact]
     public async Task GrantedAccessReachesMainAndOpensAnExternalPdfInATab()
     {
-        var shell = new MainWindowViewModel();
-        await shell.InitializeAsync();
-        await shell.Account!.Manager.SignInAsync();
-        shell.Account.Manager.SetAccessStateForTesting(new AccessState(AccessStateKind.Pro));
-
-        await shell.InitializeAsync();
+        var shell = await GrantedAsync();
         Assert.Equal(ShellScreen.Main, shell.Screen);
         Assert.NotNull(shell.Viewer);
 
-        var path = Path.Combine(Path.GetTempPath(), $"shell-{Guid.NewGuid():N}.pdf");
-        using (var document = new PdfSharp.Pdf.PdfDocument())
-        {
-            document.AddPage();
-            document.Save(path);
-        }
+        var path = OnePagePdfFile();
         shell.OpenExternalFile(path);
         await Until(() => shell.Viewer!.HasDocument);
         Assert.Equal(path, shell.Documents!.Active.FilePath);

@@ -14,7 +14,8 @@ internal static class TestEnvironment
     {
         foreach (var (name, value) in new[]
         {
-            ("GALVORIX_APP_EVENTS_URL", "http://127.0.0.1:9/api/app-events"),
+            // A free loopback port: the analytics opt-out test serves the app-events mirror there.
+            ("GALVORIX_APP_EVENTS_URL", $"http://127.0.0.1:{TestFiles.FreePort()}/api/app-events"),
             ("GALVORIX_DIAGNOSTICS_URL", "http://127.0.0.1:9/diagnostics"),
             ("GALVORIX_SIGNING_URL", "http://127.0.0.1:9"),
             ("GALVORIX_SCAN_URL", "http://127.0.0.1:9"),

@@ -111,6 +111,14 @@ internal static class TestFiles
         ]);
     }
 
+    /// <summary>An empty one-page PDF written to a new file in the temp folder.</summary>
+    internal static string OnePagePdfFile()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"galvorix-{Guid.NewGuid():N}.pdf");
+        File.WriteAllBytes(path, OnePagePdf());
+        return path;
+    }
+
     /// <summary>A PDF of <paramref name="objects"/> (object 1 the catalog), with its cross-reference table.</summary>
     internal static byte[] Pdf(IReadOnlyList<string> objects)
     {

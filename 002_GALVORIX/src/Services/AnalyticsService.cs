@@ -90,7 +90,7 @@ public sealed class AnalyticsService
     };
 
     // GALVORIX_APP_EVENTS_URL (an absolute http or https URL) points the mirror at another server.
-    private static readonly string AppEventsUrl = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_APP_EVENTS_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString() : "https://identity.vendor.example/api/app-events";
+    private static readonly string AppEventsUrl = ServerAddress.Resolve("GALVORIX_APP_EVENTS_URL", "https://identity.vendor.example/api/app-events");
 
     internal static bool IsMirrored(string logicalEvent) => MirroredEvents.Contains(logicalEvent);
 
@@ -99,8 +99,6 @@ public sealed class AnalyticsService
         // A null key becomes empty. Empty counts as a placeholder, so nothing is then posted to
         // PostHog.
         this.apiKey = apiKey ?? string.Empty;
-        // GALVORIX_ANALYTICS_HOST (an absolute http or https URL) takes the place of the host passed in.
-        if (Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_ANALYTICS_HOST")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps)) host = local.ToString();
         // A trailing slash is trimmed so that appending "/capture/" never gives a double slash.
         this.host = string.IsNullOrWhiteSpace(host) ? "https://us.i.posthog.com" : host.TrimEnd('/');
         deviceId = ResolveDeviceId();

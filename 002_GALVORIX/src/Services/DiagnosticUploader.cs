@@ -19,7 +19,7 @@ namespace GALVORIX.Services;
 public sealed class DiagnosticUploader
 {
     /// <summary>Diagnostics endpoint; GALVORIX_DIAGNOSTICS_URL (an absolute http or https URL) points it at another server.</summary>
-    public static readonly string DiagnosticsUrl = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_DIAGNOSTICS_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://reports.example/diagnostics";
+    public static readonly string DiagnosticsUrl = ServerAddress.Resolve("GALVORIX_DIAGNOSTICS_URL", "https://reports.example/diagnostics");
 
     /// <summary>Health probe URL derived from the diagnostics endpoint.</summary>
     public static readonly string HealthUrl = DeriveHealthUrl(DiagnosticsUrl);

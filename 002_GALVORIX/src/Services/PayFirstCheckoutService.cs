@@ -10,7 +10,7 @@ namespace GALVORIX.Services;
 /// </summary>
 public static class PayFirstCheckoutService
 {
-    private static readonly string ClaimsConsumeUrl = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_PAYFIRST_CLAIMS_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://identity.payfirst.example/api/payfirst/claims/consume";
+    private static readonly string ClaimsConsumeUrl = ServerAddress.Resolve("GALVORIX_PAYFIRST_CLAIMS_URL", "https://identity.payfirst.example/api/payfirst/claims/consume");
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 

@@ -21,7 +21,7 @@ namespace GALVORIX.Services;
 public sealed class ScanSessionClient
 {
     // GALVORIX_SCAN_URL (an absolute http or https URL) points it at another server.
-    private static readonly string Origin = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_SCAN_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://scan.example";
+    private static readonly string Origin = ServerAddress.Resolve("GALVORIX_SCAN_URL", "https://scan.example");
     private const string SessionsPath = "/api/galvorix/scan-sessions";
     private const string DocumentsPath = "/api/galvorix/documents";
 

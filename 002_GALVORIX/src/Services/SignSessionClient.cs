@@ -20,7 +20,7 @@ public sealed class SignSessionClient
 {
     // The service origin and its API routes.
     // GALVORIX_SIGNING_URL (an absolute http or https URL) points it at another server.
-    private static readonly string Origin = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_SIGNING_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://signing.example";
+    private static readonly string Origin = ServerAddress.Resolve("GALVORIX_SIGNING_URL", "https://signing.example");
     /// <summary>
     /// Paths are appended to Origin verbatim; identifiers placed after them are escaped at each
     /// call.

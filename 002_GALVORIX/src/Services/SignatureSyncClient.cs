@@ -62,7 +62,7 @@ public sealed class SignatureSyncClient
     /// Every request URL is this origin plus a path built below; GALVORIX_SIGNATURES_URL (an
     /// absolute http or https URL) points it at another server.
     /// </summary>
-    private static readonly string Origin = Uri.TryCreate(Environment.GetEnvironmentVariable("GALVORIX_SIGNATURES_URL")?.Trim(), UriKind.Absolute, out var local) && (local.Scheme == Uri.UriSchemeHttp || local.Scheme == Uri.UriSchemeHttps) ? local.ToString().TrimEnd('/') : "https://signatures.example";
+    private static readonly string Origin = ServerAddress.Resolve("GALVORIX_SIGNATURES_URL", "https://signatures.example");
     private const string SignaturesPath = "/api/galvorix/signatures";
     /// <summary>
     /// Items per page requested from the list endpoint.

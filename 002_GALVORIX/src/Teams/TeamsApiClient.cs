@@ -34,25 +34,7 @@ public sealed class TeamsApiClient
     {
         _basAccessor = basAccessor ?? throw new ArgumentNullException(nameof(basAccessor));
         _http = http ?? throw new ArgumentNullException(nameof(http));
-        _origin = ResolveOrigin();
-    }
-
-    private static string ResolveOrigin()
-    {
-        string? overrideUrl = Environment.GetEnvironmentVariable(OriginOverrideVariable);
-        // Only an absolute http or https URL is accepted; anything else falls back to the default
-        // origin after a log line.
-        if (!string.IsNullOrWhiteSpace(overrideUrl))
-        {
-            overrideUrl = overrideUrl.Trim();
-            if (Uri.TryCreate(overrideUrl, UriKind.Absolute, out var overrideUri) &&
-                (overrideUri.Scheme == Uri.UriSchemeHttp || overrideUri.Scheme == Uri.UriSchemeHttps))
-            {
-                return overrideUrl.TrimEnd('/');
-            }
-            DiagnosticLogBuffer.Shared.Warn("teams", "invalid_origin_override variable=" + OriginOverrideVariable);
-        }
-        return DefaultOrigin;
+        _origin = ServerAddress.Resolve(OriginOverrideVariable, DefaultOrigin);
     }
 
     /// <summary>
