@@ -4,8 +4,8 @@ namespace GALVORIX.Tests;
 
 /// <summary>
 /// Before any test runs, the program's outgoing addresses (the settings each client reads once)
-/// point at a closed loopback port, so no test reaches past this machine. A test that needs a
-/// server gives its client one of its own.
+/// point at loopback ports nothing serves (the app-events port only while the opt-out test serves
+/// it), so no test reaches past this machine. A test that needs a server gives its client one of its own.
 /// </summary>
 internal static class TestEnvironment
 {
