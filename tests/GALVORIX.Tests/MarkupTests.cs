@@ -64,12 +64,7 @@ public sealed class MarkupTests : IDisposable
     [Fact]
     public async Task APlacedSignatureIsRecolouredAndUndoBringsBackTheBlack()
     {
-        var vm = await OpenAsync();
-        vm.CaptureSignatureProvider = () => Task.FromResult<(byte[], double, bool)?>((Png(300, 100), 3.0, false));
-        vm.CaptureSignatureCommand.Execute(null);
-        vm.PlaceSignatureAt(0.5, 0.7);
-        var signature = Assert.Single(vm.OverlaysForPage(0));
-        vm.SelectOverlay(signature);
+        var (vm, signature) = await PlacedSignatureAsync();
         var black = signature.ImagePng;
 
         Assert.True(vm.RecolorSelectedSignature(SignatureColors.Blue));
@@ -79,6 +74,24 @@ public sealed class MarkupTests : IDisposable
         await vm.UndoForTestsAsync();
         Assert.Same(black, signature.ImagePng);
         Assert.Equal(SignatureColors.Black, vm.SelectedSignatureColor);
+    }
+
+    [Fact]
+    public async Task ReplaceSwapsTheSelectedSignatureInPlaceAndUndoBringsTheOldOneBack()
+    {
+        var (vm, signature) = await PlacedSignatureAsync();
+        var (old, x, y, width) = (signature.ImagePng, signature.X, signature.Y, signature.Width);
+        var drawn = Png(200, 100);
+        vm.CaptureSignatureProvider = () => Task.FromResult<(byte[], double, bool)?>((drawn, 2.0, false));
+
+        await vm.ReplaceSelectedSignatureAsync();
+        Assert.Same(signature, Assert.Single(vm.OverlaysForPage(0)));
+        Assert.Same(drawn, signature.ImagePng);
+        Assert.Equal((x, y, width), (signature.X, signature.Y, signature.Width));
+        Assert.Same(signature, vm.SelectedOverlay);
+
+        await vm.UndoForTestsAsync();
+        Assert.Same(old, signature.ImagePng);
     }
 
     [Fact]
@@ -203,6 +216,16 @@ public sealed class MarkupTests : IDisposable
 
     /// <summary>The viewer built with the shell's arguments less the account, with the test PDF (or,
     /// with <paramref name="keep"/>, the file a test saved) opened from disk.</summary>
+    /// <summary>A viewer with a drawn signature placed, and so selected, on its first page.</summary>
+    private async Task<(PdfViewerViewModel Vm, PdfOverlay Signature)> PlacedSignatureAsync()
+    {
+        var vm = await OpenAsync();
+        vm.CaptureSignatureProvider = () => Task.FromResult<(byte[], double, bool)?>((Png(300, 100), 3.0, false));
+        vm.CaptureSignatureCommand.Execute(null);
+        vm.PlaceSignatureAt(0.5, 0.7);
+        return (vm, Assert.Single(vm.OverlaysForPage(0)));
+    }
+
     private async Task<PdfViewerViewModel> OpenAsync(bool keep = false)
     {
         string path = Path.Combine(_dir, "doc.pdf");

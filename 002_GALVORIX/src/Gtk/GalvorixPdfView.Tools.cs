@@ -26,8 +26,8 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
     /// <summary>The Image cell: pick pictures and place them on the page.</summary>
     private void InsertImage() => _vm.InsertImageCommand.Execute(null);
 
-    /// <summary>The Replace action: draw a new signature, which the next click places.</summary>
-    private void InsertSignature() => _vm.CaptureSignatureCommand.Execute(null);
+    /// <summary>The Replace action: draw a new signature and put it in place of the selected one.</summary>
+    private void InsertSignature() => _ = _vm.ReplaceSelectedSignatureAsync();
 
     /// <summary>Marks the cell of the active tool pressed, and puts that tool's hint in the strip
     /// (its full text also as the strip's tooltip).</summary>

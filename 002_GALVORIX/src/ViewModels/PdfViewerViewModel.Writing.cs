@@ -159,6 +159,32 @@ public sealed partial class PdfViewerViewModel
         RaiseRepaint();
     }
 
+    /// <summary>
+    /// Asks for a new drawing, as <see cref="CaptureSignatureAsync"/> does, and puts it into the selected
+    /// signature as one undoable step: same page, top-left corner and width, the height following the
+    /// drawing's aspect, kept on the page. A cancelled capture changes nothing.
+    /// </summary>
+    public async Task ReplaceSelectedSignatureAsync()
+    {
+        if (_selectedOverlay is not { Kind: OverlayKind.Signature } sig || CaptureSignatureProvider is null) return;
+        (byte[] Png, double Aspect, bool Save)? captured = await CaptureSignatureProvider().ConfigureAwait(true);
+        if (captured is not { } drawn || !_overlays.All.Contains(sig)) return;
+        if (drawn.Save) SaveCapturedSignature(drawn.Png);
+
+        var (pageW, pageH) = PageSizePoints(sig.PageIndex);
+        if (pageW <= 0) return;
+        var before = OverlayDocument.Capture(sig);
+        sig.Height = Math.Min(1.0, sig.Width * pageW / (drawn.Aspect <= 0 ? 2.5 : drawn.Aspect) / pageH);
+        sig.Y = Math.Clamp(sig.Y, 0.0, 1.0 - sig.Height);
+        sig.ImagePng = drawn.Png;
+        _overlays.PushMutation(sig.Id, before);
+        OnDirtyChanged();
+        RaiseCommandStates();
+        OnPropertyChanged(nameof(SelectedSignatureColor));
+        RaiseRepaint();
+        StatusText = "Signature replaced.";
+    }
+
     /// <summary>The field a nudge step leaves selected once it is undone or redone: the one it
     /// lands on, while the nudge was made outside a review.</summary>
     private string? KeepFieldWindow(DetectedField from, DetectedField to, bool keep) => keep ? to.Id : null;
