@@ -162,7 +162,8 @@ public sealed partial class PdfViewerViewModel
     /// <summary>
     /// Asks for a new drawing, as <see cref="CaptureSignatureAsync"/> does, and puts it into the selected
     /// signature as one undoable step: same page, top-left corner and width, the height following the
-    /// drawing's aspect, kept on the page. A cancelled capture changes nothing.
+    /// drawing's aspect, kept on the page. A cancelled capture changes nothing; one marked to be saved
+    /// goes to the library.
     /// </summary>
     public async Task ReplaceSelectedSignatureAsync()
     {
