@@ -428,9 +428,31 @@ public static class StampReader
             }
             return data;
         }
-        // A chain that still holds a JPEG step is not read here; any other chain is left
-        // to the library's own decoding.
+        // A chain that still holds a JPEG step is not read here; any other chain without a
+        // Flate step is left to the library's own decoding.
         if (filters.Any(f => f.Name is "/DCTDecode" or "/DCT")) return null;
+        // A chain that mixes Flate with other steps is undone step by step, each within the
+        // same limit.
+        if (filters.Any(f => f.Name is "/FlateDecode" or "/Fl"))
+        {
+            var data = raw;
+            foreach (var f in filters)
+            {
+                if (f.Name is "/FlateDecode" or "/Fl")
+                {
+                    if (Inflate(data, limit) is not { } inflated) return null;
+                    if (Predicted(inflated, f.Parms) is not { } decoded) return null;
+                    data = decoded;
+                    continue;
+                }
+                byte[]? step;
+                try { step = PdfSharp.Pdf.Filters.Filtering.Decode(data, new PdfName(f.Name), f.Parms); }
+                catch (Exception e) when (e is not OutOfMemoryException) { return null; }
+                if (step is null || step.Length > limit) return null;
+                data = step;
+            }
+            return data;
+        }
         try { return stream.Stream.UnfilteredValue; }
         catch (Exception e) when (e is not OutOfMemoryException) { return null; }
     }
