@@ -81,7 +81,8 @@ public static class TextEditing
 
             // Any of the three required members missing or of the wrong kind yields null rather
             // than a partial payload.
-            if (!root.TryGetProperty("text", out var text) || text.ValueKind != JsonValueKind.String ||
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("text", out var text) || text.ValueKind != JsonValueKind.String ||
                 !root.TryGetProperty("fontSize", out var size) || size.ValueKind != JsonValueKind.Number ||
                 !root.TryGetProperty("lanes", out var lanes) || lanes.ValueKind != JsonValueKind.String)
                 return null;
