@@ -89,8 +89,8 @@ public sealed class TextFont
         var result = new List<ShapedGlyph>(text.Length);
         for (var i = 0; i < text.Length;)
         {
-            var codePoint = char.ConvertToUtf32(text, i);
             var chars = char.IsSurrogatePair(text, i) ? 2 : 1;
+            var codePoint = chars == 2 ? char.ConvertToUtf32(text, i) : text[i];
             var utf32 = text.Substring(i, chars);
             i += chars;
             var (ownerFace, glyph) = GlyphFor(codePoint);
