@@ -106,6 +106,7 @@ public sealed class TextLaneSpec : IEquatable<TextLaneSpec>
     {
         // Copy comes first because Materialize hands back its argument when no growth is needed,
         // and writing into _lanes would change this spec in place.
+        index = Math.Max(0, index);
         var lanes = Materialize(Copy(), index);
         var l = lanes[index];
         // The start may go only as far right as EndX minus MinLaneWidth, so a lane from 0 to 100
@@ -117,6 +118,7 @@ public sealed class TextLaneSpec : IEquatable<TextLaneSpec>
     // Moves one line's right edge, keeping the lane at least MinLaneWidth wide.
     public TextLaneSpec SetEnd(int index, double x)
     {
+        index = Math.Max(0, index);
         var lanes = Materialize(Copy(), index);
         var l = lanes[index];
         lanes[index] = l with { EndX = Math.Max(x, l.StartX + MinLaneWidth) };
