@@ -54,7 +54,7 @@ namespace GALVORIX
         // Discriminator props that make events distinct for coalescing; everything
         // else is part of the (eventName) key.
         private static readonly string[] CoalesceDiscriminators =
-            { "slot", "source", "surface", "variant", "reason", "step", "plan" };
+            { "slot", "source", "surface", "variant", "reason", "step", "plan", "trigger" };
         // Critical events are NEVER dropped by the budget or the coalescer.
         private static readonly HashSet<string> NeverDropEvents = new(StringComparer.Ordinal)
         {
