@@ -523,6 +523,8 @@ internal sealed partial class GalvorixPdfView : Box
                     .First(i => i.Replace == replace));
         }
         SyncImportRows();
+        if (pop.GetChild() is Box importList)
+            foreach (var entry in importRows) importList.Append(entry.Row);
         pop.OnShow += ((_, _) => SyncImportRows());
         add("Save As…", () => _vm.SaveAsCommand.Execute(null), null);
         add("Save Flattened Copy…", () => _vm.SaveFlattenedCopyCommand.Execute(null),
