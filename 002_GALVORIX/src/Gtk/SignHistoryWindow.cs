@@ -268,8 +268,8 @@ internal static class SignHistoryWindow
             }
 
             button.Sensitive = false;
-            // Unlike the other row actions, there is no catch here; an exception from the cancel
-            // call is never shown in the status line.
+            // As with the other row actions, an exception from the cancel call is shown in the
+            // status line.
             try
             {
                 var outcome = await client.CancelWithOutcomeAsync(item.SessionId);
@@ -301,6 +301,15 @@ internal static class SignHistoryWindow
                             "We couldn't cancel the request just now. It's still active. Try again."));
                         break;
                 }
+            }
+            catch (SignApiException ex)
+            {
+                UiDispatcher.Post(() => UpdateStatus(ex.Message));
+            }
+            catch (Exception)
+            {
+                UiDispatcher.Post(() => UpdateStatus(
+                    "Couldn't cancel the request. It may still be active. Please try again."));
             }
             finally
             {
