@@ -331,7 +331,7 @@ public partial class MainWindow
             double gw = grid.Width, gh = grid.Height;
             // Width and Height must be set explicitly on the grid; while they are NaN or 0 nothing
             // is drawn, because the normalised rects need a pixel size.
-            if (gw <= 0 || gh <= 0) continue;
+            if (!(gw > 0) || !(gh > 0)) continue;
 
             for (int m = 0; m < _searchMatches.Count; m++)
             {
@@ -399,7 +399,7 @@ public partial class MainWindow
 
             if (!_ocrPageWords.TryGetValue(i, out var words) || words.Count == 0) continue;
             double gw = grid.Width, gh = grid.Height;
-            if (gw <= 0 || gh <= 0) continue;
+            if (!(gw > 0) || !(gh > 0)) continue;
 
             // Only selectable while the pointer tool is active and no placement
             // mode is running.
