@@ -600,8 +600,9 @@ public partial class MainWindow
         _textEditBusy = true;
         PdfPageWords words;
         // The flag is reset in finally, so a failed extraction does not block later clicks; the
-        // exception still reaches this async void method.
+        // failure is reported in the status bar.
         try { words = await Task.Run(() => PdfWordExtractor.GetWords(path, pageIndex)); }
+        catch (Exception) { StatusText.Text = "Could not read the text on this page."; return; }
         finally { _textEditBusy = false; }
 
         if (words.Words.Count == 0)
