@@ -118,9 +118,9 @@ public sealed class DiagnosticLogBuffer
 
         if (level == "warn" || level == "error")
         {
-            // The bridge gets the raw msg and exception, not the redacted text stored in the
-            // buffer.
-            try { FirehoseBridge?.Invoke(level, category, msg, exception); }
+            // The bridge gets the same redacted text stored in the buffer, with the exception
+            // replaced by one carrying only the redacted message.
+            try { FirehoseBridge?.Invoke(level, category, entry.Msg, exception == null ? null : new Exception(entry.ExceptionMessage)); }
             catch { /* the sink must never break the host process */ }
         }
     }
