@@ -317,7 +317,22 @@ public sealed class DraftService
     {
         lock (_indexLock)
         {
-            var index = ReadIndex();
+            var index = ReadIndex(out bool unparseable);
+            // A missing, blank or corrupt index is seeded from the draft folders on disk, so the
+            // rewrite keeps listing every other unsaved draft.
+            if (unparseable || index.Count == 0)
+            {
+                foreach (var d in RebuildFromManifests())
+                {
+                    index[d.DocId] = new IndexEntry
+                    {
+                        DisplayName = d.DisplayName,
+                        SourceRef = d.SourcePath,
+                        UpdatedUnix = d.UpdatedUnix,
+                        HasUnsavedChanges = true,
+                    };
+                }
+            }
             // This test hook runs between the read and the write while the lock is held. A test
             // can use it to start a competing update and check that no entry is lost.
             IndexReadForTests?.Invoke();
