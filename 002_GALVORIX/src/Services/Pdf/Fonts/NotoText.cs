@@ -289,7 +289,10 @@ public static class NotoText
 
                 lines.Add(current.ToString());
                 current.Clear();
-                current.Append(word);
+                if (LineWidth(gfx, word, size) > avail)
+                    lines.AddRange(CharWrap(gfx, word, size, avail));
+                else
+                    current.Append(word);
             }
 
             if (current.Length > 0)
