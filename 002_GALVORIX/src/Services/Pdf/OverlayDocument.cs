@@ -370,8 +370,11 @@ public sealed class OverlayDocument
                     // fewer items than the original one.
                     if (index < 0) continue;
                     items.Add((index, _overlays[index]));
-                    _overlays.RemoveAt(index);
                 }
+                // Indexes are taken before anything is removed and sorted ascending, matching the
+                // order undo reinserts them in.
+                items.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+                foreach (var (_, overlay) in items) _overlays.Remove(overlay);
                 _undo.Add(new DeleteEntry(items));
                 return true;
         }
@@ -424,6 +427,7 @@ public sealed class OverlayDocument
         // A Z of 0 counts as unset. Overlays that arrive with a nonzero Z, such as ones loaded
         // from a file, keep it.
         if (overlay.Z == 0) overlay.Z = NextZ();
+        else if (overlay.Z > _lastZ) _lastZ = overlay.Z;
     }
 
     /// <summary>Next unique, monotonically increasing z value.</summary>
