@@ -234,9 +234,9 @@ public static class PageTurns
     /// <summary>The unit crop rect through a clockwise quarter turn.</summary>
     public static RectD TurnedCrop(RectD crop, int quarterTurns) => (((quarterTurns % 4) + 4) % 4) switch
     {
-        1 => new RectD(crop.Y, 1 - crop.X - crop.Width, crop.Height, crop.Width),
+        1 => new RectD(1 - crop.Y - crop.Height, crop.X, crop.Height, crop.Width),
         2 => new RectD(1 - crop.X - crop.Width, 1 - crop.Y - crop.Height, crop.Width, crop.Height),
-        3 => new RectD(1 - crop.Y - crop.Height, crop.X, crop.Height, crop.Width),
+        3 => new RectD(crop.Y, 1 - crop.X - crop.Width, crop.Height, crop.Width),
         _ => crop,
     };
 
