@@ -22,6 +22,9 @@ public static class SettingsStore
 
     private static readonly object Gate = new();
 
+    // Set by Load on the calling thread when an existing settings file could not be read.
+    [System.ThreadStatic] private static bool LastLoadFailed;
+
     /// <summary>Reads the stored beta-updates choice, resolves the channel and persists the decision
     /// once if nothing was stored, all under one lock so the decision and its first write stay
     /// atomic.</summary>
@@ -30,6 +33,7 @@ public static class SettingsStore
         lock (Gate)
         {
             var map = Load();
+            var loaded = !LastLoadFailed;
             // A missing or non-boolean value counts as not stored, letting the policy decide
             // again.
             bool? stored = map.TryGetValue(BetaUpdatesKey, out var raw) && bool.TryParse(raw, out var parsed)
@@ -39,7 +43,7 @@ public static class SettingsStore
             // An unresolved channel is not saved, so a later call can still resolve and store it.
             if (isBeta is null) return false; // nothing resolved; nothing to latch
             // An explicit stored choice is never overwritten; only the first resolution is stored.
-            if (stored is null)
+            if (stored is null && loaded)
             {
                 map[BetaUpdatesKey] = isBeta.Value ? "true" : "false";
                 Save(map);
@@ -71,6 +75,7 @@ public static class SettingsStore
         lock (Gate)
         {
             var map = Load();
+            if (LastLoadFailed) return;
             map[key] = value ? "true" : "false";
             Save(map);
         }
@@ -87,6 +92,7 @@ public static class SettingsStore
         lock (Gate)
         {
             var map = Load();
+            if (LastLoadFailed) return;
             map[key] = value;
             Save(map);
         }
@@ -94,6 +100,7 @@ public static class SettingsStore
 
     private static Dictionary<string, string> Load()
     {
+        LastLoadFailed = false;
         try
         {
             if (File.Exists(FilePath))
@@ -119,7 +126,9 @@ public static class SettingsStore
                 }
             }
         }
-        catch { /* corrupt settings files fall back to an empty store */ }
+        // A file that exists but cannot be read blocks the sets; corrupt settings files fall back
+        // to an empty store.
+        catch (System.Exception ex) { LastLoadFailed = ex is IOException or System.UnauthorizedAccessException; }
 
         return new Dictionary<string, string>(System.StringComparer.Ordinal);
     }
