@@ -130,8 +130,8 @@ public static class SignFieldTextFit
     /// never under <see cref="MinSize"/>. A single whole line is tried first, from the ceiling
     /// down — to <see cref="ShrinkFloor"/> times the ceiling when wrapping is allowed, to
     /// <see cref="MinSize"/> otherwise. With wrapping allowed, greedy wrapping into two or more
-    /// lines that clear both the inner width and the box height is then tried from the ceiling
-    /// down to <see cref="MinSize"/>.
+    /// lines (or one, below the shrink floor) that clear both the inner width and the box height
+    /// is then tried from the ceiling down to <see cref="MinSize"/>.
     /// </para>
     /// <para>
     /// The inset is carved out of the width on each side before the text is measured. Words wider
@@ -188,15 +188,15 @@ public static class SignFieldTextFit
         if (!allowWrap)
             return new FitResult(Array.Empty<string>(), minQ * Grid, inset, true);
 
-        // Greedy wrap, largest step first: two or more lines that clear both the inner width
-        // and the box height.
+        // Greedy wrap, largest step first: two or more lines, or one below the shrink floor, that
+        // clear both the inner width and the box height.
         for (var sizeQ = ceilingQ; sizeQ >= minQ; sizeQ--)
         {
             var size = sizeQ * Grid;
             var wrapped = GreedyWrap(normalized, size, availInWQ, measure);
-            // Null means a grapheme cannot fit at this size; a single-line result was already
-            // rejected above, so only two or more lines count.
-            if (wrapped is null || wrapped.Count < 2) continue;
+            // Null means a grapheme cannot fit at this size; a single-line result at or above the
+            // shrink floor was already rejected above, so there only two or more lines count.
+            if (wrapped is null || wrapped.Count == 0 || (wrapped.Count < 2 && sizeQ >= shrinkQ)) continue;
 
             // The wrapped block must clear the box height too; a smaller size may give fewer or
             // shorter lines, so stepping down continues.
