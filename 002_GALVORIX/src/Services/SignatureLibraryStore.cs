@@ -19,6 +19,9 @@ public sealed class SignatureLibraryStore
     /// </summary>
     private static readonly object Gate = new();
 
+    /// <summary>Set by the last index load when the file existed but could not be read.</summary>
+    private bool _indexUnreadable;
+
     private string Dir => Path.Combine(Constants.ConfigDir, "signatures");
     private string IndexPath => Path.Combine(Dir, "index.json");
 
@@ -84,6 +87,8 @@ public sealed class SignatureLibraryStore
             // The index is loaded before the write so the new entry lands in the same list that is
             // saved back.
             var index = LoadIndex();
+            if (_indexUnreadable)
+                return null;
             try
             {
                 // The directory is created on first save; the PNG is written before the index so a
@@ -200,6 +205,8 @@ public sealed class SignatureLibraryStore
         lock (Gate)
         {
             var index = LoadIndex();
+            if (_indexUnreadable)
+                return null;
             // Ordinal match on the remote id makes repeated pulls idempotent; the existing entry
             // is returned, not replaced.
             var existing = index.FirstOrDefault(s => string.Equals(s.RemoteId, remoteId, StringComparison.Ordinal));
@@ -248,15 +255,17 @@ public sealed class SignatureLibraryStore
 
     private List<SavedSignature> LoadIndex()
     {
-        // A missing, unreadable or malformed index reads as empty; a later save then overwrites it
-        // with only the new entries.
+        // A missing, unreadable or malformed index reads as empty; a missing or malformed one is
+        // then overwritten by a later save, while an unreadable one makes saves refuse.
+        _indexUnreadable = false;
         try
         {
             if (File.Exists(IndexPath))
                 return System.Text.Json.JsonSerializer.Deserialize<List<SavedSignature>>(File.ReadAllText(IndexPath)) ?? new();
         }
-        catch
+        catch (Exception ex)
         {
+            _indexUnreadable = ex is IOException or UnauthorizedAccessException;
         }
 
         return new List<SavedSignature>();
