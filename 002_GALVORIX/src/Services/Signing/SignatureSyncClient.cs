@@ -174,7 +174,7 @@ namespace GALVORIX.Services.Signing
             {
                 resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 throw new SignatureSyncException("Couldn't " + action + ". Check your connection and try again.", 0, ex);
             }
