@@ -58,7 +58,11 @@ internal sealed class TeamSettingsView : Box
 
     // ---------- Binding ----------
 
-    private void OnStoreChanged() => UiDispatcher.Post(Render);
+    private void OnStoreChanged() => UiDispatcher.Post(() =>
+    {
+        if (_store.ActiveTeam?.Id != _model?.TeamId) Bind();
+        else Render();
+    });
 
     /// <summary>
     /// Points the page at the active team. With no active team the model is cleared. A different
@@ -106,10 +110,13 @@ internal sealed class TeamSettingsView : Box
                 _body.Append(TeamPicker());
 
             var model = _model;
-            // Until the model has loaded its team, only a placeholder appears beneath the picker.
+            // Until the model has loaded its team, only a placeholder or the load error appears beneath the picker.
             if (model is null || model.Team is null)
             {
-                _body.Append(TeamChrome.Muted("Reading your team…"));
+                if (model is not null && !string.IsNullOrEmpty(model.LoadError))
+                    _body.Append(TeamChrome.Notice(model.LoadError, error: true));
+                else
+                    _body.Append(TeamChrome.Muted("Reading your team…"));
                 return;
             }
 
