@@ -20,7 +20,7 @@ public static class TeamWire
                 if (!value.TryGetDouble(out double seconds)) return null;
                 // Anything above 1e11 is taken as milliseconds. For example, 1700000000 is read as
                 // seconds and 1700000000000 as milliseconds.
-                return NormalizedEpoch(seconds);
+                return EpochOrNull(seconds);
             default: return null;
         }
     }
@@ -31,7 +31,7 @@ public static class TeamWire
         // Numeric strings are tried first, so "1700000000" is read as epoch seconds and not as a
         // date string.
         if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
-            return NormalizedEpoch(number);
+            return EpochOrNull(number);
         // A string with an offset keeps its instant. A string without one is read as UTC.
         if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var offset))
@@ -48,4 +48,12 @@ public static class TeamWire
     private static DateTimeOffset NormalizedEpoch(double value) => value > 1e11
         ? DateTimeOffset.FromUnixTimeMilliseconds((long)value)
         : DateTimeOffset.FromUnixTimeSeconds((long)value);
+
+    // An epoch value that is not finite or falls outside the representable range gives no date.
+    private static DateTimeOffset? EpochOrNull(double value)
+    {
+        if (!double.IsFinite(value)) return null;
+        try { return NormalizedEpoch(value); }
+        catch (ArgumentOutOfRangeException) { return null; }
+    }
 }
