@@ -107,20 +107,20 @@ public sealed class OnboardingViewModel : ViewModelBase
             {
                 // User closed the browser tab without finishing sign-in — return to the login card calmly.
                 ErrorMessage = null;
-                analytics.Track("auth_browser_cancelled");
+                analytics?.Track("auth_browser_cancelled");
                 return;
             }
 
             if (!result.Succeeded)
             {
                 ErrorMessage = result.ErrorMessage ?? "Sign-in didn't complete. Please try again.";
-                analytics.Track("auth_failed");
+                analytics?.Track("auth_failed");
                 return;
             }
 
             // Success path: identify, link a pending hosted-page purchase to the account (before the
             // entitlement login, so that store reflects it), then log in and refresh the entitlements.
-            analytics.Identify(result.BravelyAccountId!);
+            analytics?.Identify(result.BravelyAccountId!);
             // Runs before the entitlement login so the linked purchase is already attached to the
             // account when the entitlements are read.
             await PayFirstCheckoutService.TryConsumeAsync(account, analytics);
