@@ -294,9 +294,11 @@ public sealed class OrganizePagesViewModel : ViewModelBase
         }
 
         // Asked before IsBusy is set, so the commands stay enabled while the dialog is open; index
-        // was captured first and is reused after the await.
+        // is looked up again after the await.
         if (ConfirmDeleteProvider is not null && !await ConfirmDeleteProvider())
             return;
+        index = Pages.IndexOf(slot);
+        if (_isBusy || index < 0 || Pages.Count <= 1) return;
 
         IsBusy = true;
         try
