@@ -580,8 +580,10 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, GALVORIX.Teams.I
         _ptPageBoxes.Clear();
         foreach (var (page, box) in shifted)
         {
-            // Boxes before firstPage keep their index. A box shifted below zero is dropped rather
-            // than filed under a negative page.
+            // Boxes before firstPage keep their index, except the boxes of pages taken out, which
+            // are dropped. A box shifted below zero is dropped rather than filed under a negative page.
+            if (delta < 0 && page < firstPage && page >= firstPage + delta)
+                continue;
             int to = page >= firstPage ? page + delta : page;
             if (to >= 0)
                 _ptPageBoxes[to] = box;
