@@ -675,7 +675,7 @@ public sealed partial class PdfViewerViewModel
         _overlays.Add(new PdfOverlay
         {
             Kind = OverlayKind.Signature, PageIndex = _pageIndex,
-            X = (1 - w) / 2.0, Y = Math.Clamp(0.7, 0.0, 1 - h), Width = w, Height = h,
+            X = (1 - w) / 2.0, Y = Math.Clamp(0.7, 0.0, Math.Max(0.0, 1 - h)), Width = w, Height = h,
             ImagePng = png,
         });
         OnDirtyChanged();
@@ -707,7 +707,7 @@ public sealed partial class PdfViewerViewModel
         {
             Kind = OverlayKind.Signature, PageIndex = _pageIndex,
             X = Math.Clamp(normX - w / 2, 0.0, 1.0 - w),
-            Y = Math.Clamp(normY - h / 2, 0.0, 1.0 - h),
+            Y = Math.Clamp(normY - h / 2, 0.0, Math.Max(0.0, 1.0 - h)),
             Width = w, Height = h,
             ImagePng = png,
         };
