@@ -101,7 +101,7 @@ public sealed class RelayCommand<T> : ICommand
         // canExecute as default(T).
         var typed = Convert(parameter);
         // A non-null parameter of another type cannot be executed.
-        if (parameter is not null && typed is null && parameter is not T)
+        if (parameter is not null && parameter is not T)
         {
             return false;
         }
