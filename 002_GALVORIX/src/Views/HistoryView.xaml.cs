@@ -387,6 +387,11 @@ public partial class HistoryView : UserControl, ISheetContent
         {
             ShowFeedback(feedback, ex.Message);
         }
+        catch (Exception ex)
+        {
+            DiagnosticLogBuffer.Shared.Warn("sign", "History re-send failed.", ex);
+            ShowFeedback(feedback, "Email couldn't be sent right now. Try again in a minute.");
+        }
         finally
         {
             button.IsEnabled = true;
