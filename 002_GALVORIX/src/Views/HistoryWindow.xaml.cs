@@ -390,8 +390,8 @@ namespace GALVORIX.Views
         }
 
         /// <summary>
-        /// Only MagicSigningException is caught here, so any other exception escapes through the
-        /// async click handler.
+        /// MagicSigningException shows the server's message; any other exception is logged and
+        /// shown as a generic message.
         /// </summary>
         private async Task RemindRowAsync(SignSessionListItem item, Button button, TextBlock feedback)
         {
@@ -408,6 +408,11 @@ namespace GALVORIX.Views
             catch (MagicSigningException ex)
             {
                 ShowFeedback(feedback, ex.Message);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLogBuffer.Shared.Warn("sign", "History re-send failed.", ex);
+                ShowFeedback(feedback, "Email couldn't be sent right now. Try again in a minute.");
             }
             finally
             {
