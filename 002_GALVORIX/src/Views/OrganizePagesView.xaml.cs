@@ -33,7 +33,12 @@ public partial class OrganizePagesView : UserControl, ISheetContent, IDisposable
         InitializeComponent();
         WorkingFilePath = workingFilePath;
         ThumbsList.ItemsSource = _cells;
-        Loaded += async (_, _) => await ReloadAsync(initial: true);
+        Loaded += async (_, _) =>
+        {
+            _busy = true;
+            try { await ReloadAsync(initial: true); }
+            finally { _busy = false; }
+        };
     }
     public Control? InitialFocus => null;
     public bool OnDefaultAction() => false;
