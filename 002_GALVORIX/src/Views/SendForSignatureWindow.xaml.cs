@@ -479,6 +479,7 @@ namespace GALVORIX.Views
                         var delay = SignProtocol.ReconnectDelay(attempt, rng);
                         try { await Task.Delay(delay, _lifetimeCts.Token).ConfigureAwait(true); }
                         catch (OperationCanceledException) { return; }
+                        catch (ObjectDisposedException) { return; }
                     }
                 }
             }
