@@ -241,9 +241,9 @@ public static class LaneTextLayout
     private static bool IsIdeographic(string text, int i)
     {
         if (i < 0 || i >= text.Length) return false;
-        // A lone high surrogate at the end of the string is tested as its own code unit, which
-        // falls outside every range below.
-        int cp = char.IsHighSurrogate(text[i]) && i + 1 < text.Length
+        // A lone high surrogate is tested as its own code unit, which falls outside every range
+        // below.
+        int cp = char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])
             ? char.ConvertToUtf32(text[i], text[i + 1])
             : text[i];
         return cp is (>= 0x4E00 and <= 0x9FFF)

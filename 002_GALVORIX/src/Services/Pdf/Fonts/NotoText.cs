@@ -208,7 +208,7 @@ public static class NotoText
                 var grapheme = text.Substring(i, len);
 
                 // A code point with no script class falls back to the enum's default value.
-                var script = NotoScript.ClassifyCodepoint(char.ConvertToUtf32(text, i)).GetValueOrDefault();
+                var script = NotoScript.ClassifyCodepoint(len == 2 ? char.ConvertToUtf32(text, i) : text[i]).GetValueOrDefault();
                 var run = new NotoRun(grapheme, script);
 
                 // Centre each grapheme in its own cell.
