@@ -78,7 +78,7 @@ namespace GALVORIX.Services.Signing
                 // only after the status check passes.
                 resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 throw new ScanSessionException($"Couldn't download the scanned document. Check your connection and try again.", inner: ex);
             }
@@ -133,7 +133,7 @@ namespace GALVORIX.Services.Signing
             {
                 resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 throw new ScanSessionException($"Couldn't {action}. Check your connection and try again.", inner: ex);
             }
