@@ -77,4 +77,18 @@ public class CoreGeometryTests
         Assert.Equal(frame.MaxX, placed.MaxX, 6);
         Assert.Equal(frame.MaxY, placed.MaxY, 6);
     }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(3)]
+    public void ACropTurnedWithItsPictureStillFramesTheSamePixels(int quarterTurns)
+    {
+        // A 4 x 2 picture, black but for a red pixel at (3, 0), cropped to its top-right quarter.
+        var rgba = new byte[4 * 2 * 4];
+        rgba[3 * 4] = 255;
+        var (turned, width, height) = GALVORIX.Services.Pdf.PageTurns.TurnedRgba(rgba, 4, 2, quarterTurns);
+        var crop = GALVORIX.Services.Pdf.PageTurns.TurnedCrop(new RectD(0.75, 0, 0.25, 0.5), quarterTurns);
+
+        Assert.Equal(255, turned[((int)(crop.Y * height) * width + (int)(crop.X * width)) * 4]);
+    }
 }

@@ -36,6 +36,38 @@ public sealed class DocumentKeepingTests : IDisposable
     }
 
     [Fact]
+    public async Task ADraftIndexThatWillNotParseLosesNoDraftAtTheNextAutosave()
+    {
+        var drafts = new DraftService(Path.Combine(_dir, "drafts"));
+        await drafts.SaveDraftAsync("d_one", OnePagePdf(), "one.pdf", null, 1);
+        await drafts.SaveDraftAsync("d_two", OnePagePdf(), "two.pdf", null, 1);
+        File.WriteAllText(Path.Combine(_dir, "drafts", "index.json"), "{ not json");
+
+        await drafts.SaveDraftAsync("d_two", OnePagePdf(), "two.pdf", null, 1);
+        Assert.Equal(["d_one", "d_two"], drafts.ListRecoverable().Select(d => d.DocId).Order());
+    }
+
+    [Fact]
+    public void MarksKeepTheirStackingThroughAGroupDeleteAndAfterMarksReadFromTheFile()
+    {
+        static PdfOverlay Mark(long z = 0) => new() { Kind = OverlayKind.Highlight, PageIndex = 0, Z = z };
+        var overlays = new OverlayDocument();
+        PdfOverlay[] marks = [Mark(), Mark(), Mark(), Mark()];
+        foreach (var mark in marks) overlays.Add(mark);
+        Assert.True(overlays.RemoveGroupWithUndo([marks[1].Id, marks[3].Id]));
+        overlays.Undo();
+        overlays.Redo();
+        overlays.Undo();
+        Assert.Equal(marks, overlays.All);
+
+        var read = new OverlayDocument();
+        read.AddFromFile([Mark(7)]);
+        var added = Mark();
+        read.Add(added);
+        Assert.True(added.Z > 7);
+    }
+
+    [Fact]
     public async Task UndoTakesAHighlightAwayAndRedoPutsItBack()
     {
         var vm = await OpenWithHighlightAsync();

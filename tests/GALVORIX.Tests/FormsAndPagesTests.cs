@@ -92,6 +92,23 @@ public sealed class FormsAndPagesTests : IDisposable
     }
 
     [Fact]
+    public async Task AnUndoneBlankPageLeavesTheNextPageItsOwnSize()
+    {
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        doc.AddPage();
+        var wide = doc.AddPage();
+        (wide.Width, wide.Height) = (PdfSharp.Drawing.XUnit.FromPoint(792), PdfSharp.Drawing.XUnit.FromPoint(612));
+        using var bytes = new MemoryStream();
+        doc.Save(bytes);
+        var vm = await OpenAsync("sizes.pdf", bytes.ToArray());
+
+        await vm.RunPageActionAsync(PageAction.InsertBlank);
+        await vm.UndoForTestsAsync();
+        Assert.Equal(2, vm.PageCount);
+        Assert.Equal(792, vm.PlacedTextPageBox(1).Box.Width);
+    }
+
+    [Fact]
     public async Task MergedPdfsAreAppended()
     {
         var vm = await OpenAsync("pages.pdf", PagesPdf("P", 4));

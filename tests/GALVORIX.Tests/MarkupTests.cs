@@ -59,6 +59,12 @@ public sealed class MarkupTests : IDisposable
 
         var reopened = await OpenAsync(keep: true);
         Assert.Equal(OverlayKind.Signature, Assert.Single(reopened.OverlaysForPage(0)).Kind);
+
+        // A drawing taller than the page at the placing width is still placed, from the top.
+        reopened.CaptureSignatureProvider = () => Task.FromResult<(byte[], double, bool)?>((Png(40, 300), 0.2, false));
+        reopened.CaptureSignatureCommand.Execute(null);
+        reopened.PlaceSignatureAt(0.5, 0.5);
+        Assert.Equal(0, reopened.SelectedOverlay!.Y);
     }
 
     [Fact]
