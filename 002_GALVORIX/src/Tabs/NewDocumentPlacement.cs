@@ -2,6 +2,7 @@ namespace GALVORIX.Tabs;
 
 
 /// <summary>
+/// The values are numbered in declaration order, so inserting one renumbers those after it.
 /// The stored value is the lowercase raw form from RawValue, not the enum name.
 /// </summary>
 public enum NewDocumentPlacement
