@@ -260,8 +260,8 @@ internal sealed partial class GalvorixPdfView : Box
                 // the saved bake (which works in page user space).
                 double pageW = _vm.PageSizePoints(pageIndex).Item1;
                 // An unknown page size (width 0) leaves the weight unscaled.
-                float pageWidPx = pageW > 0 ? pageWidth : 1f;
-                float strokeWidthPx = (float)System.Math.Max(0.5, _vm.InkWeight * (pageW > 0 ? pageWidPx / pageW : 1.0));
+                float widthPx = pageW > 0 ? pageWidth : 1f;
+                float strokeWidthPx = (float)System.Math.Max(0.5, _vm.InkWeight * (pageW > 0 ? widthPx / pageW : 1.0));
                 using var paint = new SKPaint
                 {
                     Color = ArgbToSk(_vm.SelectedInkArgb),

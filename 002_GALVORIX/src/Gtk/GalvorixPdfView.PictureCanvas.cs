@@ -675,13 +675,13 @@ internal sealed partial class GalvorixPdfView : Box
         int page = picture.PageIndex;
         // The pointer is rebuilt from the press position plus the gesture offset, then taken to
         // display points.
-        PointD pressDisplay = this.PxToDisplay(page, this._dragStartX + offsetX, this._dragStartY + offsetY);
+        PointD pointerDisplay = this.PxToDisplay(page, this._dragStartX + offsetX, this._dragStartY + offsetY);
         if (this._vm.CropLimit() is not { } limit)
         {
             return;
         }
         RectD kept = Galvorix.Core.Pictures.ImageCrop.Dragged(this._cropHandle, this._cropStartKept,
-            pressDisplay.X - this._cropStartPoint.X, pressDisplay.Y - this._cropStartPoint.Y, limit, HandleHitSlop);
+            pointerDisplay.X - this._cropStartPoint.X, pointerDisplay.Y - this._cropStartPoint.Y, limit, HandleHitSlop);
         this._vm.SetCropKept(kept);
     }
 

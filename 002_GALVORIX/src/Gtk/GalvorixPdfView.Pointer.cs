@@ -381,17 +381,17 @@ internal sealed partial class GalvorixPdfView : Box
             return;
         }
         // Delete badge of a selected non-picture overlay.
-        if (!_vm.IsBusy && _vm.SelectedOverlay is { } dormant2 && !dormant2.IsPicture)
+        if (!_vm.IsBusy && _vm.SelectedOverlay is { } selected && !selected.IsPicture)
         {
-            if (SelectedOverlayRectPx(pageIndex) is { } dormRect)
+            if (SelectedOverlayRectPx(pageIndex) is { } overlayRect)
             {
-                var bRectPx = DeleteBadgeRect(dormRect, pageIndex);
-                var badgeHit = MarkDeleteBadge.Press(dormRect, bRectPx, x, y);
+                var badgeRectPx = DeleteBadgeRect(overlayRect, pageIndex);
+                var badgeHit = MarkDeleteBadge.Press(overlayRect, badgeRectPx, x, y);
                 if (badgeHit.Badge)
                 {
                     _browseDrag = BrowseDrag.DeleteBadge;
-                    _badgeOverlayId = dormant2.Id;
-                    _gestureStartRectPx = bRectPx;
+                    _badgeOverlayId = selected.Id;
+                    _gestureStartRectPx = badgeRectPx;
                     _dragStartX = x;
                     _dragStartY = y;
                     return;
@@ -495,13 +495,13 @@ internal sealed partial class GalvorixPdfView : Box
         if (SelectedOverlayRectPx(pageIndex) is { } selOverlay)
         {
             // Pictures have no corner grips here, so -1 sends the press on to the move test.
-            var corner2 = _vm.SelectedOverlay is { IsPicture: true }
+            var corner = _vm.SelectedOverlay is { IsPicture: true }
                 ? -1
                 : MarkDeleteBadge.Press(selOverlay, DeleteBadgeRect(selOverlay, pageIndex), x, y).Corner;
-            if (corner2 >= 0)
+            if (corner >= 0)
             {
                 _browseDrag = BrowseDrag.ResizeOverlay;
-                _resizeCorner = corner2;
+                _resizeCorner = corner;
                 _gestureStartRectPx = selOverlay;
                 _dragStartX = x;
                 _dragStartY = y;

@@ -440,14 +440,14 @@ internal static class OrganizePagesWindow
         {
             // Returned so the Esc handler consumes the key only when a drag was actually
             // cancelled.
-            var was = dragging;
+            var wasDragging = dragging;
             StopScroll();
             ClearLine();
             dragging = false;
             from = null;
             fromCard = null;
             gap = -1;
-            return was;
+            return wasDragging;
         }
 
         private const double ScrollEdge = 32;

@@ -61,8 +61,8 @@ internal sealed partial class PlacedTextView
                 Color = ink, StrokeWidth = 1, IsAntialias = true, Style = SKPaintStyle.Stroke,
             };
 
-            (int pS, int pE) = ed.PreeditRange;
-            foreach ((int band, double x0, double x1) in lay.SelectionSpans(pS, pE))
+            (int preeditStart, int preeditEnd) = ed.PreeditRange;
+            foreach ((int band, double x0, double x1) in lay.SelectionSpans(preeditStart, preeditEnd))
             {
                 double b = lay.Baseline(band);
                 (double lx0, double ly) = map.ToPx(x0, b - Math.Max(1, endPdf * 0.5));

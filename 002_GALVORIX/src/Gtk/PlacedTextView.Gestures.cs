@@ -235,9 +235,9 @@ internal sealed partial class PlacedTextView
             // The end-edge, body and word-selection drags stay inert inside 4 units of motion, so
             // a plain click neither moves the item nor resizes it; start edges, grips and corners
             // respond to their first pixel.
-            var lived = Math.Sqrt(offsetX * offsetX + offsetY * offsetY) < 4
+            var withinDeadZone = Math.Sqrt(offsetX * offsetX + offsetY * offsetY) < 4
                         && d.Kind is DragKind.MoveBody or DragKind.WidthEnd or DragKind.LaneEnd or DragKind.SelectWords;
-            if (lived) return true;
+            if (withinDeadZone) return true;
             d.Moved = true;
         }
         ApplyDrag(d, x, y);

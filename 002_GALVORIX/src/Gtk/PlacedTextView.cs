@@ -82,8 +82,8 @@ internal sealed partial class PlacedTextView
         bar.Visible = false;
 
         // ONE row, left to right: font · size · the colour swatches · the custom colour.
-        var row1 = GtkUi.Box(Orientation.Horizontal, 6);
-        bar.Append(row1);
+        var fontRow = GtkUi.Box(Orientation.Horizontal, 6);
+        bar.Append(fontRow);
 
         // Font: an "Aa"-sample button → popover of faces each IN its own face
         var aa = new global::Gtk.Label();
@@ -91,7 +91,7 @@ internal sealed partial class PlacedTextView
         aa.AddCssClass("muted");
         aa.MarginStart = 4;
         aa.MarginEnd = 4;
-        row1.Append(NoFocus(aa));
+        fontRow.Append(NoFocus(aa));
         _fontLabel = new global::Gtk.Label();
         _fontButton = NoFocus(global::Gtk.MenuButton.New());
         _fontButton.SetChild(_fontLabel);
@@ -102,7 +102,7 @@ internal sealed partial class PlacedTextView
         // match the current style.
         _fontPopover.OnShow += (_, _) => FillFontMenu();
         _fontButton.SetPopover(_fontPopover);
-        row1.Append(_fontButton);
+        fontRow.Append(_fontButton);
 
         // Size: smaller · current size on the button → popover of sizes · larger
         _sizeDown = BarButton(
@@ -113,14 +113,14 @@ internal sealed partial class PlacedTextView
                 if (_vm.CurrentTextStyle is { } s && TextStyleCatalog.Step(s.Size, false) is { } v)
                     _vm.ApplyTextStyleChange(new Galvorix.Core.Text.TextStyleChange.Size(v));
             });
-        row1.Append(_sizeDown);
+        fontRow.Append(_sizeDown);
         _sizeButton = NoFocus(global::Gtk.MenuButton.New());
         _sizeButton.TooltipText = "Size";
         _sizeButton.AddCssClass("flat");
         _sizePopover = global::Gtk.Popover.New();
         _sizePopover.OnShow += (_, _) => FillSizeMenu();
         _sizeButton.SetPopover(_sizePopover);
-        row1.Append(_sizeButton);
+        fontRow.Append(_sizeButton);
         _sizeUp = BarButton(
             "+",
             "Larger",
@@ -129,9 +129,9 @@ internal sealed partial class PlacedTextView
                 if (_vm.CurrentTextStyle is { } s && TextStyleCatalog.Step(s.Size, true) is { } v)
                     _vm.ApplyTextStyleChange(new Galvorix.Core.Text.TextStyleChange.Size(v));
             });
-        row1.Append(_sizeUp);
+        fontRow.Append(_sizeUp);
 
-        row1.Append(NoFocus(Separator.New(Orientation.Vertical)));
+        fontRow.Append(NoFocus(Separator.New(Orientation.Vertical)));
 
         foreach (var sw in TextInk.Swatches)
         {
@@ -146,18 +146,18 @@ internal sealed partial class PlacedTextView
             // The false flag marks this as a preset colour, while ApplyCustomColor passes true.
             b.OnClicked += (_, _) => _vm.ApplyTextStyleChange(new Galvorix.Core.Text.TextStyleChange.Ink(hex, false));
             _swatches.Add((b, hex));
-            row1.Append(b);
+            fontRow.Append(b);
         }
 
         // A custom text colour beyond the preset swatches.
         _customColor = BuildCustomColorButton();
-        if (_customColor != null) row1.Append(_customColor);
+        if (_customColor != null) fontRow.Append(_customColor);
 
-        var row2 = GtkUi.Box(Orientation.Horizontal, 12);
-        row2.Halign = Align.Start;
-        row2.Append(BuildAlignGroup());
-        row2.Append(BuildBorderRow());
-        bar.Append(row2);
+        var styleRow = GtkUi.Box(Orientation.Horizontal, 12);
+        styleRow.Halign = Align.Start;
+        styleRow.Append(BuildAlignGroup());
+        styleRow.Append(BuildBorderRow());
+        bar.Append(styleRow);
 
         _bar = bar;
         host.AddOverlay(bar);

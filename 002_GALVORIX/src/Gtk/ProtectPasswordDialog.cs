@@ -27,12 +27,12 @@ internal static class ProtectPasswordDialog
         box.Append(GalvorixDialogs.WrapLabel(
             "Anyone who opens this PDF will have to type this password. Store it "
             + "somewhere safe, because it can't be recovered."));
-        Label label2 = new Label()
+        Label passwordLabel = new Label()
         {
             Halign = Align.Start
         };
-        label2.SetText("Password");
-        box.Append(label2);
+        passwordLabel.SetText("Password");
+        box.Append(passwordLabel);
         PasswordEntry passwordEntry = new PasswordEntry()
         {
             Hexpand = true,
@@ -41,38 +41,38 @@ internal static class ProtectPasswordDialog
         passwordEntry.PlaceholderText = "Password";
         v.password = passwordEntry;
         box.Append(v.password);
-        Label label3 = new Label()
+        Label confirmLabel = new Label()
         {
             Halign = Align.Start
         };
-        label3.SetText("Confirm password");
-        box.Append(label3);
-        PasswordEntry passwordEntry2 = new PasswordEntry()
+        confirmLabel.SetText("Confirm password");
+        box.Append(confirmLabel);
+        PasswordEntry confirmEntry = new PasswordEntry()
         {
             Hexpand = true,
             ShowPeekIcon = true
         };
-        passwordEntry2.PlaceholderText = "Confirm password";
-        v.confirm = passwordEntry2;
+        confirmEntry.PlaceholderText = "Confirm password";
+        v.confirm = confirmEntry;
         box.Append(v.confirm);
-        Label label4 = new Label()
+        Label errorLabel = new Label()
         {
             Halign = Align.Start,
             Wrap = true,
             Xalign = 0f
         };
-        label4.AddCssClass("error-text");
-        label4.SetVisible(false);
-        v.error = label4;
+        errorLabel.AddCssClass("error-text");
+        errorLabel.SetVisible(false);
+        v.error = errorLabel;
         box.Append(v.error);
-        Box box2 = GalvorixDialogs.ButtonRow();
-        box2.Append(GalvorixDialogs.ModalButton("Cancel", false, new Action(v.OnCancel)));
+        Box buttonRow = GalvorixDialogs.ButtonRow();
+        buttonRow.Append(GalvorixDialogs.ModalButton("Cancel", false, new Action(v.OnCancel)));
         Button button = GalvorixDialogs.ModalButton("Protect", true, new Action(v.OnProtect));
         // Protect starts disabled and UpdateState enables it only once both fields hold text.
         button.SetSensitive(false);
         v.protectButton = button;
-        box2.Append(v.protectButton);
-        box.Append(box2);
+        buttonRow.Append(v.protectButton);
+        box.Append(buttonRow);
         v.password.OnActivate += new GObject.SignalHandler<PasswordEntry>(v.OnPasswordActivate);
         v.confirm.OnActivate += new GObject.SignalHandler<PasswordEntry>(v.OnConfirmActivate);
         v.password.OnNotify += new GObject.SignalHandler<GObject.Object, GObject.Object.NotifySignalArgs>(v.OnPasswordNotify);
@@ -176,23 +176,23 @@ internal static class ProtectPasswordDialog
 
         internal void TrySubmit()
         {
-            string text = this.password.GetText() ?? string.Empty;
-            string text2 = this.confirm.GetText() ?? string.Empty;
+            string password = this.password.GetText() ?? string.Empty;
+            string confirmation = this.confirm.GetText() ?? string.Empty;
             // Enter in an empty field does nothing, matching the disabled Protect button.
-            if (text.Length == 0 || text2.Length == 0)
+            if (password.Length == 0 || confirmation.Length == 0)
             {
                 return;
             }
             // Validate returns null when both passwords are acceptable, otherwise the message to
             // show.
-            string? text3 = PdfProtectionService.Validate(text, text2);
-            if (text3 != null)
+            string? validationError = PdfProtectionService.Validate(password, confirmation);
+            if (validationError != null)
             {
-                this.error.SetText(text3);
+                this.error.SetText(validationError);
                 this.error.SetVisible(true);
                 // A mismatch sends focus to the confirm field; every other error sends it back to
                 // the first password.
-                if (text3 == "Those passwords don't match.")
+                if (validationError == "Those passwords don't match.")
                 {
                     this.confirm.GrabFocus();
                     return;
@@ -200,7 +200,7 @@ internal static class ProtectPasswordDialog
                 this.password.GrabFocus();
                 return;
             }
-            this.Finish(text);
+            this.Finish(password);
         }
 
         internal void Finish(string? pw)

@@ -29,26 +29,26 @@ internal static class ScanSessionWindow
         label.AddCssClass("h2");
         label.SetText("Scan from your phone");
         box.Append(label);
-        Label label2 = new Label()
+        Label introLabel = new Label()
         {
             Halign = Align.Start,
             Wrap = true,
             MaxWidthChars = 52,
             Xalign = 0f
         };
-        label2.AddCssClass("muted");
-        label2.SetText(
+        introLabel.AddCssClass("muted");
+        introLabel.SetText(
             "Point your phone's camera at the code, then take photos of your document. "
             + "We'll bring them straight into GALVORIX.");
-        box.Append(label2);
+        box.Append(introLabel);
         ScrolledWindow scrolledWindow = new ScrolledWindow()
         {
             Hexpand = true,
             Vexpand = true
         };
-        Box box2 = GtkUi.Box(Orientation.Vertical, 16);
-        box2.MarginTop = 10;
-        scrolledWindow.SetChild(box2);
+        Box qrColumn = GtkUi.Box(Orientation.Vertical, 16);
+        qrColumn.MarginTop = 10;
+        scrolledWindow.SetChild(qrColumn);
         box.Append(scrolledWindow);
         Image image = new Image()
         {
@@ -56,38 +56,38 @@ internal static class ScanSessionWindow
         };
         image.SetPixelSize(240);
         v.qrImage = image;
-        box2.Append(v.qrImage);
+        qrColumn.Append(v.qrImage);
         string targetLine2 = v.vm.TargetLine;
         if (targetLine2 != null && targetLine2.Length > 0)
         {
-            Label label3 = new Label()
+            Label targetLabel = new Label()
             {
                 Halign = Align.Center,
                 Wrap = true,
                 MaxWidthChars = 46,
                 Justify = Justification.Center
             };
-            label3.AddCssClass("scan-target");
-            label3.SetText(targetLine2);
-            box2.Append(label3);
+            targetLabel.AddCssClass("scan-target");
+            targetLabel.SetText(targetLine2);
+            qrColumn.Append(targetLabel);
         }
-        Label label4 = new Label()
+        Label qrHintLabel = new Label()
         {
             Halign = Align.Center,
             Wrap = true,
             MaxWidthChars = 46,
             Justify = Justification.Center
         };
-        label4.AddCssClass("muted");
-        v.qrHint = label4;
+        qrHintLabel.AddCssClass("muted");
+        v.qrHint = qrHintLabel;
         v.qrHint.SetText("Scan the code with your phone, then take photos of your document.");
-        box2.Append(v.qrHint);
-        Label label5 = GtkUi.LeadLabel("Or open this link on your phone", true);
-        label5.AddCssClass("muted");
-        v.linkLabel = label5;
-        box2.Append(v.linkLabel);
-        Box box3 = GtkUi.Box(Orientation.Horizontal, 8);
-        v.linkRow = box3;
+        qrColumn.Append(v.qrHint);
+        Label linkLabel = GtkUi.LeadLabel("Or open this link on your phone", true);
+        linkLabel.AddCssClass("muted");
+        v.linkLabel = linkLabel;
+        qrColumn.Append(v.linkLabel);
+        Box linkRow = GtkUi.Box(Orientation.Horizontal, 8);
+        v.linkRow = linkRow;
         v.linkEntry = new Entry()
         {
             Hexpand = true,
@@ -100,19 +100,19 @@ internal static class ScanSessionWindow
         Button button = GalvorixDialogs.ModalButton("Copy link", false, new Action(v.OnCopyLink));
         v.copyButton = button;
         v.linkRow.Append(v.copyButton);
-        box2.Append(v.linkRow);
-        Label label6 = new Label()
+        qrColumn.Append(v.linkRow);
+        Label statusLabel = new Label()
         {
             Halign = Align.Start,
             Wrap = true,
             MaxWidthChars = 52,
             Xalign = 0f
         };
-        label6.AddCssClass("muted");
-        v.status = label6;
+        statusLabel.AddCssClass("muted");
+        v.status = statusLabel;
         v.status.SetText(v.vm.StatusText);
         box.Append(v.status);
-        Label label7 = new Label()
+        Label errorLabel = new Label()
         {
             Halign = Align.Start,
             Wrap = true,
@@ -120,15 +120,15 @@ internal static class ScanSessionWindow
             Xalign = 0f,
             Visible = false
         };
-        label7.AddCssClass("error-text");
-        v.error = label7;
+        errorLabel.AddCssClass("error-text");
+        v.error = errorLabel;
         box.Append(v.error);
-        Box box4 = GalvorixDialogs.ButtonRow();
-        Button button2 = GalvorixDialogs.ModalButton("Cancel", false, new Action(v.OnCancel));
-        v.cancelButton = button2;
-        box4.Append(v.cancelButton);
-        box4.Append(GalvorixDialogs.ModalButton("Close", false, new Action(v.OnClose)));
-        box.Append(box4);
+        Box buttonRow = GalvorixDialogs.ButtonRow();
+        Button cancelButton = GalvorixDialogs.ModalButton("Cancel", false, new Action(v.OnCancel));
+        v.cancelButton = cancelButton;
+        buttonRow.Append(v.cancelButton);
+        buttonRow.Append(GalvorixDialogs.ModalButton("Close", false, new Action(v.OnClose)));
+        box.Append(buttonRow);
         v.dialog.SetChild(box);
         // The view model copies to the clipboard through this delegate; it reports false when the
         // clipboard call throws, and true even when there is no default display.
@@ -219,11 +219,11 @@ internal static class ScanSessionWindow
             error.SetText(errorText ?? string.Empty);
             qrImage.SetVisible(vm.HasQr);
             qrHint.SetVisible(vm.HasQr);
-            bool flag = !string.IsNullOrEmpty(vm.ScanUrl);
-            linkLabel.SetVisible(flag);
-            linkRow.SetVisible(flag);
+            bool hasScanUrl = !string.IsNullOrEmpty(vm.ScanUrl);
+            linkLabel.SetVisible(hasScanUrl);
+            linkRow.SetVisible(hasScanUrl);
             linkEntry.SetText(vm.ScanUrl ?? string.Empty);
-            this.copyButton.SetSensitive(flag);
+            this.copyButton.SetSensitive(hasScanUrl);
             cancelButton.SetSensitive(this.vm.CanCancel);
         }
 

@@ -115,13 +115,13 @@ public static class MarkDeleteBadge
         }
 
         // Every corner blocked: clamp the first-choice corner into the room.
-        SKRect candidate0 = Frame(corners[0].X, corners[0].Y);
+        SKRect firstChoice = Frame(corners[0].X, corners[0].Y);
         // The Max inside each Min keeps the result from going left or above the room when the room
         // is narrower than the badge; the badge then starts at the room's left or top edge and may
         // overhang the other side.
         var clampedEmpty = SKRect.Create(
-            Math.Min(Math.Max(candidate0.Left, room.Left), Math.Max(room.Right - Size, room.Left)),
-            Math.Min(Math.Max(candidate0.Top, room.Top), Math.Max(room.Bottom - Size, room.Top)),
+            Math.Min(Math.Max(firstChoice.Left, room.Left), Math.Max(room.Right - Size, room.Left)),
+            Math.Min(Math.Max(firstChoice.Top, room.Top), Math.Max(room.Bottom - Size, room.Top)),
             Size,
             Size);
         return clampedEmpty;

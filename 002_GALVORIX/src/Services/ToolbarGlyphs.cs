@@ -464,7 +464,7 @@ public static class ToolbarGlyphs
                 break;
             case ToolbarGlyph.Sun:
                 c.DrawCircle(12f, 12f, 4.3f, f);
-                var w2 = s.StrokeWidth;
+                var savedStrokeWidth = s.StrokeWidth;
                 s.StrokeWidth = 1.9f;
                 // Rays run from radius 6.9 to 9.4. That leaves a gap of about 1.65 units, minus
                 // the half-stroke, from the 4.3 disc.
@@ -478,7 +478,7 @@ public static class ToolbarGlyphs
                         12f + (float)(Math.Sin(angle) * 9.4),
                         s);
                 }
-                s.StrokeWidth = w2;
+                s.StrokeWidth = savedStrokeWidth;
                 break;
             case ToolbarGlyph.Crop:
                 using (var p = Svg("M6.5 2.5 V17.5 H21.5"))
@@ -644,8 +644,8 @@ public static class ToolbarGlyphs
                     // Each union feeds the next, and a null result short-circuits the rest through
                     // ?., so a failed op leaves the cloud undrawn.
                     using var union = lobe1.Op(lobe2, SKPathOp.Union);
-                    using var union2 = union?.Op(lobe3, SKPathOp.Union);
-                    using var cloud = union2?.Op(baseRect, SKPathOp.Union);
+                    using var threeLobes = union?.Op(lobe3, SKPathOp.Union);
+                    using var cloud = threeLobes?.Op(baseRect, SKPathOp.Union);
                     if (cloud is not null)
                     {
                         c.DrawPath(cloud, s);

@@ -37,12 +37,12 @@ public static class DocumentFiles
         try
         {
             var root = Path.GetPathRoot(full) ?? string.Empty;
-            var real = root;
+            var resolved = root;
             foreach (var segment in full[root.Length..]
                          .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
                              StringSplitOptions.RemoveEmptyEntries))
             {
-                var candidate = Path.Combine(real, segment);
+                var candidate = Path.Combine(resolved, segment);
                 var entry = Directory.Exists(candidate)
                     ? (FileSystemInfo)new DirectoryInfo(candidate)
                     : new FileInfo(candidate);
@@ -50,9 +50,9 @@ public static class DocumentFiles
                 // Directory.Exists is checked first so a directory link resolves as a directory
                 // rather than as a missing file.
                 var target = entry.Exists ? entry.ResolveLinkTarget(returnFinalTarget: true) : null;
-                real = target is null ? candidate : Path.GetFullPath(target.FullName);
+                resolved = target is null ? candidate : Path.GetFullPath(target.FullName);
             }
-            return real;
+            return resolved;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                      or ArgumentException or NotSupportedException)

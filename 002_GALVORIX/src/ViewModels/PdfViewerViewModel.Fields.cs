@@ -351,15 +351,15 @@ public sealed partial class PdfViewerViewModel
                 if (annot.Elements.GetDictionary("/BS") is PdfDictionary border)
                     width = PlacedTextReader.TryNumber(border.Elements["/W"], out var v) ? v : 1;
                 else if (annot.Elements["/Border"] is PdfArray legacy && legacy.Elements.Count >= 3
-                         && PlacedTextReader.TryNumber(legacy.Elements[2], out var w3))
-                    width = w3;
+                         && PlacedTextReader.TryNumber(legacy.Elements[2], out var legacyWidth))
+                    width = legacyWidth;
                 if (width <= 0) continue;
 
                 var colour = Rgb24.Black;
-                if (annot.Elements["/C"] is PdfArray mk)
+                if (annot.Elements["/C"] is PdfArray colorArray)
                 {
                     var parts = new List<double>();
-                    foreach (var part in mk.Elements)
+                    foreach (var part in colorArray.Elements)
                         if (PlacedTextReader.TryNumber(part, out var p)) parts.Add(Math.Clamp(p, 0, 1));
                     colour = parts.Count switch
                     {

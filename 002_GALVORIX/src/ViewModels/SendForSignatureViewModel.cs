@@ -925,8 +925,8 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
 
     private string SignedStatusText()
     {
-        var who = _signerName is { Length: > 0 } ? $"{_signerName} signed your document." : "Your document was signed.";
-        return $"{who} The completed document includes a Certificate of Completion.";
+        var signedSentence = _signerName is { Length: > 0 } ? $"{_signerName} signed your document." : "Your document was signed.";
+        return $"{signedSentence} The completed document includes a Certificate of Completion.";
     }
 
     /// <summary>

@@ -318,10 +318,10 @@ namespace GALVORIX.ViewModels
             // If the result equals the starting rectangle, StartNorm is returned directly, so a
             // move with no effect reproduces its input exactly.
             if (value == _move.Start) return StartNorm;
-            var nn = Space.ToNormalized(value);
+            var normalized = Space.ToNormalized(value);
             // Only X and Y come from the moved box. W and H stay at the start values, so a clamp
             // or snap can never resize the mark.
-            return (nn.NX, nn.NY, StartNorm.W, StartNorm.H);
+            return (normalized.NX, normalized.NY, StartNorm.W, StartNorm.H);
         }
     }
 

@@ -94,22 +94,22 @@ public static class NoteGeometry
             // An explicit width is held between 24 pt and the page width; the Max keeps the upper
             // bound valid on pages narrower than 24 pt. With no width, the natural one-line width
             // is capped at 180 pt.
-            double übreite = boxWidthFraction > 0
+            double startWidthPt = boxWidthFraction > 0
                 ? Math.Clamp(boxWidthFraction * pageWidthPt, MinNoteWidthPt, Math.Max(MinNoteWidthPt, pageWidthPt))
                 : Math.Min(NoteLayout.NaturalWidth(normalized, font, pageWidthPt), 180.0);
 
             // The starting rectangle is one point tall at the bottom of the page, so only the
             // tightening step sets the height.
             var bounds = new RectD(0, 0, pageWidthPt, pageHeightPt);
-            (RectD ink, double wiederholt) = NoteLayout.Tightened(
-                new RectD(0, pageHeightPt - 1, übreite, 1), normalized, font, bounds, true,
+            (RectD ink, double fittedSize) = NoteLayout.Tightened(
+                new RectD(0, pageHeightPt - 1, startWidthPt, 1), normalized, font, bounds, true,
                 size => NativeMarks.FontOf(face, size, PlacedTextFonts.MarkCatalog));
             // Measured at one size, tightened at another: once the size the ink belongs to is known,
             // the box is laid out and measured again at that size.
-            if (Math.Abs(wiederholt - font.RequestedSize) > 1e-9)
+            if (Math.Abs(fittedSize - font.RequestedSize) > 1e-9)
             {
-                font = NativeMarks.FontOf(face, wiederholt, PlacedTextFonts.MarkCatalog);
-                fraction = wiederholt / pageHeightPt;
+                font = NativeMarks.FontOf(face, fittedSize, PlacedTextFonts.MarkCatalog);
+                fraction = fittedSize / pageHeightPt;
             }
 
             // Wrapping at the ink width makes the stored lines match the box returned with them.

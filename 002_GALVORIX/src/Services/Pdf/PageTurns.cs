@@ -195,8 +195,8 @@ public static class PageTurns
     {
         if (PictureImport.DecodeRgba(png) is not { } decoded) return null;
         var (pixels, width, height) = TurnedRgba(decoded.Item1, decoded.Item2, decoded.Item3, quarterTurns);
-        if (PictureImport.EncodePng(pixels, width, height) is not { } out_) return null;
-        return (out_, width, height);
+        if (PictureImport.EncodePng(pixels, width, height) is not { } turnedPng) return null;
+        return (turnedPng, width, height);
     }
 
     /// <summary>A clockwise quarter turn of tightly-packed RGBA pixels, by 1, 2 or 3 quarters.</summary>

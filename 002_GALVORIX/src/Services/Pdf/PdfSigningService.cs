@@ -168,8 +168,8 @@ public sealed class PdfSigningService
                 if (o.IsNativeMark && o.PageIndex >= 0 && o.PageIndex < doc.PageCount)
                 {
                     var targetPage = doc.Pages[o.PageIndex];
-                    var mMark = NativeMarks.ToMark(o, boxes[o.PageIndex], MediaBoxOf(targetPage));
-                    if (mMark != null) written.Add(mMark);
+                    var mark = NativeMarks.ToMark(o, boxes[o.PageIndex], MediaBoxOf(targetPage));
+                    if (mark != null) written.Add(mark);
                 }
             }
             Galvorix.Core.Marks.MarkWriter.Apply(doc, written, PlacedTextFonts.MarkCatalog);
@@ -398,7 +398,7 @@ public sealed class PdfSigningService
                 .Select(t => slots[t.n]).ToList();
             var ordered = shapeAnns.Where(x => x.si >= 0).OrderBy(x => x.si).ToList();
             var texts = shapeAnns.Select((x, n) => (x, slot: slots[n])).Where(t => t.x.si < 0).ToList();
-            var mover = new List<PdfItem>(shapeAnns.Count);
+            var reordered = new List<PdfItem>(shapeAnns.Count);
             var p = 0;
             var ti = 0;
             while (p < ordered.Count || ti < texts.Count)
@@ -411,20 +411,20 @@ public sealed class PdfSigningService
                     && (p >= ordered.Count || texts[ti].slot < shapeAt[p])
                     && !ordered.Skip(p).Any(sh => sh.rect.Intersects(texts[ti].x.rect));
                 if (takeText || p >= ordered.Count)
-                    mover.Add(texts[ti++].x.item);
+                    reordered.Add(texts[ti++].x.item);
                 else
-                    mover.Add(ordered[p++].item);
+                    reordered.Add(ordered[p++].item);
             }
             // If the new order matches the array item for item, the page is skipped and its
             // /Annots array is not rewritten.
-            var same = true;
-            for (var m = 0; m < mover.Count && same; m++)
-                same = ReferenceEquals(annots.Elements[slots[m]], mover[m]);
-            if (same) continue;
+            var unchanged = true;
+            for (var m = 0; m < reordered.Count && unchanged; m++)
+                unchanged = ReferenceEquals(annots.Elements[slots[m]], reordered[m]);
+            if (unchanged) continue;
             // Only the collected slots are reassigned. Annotations that are neither shapes nor
             // text keep their positions, and the array keeps its length.
             var whole = annots.Elements.Cast<PdfItem>().ToList();
-            for (var m = 0; m < mover.Count; m++) whole[slots[m]] = mover[m];
+            for (var m = 0; m < reordered.Count; m++) whole[slots[m]] = reordered[m];
             annots.Elements.Clear();
             foreach (var item in whole) annots.Elements.Add(item);
         }

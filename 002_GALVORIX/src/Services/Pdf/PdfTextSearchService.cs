@@ -456,7 +456,7 @@ public sealed class PdfTextSearchService : IDisposable
         var sb = new StringBuilder(s.Length);
         var map = new List<int>(s.Length);
         bool inRun = false;
-        bool firstNonWs = false;
+        bool seenNonWhitespace = false;
         for (int i = 0; i < s.Length; i++)
         {
             char c = s[i];
@@ -466,14 +466,14 @@ public sealed class PdfTextSearchService : IDisposable
                 continue;
             }
             // A space is emitted only between two non-whitespace chars. Leading whitespace is
-            // dropped because firstNonWs is still false, and trailing whitespace is dropped
+            // dropped because seenNonWhitespace is still false, and trailing whitespace is dropped
             // because no char follows it.
-            if (inRun && firstNonWs)
+            if (inRun && seenNonWhitespace)
             {
                 sb.Append(' '); map.Add(-1);
             }
             inRun = false;
-            firstNonWs = true;
+            seenNonWhitespace = true;
             sb.Append(c);
             // The map gets exactly one entry per appended char, so map.Count always equals
             // collapsed.Length.
