@@ -82,10 +82,10 @@ internal sealed partial class GalvorixPdfView : Box
     private double _dragStartX, _dragStartY, _dragCurX, _dragCurY;
     private BrowseDrag _browseDrag;
 
-    // Item 1 — frozen canvas-px rect captured at gesture start.
+    // Frozen canvas-px rect captured at gesture start.
     private SkiaSharp.SKRect _gestureStartRectPx;
 
-    // Record-size refinement baselines (item 5).
+    // Record-size refinement baselines.
     private double _noteDragStartFraction;
 
     private const float HandleRadius = 5.5f;
@@ -184,14 +184,14 @@ internal sealed partial class GalvorixPdfView : Box
     private Button _deleteImageButton;
     private Button _doneButton;
     private bool _syncingImageBar;
-    // Item #035: inside the More panel, whether we are showing the main verb menu
+    // Inside the More panel, whether we are showing the main verb menu
     // or the recent-documents picker.
     private Popover? _morePopover;
     private Stack? _moreStack;
     private Box? _moreRecentPage;
     private Button? _openRecentRow;
 
-    // Item 7 — Shape draw gesture state (UI-spec/shapes.md): empty space + active
+    // Shape draw gesture state (UI-spec/shapes.md): empty space + active
     // Shape tool.
     private ShapeDrawGesture _shapeDraw;
     private ShapeEditGesture _shapeEdit;
@@ -222,7 +222,7 @@ internal sealed partial class GalvorixPdfView : Box
     private Button? _sidebarToggle;
     private bool _sidebarShown;
 
-    // Item 3 (smoke): the action panel collapses, in declared order, as the window
+    // The action panel collapses, in declared order, as the window
     // narrows below its minimum — one step on a timer rather than one per resize
     // event.
     private UiTimer? _widthWatch;
@@ -235,7 +235,7 @@ internal sealed partial class GalvorixPdfView : Box
     private readonly List<Widget> _documentOnly = new();
     private readonly List<(Button btn, GlyphIcon icon, double width)> _penButtons = new();
 
-    // The window's open-documents chrome (item #025).
+    // The window's open-documents chrome.
     private readonly IDocumentTabsChrome? _tabs;
     private readonly Guid _ownTab;
     private DocumentTabStrip? _tabStrip;
@@ -289,11 +289,11 @@ internal sealed partial class GalvorixPdfView : Box
     private PdfViewerViewModel.FitMode? _fitMode;
 
     private Button _imageCell;
-    // Item 3 smoke: the file menu carries "Insert Blank Page" between Open… and
+    // The file menu carries "Insert Blank Page" between Open… and
     // Export To…, matching the Mac verb order.
     private Button? _insertBlankPageItem;
 
-    // Item 3.x: Favorites is the one surviving header slot; the face + popover
+    // Favorites is the one surviving header slot; the face + popover
     // it hosts (PlacedTextView.BuildFavoritesButton).
     private Widget? _favoritesFace;
 
@@ -314,7 +314,7 @@ internal sealed partial class GalvorixPdfView : Box
     private bool _gestureSettled = true;
 
     /// <summary>
-    /// Item 4 — pen mode freehand path captured on the canvas (image-space
+    /// Pen mode freehand path captured on the canvas (image-space
     /// points).
     /// </summary>
     private readonly List<SkiaSharp.SKPoint> _inkPoints = new();
@@ -420,11 +420,11 @@ internal sealed partial class GalvorixPdfView : Box
         _ptView.InstallStyleBar(contentOverlay);
         InstallImageBar(contentOverlay);
         InstallShapeBar(contentOverlay);
-        // Item 7: the cursor preview while the Shape tool is active.
+        // The cursor preview while the Shape tool is active.
         _ptView.ShapeCursorProvider = ShapeCursor;
         _ptView.BrowseCursorProvider = BrowseCursor;
         _ptView.PageTextMenuProvider = PageTextMenu;
-        // #031: a recolor must repaint the page immediately.
+        // A recolor must repaint the page immediately.
         _vm.ShapesChanged += () => UiDispatcher.Post(() =>
         {
             RefreshShapeBar();
@@ -483,7 +483,7 @@ internal sealed partial class GalvorixPdfView : Box
         // RefreshAll runs only after the property-change handler is attached and every bar is
         // built, so no widget field it reads is still unassigned.
         RefreshAll();
-        // Bug #008: the menu item's "(N saved)" count is set here, not in RefreshAll,
+        // The menu item's "(N saved)" count is set here, not in RefreshAll,
         // which deliberately never rewrites popover children while one is open (it
         // would close the menu out from under a user who has just clicked into it).
         ReloadSignMenu();

@@ -4,7 +4,7 @@ using GALVORIX.Services;
 namespace GALVORIX.Gtk
 {
     /// <summary>
-    /// The window theme (Preferences > Appearance > Theme, #177).
+    /// The window theme (Preferences > Appearance > Theme).
     /// No system mode: the user chooses Dark or Light, and the choice persists in SettingsStore.
     /// </summary>
     /// <remarks>
@@ -108,7 +108,7 @@ namespace GALVORIX.Gtk
             // The reload reads Palette and IsLight, so it has to run after _current is updated.
             LoadAll();
 
-            // Last, and after the reload, so a subscriber (the open page repainting, #574) reads
+            // Last, and after the reload, so a subscriber (the open page repainting) reads
             // the NEW state.
             Changed?.Invoke();
         }

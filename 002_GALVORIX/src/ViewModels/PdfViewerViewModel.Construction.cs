@@ -247,7 +247,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, Teams.ITeamDocum
     public Func<Task<string?>>? ProtectPasswordProvider { get; set; }
     /// Pick image files to turn into a PDF (multi-select).
     public Func<Task<IReadOnlyList<ImagesToPdfService.ImageInput>>>? PickImagesProvider { get; set; }
-    /// Pick two or more PDF files to merge (ALL-208, multi-select).
+    /// Pick two or more PDF files to merge (multi-select).
     public Func<Task<IReadOnlyList<byte[]>>>? PickPdfsProvider { get; set; }
     /// As PickPdfsProvider, but each file's name rides along beside its bytes, in order.
     public Func<Task<IReadOnlyList<(string Name, byte[] Bytes)>>>? PickNamedPdfsProvider { get; set; }
@@ -306,11 +306,11 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, Teams.ITeamDocum
     void Teams.ITeamDocumentSource.ShowTeamStatus(string message) => StatusText = message;
 
     /// <summary>Opens a downloaded team draft and remembers which cloud document it is so
-    /// the toolbar's Save / Save As write back to the team. ALL-207.</summary>
+    /// the toolbar's Save / Save As write back to the team.</summary>
     public async Task OpenTeamDocumentAsync(byte[] bytes, string displayName, Teams.TeamDocumentLink link)
     {
         // Hand the open to a window already showing this document rather than opening a
-        // second draft of it (ALL-160).
+        // second draft of it.
         CommitLiveEdit();
         // If another window already shows this document, the open runs there through its own
         // OpenTeamDocumentHereAsync, and this window opens nothing.
@@ -444,12 +444,12 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, Teams.ITeamDocum
     /// <summary>Tooltip for the Organize Pages toggle.</summary>
     public string OrganizeRestrictedTip => !_permissions.CanOrganizePages ? "This document doesn't allow page editing." : "Organize pages — reorder, delete, or split";
 
-    /// <summary>Tooltip/label for the Make searchable action (ALL-103) -- it needs permission
+    /// <summary>Tooltip/label for the Make searchable action -- it needs permission
     /// to modify, so its message carries its own restriction rather than overloading
     /// [OrganizeRestrictedTip]/[AnnotateRestrictedTip], which describe different capabilities.</summary>
     public string MakeSearchableRestrictedTip => !_permissions.CanModify ? "This document doesn't allow changes, so it can't be made searchable." : "Recognize text on scanned pages so the document is searchable";
 
-    /// <summary>Tooltip for the Send toolbar button (ALL-213) — needs permission to modify, so
+    /// <summary>Tooltip for the Send toolbar button — needs permission to modify, so
     /// the message carries its own restriction, like <c>MakeSearchableRestrictedTip</c></summary>
     public string SendForSignatureRestrictedTip => !_permissions.CanModify ? "This document doesn't allow changes, so it can't be sent for signature." : "Send this document to someone for signature";
 

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace GALVORIX.ViewModels;
 
 /// <summary>
-/// Sends a prepared PDF out for signature and tracks it to completion (GALVORIX-155).
+/// Sends a prepared PDF out for signature and tracks it to completion.
 /// The creator hands a PDF + the placed fields to galvoRix's server; the recipient
 /// signs in a browser; we watch the session, reveal when it's signed, and bring the
 /// finished PDF back. The server does the cryptography, so this client only assembles,
@@ -47,16 +47,16 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     private bool _busy;
     private bool _disposed;
     private bool _signedHandled;
-    private string? _uploadedDocumentId; // reused for an email re-issue (DELIMITED-48), no re-upload
+    private string? _uploadedDocumentId; // reused for an email re-issue, no re-upload
 
-    // The final PDF's SHA-256 (lowercased hex) from the session-status result (GALVORIX-153),
-    // passed as the otherwise-optional ?sha256= on the signed download (GALVORIX-411). Null
+    // The final PDF's SHA-256 (lowercased hex) from the session-status result,
+    // passed as the otherwise-optional ?sha256= on the signed download. Null
     // until learned, which fails the download closed.
     private string? _finalSha256;
-    // The verified signer's name (GALVORIX-397), normalized; surfaced as a trust cue only.
+    // The verified signer's name, normalized; surfaced as a trust cue only.
     private string? _signerName;
 
-    // True once a post-signed download attempt has failed (GALVORIX-417). The signature
+    // True once a post-signed download attempt has failed. The signature
     // itself succeeded and is durable; only the fetch of the finished copy failed.
     // Surfaced as SignedDownloadFailed so the UI can show an amber banner alongside
     // the green "Signed" state without revoking it.
@@ -65,17 +65,17 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     private bool _autoReportedSignFailure;
     private const int SignFailureExhaustionThreshold = 3;
 
-    // Non-PII diagnostics reasons for a send-for-signature failure (GALVORIX-420).
+    // Non-PII diagnostics reasons for a send-for-signature failure.
     public const string SignSessionFailedReason = "sign_session_failed";
     public const string SignSessionCreateFailedReason = "sign_session_create_failed";
 
-    // Live signing mirror (GALVORIX-138): the recipient's stroke, redrawn for the creator.
+    // Live signing mirror: the recipient's stroke, redrawn for the creator.
     private IReadOnlyList<StrokePoint> _liveStroke = Array.Empty<StrokePoint>();
 
     /// <summary>Optional save-file sink (opens a save dialog at dest); null means none.</summary>
     public Func<string, Task<string?>>? SaveFileProvider { get; set; }
 
-    /// <summary>Optional clipboard writer (GALVORIX-360). Returns true on success; null means none.</summary>
+    /// <summary>Optional clipboard writer. Returns true on success; null means none.</summary>
     public Func<string, Task<bool>>? ClipboardProvider { get; set; }
 
     /// <summary>Raised when the flow should close (Done).</summary>
@@ -105,7 +105,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     private void RaiseDiagnosticPhase() => DiagnosticPhaseChanged?.Invoke(DiagnosticPhase());
 
     /// <summary>
-    /// Mirrors the recipient's signing stroke (GALVORIX-138).
+    /// Mirrors the recipient's signing stroke.
     /// </summary>
     public event Action<IReadOnlyList<StrokePoint>>? StrokeMirror;
 
@@ -192,13 +192,13 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     /// </summary>
     public bool ShowStrokeMirror => IsLive && (Phase == SendPhase.Signing || _liveStroke.Count > 1);
 
-    /// <summary>"Signed by &lt;name&gt;" on the Signed trust cue (GALVORIX-337/397); null hides it.</summary>
+    /// <summary>"Signed by &lt;name&gt;" on the Signed trust cue; null hides it.</summary>
     public string? SignedByLine => IsSigned && _signerName is { Length: > 0 } ? $"Signed by {_signerName}" : null;
 
     /// <summary>True only once the finished (verified) PDF is in hand.</summary>
     public bool IsVerified => IsSigned && _signedPdf is { Length: > 0 };
 
-    /// <summary>Client-side email check (GALVORIX-338); keeps Send gated and the path unchanged.</summary>
+    /// <summary>Client-side email check; keeps Send gated and the path unchanged.</summary>
     public static bool IsValidEmail(string? value) => LooksLikeEmail(value);
 
     public bool IsPreparing => Phase == SendPhase.Preparing;
@@ -209,7 +209,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
 
     /// <summary>
     /// True once the signature itself is durable but fetching the verified
-    /// copy failed (GALVORIX-417). UI shows an amber "retry download" banner
+    /// copy failed. UI shows an amber "retry download" banner
     /// alongside the green "Signed" state — distinguishing this from terminal
     /// errors. Cleared after a successful retry.
     /// </summary>
@@ -347,7 +347,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Auto-report a pre-session create failure (GALVORIX-420). Silent and best-effort
+    /// Auto-report a pre-session create failure. Silent and best-effort
     /// (off the send path; never touches the user's flow), classified so they land
     /// under this reason with no user gesture.
     /// </summary>
@@ -449,7 +449,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
                 var id = _sessionId;
                 if (id is null) break;
 
-                // Poll every 4s; the same loop learns the terminal outcome (GALVORIX-143).
+                // Poll every 4s; the same loop learns the terminal outcome.
                 try { await Task.Delay(TimeSpan.FromSeconds(4), _cts.Token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }
 
@@ -485,7 +485,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
 
     private void ApplyPolledStatus(SessionStatus status)
     {
-        // Capture the final-PDF hash as soon as it appears, even before "signed" (GALVORIX-411).
+        // Capture the final-PDF hash as soon as it appears, even before "signed".
         if (PdfHash.TryNormalizeSha256Hex(status.FinalSha256, out var sha))
         {
             _finalSha256 = sha;
@@ -573,7 +573,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Fetch the server-signed PDF after the signature has landed (GALVORIX-417). The
+    /// Fetch the server-signed PDF after the signature has landed. The
     /// signature is already persisted server-side, so a download failure is recoverable
     /// — we keep the session Phase as Signed and set <see cref="SignedDownloadFailed"/>
     /// rather than flipping to a terminal Error that would hide the "Signed" UI. The
@@ -581,7 +581,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     ///
     /// When <paramref name="autoRetryToExhaustion"/> is true (the post-sign auto path),
     /// a failed fetch is retried a few times with backoff before settling into the
-    /// amber retry banner rather than stopping after one attempt (GALVORIX-417).
+    /// amber retry banner rather than stopping after one attempt.
     /// </summary>
     private async Task DownloadSignedInternalAsync(bool autoRetryToExhaustion = false)
     {
@@ -726,7 +726,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
         StatusText = ok ? "Link copied. Share it however you like." : StatusText;
     }
 
-    /// <summary>Re-issue the link to the entered recipient and email it (GALVORIX-338/361).</summary>
+    /// <summary>Re-issue the link to the entered recipient and email it.</summary>
     private async Task SendEmailAsync()
     {
         var id = _sessionId;
@@ -735,7 +735,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
         try
         {
             // The server emails a fresh signing link in a new session; swap to it,
-            // cancelling the prior live session so it isn't orphaned (GALVORIX-420).
+            // cancelling the prior live session so it isn't orphaned.
             var session = await _client.CreateSessionAsync(await EnsureUploadedAsync().ConfigureAwait(true), _fields, "email", _recipientEmail.Trim(), null, _cts.Token).ConfigureAwait(true);
             // If the swap fails, it has already set EmailNote and revoked the new session, so
             // EmailSent and the analytics are skipped.
@@ -755,7 +755,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
 
     /// <summary>
     /// Ensure the source PDF lives on the server as a document, uploading it once and reusing
-    /// the result (a re-issue doesn't re-upload). The DELIMITED-48 "reuse the document" path.
+    /// the result (a re-issue doesn't re-upload). The "reuse the document" path.
     /// </summary>
     private async Task<string> EnsureUploadedAsync()
     {
@@ -778,7 +778,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Adopts a replacement session after cancelling its predecessor (GALVORIX-420), so
+    /// Adopts a replacement session after cancelling its predecessor, so
     /// the prior session doesn't linger as a second in-progress one. Returns false and
     /// revokes the new session if the prior was already signed or couldn't be cancelled,
     /// so the caller surfaces a message instead of orphaning the new session.
@@ -868,8 +868,8 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
         Busy = true;
         try
         {
-            // Release the recipient already signing so their view reflects the cancel
-            // (GALVORIX-143); the server cancel below is the authoritative effect.
+            // Release the recipient already signing so their view reflects the cancel;
+            // the server cancel below is the authoritative effect.
             if (_socket != null)
             {
                 await _socket.SendCancelAsync().ConfigureAwait(true);
@@ -913,7 +913,7 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
         }
     }
 
-    /// <summary>Trims a signer name for display; treats a blank or textual "null" as absent (GALVORIX-397).</summary>
+    /// <summary>Trims a signer name for display; treats a blank or textual "null" as absent.</summary>
     public static string? NormalizeSignerName(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
@@ -930,8 +930,8 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Raised when the "view its history" affordance is activated (GALVORIX-315; the
-    /// DELIMITED-42 affordance). The hosting view closes this dialog and opens History
+    /// Raised when the "view its history" affordance is activated.
+    /// The hosting view closes this dialog and opens History
     /// filtered to this document.
     /// </summary>
     public event Action? ViewHistoryRequested;

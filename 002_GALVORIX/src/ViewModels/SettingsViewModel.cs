@@ -44,14 +44,14 @@ namespace GALVORIX.ViewModels
         private readonly SignSessionClient _api;
 
         /// <summary>
-        /// Drives the non-blocking update banner (REQ-UPD-14): set once an update
+        /// Drives the non-blocking update banner: set once an update
         /// has downloaded, so the app can keep running while the prompt waits its
         /// turn to the front.
         /// </summary>
         private bool _updateReadyVisible;
 
         /// <summary>
-        /// Single-flight guard for the install handoff (REQ-UPD-14): a click on
+        /// Single-flight guard for the install handoff: a click on
         /// Install can race the banner auto-popping, and the handoff both exits
         /// and (briefly) restarts the app, so it must run at most once.
         /// </summary>
@@ -62,7 +62,7 @@ namespace GALVORIX.ViewModels
         /// provider and reassigns <see cref="_updateProvider"/>; without this gate
         /// two overlapping checks — Settings opens and immediately triggers the
         /// auto-check while a startup check is still in flight — would orphan one
-        /// provider's download task and half-initialized state (REQ-UPD-14).
+        /// provider's download task and half-initialized state.
         /// </summary>
         private readonly SemaphoreSlim _updateGate = new SemaphoreSlim(1, 1);
 
@@ -255,14 +255,14 @@ namespace GALVORIX.ViewModels
         public string VersionLabel => $"Version {Constants.Version}";
 
         /// <summary>
-        /// The default-app row (user-choice-001 § 1).
+        /// The default-app row.
         /// </summary>
         public DefaultPdfAppViewModel DefaultPdfApp { get; }
 
         /// <summary>
         /// Record one appearance (light/dark) change. Desktop has no in-app
-        /// toggle today — "dark" is the app's chosen theme (user-choice-001
-        /// § 3) — but the telemetry call lives here, in platform-neutral
+        /// toggle today — "dark" is the app's chosen theme
+        /// — but the telemetry call lives here, in platform-neutral
         /// view-model space, so a future appearance control only needs to
         /// call this to stay in parity with the mobile apps without any
         /// per-platform telemetry code.
@@ -324,12 +324,12 @@ namespace GALVORIX.ViewModels
             "Share anonymous usage analytics to help improve GALVORIX. No document contents are ever collected.";
 
         /// <summary>
-        /// The beta-updates toggle's label (REQ-UPD-08).
+        /// The beta-updates toggle's label.
         /// </summary>
         public string BetaUpdatesLabel => "Install beta updates";
 
         /// <summary>
-        /// The beta-updates toggle's body copy (REQ-UPD-08): wording that concedes
+        /// The beta-updates toggle's body copy: wording that concedes
         /// things may break while no longer sounding as if every update breaks, and
         /// that spells out the one-way nature of the setting.
         /// </summary>
@@ -338,7 +338,7 @@ namespace GALVORIX.ViewModels
             "Turning this off keeps any beta you already have until a stable release catches up.";
 
         /// <summary>
-        /// Whether update discovery follows the beta channel (REQ-UPD-06).
+        /// Whether update discovery follows the beta channel.
         /// A change is persisted immediately — on Linux there is no settings window
         /// that could be abandoned with an unsaved toggle — and then triggers an
         /// immediate interactive check: switching channels is itself the user's
@@ -372,7 +372,7 @@ namespace GALVORIX.ViewModels
                 // Any download from the previous channel just became irrelevant — root
                 // (Velopack) comparison is channel-blind, so a same-version beta/stable
                 // pair would otherwise let a by-then-stale install handoff run
-                // (REQ-UPD-14) — and the banner must not keep prompting for it.
+                // — and the banner must not keep prompting for it.
                 _pendingInstallProvider = null;
                 // This is hidden on the UI thread before the new check starts. The banner then
                 // stays down for the whole check, even if the check fails and the catch block only
@@ -441,10 +441,10 @@ namespace GALVORIX.ViewModels
         }
 
         /// <summary>
-        /// <c>true</c> when the consent record was unreadable on this device (REQ-DIAG-12)
+        /// <c>true</c> when the consent record was unreadable on this device
         /// and the preference is showing its assumed value rather than the user's last
         /// explicit choice. No analytics leave the app until the user answers with a real
-        /// choice -- flipping this toggle switches reporting back on (GALVORIX-101.3.1 §2.8).
+        /// choice -- flipping this toggle switches reporting back on.
         /// </summary>
         public bool ErrorTelemetryNeedsFreshChoice
         {
@@ -453,8 +453,8 @@ namespace GALVORIX.ViewModels
         }
 
         /// <summary>
-        /// Reads the error-telemetry consent record the way the SDK itself does
-        /// (GALVORIX-101.3.1 §2.8): an explicit opt-out only comes from a record the SDK
+        /// Reads the error-telemetry consent record the way the SDK itself does:
+        /// an explicit opt-out only comes from a record the SDK
         /// could judge, and an unreadable record is reported separately instead of being
         /// guessed as opted-out -- a crash report must never vanish over a keyring race.
         /// No SDK client yet (the loader's first tick has not run) yields neither an
@@ -486,7 +486,7 @@ namespace GALVORIX.ViewModels
         }
 
         /// <summary>
-        /// Records the user's explicit choice with the SDK (GALVORIX-101.3.1 §2.8): switching
+        /// Records the user's explicit choice with the SDK: switching
         /// reporting to on writes a fresh record, and switching it off confirms the opt-out
         /// through the server so it survives on other devices -- the local record alone
         /// would not.
@@ -684,7 +684,7 @@ namespace GALVORIX.ViewModels
         }
 
         /// <summary>
-        /// Toggle label — mirrors the iOS / Android wording (REQ-DIAG-15, UX-DIAG-01).
+        /// Toggle label — mirrors the iOS / Android wording.
         /// </summary>
         public string VerboseDiagnosticsToggleLabel => "Enable verbose diagnostic logging (auto-off after 24 h)";
 
@@ -807,7 +807,7 @@ namespace GALVORIX.ViewModels
             DiagnosticReportOutcome outcome;
             try
             {
-                // REQ-DIAG-06: in-app report posts the app-filtered log with auth so it
+                // In-app report posts the app-filtered log with auth so it
                 // lands scoped to this user and app.
                 // Requires a session-bearing call; the view must be gated on signed-in
                 // state so this path is unreachable without a session-token.
@@ -907,7 +907,7 @@ namespace GALVORIX.ViewModels
             // auto-check: each check constructs its own update provider, and two
             // overlapping checks would orphan one provider's download task — or
             // leave a half-built provider still installing when StatusMessage
-            // already reads "Up to date" (REQ-UPD-14).
+            // already reads "Up to date".
             await _updateGate.WaitAsync();
             try
             {
@@ -951,7 +951,7 @@ namespace GALVORIX.ViewModels
 
         /// <summary>
         /// <c>true</c> once a downloaded update is waiting for the user's
-        /// go-ahead (REQ-UPD-14). The app keeps running until then; the actual
+        /// go-ahead. The app keeps running until then; the actual
         /// restart waits until the document is safely saved.
         /// </summary>
         public bool UpdateReadyVisible
@@ -961,16 +961,16 @@ namespace GALVORIX.ViewModels
         }
 
         /// <summary>
-        /// Raised once the update has been handed to the OS installer (REQ-UPD-14,
-        /// preserved across the phase-1 fork) so the host can close the document —
-        /// the save-before-restart half of that requirement — and then stop.
+        /// Raised once the update has been handed to the OS installer
+        /// so the host can close the document —
+        /// the save-before-restart half of the update — and then stop.
         /// </summary>
         public event Action AppExitRequested;
 
         /// <summary>
         /// Performs the downloaded update's apply+exit handoff
         /// (<see cref="Services.Updates.VelopackUpdateProvider.InstallPendingAndRestart"/>).
-        /// Single-flight guarded (REQ-UPD-14): a click on Install can race the
+        /// Single-flight guarded: a click on Install can race the
         /// banner auto-popping, and the handoff exits and (briefly) restarts the
         /// app, so it must run at most once.
         /// </summary>
@@ -987,7 +987,7 @@ namespace GALVORIX.ViewModels
             try
             {
                 // The apply+exit handoff is tied to a quit scheduled here (Velopack
-                // verb apply-update-and-exit, REQ-UPD-14). Prefer the provider whose
+                // verb apply-update-and-exit). Prefer the provider whose
                 // download actually produced the pending update over one just
                 // recreated (e.g. after a settings-window cancel), which may have
                 // no pending applier recorded.
@@ -1013,7 +1013,7 @@ namespace GALVORIX.ViewModels
         private void DeferUpdate()
         {
             // Leaving a downloaded update waiting: it is applied (and a restart
-            // offered) the next time the user opens GALVORIX (REQ-UPD-14).
+            // offered) the next time the user opens GALVORIX.
             UpdateReadyVisible = false;
             StatusMessage = "The update will finish the next time you open GALVORIX.";
         }
@@ -1023,7 +1023,7 @@ namespace GALVORIX.ViewModels
             IsBusy = true;
             try
             {
-                // REQ-ACC-11: end the backend activity unconditionally. The
+                // End the backend activity unconditionally. The
                 // unsaved-changes prompt / working-copy discard is owned
                 // entirely by the host — the direct path (BravelySettingsDialog.
                 // OnSignedOut, returns to the launcher or keeps an external doc
