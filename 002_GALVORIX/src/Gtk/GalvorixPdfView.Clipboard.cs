@@ -26,7 +26,7 @@ internal sealed partial class GalvorixPdfView : Box
         {
             switch (keyval)
             {
-                case 0xFF1B: // Escape
+                case KeyEscape:
                     // The first Escape during a handle drag restores the crop the drag started from.
                     if (_browseDrag == BrowseDrag.CropHandle && !_cropEscaped) { _cropEscaped = true; _vm.SetCropKept(_cropStartKept); }
                     else _vm.CancelCrop();

@@ -467,8 +467,7 @@ internal sealed partial class GalvorixPdfView
       return false;
     }
 
-    // 0xff1b is the keysym of Escape.
-    if (keyval == 0xff1b) // Escape
+    if (keyval == KeyEscape)
     {
       // During a block drag Escape stops the autoscroll and drops the hold. Consumed keeps the
       // rest of the gesture from settling.
@@ -491,7 +490,7 @@ internal sealed partial class GalvorixPdfView
       return true;
     }
 
-    if (keyval is 0xff08 or 0xffff or 0xff9f) // BackSpace, Delete, KP_Delete
+    if (keyval is KeyBackSpace or KeyDelete or KeyKpDelete)
     {
       // While the inline editor or any text entry has focus, these keys edit text there and do not
       // delete the block.

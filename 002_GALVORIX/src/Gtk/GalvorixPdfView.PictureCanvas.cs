@@ -505,8 +505,8 @@ internal sealed partial class GalvorixPdfView : Box
         }
         bool vertical = handle == Galvorix.Core.Pictures.CropHandle.Left || handle == Galvorix.Core.Pictures.CropHandle.Right;
         return vertical
-            ? SKRect.Create(x - 3.5f, y - CropEdgeLength / 2f, 7f, CropEdgeLength)
-            : SKRect.Create(x - CropEdgeLength / 2f, y - 3.5f, CropEdgeLength, 7f);
+            ? SKRect.Create(x - CropEdgeThickness / 2f, y - CropEdgeLength / 2f, CropEdgeThickness, CropEdgeLength)
+            : SKRect.Create(x - CropEdgeLength / 2f, y - CropEdgeThickness / 2f, CropEdgeLength, CropEdgeThickness);
     }
 
     /// <summary>
@@ -526,7 +526,7 @@ internal sealed partial class GalvorixPdfView : Box
                 PointD pressDisplay = this.PxToDisplay(page, x, y);
                 // The 10 px grab radius is turned into points so it stays the same on screen at
                 // any zoom. At 2 px per point it is 5 points.
-                if (Galvorix.Core.Pictures.ImageCrop.HandleAt(pressDisplay, keptDisplay, 10 / pxPerPoint) is { } handle)
+                if (Galvorix.Core.Pictures.ImageCrop.HandleAt(pressDisplay, keptDisplay, CropHandleReach / pxPerPoint) is { } handle)
                 {
                     this._browseDrag = BrowseDrag.CropHandle;
                     this._cropHandle = handle;
@@ -560,7 +560,7 @@ internal sealed partial class GalvorixPdfView : Box
         {
             SKRect hit = h;
             // Each grip is accepted up to 3 px beyond its disc.
-            hit.Inflate(3f, 3f);
+            hit.Inflate(PictureHandleGrab, PictureHandleGrab);
             if (hit.Contains((float)x, (float)y))
             {
                 this._browseDrag = BrowseDrag.ResizeOverlay;
@@ -573,7 +573,7 @@ internal sealed partial class GalvorixPdfView : Box
             }
         }
         SKRect inflated = this.DeleteBadgeRect(r, page);
-        inflated.Inflate(3f, 3f);
+        inflated.Inflate(BadgeInflate, BadgeInflate);
         if (!inflated.Contains((float)x, (float)y))
         {
             return false;
@@ -757,7 +757,7 @@ internal sealed partial class GalvorixPdfView : Box
             return;
         }
         SKRect badge = this._gestureStartRectPx;
-        badge.Inflate(3f, 3f);
+        badge.Inflate(BadgeInflate, BadgeInflate);
         if (!badge.Contains((float)(this._dragStartX + offsetX), (float)(this._dragStartY + offsetY)))
         {
             return;

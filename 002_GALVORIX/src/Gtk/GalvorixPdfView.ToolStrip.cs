@@ -44,7 +44,7 @@ internal sealed partial class GalvorixPdfView : Gtk.Box
         esc.OnKeyPressed += (_, e) =>
         {
             // Returning false for every other key lets the entry go on handling normal typing.
-            if (e.Keyval != 0xff1b) return false; // Escape
+            if (e.Keyval != KeyEscape) return false;
             CancelRename();
             return true;
         };

@@ -144,7 +144,7 @@ internal static class ProtectPasswordDialog
         {
             // Every key except Escape is passed on; Escape cancels the dialog like the Cancel
             // button.
-            if ((ulong)args.Keyval != 65307UL)
+            if (args.Keyval != Gdk.Constants.KEY_Escape)
             {
                 return false;
             }

@@ -101,12 +101,12 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
         else if (direction < 0 && value * 0.25 >= zoom - 1e-9) value -= 1;
         // The result always stays on the quarter grid between 0.25 and 6.0; stepping past either
         // end just returns that end.
-        return Math.Clamp(value * 0.25, 0.25, 6.0);
+        return Math.Clamp(value * 0.25, ZoomGestures.MinZoom, ZoomGestures.MaxZoom);
     }
 
     private async Task SetZoomAsync(double zoom)
     {
-        Zoom = Math.Clamp(zoom, 0.25, 6.0);
+        Zoom = Math.Clamp(zoom, ZoomGestures.MinZoom, ZoomGestures.MaxZoom);
         await RenderCurrentAsync(_renderScale).ConfigureAwait(true);
     }
 

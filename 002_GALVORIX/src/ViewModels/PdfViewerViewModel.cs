@@ -646,7 +646,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
             : Math.Min(fitWidth, (viewportHeight - 2d * gutter) / height);
         // The result is held between 0.25 and 6, so a tiny or huge viewport cannot give an extreme
         // zoom.
-        return Math.Clamp(zoom, 0.25, 6d);
+        return Math.Clamp(zoom, ZoomGestures.MinZoom, ZoomGestures.MaxZoom);
     }
 
     public Task SetZoomAsync(FitMode mode, double viewportWidth, double viewportHeight)

@@ -40,11 +40,11 @@ public sealed class OcrRenderService
                 //   • Unknown/zero geometry → use the 300 DPI configuration and let pdfium pick.
                 //   • Known geometry that would exceed the cap → pin the longest edge to the cap and let
                 //     `WithAspectRatio = true` preserve the page's intrinsic ratio.
-                const int FallbackLongEdgePx = 4000;
+                const int FallbackLongEdgePx = OcrConstants.MaxLongEdgePx;
                 // 72 points make one inch, so a Letter page's 792 pt long edge projects to 11 in ×
                 // 300 = 3300 px, which stays on the DPI path; anything past 960 pt takes the
                 // pinned-edge path.
-                double projectedLongEdgePx = longestPt / 72.0 * 300.0;
+                double projectedLongEdgePx = longestPt / 72.0 * OcrConstants.RenderDpi;
                 // Zero or negative geometry always takes the DPI path, so an unreadable page box
                 // never feeds a pinned size derived from it.
                 bool useDpiPath = longestPt <= 0 || projectedLongEdgePx <= FallbackLongEdgePx;
@@ -59,7 +59,7 @@ public sealed class OcrRenderService
                     AntiAliasing = PdfAntiAliasing.All,
                     // DPI path: viewport = (w_pt / 72 × dpiX, h_pt / 72 × dpiY).
                     // Width/Height path: pin the longest edge and let WithAspectRatio keep the ratio.
-                    Dpi = useDpiPath ? 300 : 72,
+                    Dpi = useDpiPath ? OcrConstants.RenderDpi : 72,
                     WithAspectRatio = !useDpiPath,
                     Width = useDpiPath || portrait ? (int?)null : FallbackLongEdgePx,
                     Height = useDpiPath || !portrait ? (int?)null : FallbackLongEdgePx,

@@ -382,10 +382,10 @@ public sealed class OcrService
                     if (!char.IsWhiteSpace(text[c])) nonWhitespace++;
                     // Counting stops at nine, since the threshold only needs to know whether the
                     // count goes past 8.
-                    if (nonWhitespace > 8) break;
+                    if (nonWhitespace > OcrConstants.ExistingTextCharThreshold) break;
                 }
                 // Strictly MORE than 8 real characters.
-                if (nonWhitespace > 8) bearing.Add(n - 1);
+                if (nonWhitespace > OcrConstants.ExistingTextCharThreshold) bearing.Add(n - 1);
             }
             catch
             {

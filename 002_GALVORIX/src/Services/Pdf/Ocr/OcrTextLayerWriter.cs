@@ -43,7 +43,7 @@ public static class OcrTextLayerWriter
             {
                 // Confidence is on a 0..1 scale here, so 0.3 drops words Tesseract scored under
                 // 30.
-                if (string.IsNullOrWhiteSpace(word.Text) || word.Confidence < 0.3)
+                if (string.IsNullOrWhiteSpace(word.Text) || word.Confidence < OcrConstants.MinConfidence)
                 {
                     continue;
                 }

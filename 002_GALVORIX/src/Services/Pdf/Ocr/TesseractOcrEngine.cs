@@ -210,7 +210,7 @@ public sealed class TesseractOcrEngine : IOcrEngine
         return Task.Run(() =>
         {
             // 300 is fixed in every result, whatever the bitmap's real resolution.
-            var empty = new OcrPageResult(pageIndex, rotationApplied, 300, Array.Empty<OcrWord>());
+            var empty = new OcrPageResult(pageIndex, rotationApplied, OcrConstants.RenderDpi, Array.Empty<OcrWord>());
 
             if (!IsAvailable)
             {
@@ -226,7 +226,7 @@ public sealed class TesseractOcrEngine : IOcrEngine
                     return empty;
                 }
 
-                return new OcrPageResult(pageIndex, rotationApplied, 300, words);
+                return new OcrPageResult(pageIndex, rotationApplied, OcrConstants.RenderDpi, words);
             }
             catch (OperationCanceledException)
             {
