@@ -237,16 +237,16 @@ internal sealed partial class GalvorixPdfView : global::Gtk.Box
         var keys = EventControllerKey.New();
         keys.OnKeyPressed += (_, args) =>
         {
-            if (args.Keyval == (uint)Gdk.Constants.KEY_Escape)
+            if (args.Keyval == Gdk.Constants.KEY_Escape)
             {
                 _vm.CloseFind();
                 return true;
             }
             // Shift with any of the three Enter keyvals steps back. A plain Enter goes on to
             // OnActivate and steps forward.
-            if ((args.Keyval == (uint)Gdk.Constants.KEY_Return
-                 || args.Keyval == (uint)Gdk.Constants.KEY_KP_Enter
-                 || args.Keyval == (uint)Gdk.Constants.KEY_ISO_Enter)
+            if ((args.Keyval == Gdk.Constants.KEY_Return
+                 || args.Keyval == Gdk.Constants.KEY_KP_Enter
+                 || args.Keyval == Gdk.Constants.KEY_ISO_Enter)
                 && args.State.HasFlag(ModifierType.ShiftMask))
             {
                 _vm.SubmitFind(reverse: true);

@@ -240,9 +240,7 @@ internal sealed partial class GalvorixPdfView : Box
         Affine toView;
         if (shapeGuides.HasValue)
         {
-            (IReadOnlyList<GuideSegment> g, Affine tv) = shapeGuides.Value;
-            guides = g;
-            toView = tv;
+            (guides, toView) = shapeGuides.Value;
         }
         else
         {

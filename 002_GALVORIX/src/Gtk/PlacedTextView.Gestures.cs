@@ -33,16 +33,15 @@ internal sealed partial class PlacedTextView
             }
             else if (ed.PageIndex == pageIndex && mapN is { } mEdit)
             {
-                var m = mEdit;
                 var layout = ed.Layout();
-                var geo = EditorGeometry(pageIndex, m, ed, layout, out _, out _);
+                var geo = EditorGeometry(pageIndex, mEdit, ed, layout, out _, out _);
                 if (geo.Hit(px, -py) is { } hit && EditorControlPress(pageIndex, geo, hit, px, py))
                     return true;                          // a press on one of the editor's controls
                 if (geo.TypingArea.Contains(px, -py))     // a press inside the typed text
                 {
                     // The input method is reset before the caret moves, so pending preedit text is
                     // not placed at the new caret.
-                    _im.Reset(); var pp = m.ToPage(px, py);
+                    _im.Reset(); var pp = mEdit.ToPage(px, py);
                     var index = ed.LayoutOf(ed.Text).IndexAt(pp.X, pp.Y);
                     if (nPress >= 2) ed.SelectWordAt(index);  // double-click — a word
                     else

@@ -16,11 +16,9 @@ internal static class ScanSessionWindow
         v.vm = vm;
         v.tcs = new TaskCompletionSource<bool>();
         v.dialog = GalvorixDialogs.NewModal(parent, "Scan from your phone");
-        Window window = v.dialog;
-        int num = 440;
         string targetLine = v.vm.TargetLine;
         // The window is 60 pixels taller when there is a target line to show under the QR code.
-        window.SetDefaultSize(num, ((targetLine != null && targetLine.Length > 0) ? 580 : 520));
+        v.dialog.SetDefaultSize(440, ((targetLine != null && targetLine.Length > 0) ? 580 : 520));
         Box box = GalvorixDialogs.ModalBox();
         Label label = new Label()
         {
@@ -57,8 +55,7 @@ internal static class ScanSessionWindow
         image.SetPixelSize(240);
         v.qrImage = image;
         qrColumn.Append(v.qrImage);
-        string targetLine2 = v.vm.TargetLine;
-        if (targetLine2 != null && targetLine2.Length > 0)
+        if (targetLine != null && targetLine.Length > 0)
         {
             Label targetLabel = new Label()
             {
@@ -68,7 +65,7 @@ internal static class ScanSessionWindow
                 Justify = Justification.Center
             };
             targetLabel.AddCssClass("scan-target");
-            targetLabel.SetText(targetLine2);
+            targetLabel.SetText(targetLine);
             qrColumn.Append(targetLabel);
         }
         Label qrHintLabel = new Label()
@@ -231,7 +228,7 @@ internal static class ScanSessionWindow
         {
             Gdk.Texture? texture = ScanSessionWindow.DecodeTexture(vm.QrPng);
             // When decoding fails the previous QR image stays instead of clearing it.
-            if ((object?)texture != null)
+            if (texture != null)
             {
                 this.qrImage.SetFromPaintable(texture);
             }

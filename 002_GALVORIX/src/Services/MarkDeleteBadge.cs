@@ -119,12 +119,11 @@ public static class MarkDeleteBadge
         // The Max inside each Min keeps the result from going left or above the room when the room
         // is narrower than the badge; the badge then starts at the room's left or top edge and may
         // overhang the other side.
-        var clampedEmpty = SKRect.Create(
+        return SKRect.Create(
             Math.Min(Math.Max(firstChoice.Left, room.Left), Math.Max(room.Right - Size, room.Left)),
             Math.Min(Math.Max(firstChoice.Top, room.Top), Math.Max(room.Bottom - Size, room.Top)),
             Size,
             Size);
-        return clampedEmpty;
     }
 
     /// <summary>Which grip of the ring's, if any, is under the press.</summary>
@@ -149,9 +148,9 @@ public static class MarkDeleteBadge
     public static bool TakesPress(SKRect box, SKRect badge, double x, double y)
     {
         SKRect zone = badge;
-        // The badge zone grows by GripGrab, which has the same value as BadgeGrab; the grip check
+        // The badge zone grows by BadgeGrab; the grip check
         // afterwards lets a grip win where the two zones overlap.
-        zone.Inflate(GripGrab, GripGrab);
+        zone.Inflate(BadgeGrab, BadgeGrab);
         return zone.Contains((float)x, (float)y) && GripAt(box, x, y) < 0;
     }
 
@@ -190,7 +189,7 @@ public static class MarkDeleteBadge
         SKRect zone = badge;
         // Uses the same enlarged zone as TakesPress, so a press and a release on the same spot
         // agree.
-        zone.Inflate(GripGrab, GripGrab);
+        zone.Inflate(BadgeGrab, BadgeGrab);
         return zone.Contains((float)x, (float)y);
     }
 

@@ -253,8 +253,7 @@ public sealed partial class PdfViewerViewModel : ViewModelBase, ITeamDocumentSou
             // read.
             if (mark.PageIndex < 0 || mark.PageIndex >= doc.PageCount)
                 continue;
-            var m = mark;
-            if (NativeMarks.FromMark(m, PageGeometry.Read(doc.Pages[mark.PageIndex]),
+            if (NativeMarks.FromMark(mark, PageGeometry.Read(doc.Pages[mark.PageIndex]),
                     PlacedTextFonts.MarkCatalog) is { } overlay)
                 overlays.Add((overlay, sourceOrdinal));
         }

@@ -67,8 +67,7 @@ public sealed class OcrRenderService
                 // Only one of Width or Height is set on the fallback path, so the other edge
                 // follows from the page ratio; a 1000×2000 pt page pins height to 4000 px and gets
                 // about 2000 px of width.
-                var converted = Conversion.ToImage(pdfBytes, pageIndex, null, options);
-                return converted;
+                return Conversion.ToImage(pdfBytes, pageIndex, null, options);
             }
             catch
             {
