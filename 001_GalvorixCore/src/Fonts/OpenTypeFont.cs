@@ -282,14 +282,14 @@ public sealed class OpenTypeFont
         {
             // The header stores the segment count doubled, which is also the byte size of each
             // parallel array.
-            int segXX2 = U16(chosen + 6);
+            int segCountX2 = U16(chosen + 6);
             int end = chosen + 14;
             // The extra 2 bytes skip the reservedPad between endCode and startCode.
-            int start = end + segXX2 + 2;
-            int delta = start + segXX2;
-            int range = delta + segXX2;
+            int start = end + segCountX2 + 2;
+            int delta = start + segCountX2;
+            int range = delta + segCountX2;
             int nextCode = 0;                    // segments are sorted and do not overlap
-            for (int s = 0; s < segXX2 / 2; s++)
+            for (int s = 0; s < segCountX2 / 2; s++)
             {
                 int e = U16(end + 2 * s), st = U16(start + 2 * s);
                 int d = I16(delta + 2 * s);

@@ -248,10 +248,10 @@ public static class DetectedFieldReader
         // Component counts other than 1, 3 or 4 yield no background rather than a guessed colour.
         return n.Length switch
         {
-            1 => new Color.Rgb24(ul(n[0]), ul(n[0]), ul(n[0])),
-            3 => new Color.Rgb24(ul(n[0]), ul(n[1]), ul(n[2])),
-            4 => new Color.Rgb24(ul((1 - n[0]) * (1 - n[3])), ul((1 - n[1]) * (1 - n[3])),
-                ul((1 - n[2]) * (1 - n[3]))),
+            1 => new Color.Rgb24(UnitToByte(n[0]), UnitToByte(n[0]), UnitToByte(n[0])),
+            3 => new Color.Rgb24(UnitToByte(n[0]), UnitToByte(n[1]), UnitToByte(n[2])),
+            4 => new Color.Rgb24(UnitToByte((1 - n[0]) * (1 - n[3])), UnitToByte((1 - n[1]) * (1 - n[3])),
+                UnitToByte((1 - n[2]) * (1 - n[3]))),
             _ => null,
         };
     }
@@ -334,7 +334,7 @@ public static class DetectedFieldReader
     /// Clamps to [0, 1] first so out-of-range components saturate instead of wrapping in the byte
     /// cast; 0.5 → 127.5 → 128 by rounding away from zero.
     /// </summary>
-    internal static byte ul(double x)
+    internal static byte UnitToByte(double x)
         => (byte)Math.Round(Math.Clamp(x, 0, 1) * 255, MidpointRounding.AwayFromZero);
 }
 

@@ -903,15 +903,15 @@ public static class FieldDetector
 
         // The caption rectangle is cut off MaxRuleThickness below the blank, so it never covers
         // the rule.
-        double bottomOfShape = Math.Min(top, rect.MinY - MaxRuleThickness);
-        if (bottomOfShape <= bottom)
+        double captionTop = Math.Min(top, rect.MinY - MaxRuleThickness);
+        if (captionTop <= bottom)
         {
             return null;
         }
 
         return (
             string.Join(" ", lines.Select(p => p.Text)),
-            new RectD(rect.MinX, bottom, rect.Width, bottomOfShape - bottom)
+            new RectD(rect.MinX, bottom, rect.Width, captionTop - bottom)
         );
     }
 

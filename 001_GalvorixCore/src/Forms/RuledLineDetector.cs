@@ -300,7 +300,7 @@ public static class RuledLineDetector
         ArgumentNullException.ThrowIfNull(font);
         ArgumentNullException.ThrowIfNull(lines);
 
-        double descent = font.Pitch;
+        double pitch = font.Pitch;
 
         // A rule answers only when the click is just above it or a little below; the highest
         // such rule wins.
@@ -309,7 +309,7 @@ public static class RuledLineDetector
         {
             // Accepts rules from 3 units above the click down to 1.75 times the font's pitch below
             // it.
-            if (!line.Spans(x) || line.Y > y + 3d || line.Y < y - descent * 1.75d)
+            if (!line.Spans(x) || line.Y > y + 3d || line.Y < y - pitch * 1.75d)
             {
                 continue;
             }
@@ -335,7 +335,7 @@ public static class RuledLineDetector
         foreach (RuledLine line in lines)
         {
             // With a pitch of 12, the rule below must lie between 6 and 36 units under this one.
-            if (line.Y >= under.Y - descent * 0.5 || line.Y < under.Y - descent * 3
+            if (line.Y >= under.Y - pitch * 0.5 || line.Y < under.Y - pitch * 3
                 || !line.Overlaps(under))
             {
                 continue;

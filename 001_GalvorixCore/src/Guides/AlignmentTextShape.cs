@@ -213,8 +213,8 @@ namespace Galvorix.Core.Guides
                 if (Math.Abs(finished.MinY - intended.MinY) > 0.01 || Math.Abs(finished.MaxY - intended.MaxY) > 0.01)
                     failed |= GuideAxes.Y;
                 // Only axes that both snapped and were moved by the clamp count as declined.
-                GuideAxes honored = failed & done.Snapped;
-                if (honored == GuideAxes.None)
+                GuideAxes declined = failed & done.Snapped;
+                if (declined == GuideAxes.None)
                 {
                     // Returning the stored spec when nothing really moved lets callers detect a
                     // no-op by identity.
@@ -223,7 +223,7 @@ namespace Galvorix.Core.Guides
                 }
 
                 // The axes the clamp declined are dropped; the search continues on the others.
-                allowed &= ~honored;
+                allowed &= ~declined;
             }
             // Reached only when every axis was declined.
             return (spec, GuideResult.None);

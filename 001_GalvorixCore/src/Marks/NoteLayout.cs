@@ -85,14 +85,14 @@ public static class NoteLayout
         // A box the user sized keeps its width; otherwise it shrinks to the text but never grows
         // past the current width.
         var width = userSized ? box.Width : Math.Min(NaturalWidth(text, font, roomWidth), box.Width);
-        var (width2, height, fittedSize) = Fit(text, font, width, roomWidth, box.MaxY - pageBox.MinY, fontAt);
+        var (fittedWidth, height, fittedSize) = Fit(text, font, width, roomWidth, box.MaxY - pageBox.MinY, fontAt);
         var x = box.MinX;
         // The top edge stays put and the box grows or shrinks downward.
         var y = box.MaxY - height;
         // Clamps into the page; if the box is wider or taller than the page, the low edge wins.
-        x = Math.Min(Math.Max(x, pageBox.MinX), Math.Max(pageBox.MaxX - width2, pageBox.MinX));
+        x = Math.Min(Math.Max(x, pageBox.MinX), Math.Max(pageBox.MaxX - fittedWidth, pageBox.MinX));
         y = Math.Min(Math.Max(y, pageBox.MinY), Math.Max(pageBox.MaxY - height, pageBox.MinY));
-        return (new(x, y, width2, height), fittedSize);
+        return (new(x, y, fittedWidth, height), fittedSize);
     }
 
     public static (RectD Box, double FontSize) ForDrag(string text, TextFont font, RectD box, RectD anchor, MarkCorner corner, RectD pageBox, Func<double, TextFont> fontAt)
@@ -137,12 +137,12 @@ public static class NoteLayout
         // Order: first keep the font and widen the box, and only if full width still overflows,
         // shrink the font.
         var roomW = Math.Max(MinNoteWidth, roomWidth);
-        var width2 = Math.Min(Math.Max(MinNoteWidth, width), roomW);
-        var height = Height(text, font, width2);
-        if (height <= roomHeight) return (width2, height, font.RequestedSize);
-        if (roomW > width2)
+        var boxWidth = Math.Min(Math.Max(MinNoteWidth, width), roomW);
+        var height = Height(text, font, boxWidth);
+        if (height <= roomHeight) return (boxWidth, height, font.RequestedSize);
+        if (roomW > boxWidth)
         {
-            var lo = width2; var hi = roomW;
+            var lo = boxWidth; var hi = roomW;
             // 14 halvings narrow the width range to about 1/16384 of its start.
             for (var i = 0; i < 14; i++)
             {
@@ -151,7 +151,7 @@ public static class NoteLayout
             }
             // hi is checked again because it may still be the untested starting room width.
             if (Height(text, font, hi) <= roomHeight) return (hi, Height(text, font, hi), font.RequestedSize);
-            width2 = roomW;
+            boxWidth = roomW;
         }
         var small = MinFontSize; var large = Math.Max(MinFontSize, font.RequestedSize);
         for (var i = 0; i < 14; i++)
@@ -159,11 +159,11 @@ public static class NoteLayout
             var middle = (small + large) / 2;
             // small is the largest size found that fits; if none fits it stays at MinFontSize, and
             // the height returned is capped at roomHeight.
-            if (Height(text, fontAt(middle), width2) <= roomHeight) small = middle; else large = middle;
+            if (Height(text, fontAt(middle), boxWidth) <= roomHeight) small = middle; else large = middle;
         }
         var fitted = fontAt(small);
-        height = Height(text, fitted, width2);
-        return (width2, Math.Min(height, roomHeight), small);
+        height = Height(text, fitted, boxWidth);
+        return (boxWidth, Math.Min(height, roomHeight), small);
     }
 
     private static bool Fits(string s, TextFont font, double room)

@@ -397,7 +397,7 @@ public sealed class TextBlockSelection
         }
         var union = RectD.Null;
         var text = new System.Text.StringBuilder();
-        TextGlyph? pending = null;   // the previous glyph
+        TextGlyph? previous = null;
         for (int i = first; i <= last; i++)
         {
             var glyph = glyphs[i];
@@ -408,19 +408,19 @@ public sealed class TextBlockSelection
                 {
                     text.Append(' ');
                 }
-                pending = glyph;
+                previous = glyph;
                 continue;
             }
             // The gap is measured from the previous glyph, blank or not. The Math.Max with 1
             // floors the font size, so a zero size still needs a gap over 0.15 points.
-            if (pending is TextGlyph gap && text.Length > 0 && text[^1] != ' ' &&
+            if (previous is TextGlyph gap && text.Length > 0 && text[^1] != ' ' &&
                 glyph.Box.MinX - gap.Box.MaxX > 0.15 * Math.Max(Math.Max(gap.FontSize, glyph.FontSize), 1))
             {
                 // A visibly wide gap after the previous glyph reads as a word break.
                 text.Append(' ');
             }
             text.Append(glyph.Text);
-            pending = glyph;
+            previous = glyph;
         }
         // A sliver under half a point on either side gives no segment, so it cannot be selected or
         // covered.

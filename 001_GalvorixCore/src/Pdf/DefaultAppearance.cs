@@ -99,13 +99,13 @@ public sealed record DefaultAppearance(string? FontName, double? FontSize, Rgb24
                         color = GenericRgb.ToSrgb(gray, gray, gray);
                     break;
                 case "rg":
-                    if (stack.Count >= 3 && TryNum(stack[^3], out var r) && TryNum(stack[^2], out var gg) && TryNum(stack[^1], out var b))
-                        color = GenericRgb.ToSrgb(r, gg, b);
+                    if (stack.Count >= 3 && TryNum(stack[^3], out var red) && TryNum(stack[^2], out var green) && TryNum(stack[^1], out var blue))
+                        color = GenericRgb.ToSrgb(red, green, blue);
                     break;
                 // CMYK goes to RGB as (1 - c)(1 - k) per channel; for example c = 0.2, k = 0.5
                 // gives a red of 0.8 × 0.5 = 0.4.
-                case "k" when stack.Count >= 4 && TryNum(stack[^4], out var c) && TryNum(stack[^3], out var m) && TryNum(stack[^2], out var yy) && TryNum(stack[^1], out var kk):
-                    color = GenericRgb.ToSrgb((1 - c) * (1 - kk), (1 - m) * (1 - kk), (1 - yy) * (1 - kk));
+                case "k" when stack.Count >= 4 && TryNum(stack[^4], out var cyan) && TryNum(stack[^3], out var magenta) && TryNum(stack[^2], out var yellow) && TryNum(stack[^1], out var black):
+                    color = GenericRgb.ToSrgb((1 - cyan) * (1 - black), (1 - magenta) * (1 - black), (1 - yellow) * (1 - black));
                     break;
             }
             // The stack is cleared after every operator, including unknown ones and ones whose

@@ -195,7 +195,7 @@ public static class SaveBake
                 var drawable = all.Where(m => m is not SaveBakeMark.Anchor).ToList();
                 // This list is parallel to drawable and not to all. The loop below advances
                 // drawableIndex only for non-anchor marks to stay aligned with it.
-                var bakes_ = ShapeBakeOrder.Bakes(
+                var drawableBakes = ShapeBakeOrder.Bakes(
                     drawable.Select(m => new BakeMark(
                         m is SaveBakeMark.Shape ? BakeMarkKind.Shape
                         : m is SaveBakeMark.Stamp ? BakeMarkKind.Stamp
@@ -204,7 +204,7 @@ public static class SaveBake
                 var drawings = new List<SaveBakeMark>();
                 for (var i = 0; i < drawable.Count; i++)
                 {
-                    if (bakes_[i])
+                    if (drawableBakes[i])
                     {
                         drawings.Add(drawable[i]);
                     }
@@ -227,7 +227,7 @@ public static class SaveBake
                     {
                         stay.Add(m);
                     }
-                    else if (!bakes_[drawableIndex++])
+                    else if (!drawableBakes[drawableIndex++])
                     {
                         stay.Add(m);
                     }
@@ -261,13 +261,13 @@ public static class SaveBake
                         {
                             markAnnots[m] = AnnotOf(annots, anchor.ObjectNumber, anchor.Generation);
                         }
-                        else if (stay[m] is SaveBakeMark.Shape baked)
+                        else if (stay[m] is SaveBakeMark.Shape shape)
                         {
-                            var model = baked.Model.Source is not null
-                                ? baked.Model
-                                : baked.Model with
+                            var model = shape.Model.Source is not null
+                                ? shape.Model
+                                : shape.Model with
                                 {
-                                    Source = ShapeSource.Of(baked.Model.Restyled(baked.Model.Style), 0, 0),
+                                    Source = ShapeSource.Of(shape.Model.Restyled(shape.Model.Style), 0, 0),
                                 };
                             var member = ShapeWriter.Find(pageShapes, used, model.Source!);
                             if (member is not null)

@@ -50,11 +50,11 @@ public static class StampAppearance
     public static string Content(PictureBake bake, PictureBorder? border)
     {
         ArgumentNullException.ThrowIfNull(bake);
-        PictureBake w = Written(bake);
-        RectD frame = w.Frame;
+        PictureBake written = Written(bake);
+        RectD frame = written.Frame;
         // The form's origin is the frame's corner, so the image rectangle is moved into
         // frame-local coordinates.
-        RectD placed = ImageRect(w).Offset(-frame.X, -frame.Y);
+        RectD placed = ImageRect(written).Offset(-frame.X, -frame.Y);
         var s = new System.Text.StringBuilder();
         // The frame is clipped first, so a cropped or overflowing image never draws outside the
         // /BBox.

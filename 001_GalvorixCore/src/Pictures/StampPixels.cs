@@ -21,11 +21,10 @@ public static class StampPixels
         // Folds any count, negative ones included, into 0..3, so -1 and 7 both become 3 turns.
         int turns = ((quarterTurns % 4) + 4) % 4;
         if (turns == 0) return ((byte[])rgba.Clone(), width, height);
-        // Only a half turn keeps the width and height, so the name holds the opposite of its
-        // meaning.
-        bool swaps = turns == 2;
-        int outWidth = swaps ? width : height;
-        int outHeight = swaps ? height : width;
+        // Only a half turn keeps the width and height.
+        bool halfTurn = turns == 2;
+        int outWidth = halfTurn ? width : height;
+        int outHeight = halfTurn ? height : width;
         byte[] output = new byte[rgba.Length];
         for (int y = 0; y < outHeight; y++)
         {

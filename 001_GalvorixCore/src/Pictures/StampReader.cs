@@ -100,10 +100,10 @@ public static class StampReader
             var id = PdfTextString.Read(annot.Elements["/BravelyStamp"])!;
             var kind = StampKeys.KindOf(PdfTextString.Read(annot.Elements["/BravelyStampKind"]))!.Value;
 
-            // A missing rectangle reads as empty; a missing or non-finite rank reads as 0.
+            // A missing rectangle reads as empty; a missing or non-finite flags value reads as 0.
             var rect = PlacedTextReader.ReadRect(annot) ?? new RectD(0, 0, 0, 0);
-            var rank = PlacedTextReader.TryNumber(annot.Elements["/F"], out var flags)
-                    && double.IsFinite(flags) ? (int)flags : 0;
+            var flags = PlacedTextReader.TryNumber(annot.Elements["/F"], out var rawFlags)
+                    && double.IsFinite(rawFlags) ? (int)rawFlags : 0;
 
             PictureBorder? border = null;
             string? color = null;
@@ -136,7 +136,7 @@ public static class StampReader
             }
 
             // Kept even without drawable pixels: the annotation is still read and listed.
-            found.Add(new SavedStamp(pageIndex, i, annot, id, kind, rect, border, color, rank, image));
+            found.Add(new SavedStamp(pageIndex, i, annot, id, kind, rect, border, color, flags, image));
         }
         return found;
     }

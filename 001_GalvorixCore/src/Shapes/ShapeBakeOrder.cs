@@ -33,9 +33,9 @@ public static class ShapeBakeOrder
             var isPicture = mark.Kind == BakeMarkKind.Picture;
             // A shape bakes only when something already baked overlaps it; a shape with no baked
             // mark above it keeps its own appearance.
-            var withFill = mark.Kind is BakeMarkKind.Shape
+            var occluded = mark.Kind is BakeMarkKind.Shape
                 && occluders.Any(r => r.Intersects(mark.Bounds));
-            if (isPicture || withFill)
+            if (isPicture || occluded)
             {
                 bakes[i] = true;
                 // Only baked marks become occluders, so an unbaked shape never forces one below it

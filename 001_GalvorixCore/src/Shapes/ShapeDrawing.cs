@@ -356,7 +356,7 @@ public static class ShapeDrawing
             return (-a * st * factor, b * ct * factor);
         }
 
-        void Arc(double t0, double t1, int depth, ShapePath.Builder b_)
+        void Arc(double t0, double t1, int depth, ShapePath.Builder builder)
         {
             PointD p0 = Point(t0), p1 = Point(t1);
             (double X, double Y) derivative0 = Derivative(t0), derivative1 = Derivative(t1);
@@ -370,7 +370,7 @@ public static class ShapeDrawing
             // than split again, so a bad sample cannot recurse without end.
             if (depth >= 30)
             {
-                b_.LineTo(p1);
+                builder.LineTo(p1);
                 return;
             }
 
@@ -393,12 +393,12 @@ public static class ShapeDrawing
             if (worst > 0.003)
             {
                 double mid = (t0 + t1) / 2;
-                Arc(t0, mid, depth + 1, b_);
-                Arc(mid, t1, depth + 1, b_);
+                Arc(t0, mid, depth + 1, builder);
+                Arc(mid, t1, depth + 1, builder);
             }
             else
             {
-                b_.CurveTo(c1, c2, p1);
+                builder.CurveTo(c1, c2, p1);
             }
         }
 

@@ -15,13 +15,13 @@ public sealed class ShapePath(IReadOnlyList<ShapePathOp> ops)
     public ShapePath Translated(double dx, double dy) =>
         new([.. Ops.Select(o =>
         {
-            var back = o;
+            var shifted = o;
 
-            back.P1 = o.P1.Offset(dx, dy);
-            back.P2 = o.P2.Offset(dx, dy);
-            back.P3 = o.P3.Offset(dx, dy);
+            shifted.P1 = o.P1.Offset(dx, dy);
+            shifted.P2 = o.P2.Offset(dx, dy);
+            shifted.P3 = o.P3.Offset(dx, dy);
 
-            return back;
+            return shifted;
         })]);
 
     /// <summary>Flatten every <see cref="ShapePathVerb.CurveTo"/> into enough straight steps as the <paramref name="tolerance"/> asks, so the rest of
@@ -132,7 +132,7 @@ public sealed class ShapePath(IReadOnlyList<ShapePathOp> ops)
         get
         {
             // A fine tolerance, because bounds are read geometrically: a coarser one shrinks the curves.
-            var back = RectD.Null;
+            var bounds = RectD.Null;
 
             // RectD.Null is the seed, so an empty path comes back as RectD.Null rather than a zero
             // rectangle at the origin.
@@ -142,11 +142,11 @@ public sealed class ShapePath(IReadOnlyList<ShapePathOp> ops)
                 {
                     // Every point is unioned as a zero-size rectangle, so a lone point or a
                     // straight line still widens the bounds.
-                    back = back.Union(new RectD(p.X, p.Y, 0, 0));
+                    bounds = bounds.Union(new RectD(p.X, p.Y, 0, 0));
                 }
             }
 
-            return back;
+            return bounds;
         }
     }
 

@@ -32,14 +32,14 @@ public static class ShapeReader
     {
         // Shapes come page by page in page order; each ShapeModel's Id is a new Guid on every
         // read, so Ids are not stable across reads.
-        var back = new List<ShapeModel>();
+        var shapes = new List<ShapeModel>();
 
         for (var i = 0; i < doc.PageCount; ++i)
         {
-            back.AddRange(ReadPage(doc, i));
+            shapes.AddRange(ReadPage(doc, i));
         }
 
-        return back;
+        return shapes;
     }
 
     /// <summary>The shapes on one page, read from its annotations.</summary>
@@ -129,12 +129,12 @@ public static class ShapeReader
 
     internal static List<FileShape> FileShapes(PdfPage page, int pageIndex)
     {
-        var back = new List<FileShape>();
+        var shapes = new List<FileShape>();
 
         // A page without /Annots yields an empty list, not null.
         if (PlacedTextReader.Annots(page) is not { } annots)
         {
-            return back;
+            return shapes;
         }
 
         for (var i = 0; i < annots.Elements.Count; ++i)
@@ -159,7 +159,7 @@ public static class ShapeReader
 
             // A direct annotation dictionary has no reference, so its source is recorded as object
             // 0, generation 0.
-            var back2 = d.Reference?.ObjectID;
+            var objectId = d.Reference?.ObjectID;
 
             // Line kinds keep their ends and leave Rect at its default, while other kinds keep the
             // rectangle.
@@ -168,14 +168,14 @@ public static class ShapeReader
                 : new ShapeModel { Id = Guid.NewGuid(), PageIndex = pageIndex, Kind = kind, Rect = rect, Style = style };
             // Source holds the model as read, so later code can use Describes to tell whether the
             // model was edited since then.
-            model = model with { Source = ShapeSource.Of(model, back2?.ObjectNumber ?? 0, back2?.GenerationNumber ?? 0) };
+            model = model with { Source = ShapeSource.Of(model, objectId?.ObjectNumber ?? 0, objectId?.GenerationNumber ?? 0) };
 
             // AnnotIndex is the position in /Annots, skipped entries included, so it lines up with
             // the file's own array.
-            back.Add(new FileShape { Dict = d, AnnotsItem = item, AnnotIndex = i, Model = model, FileRect = rect });
+            shapes.Add(new FileShape { Dict = d, AnnotsItem = item, AnnotIndex = i, Model = model, FileRect = rect });
         }
 
-        return back;
+        return shapes;
     }
 
     /// <summary>The keys this reader reads: all it may take off an annotation.</summary>

@@ -65,14 +65,14 @@ public static class ShapeStyleEdits
         if (after.Equals(before))
             return new ShapeStyleEdit(ShapeStyleEditKind.None, shape, before, before, Applied: false, SendsAnalytics: false);
 
-        var canvas = shape.Restyled(after);
+        var restyled = shape.Restyled(after);
         // Only a live choice may fold into the running step; Amend returning false falls through
         // to open a fresh step instead.
         if (change.IsLive && stream.Amend(shape.Id, after, now))
         {
             // On an amend the undo's before is the run's starting style, so one undo rewinds the
             // whole drag; the local before is used only if the stream holds none.
-            return new ShapeStyleEdit(ShapeStyleEditKind.Amended, canvas, stream.Before ?? before, after,
+            return new ShapeStyleEdit(ShapeStyleEditKind.Amended, restyled, stream.Before ?? before, after,
                 Applied: true, SendsAnalytics: false);
         }
 
@@ -82,7 +82,7 @@ public static class ShapeStyleEdits
             stream.Opened(shape.Id, before, after, now);
         else
             stream.Close();
-        return new ShapeStyleEdit(ShapeStyleEditKind.NewStep, canvas, before, after,
+        return new ShapeStyleEdit(ShapeStyleEditKind.NewStep, restyled, before, after,
             Applied: true, SendsAnalytics: !change.IsLive);
     }
 }

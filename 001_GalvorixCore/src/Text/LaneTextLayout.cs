@@ -141,9 +141,9 @@ public static class LaneTextLayout
             double advance = font.Width(line);
             // Width and RectWidth are rounded up to at least 1 so that a glyph with zero advance
             // still has a visible box, while alignment uses the unrounded Advance.
-            double painted = Math.Max(1, TextFont.Ceil(advance));
-            double painting = Math.Max(1, TextFont.Ceil(font.RectWidth(line)));
-            lines.Add(new LaidOutLine(f.Band, line, spec.Lane(f.Band).StartX, painted, painting, spec.BottomY(f.Band, pitch), f.CharStart, advance));
+            double width = Math.Max(1, TextFont.Ceil(advance));
+            double rectWidth = Math.Max(1, TextFont.Ceil(font.RectWidth(line)));
+            lines.Add(new LaidOutLine(f.Band, line, spec.Lane(f.Band).StartX, width, rectWidth, spec.BottomY(f.Band, pitch), f.CharStart, advance));
         }
 
         // Left alignment keeps the lane origins set above, so StartXs is computed only for Center

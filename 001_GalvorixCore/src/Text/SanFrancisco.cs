@@ -8,12 +8,12 @@ public static class SanFrancisco
 
     public static double? Advance(int codePoint, double size)
     {
-        if (!Table.Value.TryGetValue(codePoint, out var warmup)) return null;
+        if (!Table.Value.TryGetValue(codePoint, out var advances)) return null;
         // The table row is picked by the rounded size, clamped to the row length; for example,
         // size 40 with 30 entries uses the last entry.
-        var index = (int)Math.Clamp(TextFont.Quantize(size), 1, warmup.Length) - 1;
+        var index = (int)Math.Clamp(TextFont.Quantize(size), 1, advances.Length) - 1;
         // Values are stored in ten-thousandths of an em.
-        return warmup[index] / 10000.0 * size;
+        return advances[index] / 10000.0 * size;
     }
 
     static Dictionary<int, int[]> Load()

@@ -163,10 +163,10 @@ public sealed class TextEditorLayout
         {
             if (char.IsLowSurrogate(_text[i])) continue;
             var advance = _advance[i];
-            var width = char.IsHighSurrogate(_text[i]) && i + 1 < f.CharEnd ? 2 : 1;
+            var units = char.IsHighSurrogate(_text[i]) && i + 1 < f.CharEnd ? 2 : 1;
             if (x < cursor + advance / 2) return i;
             cursor += advance;
-            if (width == 2) i++;
+            if (units == 2) i++;
         }
         var end = f.CharEnd;
         // At a soft wrap a trailing space is not a caret target, so a click past the end of the

@@ -91,11 +91,11 @@ public sealed class TextFont
         {
             var chars = char.IsSurrogatePair(text, i) ? 2 : 1;
             var codePoint = chars == 2 ? char.ConvertToUtf32(text, i) : text[i];
-            var utf32 = text.Substring(i, chars);
+            var glyphText = text.Substring(i, chars);
             i += chars;
             var (ownerFace, glyph) = GlyphFor(codePoint);
             var advance = ownerFace.Advance(glyph) * Size / ownerFace.UnitsPerEm;
-            result.Add(new ShapedGlyph(ownerFace, glyph, codePoint, advance, utf32));
+            result.Add(new ShapedGlyph(ownerFace, glyph, codePoint, advance, glyphText));
         }
         return result;
     }
@@ -134,9 +134,9 @@ public sealed class TextFont
         var sum = 0.0;
         foreach (var glyph in Shape(text))
         {
-            var warm = SanFrancisco.Advance(glyph.CodePoint, Size);
-            sum += warm.HasValue
-                ? Math.Max(glyph.Advance, warm.Value) : glyph.Advance * 1.06;
+            var systemAdvance = SanFrancisco.Advance(glyph.CodePoint, Size);
+            sum += systemAdvance.HasValue
+                ? Math.Max(glyph.Advance, systemAdvance.Value) : glyph.Advance * 1.06;
         }
         return sum;
     }

@@ -134,15 +134,15 @@ public sealed class TextLaneSpec : IEquatable<TextLaneSpec>
         // A negative index is treated as line zero, so the move covers every lane.
         int first = Math.Max(0, index);
         var lanes = Materialize(Copy(), first);
-        bool red = edge == LaneEdge.Start;
+        bool isStart = edge == LaneEdge.Start;
         // For an end edge, a shown end left of the stored end becomes the base of the move: stored
         // end 300, shown end 250 and dx 10 give dx -40, so the lane ends at 260.
-        if (!red && shownEnd is { } shown && first < lanes.Length)
+        if (!isStart && shownEnd is { } shown && first < lanes.Length)
             dx = Math.Min(lanes[first].EndX, shown) + dx - lanes[first].EndX;
         for (int i = first; i < lanes.Length; i++)
         {
             var lane = lanes[i];
-            if (red)
+            if (isStart)
             {
                 // The page's left bound is applied before the width floor, so when the two
                 // conflict the lane keeps MinLaneWidth even if its start ends up left of the page.
