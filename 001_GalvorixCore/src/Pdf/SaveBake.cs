@@ -7,7 +7,7 @@ using PdfSharp.Pdf.IO;
 namespace Galvorix.Core.Pdf;
 
 /// <summary>
-/// Burns the drawn marks a page is carrying into its PDF bytes before the SAVE (issue #544) — the inverse of
+/// Burns the drawn marks a page is carrying into its PDF bytes before the SAVE — the inverse of
 /// open-time materialization. Open promotes stamps and bakeable shapes into the document so the UI edits
 /// ONE representation; save demotes them back.
 ///
@@ -60,7 +60,7 @@ public static class SaveBake
     }
 
     /// <summary>
-    /// How a page's marks — bottom-up — burn, in THEIR OWN ORDER (galvorix#602): anchors never burn; of the
+    /// How a page's marks — bottom-up — burn, in THEIR OWN ORDER: anchors never burn; of the
     /// rest, the marks the bake order selects become draw steps as they fall — pictures and stamps as
     /// pictures, client-drawn content as client draws, shapes as shapes.
     /// </summary>
@@ -121,12 +121,12 @@ public static class SaveBake
         !(m is SaveBakeMark.Shape || m is SaveBakeMark.Anchor);
 
     /// <summary>
-    /// The PRESERVE-stamps save (issue #575). Tries <see cref="StampedCopy"/> first, which burns the
+    /// The PRESERVE-stamps save. Tries <see cref="StampedCopy"/> first, which burns the
     /// drawings and keeps the STAMPS as annotations in place. Whether the burn keeps every stamp is
     /// verified, not assumed.
     ///
     /// When preserving cannot be guaranteed — the stamped save failed, or its result is missing a stamp
-    /// it was given — the caller gets the pre-#575 behavior: bake the stamps too, with
+    /// it was given — the caller gets the full-bake behavior: bake the stamps too, with
     /// <paramref name="stampsBaked"/> telling whether any stamp was burnt that way.
     /// </summary>
     public static byte[]? SavedCopy(
@@ -188,7 +188,7 @@ public static class SaveBake
                     continue;
                 }
 
-                // The page's marks — bottom-up, as the list lives — in THEIR OWN ORDER (galvorix#602),
+                // The page's marks — bottom-up, as the list lives — in THEIR OWN ORDER,
                 // minus the anchors, whose live annotation stays put. The marks the bake order selects
                 // are drawn into the page; the rest stay, and the stamps among them are placed as
                 // annotations afterwards.

@@ -113,7 +113,7 @@ public static class TextBorderSquares
         return wanted;
     }
 
-    /// <summary>Расстановка рамок по всему документу, §11.</summary>
+    /// <summary>Расстановка рамок по всему документу.</summary>
     public static TextBorderSyncSummary Sync(PdfDocument doc)
     {
         ArgumentNullException.ThrowIfNull(doc);
@@ -124,7 +124,7 @@ public static class TextBorderSquares
         return sum;
     }
 
-    /// <summary>Расстановка рамок одной страницы, §11.</summary>
+    /// <summary>Расстановка рамок одной страницы.</summary>
     public static TextBorderSyncSummary Sync(PdfDocument doc, int pageIndex)
     {
         ArgumentNullException.ThrowIfNull(doc);
@@ -159,7 +159,7 @@ public static class TextBorderSquares
                 string id = GroupIdOf(annot)!;
                 if (!byId.TryGetValue(id, out Wanted? want) || kept.Contains(id))
                 {
-                    leaving.Add(slot); // сирота группы или старое наслоение, §11.8
+                    leaving.Add(slot); // сирота группы или старое наслоение
                     continue;
                 }
 
@@ -200,7 +200,7 @@ public static class TextBorderSquares
         {
             if (annots == null)
             {
-                annots = new PdfArray(doc); // Annots не было, §11.4
+                annots = new PdfArray(doc); // Annots не было
                 page.Elements["/Annots"] = annots;
             }
 
@@ -300,7 +300,7 @@ public static class TextBorderSquares
         bs.Elements["/W"] = AppearanceWriter.Real(width);
         d.Elements["/BS"] = bs;
 
-        d.Elements["/F"] = new PdfInteger(4); // обводка при печати, §11.10
+        d.Elements["/F"] = new PdfInteger(4); // обводка при печати
 
         d.Elements["/BravelyTextBorder"] = PdfTextString.Create(TextBorderCodec.Encode(want.Border));
         d.Elements["/BravelyTextGroup"] = PdfTextString.Create(want.Id);
@@ -326,8 +326,7 @@ public static class TextBorderSquares
     }
 
     /// <summary>
-    /// Содержимое потока оформления: прямоугольник, обведённый внутри <c>/Rect</c> с отступом в половину толщины,
-    /// §15.4.
+    /// Содержимое потока оформления: прямоугольник, обведённый внутри <c>/Rect</c> с отступом в половину толщины.
     /// </summary>
     public static string AppearanceContent(double width, double height, TextBorder border)
     {

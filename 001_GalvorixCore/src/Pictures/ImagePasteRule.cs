@@ -1,7 +1,7 @@
 namespace Galvorix.Core.Pictures;
 
 /// <summary>
-///     Which image an image-capable paste offers to a page frame (§3.5), decided from what
+///     Which image an image-capable paste offers to a page frame, decided from what
 ///     the clipboard holds.
 /// </summary>
 public static class ImagePasteRule

@@ -9,8 +9,8 @@ using Galvorix.Core.Pages;
 namespace Galvorix.Core.Pictures;
 
 /// <summary>
-///     Draws one or more pictures onto a PDF page, each click of the picture tool one drawing
-///     (§3.5): the image XObject, the clipped and mapped picture content stream and the picture
+///     Draws one or more pictures onto a PDF page, each click of the picture tool one drawing:
+///     the image XObject, the clipped and mapped picture content stream and the picture
 ///     border round the frame, the whole drawing bracketed by its own `q Q` pair.
 /// </summary>
 public static class PictureBaker
@@ -139,7 +139,7 @@ public static class PictureBaker
     }
 
     /// <summary>
-    ///     The image matrix (§3.5): PDF's unit square maps onto the covered pixel rectangle's
+    ///     The image matrix: PDF's unit square maps onto the covered pixel rectangle's
     ///     share of the cropped slice of the frame, then turns upright with the page's rotation.
     ///     <paramref name="crop" /> trims the pixel grid first (<see cref="ImageCrop.FullRect" />),
     ///     the slice stretching over the frame exactly as the whole image would.
@@ -227,7 +227,7 @@ public static class PictureBaker
 
     /// <summary>
     ///     The image XObject, with the picture's alpha channel as its soft mask when the image
-    ///     has any translucent pixel (none otherwise, per §3.5).
+    ///     has any translucent pixel (none otherwise).
     /// </summary>
     private static PdfReference AddImage(PdfDocument doc, PictureBake p, PixelBox cover)
     {

@@ -5,13 +5,13 @@ using Galvorix.Core.Shapes;
 namespace Galvorix.Core.Pictures;
 
 /// <summary>
-///     A picture's own rectangular frame border (§3.5): a plain stroke (ink, width) on its
+///     A picture's own rectangular frame border: a plain stroke (ink, width) on its
 ///     frame rectangle, capped so a heavy weight on a tiny picture stays inside the frame's
 ///     own half-extent. The bake computes it from this model alone.
 /// </summary>
 public sealed record PictureBorder
 {
-    /// <summary>The fresh picture's border ink (§3.5): black.</summary>
+    /// <summary>The fresh picture's border ink: black.</summary>
     public const string FreshInk = "#000000";
 
     private readonly double _weight;

@@ -5,8 +5,8 @@ using Galvorix.Core.Text;
 namespace Galvorix.Core.Pictures;
 
 /// <summary>
-///     The picture tool's own remembered border defaults (<see cref="PictureBorder" />,
-///     §3.5): the next fresh picture's ink and weight. A store of two values, read at
+///     The picture tool's own remembered border defaults (<see cref="PictureBorder" />):
+///     the next fresh picture's ink and weight. A store of two values, read at
 ///     click time and rewritten on every valid change of the "Border" options.
 /// </summary>
 public sealed class PictureBorderDefaults

@@ -4,7 +4,7 @@ namespace Galvorix.Core.Shapes;
 
 
 /// <summary>
-/// Folds a run of ongoing changes into one undo step (ADR 0028), replacing
+/// Folds a run of ongoing changes into one undo step, replacing
 /// the amendable head rather than stacking on it.
 /// </summary>
 public sealed class LiveEditStream<T>
@@ -43,7 +43,7 @@ public sealed class LiveEditStream<T>
 
     /// <summary>
     /// Register an edit merging into the open stream, or return false when
-    /// a new one has to be opened (ADR 0028).
+    /// a new one has to be opened.
     /// </summary>
     public bool Amend(object target, T after, DateTime now)
     {

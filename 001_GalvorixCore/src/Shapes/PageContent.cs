@@ -10,7 +10,7 @@ namespace Galvorix.Core.Shapes;
 
 /// <summary>
 /// Page-content plumbing shared by the image baker, the shape baker, and
-/// flattening (ADR 0037): page-owned resources and wrap-and-append.
+/// flattening: page-owned resources and wrap-and-append.
 /// </summary>
 internal static class PageContent
 {
@@ -22,7 +22,7 @@ internal static class PageContent
 
     /// <summary>
     /// The page's own <c>/XObject</c> dictionary, created under the page's
-    /// <c>/Resources</c> when needed — the sanctioned path (ADR 0027: copy
+    /// <c>/Resources</c> when needed — the sanctioned path (copy
     /// the inherited dictionaries, never mutate a shared one). A page with
     /// no own resources gets a copy of the inherited ones.
     /// </summary>
@@ -58,7 +58,7 @@ internal static class PageContent
 
     /// <summary>
     /// Append a content fragment to the page. Existing content is wrapped
-    /// in <c>q … Q</c> first, so an unbalanced stream (ADR 0027) can't
+    /// in <c>q … Q</c> first, so an unbalanced stream can't
     /// swallow the new paint by merging with its half-finished state.
     /// </summary>
     public static void Append(PdfDocument doc, PdfPage page, string content)
@@ -117,7 +117,7 @@ internal static class PageContent
 
     /// <summary>
     /// The page's <c>/Contents</c> as a list of references — parking a
-    /// direct stream as an indirect object first (ADR 0036).
+    /// direct stream as an indirect object first.
     /// </summary>
     private static List<PdfItem> ExistingContents(PdfDocument doc, PdfPage page)
     {

@@ -11,7 +11,7 @@ using Galvorix.Core.Pdf;
 namespace Galvorix.Core.Shapes;
 
 /// <summary>
-/// Bakes shapes into page content as native vector operators (ADR 0037).
+/// Bakes shapes into page content as native vector operators.
 /// Each one is its form XObject drawn with <c>Do</c> inside its own
 /// <c>q … Q</c>, translated to the shape's rectangle.
 /// </summary>
@@ -86,7 +86,7 @@ public static class ShapeBaker
     }
 
     /// <summary>
-    /// Applies <paramref name="steps"/> to one page in order (ADRs 0037 and 0038).
+    /// Applies <paramref name="steps"/> to one page in order.
     /// A run of pictures or shapes bakes in one pass, and a client step draws
     /// on the page itself; so a mixed sequence bakes each run where it falls
     /// and a saved document keeps its marks in the order they were made.
@@ -172,7 +172,7 @@ public static class ShapeBaker
 
     /// <summary>
     /// Remove the annotations in <paramref name="leaving"/> from the page's
-    /// <c>/Annots</c> (ADR 0029). Siblings stay.
+    /// <c>/Annots</c>. Siblings stay.
     /// </summary>
     internal static void RemoveAnnots(PdfPage page, HashSet<PdfDictionary> leaving)
     {

@@ -4,7 +4,7 @@ using Galvorix.Core.Color;
 using static Galvorix.Core.Color.TextInk;
 using Galvorix.Core.Geometry;
 
-/// <summary>An open inspector's conditions (ADR 0037).</summary>
+/// <summary>An open inspector's conditions.</summary>
 public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
 {
     /// <summary>It is an inspector: it shows rather than toggles.</summary>
@@ -38,7 +38,7 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
     public TextInk.Swatch? CurrentSwatch =>
         TextInk.Swatches.FirstOrDefault(s => s.Hex == Style.Ink);
 
-    /// <summary>The line-weight menu, with the chosen weight added when it is not listed (ADR 0033).</summary>
+    /// <summary>The line-weight menu, with the chosen weight added when it is not listed.</summary>
     public IReadOnlyList<(double Weight, string Title)> WeightMenu
     {
         get
@@ -71,7 +71,7 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
     public static ShapeStyleChange SwatchPicked(Swatch swatch) =>
         new ShapeStyleChange.Ink(swatch.Hex, Live: false);
 
-    /// <summary>The control's choice for the palette's custom colour (FEAT-0040).</summary>
+    /// <summary>The control's choice for the palette's custom colour.</summary>
     public static ShapeStyleChange CustomColor(Rgb24 colour) =>
         new ShapeStyleChange.Ink(colour.Hex, Live: false);
 
@@ -90,7 +90,7 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
         new ShapeStyleChange.Weight(weight);
 
     /// <summary>
-    /// The opacity the slider lands on (ADR 0037): rounded to hundredths,
+    /// The opacity the slider lands on: rounded to hundredths,
     /// clamped, and marked live.
     /// </summary>
     public static ShapeStyleChange SliderMoved(double raw) =>
@@ -100,8 +100,8 @@ public sealed record ShapeBarState(ShapeKind Kind, ShapeStyle Style)
             Live: true);
 
     /// <summary>
-    /// The rectangle an open inspector keeps out of a shape its user drew
-    /// (ADR 0037): the toolbar's visible frame grown a margin of 30 on
+    /// The rectangle an open inspector keeps out of a shape its user drew:
+    /// the toolbar's visible frame grown a margin of 30 on
     /// every side.
     /// </summary>
     public static RectD KeepClearOf(RectD visibleRectInView) =>

@@ -9,7 +9,7 @@ using Galvorix.Core.Pdf;
 namespace Galvorix.Core.Shapes;
 
 /// <summary>
-/// Flattens editable shape annotations into page content (ADRs 0029, 0037):
+/// Flattens editable shape annotations into page content:
 /// each one becomes its form XObject placed over the annotation's rectangle,
 /// then the annotation goes. The rendering is unchanged; the editability is
 /// spent. Save-time, one way.
@@ -42,7 +42,7 @@ public static class ShapeFlattener
                 leaving.Add(shape.Dict);
                 // A flagged shape is one the baker claimed this session — it
                 // sits in the page content already, and its annotation is
-                // decode-and-forget (ADR 0037): painting it again doubles it.
+                // decode-and-forget: painting it again doubles it.
                 // 34 is the Hidden (2) and NoView (32) annotation flags.
                 var flags = PlacedTextReader.TryNumber(shape.Dict.Elements["/F"], out var f) ? (int)f : 0;
                 // Either bit alone is enough to skip the shape.
