@@ -17,7 +17,7 @@ public sealed record HighlightMark : Mark
     public required string Ink { get; init; }
 
     /// <summary>The alpha, identically for every quad.</summary>
-    public double Opacity { get; init; } = 0.45;
+    public double Opacity { get; init; } = MarkPalette.HighlightAlpha;
 
     /// <summary>The drag rectangle of a region mark, file space. When set it is the
     /// mark's <see cref="Bounds"/>; otherwise the union of the quads is.</summary>

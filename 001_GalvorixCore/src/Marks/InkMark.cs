@@ -14,7 +14,7 @@ public sealed record InkMark : Mark
 
     public required string Ink { get; init; }
 
-    public double Weight { get; init; } = 2.2;
+    public double Weight { get; init; } = InkWeights.Medium;
 
     /// <summary>A fixed rectangle in file space. When set it is the mark's
     /// <see cref="Bounds"/>; otherwise the strokes' extent is.</summary>

@@ -73,7 +73,7 @@ public sealed record NoteMark : Mark
 
     /// Palette backgrounds draw at 25%, other backgrounds fully opaque, no background at 0.
     public double BackgroundOpacity =>
-        Background == null ? 0 : MarkPalette.IsPalette(Background) ? 0.25 : 1;
+        Background == null ? 0 : MarkPalette.IsPalette(Background) ? MarkPalette.NoteAlpha : 1;
 
     public override MarkKind Kind => MarkKind.Note;
     public override RectD Bounds => Rect;

@@ -363,7 +363,7 @@ public sealed class TextBlockSelection
                 Close();
                 linePage = page;
             }
-            else if (!blank && anchor is double y && Math.Abs(glyph.Box.MidY - y) > 3)
+            else if (!blank && anchor is double y && Math.Abs(glyph.Box.MidY - y) > LineTolerance)
             {
                 Close();
             }

@@ -6,7 +6,7 @@ public readonly record struct BlankPageSpec(double Width, double Height, int Rot
     /// <summary>
     /// 612x792 points is 8.5x11 inches at 72 points per inch.
     /// </summary>
-    public static BlankPageSpec Letter => new(612.0, 792.0, 0); // 8.5x11" портретное
+    public static BlankPageSpec Letter => new(BlankPages.LetterWidth, BlankPages.LetterHeight, 0); // 8.5x11" портретное
 
     /// <summary>Годный к вставке, угол нормализуется так же, как в <see cref="BlankPages.TryParse" />.</summary>
     public bool IsValid =>

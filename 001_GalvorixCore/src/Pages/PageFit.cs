@@ -226,7 +226,7 @@ public static class PageFit
     private static (double X1, double Y1, double X2, double Y2) VisibleBox(PdfPage page)
     {
         // With no readable MediaBox, a 612×792 box is assumed.
-        var m = Box(page, "/MediaBox") ?? (0, 0, 612d, 792d);
+        var m = Box(page, "/MediaBox") ?? (0, 0, BlankPages.LetterWidth, BlankPages.LetterHeight);
         // A box may list its corners in any order; normalizing keeps the widths positive.
         var media = Normalize(m);
         if (Box(page, "/CropBox") is not { } raw) return media;

@@ -35,7 +35,7 @@ public sealed class PictureBorderDefaults
             // back to the fresh 2 pt.
             if (double.TryParse(_store.GetString(WeightKey), NumberStyles.Float, CultureInfo.InvariantCulture,
                     out double stored)
-                && double.IsFinite(stored) && stored >= 0.5 && stored <= 12)
+                && double.IsFinite(stored) && stored >= ShapeStyleCatalog.MinimumWeight && stored <= ShapeStyleCatalog.MaximumWeight)
                 weight = stored;
             return new PictureBorder(ink, weight);
         }

@@ -48,7 +48,7 @@ public static class StampAdoption
     {
         ArgumentNullException.ThrowIfNull(doc);
         // Reads every saved bake with a 256 MiB cap, 268,435,456 bytes, passed to StampReader.
-        return TakeOff(doc, StampReader.Read(doc, jpeg, 256L * 1024 * 1024), accept);
+        return TakeOff(doc, StampReader.Read(doc, jpeg, StampReader.OpenBudgetBytes), accept);
     }
 
     /// <summary>

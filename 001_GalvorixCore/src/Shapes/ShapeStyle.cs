@@ -472,7 +472,7 @@ public static class ShapeStyleCatalog
         // The 0.001 slack absorbs float error in the product, so a value like 0.6000000000000001
         // still counts as inside the range. Anything truly past 0.1 or 1 is the end of the scale.
         // Clamping then pins the in-range result to the exact bounds.
-        return stepped is < 0.1 - 0.001 or > 1 + 0.001
+        return stepped is < MinimumOpacity - 0.001 or > MaximumOpacity + 0.001
             ? null
             : ClampedOpacity(stepped);
     }

@@ -137,7 +137,7 @@ public sealed class GreyBitmap
     /// ink, which is what makes <c>RowRun</c> read a mark off the page's edge as just more paper.</summary>
     public bool IsDark(int x, int row) =>
         x >= 0 && x < this.Width && row >= 0 && row < this.Height
-        && this.Data[row * this.Width + x] <= 150;
+        && this.Data[row * this.Width + x] <= RuledLineDetector.DarkThreshold;
 
     /// <summary>The row a PDF y reads on — rounded, not floored.</summary>
     public int RowForY(double y) => (int)Math.Round((this.Box.MaxY - y) * Scale, MidpointRounding.AwayFromZero);

@@ -300,7 +300,7 @@ public sealed class TextBorderDefaults
             // fresh 1pt weight; the ink falls back the same way.
             if (double.TryParse(_store.GetString(WeightKey),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out double w)
-                && double.IsFinite(w) && w >= 0.5 && w <= 12d)
+                && double.IsFinite(w) && w >= ShapeStyleCatalog.MinimumWeight && w <= ShapeStyleCatalog.MaximumWeight)
             {
                 weight = w;
             }
