@@ -119,7 +119,7 @@ public static class DetectedFieldReader
 
     internal static DetectedField ToModel(FileWidget w, PdfDocument doc)
     {
-        var field = new DetectedField
+        return new DetectedField
         {
             PageIndex = w.PageIndex,
             Id = w.Id,
@@ -129,7 +129,6 @@ public static class DetectedFieldReader
             Value = TextValue(Inherited(w.Dict, "/V")) ?? "",
             Format = ReadFormat(w.Dict, doc),
         };
-        return field;
     }
 
     /// <summary>Any widget, any field type. The text editor consumes the detected subset.</summary>
@@ -257,7 +256,7 @@ public static class DetectedFieldReader
     }
 
     internal static PdfDictionary? AcroForm(PdfDocument doc)
-        => Dict(((PdfDictionary)doc.Internals.Catalog).Elements["/AcroForm"]);
+        => Dict(doc.Internals.Catalog.Elements["/AcroForm"]);
 
     internal static PdfDictionary? Dict(PdfItem? item)
         => item as PdfDictionary ?? (item as PdfReference)?.Value as PdfDictionary;

@@ -250,7 +250,7 @@ public static class DetectedFieldWriter
             // A page without /Annots gets a new direct array; this is reached only when there are
             // widgets to append.
             old = new PdfArray(doc);
-            ((PdfDictionary)page).Elements["/Annots"] = old;
+            page.Elements["/Annots"] = old;
         }
         // The existing array is refilled in place, so any other holder of a reference to it sees
         // the new contents.

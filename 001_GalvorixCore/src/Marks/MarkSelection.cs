@@ -34,7 +34,7 @@ public static class MarkSelection
     public static RectD Outline(Mark mark)
     {
         if (mark is not InkMark ink) return mark.Bounds;
-        var pts = ((IEnumerable<IReadOnlyList<PointD>>)ink.Paths).SelectMany(p => p).ToList();
+        var pts = ink.Paths.SelectMany(p => p).ToList();
         // With no points there is nothing to measure, so the mark's own bounds stand in.
         if (pts.Count == 0) return ink.Bounds;
         var half = (ink.Weight > 0 ? ink.Weight : 1) / 2;
@@ -50,7 +50,7 @@ public static class MarkSelection
         // The shift actually applied can be smaller than the delta when the page edge stops the
         // outline, and the paths follow that shift, not the request.
         var applied = new PointD(moved.X - outline.X, moved.Y - outline.Y);
-        var paths = ((IEnumerable<IReadOnlyList<PointD>>)ink.Paths).Select(p => (IReadOnlyList<PointD>)p.Select(q => q.Offset(applied.X, applied.Y)).ToList()).ToList();
+        var paths = ink.Paths.Select(p => (IReadOnlyList<PointD>)p.Select(q => q.Offset(applied.X, applied.Y)).ToList()).ToList();
         // With no stored file rect, the bounds are shifted instead, so the rect and the paths stay
         // together.
         return (ink with { Paths = paths, FileRect = (ink.FileRect ?? ink.Bounds).Offset(applied.X, applied.Y) }, applied);

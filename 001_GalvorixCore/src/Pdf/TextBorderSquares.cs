@@ -263,14 +263,13 @@ public static class TextBorderSquares
     {
         // Any non-array /IC, including a name or number, counts as filled, so such a square is
         // rewritten and DropOnRewrite clears its /IC.
-        bool filled = square.Elements["/IC"] switch
+        return square.Elements["/IC"] switch
         {
             PdfArray ic => ic.Elements.Count > 0,
             PdfReference { Value: PdfArray ic } => ic.Elements.Count > 0,
             null => false,
             _ => true,
         };
-        return filled;
     }
 
     // Перескройка переписывает геометрию, обводку, маркеры и оформление; прочие ключи аннотации остаются как были.

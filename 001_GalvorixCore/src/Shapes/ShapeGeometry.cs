@@ -541,10 +541,9 @@ public static class ShapeGeometry
     /// <see cref="HandleSlop"/>.</summary>
     public static bool HandleHit(RectD handle, PointD viewPoint)
     {
-        var slop = HandleSlop;
         // A negative inset grows the handle by the slop on every side, giving an 11 + 2 × 3 =
         // 17-point target.
-        return handle.Inset(-slop, -slop).Contains(viewPoint.X, viewPoint.Y);
+        return handle.Inset(-HandleSlop, -HandleSlop).Contains(viewPoint.X, viewPoint.Y);
     }
 
     /// <summary>The ten outline points of a five-pointed star, outer point at the top, alternating

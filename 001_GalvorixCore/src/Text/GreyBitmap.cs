@@ -107,11 +107,10 @@ public sealed class GreyBitmap
             for (var x = 0; x < width; x++) {
                 var i = x * 4;
                 int first = row[i];
-                var green = row[i + 1];
                 int third = row[i + 2];
                 int alpha = row[i + 3];
                 var r = bgr ? third : first;
-                int g = green;
+                int g = row[i + 1];
                 var b = bgr ? first : third;
                 // Opaque pixels skip compositing; every other one is blended onto white so
                 // transparency reads as paper.
