@@ -55,6 +55,15 @@ public sealed class CloudJobsTests : IAsyncLifetime
         await send.StartAsync();
         Assert.True(send.IsLive);
 
+        // Re-issued by email: the prior link's own cancel leaves the new link live.
+        var firstLink = send.SignUrl;
+        send.RecipientEmail = "ada@example.com";
+        send.SendEmailCommand.Execute(null);
+        await Until(() => send.EmailNote is not null, tries: 300);
+        Assert.NotEqual(firstLink, send.SignUrl);
+        await Task.Delay(300);
+        Assert.True(send.IsLive);
+
         (await _web.PostAsJsonAsync(send.SignUrl, new { name = "Ada Lovelace" })).EnsureSuccessStatusCode();
         await Until(() => send.IsVerified, tries: 300);
 

@@ -471,6 +471,9 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
                     DiagnosticLogBuffer.Shared.Warn("sign-session", "status poll transient error: " + ex.Message, ex);
                     continue;
                 }
+                // A status fetched for a session that a re-issue has since swapped out belongs to
+                // the old session and is dropped.
+                if (id != _sessionId) continue;
 
                 // The UI is updated before the break, so the terminal status still gets applied
                 // even though the loop stops here.
@@ -827,12 +830,15 @@ public sealed class SendForSignatureViewModel : ViewModelBase, IAsyncDisposable
         _sessionId = session.SessionId;
         SignUrl = session.SignUrl;
         QrPng = QrSvgRasterizer.Render(session.QrSvg, 256);
-        // The new link hasn't been opened yet, so a live phase goes back to Waiting. Signed and
-        // terminal phases are left unchanged.
-        if (Phase is SendPhase.Opened or SendPhase.Signing)
+        // The new link hasn't been opened yet, so a live phase goes back to Waiting, as does the
+        // Cancelled or Expired that the prior session's own cancel brought while it was awaited
+        // (re-issue runs only from a live phase). Signed is left unchanged, and polling that a
+        // terminal status of the prior session stopped starts again.
+        if (Phase is SendPhase.Opened or SendPhase.Signing or SendPhase.Cancelled or SendPhase.Expired)
         {
             Phase = SendPhase.Waiting;
         }
+        if (_pollLoop is { IsCompleted: true }) StartPolling();
         await StartRealtimeAsync(session.WsUrl, session.ChannelKey).ConfigureAwait(true);
         return true;
     }
