@@ -26,6 +26,7 @@ internal static class FormFillWindow
         public DropDown? Dropdown;
         public Entry? EditableComboEntry;
         public IReadOnlyList<FieldOption> ChoiceOptions = Array.Empty<FieldOption>();
+        public string? ChoiceValue;
     }
 
     public static Task<IReadOnlyList<FormFieldEdit>?> ShowAsync(
@@ -149,14 +150,12 @@ internal static class FormFillWindow
                     // disabled rather than shown blank and live.
                     dropdown.Sensitive = !field.ReadOnly && options.Count > 0;
                     var current = prior?.StringValue ?? field.CurrentExport;
-                    // When no option's export matches (or the value is null/empty), the selection
-                    // is left at the dropdown's default, and Apply then writes that option's
-                    // export.
+                    // When no option's export matches (or the value is null/empty), nothing is
+                    // selected, and Apply then writes the value back unchanged.
                     var index = IndexOfExport(options, current);
-                    if (index >= 0)
-                        dropdown.Selected = (uint)index;
+                    dropdown.Selected = index >= 0 ? (uint)index : uint.MaxValue;
                     wrapper.Append(dropdown);
-                    row = new FieldRow { Info = field, Dropdown = dropdown, ChoiceOptions = options };
+                    row = new FieldRow { Info = field, Dropdown = dropdown, ChoiceOptions = options, ChoiceValue = current };
                     break;
                 }
             case FormFieldKind.Text:
@@ -273,11 +272,11 @@ internal static class FormFillWindow
         if (row.Dropdown == null)
             return string.Empty;
         // Casting the unsigned selection to int turns GTK's "no selection" sentinel (all bits set)
-        // into -1, which the range check rejects, giving an empty export.
+        // into -1, which the range check rejects, giving the value the row was shown with.
         var selected = (int)row.Dropdown.Selected;
         return selected >= 0 && selected < row.ChoiceOptions.Count
             ? row.ChoiceOptions[selected].Export
-            : string.Empty;
+            : row.ChoiceValue ?? string.Empty;
     }
 
     /// <summary>
