@@ -182,6 +182,14 @@ public sealed class MarkupTests : IDisposable
 
         var back = Assert.Single((await OpenAsync(keep: true)).OverlaysForPage(0));
         Assert.Equal((OverlayKind.TextNote, "Call me back"), (back.Kind, back.NoteText));
+
+        // Drawn with no page height in hand (a tool's render), the text starts at the box's left edge.
+        (back.Height, back.NoteBackgroundArgb) = (0.2, 0);
+        using var bitmap = new SKBitmap(612, 792);
+        using (var canvas = new SKCanvas(bitmap))
+            OverlayCompositor.DrawPlacedOverlays(canvas, [back], 612, 792);
+        int ink = Enumerable.Range(0, 612).First(x => Enumerable.Range(0, 792).Any(y => bitmap.GetPixel(x, y).Alpha > 0));
+        Assert.InRange(ink - back.X * 612, 0, 4);
     }
 
     [Fact]

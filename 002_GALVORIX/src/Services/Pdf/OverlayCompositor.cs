@@ -286,7 +286,9 @@ internal static class OverlayCompositor
         try
         {
             canvas.ClipRect(new SKRect(x, y, x + ow, y + oh), SKClipOperation.Intersect);
-            NotoSkia.DrawLines(canvas, lines, x + insetPx, y + insetPx, fontSizePx, ov.NoteArgb);
+            // Without a page height the inset is the vertical centering offset alone, so the
+            // lines start at the box's left edge.
+            NotoSkia.DrawLines(canvas, lines, x + (pageHeightPt > 1 ? insetPx : 0), y + insetPx, fontSizePx, ov.NoteArgb);
         }
         finally
         {
