@@ -113,6 +113,15 @@ namespace GALVORIX.Services.Signing
             if (svgTag.Success)
             {
                 var tag = svgTag.Value;
+                // The shapes are in viewBox units, so a usable viewBox wins over explicit width
+                // and height.
+                var vb = ViewBoxRx.Match(tag);
+                if (vb.Success
+                    && TryNum(vb.Groups["w"].Value, out double vw) && vw > 0
+                    && TryNum(vb.Groups["h"].Value, out double vh) && vh > 0)
+                {
+                    return (vw, vh);
+                }
                 var wm = WidthRx.Match(tag);
                 var hm = HeightRx.Match(tag);
                 if (wm.Success && hm.Success
@@ -121,16 +130,8 @@ namespace GALVORIX.Services.Signing
                 {
                     return (w, h);
                 }
-                var vb = ViewBoxRx.Match(tag);
-                if (vb.Success
-                    && TryNum(vb.Groups["w"].Value, out double vw) && vw > 0
-                    && TryNum(vb.Groups["h"].Value, out double vh) && vh > 0)
-                {
-                    return (vw, vh);
-                }
             }
-            // Used when the svg tag has neither positive width and height nor a usable viewBox;
-            // explicit width and height win over viewBox.
+            // Used when the svg tag has neither a usable viewBox nor positive width and height.
             return (256, 256);
         }
 
